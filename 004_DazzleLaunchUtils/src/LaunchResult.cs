@@ -1,0 +1,18 @@
+using System;
+
+namespace Dazzle.LaunchUtils
+{
+	[Serializable]
+	public enum LaunchResult
+	{
+		Success,
+		MissingSoftware,
+		CouldNotFindStore,
+		CouldNotContactStore,
+		NoCredentials,
+		Error,
+		Cancelled,
+		NotDownloaded,
+		CertificateError,
+	}
+}

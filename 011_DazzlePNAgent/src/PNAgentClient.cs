@@ -1,0 +1,2529 @@
+/*
+ * Acts as the provider for one published-application site. It loads the site's config XML from a
+ * cache file or the network into per-logon-method enumeration, launch and reconnect URLs and a set
+ * of allowed credential types, then builds NFuse XML requests and parses the XML replies into
+ * resources and sessions. Non-smartcard requests all pass through DoRequest, which retries
+ * DoRequestOnce after GetCredentials has prompted for and validated new credentials; the smartcard
+ * path sends directly through SmartcardSendAndReceiver. The lazily built credential manager in
+ * `cred` depends on the URLs and credential types that InitFromConfigURL fills in, so each entry
+ * point calls InitFromConfigURL first. HandleError maps server error headers to CommsError or
+ * RetryException, which drive the retry and prompt loops.
+ */
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Security;
+using System.Text;
+using System.Windows;
+using System.Xml;
+using Obrotro.DeliveryServices.Clients.AuthManager;
+using Dazzle;
+using Dazzle.BaseClassLibrary.Collections.Generic;
+using Dazzle.CustomMessageBox;
+using Dazzle.DB;
+using Dazzle.Install;
+using Dazzle.Model;
+using Dazzle.Model.Authentication;
+using Dazzle.PNAgent.Parsing;
+using Dazzle.ResourceProvider;
+using FastConnectAPISupport;
+using Microsoft.Win32;
+using PNAClient;
+using Utils = Dazzle.Utils;
+using XmlException = System.Xml.XmlException;
+
+namespace Dazzle.PNAgent
+{
+	public class PNAgentClient : ProviderBase, IRADProvider, IICAProvider
+	{
+		private string description = "";
+
+		/// <summary>
+		/// The default URLs serve password and SSO logons. The _integrated set is used when the
+		/// credential manager reports Integrated, and the _smartcard set only on the smartcard
+		/// path. InitFromConfigXML rebuilds all of them through SanitizeURI, and each may be null
+		/// when the config omits it.
+		/// </summary>
+		private Uri enumURL_default;
+
+		private Uri launchURL_default;
+
+		private Uri reconnectURL_default;
+
+		private Uri enumURL_integrated;
+
+		private Uri launchURL_integrated;
+
+		private Uri reconnectURL_integrated;
+
+		private Uri enumURL_smartcard;
+
+		private Uri launchURL_smartcard;
+
+		private Uri reconnectURL_smartcard;
+
+		/// <summary>
+		/// Passed with changePasswordMethod to the credential manager; the method stays
+		/// NotAvailable unless the config's ChangePassword Allow value is always or expired-only.
+		/// </summary>
+		private Uri changePasswordURL;
+
+		private Dazzle.Credentials.ChangePasswordMethod changePasswordMethod;
+
+		private Uri configURL;
+
+		/// <summary>
+		/// Loaded from the serviceRecordId registry value and exposed through ServiceRecordId.
+		/// </summary>
+		private string StoreId = "";
+
+		/// <summary>
+		/// Records where the current config came from; InitFromConfigURL compares it with None and
+		/// Network to decide whether to read again, and MergeChanges resets it to None when the
+		/// config URL changes.
+		/// </summary>
+		private PNAgentClient.ConfigMode ReadConfigURL = PNAgentClient.ConfigMode.None;
+
+		/// <summary>
+		/// Flags built from the config's LogonMethod entries plus Nontransparent when
+		/// Config.AllowPassword is set; None means the cred property never builds a manager.
+		/// </summary>
+		private Dazzle.Credentials.CredentialType AllowedCredTypes;
+
+		/// <summary>
+		/// Friendly name; when it is still null on the first network read of the config, it is
+		/// filled from the config URL's host.
+		/// </summary>
+		private string farmName;
+
+		private string id;
+
+		/// <summary>
+		/// Cached credential manager. It is disposed and nulled whenever the URLs, credential types
+		/// or config URL change, and the cred property rebuilds it on next use.
+		/// </summary>
+		private Dazzle.Credentials.ICredManager _cred;
+
+		private bool _enabledByAdmin = true;
+
+		/// <summary>
+		/// Null means no user override; it is parsed from the enabledUserOverride registry string.
+		/// </summary>
+		private bool? _enabledUserOverride;
+
+		private bool allowSavePassword = true;
+
+		private bool allowSSO;
+
+		/// <summary>
+		/// Set by InitFromConfigXML when the config lists smartcard_prompt. Nothing in this class
+		/// sets it back to false, and while it is true enumeration, launch, details and session
+		/// requests bypass DoRequest.
+		/// </summary>
+		private bool bSmartcardLogon;
+
+		/// <summary>
+		/// HandleError reads this header; its value selects retry, app-removed or
+		/// credential-failure handling.
+		/// </summary>
+		private const string dpErrorIdHeader = "DPErrorId";
+
+		private const string retryAfterHeader = "Retry-After";
+
+		private const string retryKeyHeader = "RetryKey";
+
+		/// <summary>
+		/// These ids are the keys of _errorLookupTable, built in the static constructor;
+		/// HandleError's switch uses literal copies of the ResourceUnavailable and AppRemoved ids.
+		/// </summary>
+		private const string errorIdBadCredentials = "CharlotteErrorBadCredentials";
+
+		private const string errorIdPasswordExpired = "CharlotteErrorCredentialsMustChange";
+
+		private const string errorIdAccountExpired = "CharlotteErrorCredentialsExpired";
+
+		private const string errorIdAccountLockedOut = "CharlotteErrorAccountLockedOut";
+
+		private const string errorIdAccountDisabled = "CharlotteErrorAccountDisabled";
+
+		private const string errorIdOutsideOfLogonHours = "CharlotteErrorInvalidLogonHours";
+
+		private const string errorIdResourceUnavailable = "ResourceUnavailable";
+
+		private const string errorIdAppRemoved = "AppRemoved";
+
+		/// <summary>
+		/// Raised around enumeration when AutoReinstallModifiedApps asks for raw 16-pixel icons,
+		/// and cleared before the mandatory pass.
+		/// </summary>
+		internal bool GettingThumbprint;
+
+		/// <summary>
+		/// Maps a site error id to the CredentialsFailure that CommsError carries back to DoRequest
+		/// and GetCredentials.
+		/// </summary>
+		private static readonly Dictionary<string, CredentialsFailure> _errorLookupTable;
+
+		/// <summary>
+		/// Last text passed to RefreshServerSuppliedConfig; the same text arriving again is skipped
+		/// without being parsed.
+		/// </summary>
+		private string __lastConfigText;
+
+		private string configuredByAdministrator;
+
+		private const string ctxs_NFUSE_HEADER = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<!DOCTYPE NFuseProtocol SYSTEM \"NFuse.dtd\">\n<NFuseProtocol version=\"4.1\">\n";
+
+		private const string ctxs_NFUSE_FOOTER = "</NFuseProtocol>";
+
+		/// <summary>
+		/// Maps each single PNADetails flag to the XML fragment that requests it. Every bit set in
+		/// the flags handed to DetailsRequestFragment must have an entry here, or the lookup throws
+		/// KeyNotFoundException.
+		/// </summary>
+		private static Dictionary<PNADetails, string> ResourceDetails;
+
+		/// <summary>
+		/// Compared case-insensitively in ParseRecommendedModeFromKeywords.
+		/// </summary>
+		private static readonly IEnumerable<string> recommendedKeywords = new string[2] { "Recommended", "Featured" };
+
+		/// <summary>
+		/// Runs the normal enumeration and, when prelaunch is enabled, a second one scoped to
+		/// $PRELAUNCH$. The prelaunch results are marked as prelaunch, given a prelaunch ICA launch
+		/// string and appended to the first list. A failure in the prelaunch pass is traced and
+		/// dropped so the main list still returns; a failure in the first pass propagates to the
+		/// caller.
+		/// </summary>
+		private IList<IResource> EnumResources(bool allowCredUI)
+		{
+			IList<IResource> list;
+			using (Tracer.PNA.Block("PNA Enum {0}", ID))
+			{
+				PNADetails pNADetails = PNADetails.BasicDetails | PNADetails.RadeOfflineMode;
+				if (base.Settings.AutoReinstallModifiedApps)
+				{
+					pNADetails |= PNADetails.RawIcon16;
+					GettingThumbprint = true;
+				}
+				if (Config.EnabledDefaultFTAs)
+				{
+					pNADetails |= PNADetails.FileTypes;
+				}
+				list = EnumResources(pNADetails, allowCredUI, isRequestForPreLaunch: false);
+				// Unsubscribed resources that offer the ica30 client type get an ICA launch
+				// command line, so they can start without a subscription.
+				if (Config.SupportUnsubscribedICALaunch)
+				{
+					foreach (PNAResource item in list.Cast<PNAResource>())
+					{
+						if (!((ResourceBase)item).State.IsLogicallySubscribed() && item.clientTypes.Contains("ica30"))
+						{
+							((ResourceBase)item).LaunchCommandLine = XenAppInstaller.GetIcaLaunchString(((ResourceBase)item).RID, item.IdWithinFarm);
+						}
+					}
+				}
+				if (Config.PreLaunchIsEnabled)
+				{
+					try
+					{
+						IList<IResource> list2 = EnumResources(pNADetails, allowCredUI, isRequestForPreLaunch: true);
+						foreach (PNAResource item2 in list2.Cast<PNAResource>())
+						{
+							// Outside self-service mode, prelaunch resources are forced to
+							// Subscribed instead of the AuthenticationRequired state the parser
+							// gave them.
+							if (!Config.SelfServiceMode)
+							{
+								((ResourceBase)item2).ServerState = ServerSubscriptionState.Subscribed;
+							}
+							((ResourceBase)item2).IsPreLaunchResource = true;
+							((ResourceBase)item2).LaunchCommandLine = XenAppInstaller.GetIcaLaunchString(((ResourceBase)item2).RID, item2.IdWithinFarm, null, isPreLaunchSession: true);
+							// Prelaunch items share the returned list with normal items;
+							// IsPreLaunchResource is the only thing that tells them apart.
+							list.Add(item2);
+						}
+					}
+					catch (Exception exc)
+					{
+						Tracer.DServices.UninterestingError(exc, "Prelaunch resource enumeration failed and was suppressed");
+					}
+				}
+				GettingThumbprint = false;
+				// Every item, prelaunch ones included, is made Mandatory whatever its description
+				// keywords said.
+				if (base.Settings.TreatAsMandatory)
+				{
+					foreach (PNAResource item3 in list.Cast<PNAResource>())
+					{
+						((ResourceBase)item3).Recommended = RecommendedMode.Mandatory;
+					}
+				}
+			}
+			return list;
+		}
+
+		/// <summary>
+		/// Sends one enumeration request and turns every AppData element of every AppDataSet into a
+		/// PNAResource, dropping those ProcessXMLReplyForResource fails to parse. An XML error is
+		/// traced and stops the parse, so the caller gets whatever was collected before it,
+		/// possibly an empty list.
+		/// </summary>
+		private IList<IResource> EnumResources(PNADetails requiredDetails, bool allowCredUI, bool isRequestForPreLaunch)
+		{
+			InitFromConfigURL(!allowCredUI);
+			// When the enumeration URL is a file URL, prelaunch requests return an empty array
+			// without sending anything.
+			if (isRequestForPreLaunch && enumURL_default != null && enumURL_default.Scheme.Equals("file", StringComparison.OrdinalIgnoreCase))
+			{
+				return new IResource[0];
+			}
+			string data = "";
+			using (Tracer.PNA.Block("PNAgent.DoEnum"))
+			{
+				// The smartcard path sends its own fixed version 4.6 request with empty credential
+				// fields and the first IPv4 address of this host, or an empty address when there
+				// is none. Failures are only traced and leave data empty, so LoadXml below throws
+				// and the result is an empty list.
+				if (bSmartcardLogon)
+				{
+					string systemIP = "";
+					IPHostEntry hostEntry = Dns.GetHostEntry(Dns.GetHostName());
+					if (hostEntry != null)
+					{
+						for (int i = 0; i < hostEntry.AddressList.Length; i++)
+						{
+							if (hostEntry.AddressList[i].AddressFamily == AddressFamily.InterNetwork)
+							{
+								systemIP = hostEntry.AddressList[i].ToString();
+								break;
+							}
+						}
+					}
+					string text = $"<?xml version=\"1.0\" encoding=\"UTF-8\"?><!DOCTYPE NFuseProtocol SYSTEM \"NFuse.dtd\"><NFuseProtocol version=\"4.6\"><RequestAppData><Scope traverse=\"onelevel\" type=\"PNFolder\">{(isRequestForPreLaunch ? "$PRELAUNCH$" : "")}</Scope><DesiredDetails>permissions</DesiredDetails><DesiredDetails>icon-info</DesiredDetails><DesiredDetails>all</DesiredDetails><ServerType>x</ServerType><ServerType>win32</ServerType><ClientType>ica30</ClientType><ClientType>content</ClientType><Credentials><UserName></UserName><Password encoding=\"ctx1\"></Password><Domain type=\"NT\"></Domain></Credentials><ClientName>{Dns.GetHostName()}</ClientName><LogonMethod>smartcard_prompt</LogonMethod><ClientAddress>{systemIP}</ClientAddress></RequestAppData></NFuseProtocol>";
+					StringBuilder stringBuilder = new StringBuilder(text.Length + 1);
+					stringBuilder.Append(text);
+					try
+					{
+						Tracer.PNA.Trace("Do Smartcard Enum Apps");
+						data = Dazzle.Credentials.CredManager.SmartcardSendAndReceiver(enumURL_smartcard, stringBuilder);
+					}
+					catch (Exception ex)
+					{
+						Tracer.PNA.Trace(ex.Message);
+					}
+				}
+				else
+				{
+					Tracer.PNA.Trace(TraceKind.Detail, "Details: {0}", Utils.FlagEnumToString(typeof(PNADetails), (uint)requiredDetails));
+					// Non-smartcard requests are split into a head and a tail so that
+					// DoRequestOnce can place a Credentials element between them.
+					string text2 = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<!DOCTYPE NFuseProtocol SYSTEM \"NFuse.dtd\">\n<NFuseProtocol version=\"4.1\">\n  <RequestAppData>\n" + (isRequestForPreLaunch ? "    <Scope traverse=\"subtree\">$PRELAUNCH$</Scope>\n" : "    <Scope traverse=\"subtree\"/>\n");
+					text2 += DetailsRequestFragment(requiredDetails);
+					text2 += "    <ServerType>all</ServerType>\n    <ClientType>all</ClientType>\n";
+					string text3 = "  </RequestAppData>\n</NFuseProtocol>";
+					using (Tracer.PNA.Block("call DoRequest"))
+					{
+						data = DoRequest(enumURL_integrated, enumURL_default, text2, text3, allowCredUI, isRequestForPreLaunch);
+					}
+				}
+				// Reached after the smartcard path even when it failed, but skipped when DoRequest
+				// throws.
+				InvalidateCacheFile();
+			}
+			if (Config.LogCalls)
+			{
+				Utils.DumpToFile(Config.AnthemLocalStoreDirectory, "pnagent_enum.log", data);
+			}
+			List<IResource> list = new List<IResource>();
+			XmlDocument xmlDocument = null;
+			using (Tracer.PNA.Block("XML handling"))
+			{
+				try
+				{
+					xmlDocument = new XmlDocument();
+					// Clearing the resolver stops the reply's DOCTYPE from fetching the external
+					// NFuse.dtd.
+					xmlDocument.XmlResolver = null;
+					data = RemoveNonXMLPrefix(data);
+					xmlDocument.LoadXml(data);
+					Tracer.PNA.Trace("loaded xml");
+					foreach (XmlNode item in xmlDocument.GetElementsByTagName("AppDataSet"))
+					{
+						XmlElement xmlElement = (XmlElement)item;
+						// Read once per AppDataSet with online as the default; every resource in
+						// that set inherits the value.
+						string value = GetValueFromElement(xmlElement, "RadeLicenseType") ?? "online";
+						XmlNodeList elementsByTagName = xmlElement.GetElementsByTagName("AppData");
+						Tracer.PNA.Trace("got applist");
+						foreach (XmlNode item2 in elementsByTagName)
+						{
+							XmlElement e = (XmlElement)item2;
+							PNAResource pNAResource = new PNAResource(this);
+							pNAResource.RadeLicenseType = value;
+							// Resources start as AuthenticationRequired outside self-service mode
+							// and as Subscribed inside it.
+							if (!Config.SelfServiceMode)
+							{
+								((ResourceBase)pNAResource).ServerState = ServerSubscriptionState.AuthenticationRequired;
+							}
+							else
+							{
+								((ResourceBase)pNAResource).ServerState = ServerSubscriptionState.Subscribed;
+							}
+							if (ProcessXMLReplyForResource(e, pNAResource, requiredDetails))
+							{
+								list.Add(pNAResource);
+							}
+						}
+					}
+					Tracer.PNA.Trace("finished processing reply");
+				}
+				catch (Exception ex2)
+				{
+					Tracer.PNA.Error(ex2, "PNAgentClient XML handling threw exception");
+				}
+			}
+			return list;
+		}
+
+		/// <summary>
+		/// Remove non xml prefix
+		/// </summary>
+		private string RemoveNonXMLPrefix(string reply)
+		{
+			try
+			{
+				if (reply != null)
+				{
+					int i;
+					for (i = 0; i < reply.Length && reply[i] != '<'; i++)
+					{
+					}
+					if (i != 0)
+					{
+						reply = reply.Substring(i);
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				Tracer.PNA.Error(ex, "error removing nonxml prefix (ignored)");
+			}
+			return reply;
+		}
+
+		/// <summary>
+		/// Serves only PNAResources this provider created. A LocalResource is refused quietly,
+		/// anything else also traces a failed assertion, and both cases return null.
+		/// </summary>
+		string IRADProvider.GetRadFile(IResource r, bool allowCredUi)
+		{
+			PNAResource pNAResource = r as PNAResource;
+			if (pNAResource == null || ((ResourceBase)pNAResource).Provider != this)
+			{
+				if (!(r is LocalResource))
+				{
+					Tracer.PNA.AssertFailed("GetRadFile - not ours");
+				}
+				return null;
+			}
+			return ((IRADProvider)this).GetRadFile(pNAResource.IdWithinFarm, allowCredUi);
+		}
+
+		/// <summary>
+		/// Requests the offline (rade) file for an internal name. The name is XML-escaped, and
+		/// DoRequestOnce places credentials between the two halves of the request.
+		/// </summary>
+		string IRADProvider.GetRadFile(string resourceInName, bool allowCredUI)
+		{
+			InitFromConfigURL(!allowCredUI);
+			string requestB = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<!DOCTYPE PNAgentResourceRequest SYSTEM \"NFuse.dtd\"[]>\n  <PNAgentResourceRequest>\n  <Resource>" + SecurityElement.Escape(resourceInName) + "</Resource>\n    <ClientType>rade</ClientType>\n";
+			string request = "    <LogonMethod>prompt</LogonMethod>\n </PNAgentResourceRequest>\n";
+			return DoRequest(launchURL_integrated, launchURL_default, requestB, request, allowCredUI, isRequestForPreLaunch: false);
+		}
+
+		internal void LaucnhMe(PNAResource r)
+		{
+		}
+
+		/// <summary>
+		/// Fetches the ICA launch file for an internal name. On the smartcard path a failure is
+		/// only traced and null is returned. The url out value is always the default launch URL,
+		/// whichever endpoint handled the request.
+		/// </summary>
+		string IICAProvider.GetICAFile(string InName, string retryKey, bool allowCredUI, out string url, bool isRequestForPreLaunch)
+		{
+			InitFromConfigURL(!allowCredUI);
+			string text = null;
+			// A retry key from an earlier ResourceUnavailable reply is echoed back; with a null
+			// key the element is left out entirely.
+			string text2 = ((retryKey == null) ? "" : ("<retryKey>" + retryKey + "</retryKey>\n"));
+			string text3 = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<!DOCTYPE PNAgentResourceRequest SYSTEM \"NFuse.dtd\"[]>\n  <PNAgentResourceRequest>\n  <Resource>" + SecurityElement.Escape(InName) + "</Resource>\n    <ClientType>ica30</ClientType>\n";
+			string request = "   <ICA_Options>\n    <ICA_TemplateFile>default.ica</ICA_TemplateFile>\n  </ICA_Options>\n" + text2 + " </PNAgentResourceRequest>\n";
+			if (bSmartcardLogon)
+			{
+				string systemIP = "";
+				IPHostEntry hostEntry = Dns.GetHostEntry(Dns.GetHostName());
+				if (hostEntry != null)
+				{
+					for (int i = 0; i < hostEntry.AddressList.Length; i++)
+					{
+						if (hostEntry.AddressList[i].AddressFamily == AddressFamily.InterNetwork)
+						{
+							systemIP = hostEntry.AddressList[i].ToString();
+							break;
+						}
+					}
+				}
+				string text4 = $"<?xml version=\"1.0\" encoding=\"UTF-8\"?><!DOCTYPE PNAgentResourceRequest SYSTEM \"NFuse.dtd\"><PNAgentResourceRequest><Resource>{InName}</Resource><Credentials><UserName></UserName><Password encoding=\"ctx1\"></Password><Domain type=\"NT\"></Domain></Credentials><ClientName>{Dns.GetHostName()}</ClientName><ClientAddress>{systemIP}</ClientAddress><LogonMethod>smartcard_prompt</LogonMethod><ClientType>ica30</ClientType><ICA_Options><SpecialFolderRedirection><Enabled>false</Enabled></SpecialFolderRedirection></ICA_Options></PNAgentResourceRequest>";
+				StringBuilder stringBuilder = new StringBuilder(text4.Length + 1);
+				stringBuilder.Append(text4);
+				try
+				{
+					Tracer.PNA.Trace("Do Smartcard App Launch");
+					text = Dazzle.Credentials.CredManager.SmartcardSendAndReceiver(launchURL_smartcard, stringBuilder);
+				}
+				catch (Exception ex)
+				{
+					Tracer.PNA.Trace(ex.Message);
+				}
+			}
+			else
+			{
+				text = DoRequest(launchURL_integrated, launchURL_default, text3, request, allowCredUI, isRequestForPreLaunch);
+			}
+			url = launchURL_default.ToString();
+			return text;
+		}
+
+		/// <summary>
+		/// Retries DoRequestOnce while a CommsError asks for new credentials and UI is allowed.
+		/// Changed loops for another attempt. Cancelled becomes a CommsError with
+		/// CredentialsFailure.None, which GetAvailableSessions reports as Cancelled, and
+		/// NoAuthMethods becomes a plain CommsError. Any other status, and any CommsError that asks
+		/// for nothing, rethrows the original; other exception types pass straight through.
+		/// </summary>
+		private string DoRequest(Uri iurl, Uri nurl, string request, string requestB, bool allowCredUI, bool isRequestForPreLaunch)
+		{
+			// When this setting is on it overrides the caller, so no prompt is shown from here.
+			if (Config.DisableInteractiveLogon)
+			{
+				allowCredUI = false;
+			}
+			while (true)
+			{
+				try
+				{
+					return DoRequestOnce(iurl, nurl, request, requestB, isRequestForPreLaunch);
+				}
+				catch (CommsError ex)
+				{
+					if (ex.UpdateCredentialsAndRetry && allowCredUI)
+					{
+						// The flag brackets the prompt shown through the main state's dispatcher.
+						mstate.SecondaryDialogOpen = true;
+						CredChangeStatus credChangeStatus = GetCredentials(ex.CredentialsProblem, mstate.Dispatcher);
+						mstate.SecondaryDialogOpen = false;
+						if (credChangeStatus == CredChangeStatus.NoAuthMethods)
+						{
+							Tracer.PNA.Error("Store '{0}' is not configued with any allowed authentication methods", FriendlyName);
+							throw new CommsError(this, "No available login methods");
+						}
+						if (credChangeStatus == CredChangeStatus.Changed)
+						{
+							continue;
+						}
+						if (credChangeStatus == CredChangeStatus.Cancelled)
+						{
+							throw new CommsError(this, "Cancelled by user", CredentialsFailure.None);
+						}
+					}
+					throw;
+				}
+			}
+		}
+
+		/// <summary>
+		/// Sends a prebuilt body to the launch, enum or reconnect endpoint. requestB is null, so
+		/// the body is sent as it is with no Credentials element added. Any other type returns null
+		/// without sending.
+		/// </summary>
+		public string DoRequest(string type, string body, bool allowCredUI)
+		{
+			if (type == "launch")
+			{
+				return DoRequest(launchURL_integrated, launchURL_default, body, null, allowCredUI, isRequestForPreLaunch: false);
+			}
+			if (type == "enum")
+			{
+				return DoRequest(enumURL_integrated, enumURL_default, body, null, allowCredUI, isRequestForPreLaunch: false);
+			}
+			if (type == "reconnect")
+			{
+				return DoRequest(reconnectURL_integrated, reconnectURL_default, body, null, allowCredUI, isRequestForPreLaunch: false);
+			}
+			return null;
+		}
+
+		/// <summary>
+		/// Chooses the URL from the credential manager's type: Integrated uses the integrated URL,
+		/// Nontransparent the default URL, and any other type only with SSO enabled, again using
+		/// the default URL. Without a manager or a URL it throws CommsError before sending. The
+		/// reply body is returned as text.
+		/// </summary>
+		private string DoRequestOnce(Uri iurl, Uri nurl, string request, string requestB, bool isRequestForPreLaunch)
+		{
+			string result = "";
+			// Reading the property once keeps one manager for the whole call, including the error
+			// handling below.
+			Dazzle.Credentials.ICredManager cred = this.cred;
+			if (cred == null)
+			{
+				throw new CommsError(this, "No allowed logon methods");
+			}
+			Uri uri;
+			if (cred.CredentialType == Dazzle.Credentials.CredentialType.Integrated)
+			{
+				uri = iurl;
+			}
+			else if (cred.CredentialType == Dazzle.Credentials.CredentialType.Nontransparent)
+			{
+				uri = nurl;
+			}
+			else
+			{
+				// With no usable credential type and SSO not enabled, the failure is reported as
+				// InvalidCredentials.
+				if (cred.SSOMode != Dazzle.Credentials.SSOMode.Enabled)
+				{
+					throw new CommsError(this, "No credentials", CredentialsFailure.InvalidCredentials);
+				}
+				uri = nurl;
+				Tracer.PNA.Trace("PNA SSOn functionality being used. Suppressing credential request from user.");
+			}
+			if (uri == null)
+			{
+				throw new CommsError(this, "No url");
+			}
+			try
+			{
+				// File URLs still pass through the credential manager's ProxyRequest. The
+				// Credentials element goes between the two halves, or the single body is used when
+				// there is no second half.
+				if (uri.Scheme == Uri.UriSchemeFile)
+				{
+					Dazzle.Credentials.Request request2 = new Dazzle.Credentials.Request(uri.ToString());
+					request2.StringContent = ((requestB == null) ? request : (request + "<Credentials/>\n" + requestB));
+					using (TextReader textReader = new StreamReader(new MemoryStream(cred.ProxyRequest(Dazzle.Credentials.CallType.GetData, request2).Content)))
+					{
+						result = textReader.ReadToEnd();
+					}
+				}
+				else
+				{
+					using (IAuthRequestContext authRequestContext = PNAProviderFactory.AuthConnection.CreateRequestContext(uri.ToString(), "PNA", AuthenticationFlags.None))
+					{
+						// When Prepare does not complete, nothing is sent and the empty result is
+						// returned.
+						if (authRequestContext.Prepare() == AuthenticationResult.Complete)
+						{
+							Dazzle.Credentials.Request request3 = new Dazzle.Credentials.Request(authRequestContext.GetTranslatedUrl());
+							if (requestB == null)
+							{
+								if (isRequestForPreLaunch)
+								{
+									// For a single prebuilt body, the prelaunch scope cookie is
+									// inserted at the position Utils.IndexOfEnd reports for
+									// "<Credentials/>"; a body without that element is sent
+									// without the cookie.
+									int num = Utils.IndexOfEnd(request, "<Credentials/>");
+									if (num != -1)
+									{
+										request = request.Substring(0, num) + "\n<ClientCookie name='Scope' target=''>$PRELAUNCH$</ClientCookie>" + request.Substring(num);
+									}
+								}
+								request3.StringContent = request;
+							}
+							else
+							{
+								// For split requests the prelaunch cookie goes directly after the
+								// inserted Credentials element.
+								request3.StringContent = request + "<Credentials/>\n" + (isRequestForPreLaunch ? " <ClientCookie name='Scope' target=''>$PRELAUNCH$</ClientCookie> " : " ") + requestB;
+							}
+							using TextReader textReader = new StreamReader(new MemoryStream(cred.ProxyRequest(Dazzle.Credentials.CallType.GetData, request3).Content));
+							result = textReader.ReadToEnd();
+						}
+					}
+				}
+				return result;
+			}
+			catch (WebException ex)
+			{
+				string arg = "";
+				// HandleError throws its own CommsError or RetryException for every response
+				// except ResourceUnavailable without a positive Retry-After. Only that case, or no
+				// response at all, reaches the generic CommsError below.
+				if (ex.Response != null)
+				{
+					HandleError(ex.Response.Headers, cred);
+				}
+				Tracer.PNA.Error(ex, "DoRequest threw exception");
+				throw new CommsError(this, ex.Message, arg);
+			}
+			catch (Dazzle.Credentials.PnaSSOnException ex2)
+			{
+				// Uses the headers carried by the SSO exception, and WasNoCredentials selects
+				// HandleError's no-SSO-credentials branch.
+				HandleError(ex2.ErrorHeaders, cred, ex2.WasNoCredentials);
+				Tracer.PNA.Error(ex2, "DoRequest threw exception");
+				throw new CommsError(this, ex2.Message);
+			}
+			catch (Exception ex3)
+			{
+				Tracer.PNA.Error(ex3, "DoRequest threw exception");
+				throw new CommsError(this, ex3.Message);
+			}
+		}
+
+		/// <summary>
+		/// Turns the DPErrorId header into an exception. ResourceUnavailable with a positive
+		/// integer Retry-After becomes a RetryException carrying the delay and RetryKey; for
+		/// example Retry-After: 30 gives a 30-second span. A missing, zero or non-numeric value
+		/// leaves the switch, and the method returns normally. AppRemoved becomes a CommsError
+		/// flagged WasAppRemoved.
+		/// </summary>
+		private void HandleError(WebHeaderCollection headers, Dazzle.Credentials.ICredManager creds, bool wasNoCredentialsError = false)
+		{
+			string text = "";
+			text = headers[dpErrorIdHeader];
+			Tracer.PNA.Trace("DoRequest exception: PNA site errorId is {0}", text);
+			switch (text)
+			{
+			case "ResourceUnavailable":
+			{
+				if (!int.TryParse(headers["Retry-After"], out var result) || result <= 0)
+				{
+					break;
+				}
+				RetryException ex = new RetryException
+				{
+					retrySpan = TimeSpan.FromSeconds(result),
+					retryKey = headers["RetryKey"]
+				};
+				Tracer.PNA.Trace("DoRequest exception: {0}", ex.Message);
+				throw ex;
+			}
+			case "AppRemoved":
+				throw new CommsError(this, "Application removed", text)
+				{
+					WasAppRemoved = true
+				};
+			default:
+				// A missing SSO credential is handled before the error-id lookup, so it takes
+				// precedence over any id. When fallback is configured, SSO is switched off on the
+				// manager so the next attempt uses explicit credentials.
+				if (wasNoCredentialsError)
+				{
+					Tracer.PNA.Trace("Got no sso creds error");
+					if (creds.SSOMode == Dazzle.Credentials.SSOMode.Enabled && Config.FallbackToExplictOnSSONFailure)
+					{
+						creds.SSOMode = Dazzle.Credentials.SSOMode.Disabled;
+					}
+					throw new CommsError(this, "No SSOn credentials", CredentialsFailure.InvalidCredentials);
+				}
+				// A known id flushes stored credentials, username included, except
+				// ValidCredentialsPasswordChangeRequired, which leaves them in place. If the
+				// resulting error asks for new credentials, SSO is also switched off when fallback
+				// is configured.
+				if (!string.IsNullOrEmpty(text) && _errorLookupTable.ContainsKey(text))
+				{
+					Tracer.PNA.Trace("Got known error id");
+					CredentialsFailure credentialsFailure = _errorLookupTable[text];
+					if (credentialsFailure != CredentialsFailure.ValidCredentialsPasswordChangeRequired)
+					{
+						FlushCredentials(false);
+					}
+					CommsError ex2 = new CommsError(this, "Invalid credentials", credentialsFailure);
+					if (ex2.UpdateCredentialsAndRetry && creds.SSOMode == Dazzle.Credentials.SSOMode.Enabled && Config.FallbackToExplictOnSSONFailure)
+					{
+						creds.SSOMode = Dazzle.Credentials.SSOMode.Disabled;
+					}
+					throw ex2;
+				}
+				Tracer.PNA.Trace("Default error case");
+				// An unknown or empty id ends as a general CommsError carrying the raw id.
+				throw new CommsError(this, "General failure", text);
+			}
+		}
+
+		/// <summary>
+		/// Cache file named from the provider id; for example id abc gives abc_Config.xml in the
+		/// cache directory.
+		/// </summary>
+		private string ConfigCacheFile => Path.Combine(Config.CacheDirectory, ID + "_Config.xml");
+
+		/// <summary>
+		/// With allowCache, the config is read only when nothing has been loaded yet, and the cache
+		/// file is tried first. Without it, the config is read from the network unless the current
+		/// data already came from there; for example, a call with allowCache false after a cached
+		/// load downloads again. Errors are traced and swallowed, leaving the previous settings in
+		/// place.
+		/// </summary>
+		private void InitFromConfigURL(bool allowCache)
+		{
+			if (configURL == null || !((allowCache && ReadConfigURL == PNAgentClient.ConfigMode.None) || (!allowCache && ReadConfigURL != PNAgentClient.ConfigMode.Network)))
+			{
+				return;
+			}
+			using (Tracer.PNA.Block("InitFromConfigXML for {0}", FriendlyName))
+			{
+				try
+				{
+					string text = null;
+					PNAgentClient.ConfigMode mode = PNAgentClient.ConfigMode.None;
+					// A failed cache read leaves text null, so the code falls through to the
+					// network download.
+					if (allowCache && File.Exists(ConfigCacheFile))
+					{
+						try
+						{
+							text = File.ReadAllText(ConfigCacheFile);
+							mode = PNAgentClient.ConfigMode.Cached;
+						}
+						catch (Exception ex)
+						{
+							Tracer.PNA.Error(ex, "Failed to read PNA Config to file (ignore)");
+						}
+					}
+					if (text == null)
+					{
+						Uri uri = configURL;
+						if (farmName == null)
+						{
+							farmName = uri.Host;
+						}
+						// The download is bounded by the short server timeout. A failure lands in
+						// the catch below, leaving ReadConfigURL unchanged so the next call tries
+						// again.
+						text = Utils.TimedWebClientDownloadString(configURL, Config.ServerTimeoutShort);
+						mode = PNAgentClient.ConfigMode.Network;
+					}
+					InitFromConfigXML(text, mode);
+				}
+				catch (Exception exc)
+				{
+					Tracer.PNA.NetworkError(exc, "Error during init");
+				}
+			}
+		}
+
+		/// <summary>
+		/// Parses a config document, overwrites the URL, logon, change-password and display
+		/// settings, and writes several of them under the provider's registry key. ReadConfigURL is
+		/// set, and a network copy cached, only after the whole parse succeeds. Any exception,
+		/// including a required element missing for bool.Parse, is traced and returns false,
+		/// keeping the fields already overwritten.
+		/// </summary>
+		internal bool InitFromConfigXML(string xmlString, PNAgentClient.ConfigMode mode)
+		{
+			try
+			{
+				if (xmlString != null)
+				{
+					// Trims text before the first '<'. When there is no '<', IndexOf gives -1,
+					// Substring throws, and the catch returns false.
+					int num = xmlString.IndexOf('<');
+					if (num != 0)
+					{
+						xmlString = xmlString.Substring(num);
+					}
+					XmlDocument xmlDocument = new XmlDocument();
+					xmlDocument.XmlResolver = null;
+					xmlString = RemoveNonXMLPrefix(xmlString);
+					xmlDocument.LoadXml(xmlString);
+					// Each URL is optional: a missing element gives null through newUri, and
+					// SanitizeURI passes null on.
+					enumURL_default = SanitizeURI(newUri(GetValueFromElement(xmlDocument.DocumentElement, "Request", "Enumeration", "Location")));
+					launchURL_default = SanitizeURI(newUri(GetValueFromElement(xmlDocument.DocumentElement, "Request", "Resource", "Location")));
+					reconnectURL_default = SanitizeURI(newUri(GetValueFromElement(xmlDocument.DocumentElement, "Request", "Reconnect", "Location")));
+					enumURL_integrated = SanitizeURI(newUri(GetValueFromElement(xmlDocument.DocumentElement, "Request", "Enumeration", "Integrated_Location")));
+					launchURL_integrated = SanitizeURI(newUri(GetValueFromElement(xmlDocument.DocumentElement, "Request", "Resource", "Integrated_Location")));
+					reconnectURL_integrated = SanitizeURI(newUri(GetValueFromElement(xmlDocument.DocumentElement, "Request", "Reconnect", "Integrated_Location")));
+					enumURL_smartcard = SanitizeURI(newUri(GetValueFromElement(xmlDocument.DocumentElement, "Request", "Enumeration", "Smartcard_Location")));
+					launchURL_smartcard = SanitizeURI(newUri(GetValueFromElement(xmlDocument.DocumentElement, "Request", "Resource", "Smartcard_Location")));
+					reconnectURL_smartcard = SanitizeURI(newUri(GetValueFromElement(xmlDocument.DocumentElement, "Request", "Reconnect", "Smartcard_Location")));
+					changePasswordURL = SanitizeURI(newUri(GetValueFromElement(xmlDocument.DocumentElement, "Request", "Change_Password", "Location")));
+					Dazzle.Credentials.CredentialType credentialType = Dazzle.Credentials.CredentialType.None;
+					// The Logon element is required, because a null result here throws and fails
+					// the parse. Each LogonMethod adds a credential type: prompt adds
+					// Nontransparent; sson sets allowSSO and adds Nontransparent unless
+					// Logon/EnableKerberos is true; smartcard_prompt turns on smartcard logon and
+					// adds SmartCard. Unknown methods add nothing.
+					for (XmlNode xmlNode = GetChildByName(xmlDocument.DocumentElement, "Logon").FirstChild; xmlNode != null; xmlNode = xmlNode.NextSibling)
+					{
+						if (!(xmlNode is XmlElement))
+						{
+							continue;
+						}
+						XmlElement xmlElement = xmlNode as XmlElement;
+						if (!(xmlElement.Name.ToLower() == "logonmethod"))
+						{
+							if (xmlElement.Name.Equals("enablesavepassword", StringComparison.OrdinalIgnoreCase))
+							{
+								try
+								{
+									// bool.Parse accepts True or False in any letter case; any
+									// other text turns password saving off.
+									allowSavePassword = bool.Parse(xmlElement.InnerText);
+								}
+								catch (Exception)
+								{
+									allowSavePassword = false;
+								}
+							}
+							else
+							{
+								if (!xmlElement.Name.Equals("EnableSmartcardPromptAutoLogon", StringComparison.OrdinalIgnoreCase))
+								{
+									continue;
+								}
+								// A true value maps to LogoffSession unless the element's first
+								// attribute is onremove="disconnect"; any other text stores
+								// NoAction.
+								if (xmlElement.InnerText.ToLower().Equals("true"))
+								{
+									XmlAttribute xmlAttribute = (XmlAttribute)xmlElement.Attributes.Item(0);
+									if (xmlAttribute != null && xmlAttribute.Name == "onremove" && xmlAttribute.Value == "disconnect")
+									{
+										setSmartcardRemovalAction(PNAgentClient.SmartcardRemovalAction.DisconnectSession);
+									}
+									else
+									{
+										setSmartcardRemovalAction(PNAgentClient.SmartcardRemovalAction.LogoffSession);
+									}
+								}
+								else
+								{
+									setSmartcardRemovalAction(PNAgentClient.SmartcardRemovalAction.NoAction);
+								}
+							}
+							continue;
+						}
+						string text = xmlElement.InnerText.ToLower();
+						if (!(text == "prompt"))
+						{
+							if (text == "sson")
+							{
+								allowSSO = true;
+								string valueFromElement = GetValueFromElement(xmlDocument.DocumentElement, "Logon", "EnableKerberos");
+								if (valueFromElement == null || valueFromElement.ToLower() != "true")
+								{
+									credentialType |= Dazzle.Credentials.CredentialType.Nontransparent;
+								}
+							}
+							else if (text == "smartcard_prompt")
+							{
+								bSmartcardLogon = true;
+								credentialType |= Dazzle.Credentials.CredentialType.SmartCard;
+							}
+						}
+						else
+						{
+							credentialType |= Dazzle.Credentials.CredentialType.Nontransparent;
+						}
+					}
+					// Without both default URLs, the Nontransparent flag from the site's methods
+					// is removed, although Config.AllowPassword can still add it back below.
+					if (enumURL_default == null || launchURL_default == null)
+					{
+						Tracer.PNA.Error("enumURL_default/launchURL_default is not configured");
+						credentialType &= ~Dazzle.Credentials.CredentialType.Nontransparent;
+					}
+					Dazzle.Credentials.CredentialType credentialType2 = (Config.AllowPassword ? Dazzle.Credentials.CredentialType.Nontransparent : Dazzle.Credentials.CredentialType.None);
+					AllowedCredTypes = credentialType | credentialType2;
+					Tracer.PNA.Trace("AllowedCredTypes={0} for provider '{1}'", AllowedCredTypes, FriendlyName);
+					// None here means no credential manager will be built, so every request fails
+					// in DoRequestOnce with a CommsError.
+					if (AllowedCredTypes == Dazzle.Credentials.CredentialType.None)
+					{
+						Tracer.PNA.Error("No allowed credential types for provider '{0}'", FriendlyName);
+						Log.Write(EventLogEntryType.Warning, CommonResource.LogMsgNoAuthMethod, FriendlyName, ID, configURL);
+					}
+					string valueFromElement2 = GetValueFromElement(xmlDocument.DocumentElement, "ChangePassword", "Method");
+					if (valueFromElement2 != null)
+					{
+						valueFromElement2 = valueFromElement2.ToLower();
+					}
+					string valueFromElement3 = GetValueFromElement(xmlDocument.DocumentElement, "ChangePassword", "Allow");
+					if (valueFromElement3 != null)
+					{
+						valueFromElement3 = valueFromElement3.ToLower();
+					}
+					changePasswordMethod = Dazzle.Credentials.ChangePasswordMethod.NotAvailable;
+					// A change method is honoured only when Allow is always or expired-only. For
+					// example Allow=never with Method=proxy still gives NotAvailable, and so does
+					// an unrecognised Method.
+					if (valueFromElement3 == "always" || valueFromElement3 == "expired-only")
+					{
+						switch (valueFromElement2)
+						{
+						case "proxy":
+							changePasswordMethod = Dazzle.Credentials.ChangePasswordMethod.Proxy;
+							break;
+						case "direct-with-fallback":
+							changePasswordMethod = Dazzle.Credentials.ChangePasswordMethod.DirectWithFallback;
+							break;
+						case "direct-only":
+							changePasswordMethod = Dazzle.Credentials.ChangePasswordMethod.DirectOnly;
+							break;
+						}
+					}
+					Tracer.PNA.Trace("InitFromConfigXML: changePasswordMethod={0}", changePasswordMethod);
+					// StartMenuDisplay/Enabled is required. When it is true,
+					// PutShortcutsInStartMenu is set under Properties, and a non-empty RootFolder
+					// is stored as StartMenuDir after EnsureDirectoryIsNotUnderStartup, which may
+					// return it empty.
+					bool flag = bool.Parse(GetValueFromElement(xmlDocument.DocumentElement, "FolderDisplay", "StartMenuDisplay", "Enabled"));
+					string text2 = GetValueFromElement(xmlDocument.DocumentElement, "FolderDisplay", "StartMenuDisplay", "RootFolder");
+					if (flag)
+					{
+						using RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(RegistryKeyUnderCU, writable: true);
+						RegistryKey registryKey2 = registryKey?.CreateSubKey("Properties");
+						if (registryKey2 != null)
+						{
+							registryKey2.SetValue("PutShortcutsInStartMenu", "true");
+							if (!string.IsNullOrEmpty(text2))
+							{
+								text2 = ProviderSettings.EnsureDirectoryIsNotUnderStartup(text2);
+								if (!string.IsNullOrEmpty(text2))
+								{
+									registryKey2.SetValue("StartMenuDir", text2);
+								}
+							}
+						}
+					}
+					else if ((Config.LegacySupport & 1) != 0)
+					{
+						using RegistryKey registryKey3 = Registry.CurrentUser.OpenSubKey(RegistryKeyUnderCU + "\\properties", writable: true);
+						// When display is off and bit 1 of LegacySupport is set, the value is
+						// deleted; DeleteValue throws when the value is missing, and that is
+						// ignored.
+						if (registryKey3 != null)
+						{
+							try
+							{
+								registryKey3.DeleteValue("PutShortcutsInStartMenu");
+							}
+							catch
+							{
+							}
+						}
+					}
+					// DesktopDisplay/Enabled is required and sets or removes PutShortcutsOnDesktop
+					// in the same way as the Start menu setting.
+					if (bool.Parse(GetValueFromElement(xmlDocument.DocumentElement, "FolderDisplay", "DesktopDisplay", "Enabled")))
+					{
+						using RegistryKey registryKey4 = Registry.CurrentUser.OpenSubKey(RegistryKeyUnderCU, writable: true);
+						RegistryKey registryKey5 = registryKey4?.CreateSubKey("properties");
+						registryKey5?.SetValue("PutShortcutsOnDesktop", "true");
+					}
+					else if ((Config.LegacySupport & 1) != 0)
+					{
+						using RegistryKey registryKey6 = Registry.CurrentUser.OpenSubKey(RegistryKeyUnderCU + "\\properties", writable: true);
+						if (registryKey6 != null)
+						{
+							try
+							{
+								registryKey6.DeleteValue("PutShortcutsOnDesktop");
+							}
+							catch
+							{
+							}
+						}
+					}
+					StringBuilder stringBuilder = new StringBuilder(256);
+					GetPrimaryStore(stringBuilder, 256);
+					if (stringBuilder.Equals(StoreId))
+					{
+						ServiceRecordId = StoreId;
+						WhenToReconnectEnum whenToReconnectEnum = WhenToReconnectEnum.None;
+						// All four ReconnectOptions flags must be present, or bool.Parse throws
+						// and the parse fails.
+						bool value = bool.Parse(GetValueFromElement(xmlDocument.DocumentElement, "ReconnectOptions", "ReconnectFromLogon", "Disconnected"));
+						bool value2 = bool.Parse(GetValueFromElement(xmlDocument.DocumentElement, "ReconnectOptions", "ReconnectFromLogon", "Active"));
+						bool value3 = bool.Parse(GetValueFromElement(xmlDocument.DocumentElement, "ReconnectOptions", "ReconnectFromButton", "Disconnected"));
+						bool value4 = bool.Parse(GetValueFromElement(xmlDocument.DocumentElement, "ReconnectOptions", "ReconnectFromButton", "Active"));
+						// Logon is set only when both Disconnected and Active are true under
+						// ReconnectFromLogon, and UserRequest the same way for
+						// ReconnectFromButton. For example, Disconnected true with Active false
+						// gives None for that source. The combined flags are stored as a decimal
+						// string.
+						whenToReconnectEnum = ((!(value && value2)) ? WhenToReconnectEnum.None : WhenToReconnectEnum.Logon);
+						whenToReconnectEnum |= ((!(value3 && value4)) ? WhenToReconnectEnum.None : WhenToReconnectEnum.UserRequest);
+						using (RegistryKey registryKey7 = Registry.CurrentUser.OpenSubKey(RegistryKeyUnderCU, writable: true))
+						{
+							RegistryKey registryKey8 = registryKey7?.CreateSubKey("properties");
+							if (registryKey8 != null)
+							{
+								registryKey8.SetValue("WSCReconnectMode", ((int)whenToReconnectEnum).ToString());
+								Config.RefreshWorkspaceControlReconnectMode();
+							}
+						}
+					}
+					// Reloads settings from the Properties key written above, before success is
+					// recorded.
+					ReInitSettings();
+					ReadConfigURL = mode;
+					// Only text read as Network is written to the cache file; a copy read from the
+					// cache is not written back.
+					if (mode == PNAgentClient.ConfigMode.Network)
+					{
+						try
+						{
+							File.WriteAllText(ConfigCacheFile, xmlString);
+						}
+						catch (Exception ex)
+						{
+							Tracer.PNA.Error(ex, "Failed to write PNA Config to file (ignore)");
+						}
+					}
+					return true;
+				}
+			}
+			catch (Exception exc)
+			{
+				Tracer.PNA.Error(exc, "Error while reading config.xml");
+			}
+			return false;
+		}
+
+		private Uri SanitizeURI(Uri uri)
+		{
+			if (uri == null)
+			{
+				return null;
+			}
+			string scheme = ((!(configURL.Scheme.ToUpper() == "HTTPS")) ? uri.Scheme : configURL.Scheme);
+			return new Uri(scheme + "://" + configURL.Authority + uri.PathAndQuery);
+		}
+
+		/// <summary>
+		/// Skips text identical to the last text seen. If a config has been loaded before, the new
+		/// text is parsed straight into this object. Otherwise it is parsed into a temporary client
+		/// that shares only configURL, and UpdateConfig copies across the fields that differ.
+		/// </summary>
+		private void RefreshServerSuppliedConfig(string config)
+		{
+			using (Tracer.PNA.Block("RefreshServerSuppliedConfig for {0}", ID))
+			{
+				try
+				{
+					if (config != null && __lastConfigText != null && config == __lastConfigText)
+					{
+						return;
+					}
+					__lastConfigText = config;
+					if (ReadConfigURL != 0)
+					{
+						InitFromConfigXML(config, PNAgentClient.ConfigMode.Network);
+						return;
+					}
+					PNAgentClient pNAgentClient = new PNAgentClient(null, null);
+					pNAgentClient.configURL = configURL;
+					pNAgentClient.InitFromConfigXML(config, PNAgentClient.ConfigMode.Network);
+					UpdateConfig(pNAgentClient);
+				}
+				catch (Exception exc)
+				{
+					Tracer.PNA.Error(exc, "Exception thrown");
+				}
+			}
+		}
+
+		/// <summary>
+		/// Copies only the default and integrated enumeration and launch URLs, the change-password
+		/// settings and AllowedCredTypes; reconnect and smartcard URLs and the SSO and
+		/// save-password options stay as they are. Any change disposes the cached credential
+		/// manager, so the next cred access builds one with the new values.
+		/// </summary>
+		private void UpdateConfig(PNAgentClient newClient)
+		{
+			bool flag = false;
+			if (AllowedCredTypes != newClient.AllowedCredTypes)
+			{
+				AllowedCredTypes = newClient.AllowedCredTypes;
+				flag = true;
+			}
+			if (enumURL_default != newClient.enumURL_default)
+			{
+				enumURL_default = newClient.enumURL_default;
+				flag = true;
+			}
+			if (launchURL_default != newClient.launchURL_default)
+			{
+				launchURL_default = newClient.launchURL_default;
+				flag = true;
+			}
+			if (enumURL_integrated != newClient.enumURL_integrated)
+			{
+				enumURL_integrated = newClient.enumURL_integrated;
+				flag = true;
+			}
+			if (launchURL_integrated != newClient.launchURL_integrated)
+			{
+				launchURL_integrated = newClient.launchURL_integrated;
+				flag = true;
+			}
+			if (changePasswordURL != newClient.changePasswordURL)
+			{
+				changePasswordURL = newClient.changePasswordURL;
+				flag = true;
+			}
+			if (changePasswordMethod != newClient.changePasswordMethod)
+			{
+				changePasswordMethod = newClient.changePasswordMethod;
+				flag = true;
+			}
+			if (flag && _cred != null)
+			{
+				_cred.Dispose();
+				_cred = null;
+			}
+		}
+
+		/// <summary>
+		/// Null text gives null; malformed text throws UriFormatException, which fails the whole
+		/// config parse.
+		/// </summary>
+		private static Uri newUri(string text)
+		{
+			if (text == null)
+			{
+				return null;
+			}
+			return new Uri(text);
+		}
+
+		/// <summary>
+		/// Checks the current credentials by asking for a dummy app name with basic details and
+		/// discarding the reply. Rejected credentials surface as the same CommsError any request
+		/// would throw, and GetCredentials loops on that. The allowLogin false passed from there
+		/// keeps DoRequest from prompting again.
+		/// </summary>
+		private void ValidateCredentials(bool allowLogin)
+		{
+			using (Tracer.PNA.Block("ValidateCredentials"))
+			{
+				InitFromConfigURL(!allowLogin);
+				string request = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<!DOCTYPE NFuseProtocol SYSTEM \"NFuse.dtd\">\n<NFuseProtocol version=\"4.1\">\n  <RequestAppData>\n    <Scope traverse=\"onelevel\"/>\n     <AppName>DummyAppForCredentialValidationOnly</AppName>\n" + DetailsRequestFragment(PNADetails.BasicDetails) + "    <ServerType>all</ServerType>\n    <ClientType>all</ClientType>\n";
+				string requestB = "  </RequestAppData>\n</NFuseProtocol>";
+				Tracer.PNA.Trace("Do http request");
+				DoRequest(enumURL_integrated, enumURL_default, request, requestB, allowLogin, isRequestForPreLaunch: false);
+			}
+		}
+
+		/// <summary>
+		/// Returns the cached manager while it reports IsValidFor the default enumeration URL;
+		/// otherwise it disposes it and builds a new one from the current config, or leaves null
+		/// when AllowedCredTypes is None. Each access first runs InitFromConfigURL with the cache
+		/// allowed, so the first use can read the cache file or the network.
+		/// </summary>
+		private Dazzle.Credentials.ICredManager cred
+		{
+			get
+			{
+				InitFromConfigURL(allowCache: true);
+				if (_cred != null)
+				{
+					if (_cred.IsValidFor(enumURL_default))
+					{
+						return _cred;
+					}
+					_cred.Dispose();
+					_cred = null;
+				}
+				if (AllowedCredTypes != Dazzle.Credentials.CredentialType.None)
+				{
+					_cred = Dazzle.Credentials.CredManager.GetForStore(id, farmName, enumURL_default, AllowedCredTypes, Dazzle.Credentials.CallType.GetData, changePasswordMethod, changePasswordURL, allowSavePassword, allowSSO);
+				}
+				return _cred;
+			}
+		}
+
+		/// <summary>
+		/// Asks again for details of one resource by its internal name and applies only AppData
+		/// elements whose InName matches. It returns true even when the request yields nothing or
+		/// the XML fails to parse; those errors are only traced.
+		/// </summary>
+		internal bool GetResourceDetails(PNAResource r, PNADetails requiredDetails, bool allowCredUI)
+		{
+			InitFromConfigURL(!allowCredUI);
+			string data = "";
+			using (Tracer.PNA.Block("DoGetDetails r={0} details={1}", this, requiredDetails))
+			{
+				string text = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<!DOCTYPE NFuseProtocol SYSTEM \"NFuse.dtd\">\n<NFuseProtocol version=\"4.1\">\n  <RequestAppData>\n    <Scope traverse=\"onelevel\"/>\n     <AppName>" + SecurityElement.Escape(r.IdWithinFarm) + "</AppName>\n";
+				text += DetailsRequestFragment(requiredDetails);
+				text += "    <ServerType>all</ServerType>\n    <ClientType>all</ClientType>\n";
+				string text2 = "  </RequestAppData>\n</NFuseProtocol>";
+				Tracer.PNA.Trace("Do http request");
+				if (bSmartcardLogon)
+				{
+					// The smartcard request joins both halves around an empty Credentials element
+					// and goes to the smartcard enumeration URL.
+					string text3 = text + "<Credentials/>" + text2;
+					StringBuilder stringBuilder = new StringBuilder(text3.Length + 1);
+					stringBuilder.Append(text3);
+					try
+					{
+						Tracer.PNA.Trace("Do smartcard enumeration");
+						data = Dazzle.Credentials.CredManager.SmartcardSendAndReceiver(enumURL_smartcard, stringBuilder);
+					}
+					catch (Exception ex)
+					{
+						Tracer.PNA.Trace(ex.Message);
+					}
+				}
+				else
+				{
+					data = DoRequest(enumURL_integrated, enumURL_default, text, text2, allowCredUI, isRequestForPreLaunch: false);
+				}
+				InvalidateCacheFile();
+			}
+			if (Config.LogCalls)
+			{
+				Utils.DumpToFile(Config.AnthemLocalStoreDirectory, "pnagent_details.log", data);
+			}
+			Tracer.PNA.Trace("Start XML processing");
+			try
+			{
+				XmlDocument xmlDocument = new XmlDocument
+				{
+					XmlResolver = null
+				};
+				data = RemoveNonXMLPrefix(data);
+				xmlDocument.LoadXml(data);
+				XmlNodeList elementsByTagName = xmlDocument.GetElementsByTagName("AppData");
+				using (Tracer.PNA.Block("Process XML for applications"))
+				{
+					foreach (object item in elementsByTagName)
+					{
+						XmlElement xmlElement = (XmlElement)item;
+						if (GetValueFromElement(xmlElement, "InName") == r.IdWithinFarm)
+						{
+							ProcessXMLReplyForResource(xmlElement, r, requiredDetails);
+						}
+					}
+				}
+			}
+			catch (Exception exc)
+			{
+				Tracer.PNA.Error(exc, "XML processing threw exception");
+			}
+			return true;
+		}
+
+		internal PNAgentClient(IGlobalState state, RegistryKey key)
+			: base(state, key, Tracer.PNA)
+		{
+		}
+
+		/// <summary>
+		/// Builds a client from a provider's registry key, taking the key's last path segment as
+		/// the id. A missing name leaves farmName null until the config host fills it, and a
+		/// missing enabledByAdmin defaults to True. An unsupported config URL scheme returns null.
+		/// Any exception, including a missing configUrl or a non-boolean enabledByAdmin, is traced
+		/// and also returns null.
+		/// </summary>
+		internal static PNAgentClient LoadPNAgentClient(IGlobalState state, RegistryKey key)
+		{
+			try
+			{
+				PNAgentClient pNAgentClient = new PNAgentClient(state, key)
+				{
+					id = Utils.SubStringAfterLast(key.Name, '\\'),
+					configURL = newUri(GetStringValueFromRegistry(key, "configUrl", null)),
+					farmName = GetStringValueFromRegistry(key, "name", null),
+					_enabledUserOverride = GetStringValueFromRegistry(key, "enabledUserOverride", null).ParseTriState(),
+					_enabledByAdmin = bool.Parse(GetStringValueFromRegistry(key, "enabledByAdmin", bool.TrueString)),
+					configuredByAdministrator = GetStringValueFromRegistry(key, "ConfiguredByAdministrator", "False"),
+					description = GetStringValueFromRegistry(key, "description", ""),
+					StoreId = GetStringValueFromRegistry(key, "serviceRecordId", null)
+				};
+				if (!PNAProviderFactory.ValidScheme(pNAgentClient.configURL.Scheme))
+				{
+					return null;
+				}
+				return pNAgentClient;
+			}
+			catch (Exception exc)
+			{
+				Tracer.PNA.Error(exc, "While loading provider from key {0}", key);
+				return null;
+			}
+		}
+
+		private static string GetStringValueFromRegistry(RegistryKey parent, string valueName, string defaultResult)
+		{
+			// Values that are not strings, such as a DWORD, come back as null rather than the
+			// default.
+			return parent.GetValue(valueName, defaultResult) as string;
+		}
+
+		/// <summary>
+		/// Writes a new provider record, enabled by admin with an empty user override and
+		/// description, then loads it back through LoadPNAgentClient, so an unsupported scheme
+		/// still yields null.
+		/// </summary>
+		internal static PNAgentClient CreatePNAgentClient(IGlobalState state, RegistryKey key, string farmName, Uri configURL, string configuredByAdministrator)
+		{
+			key.SetValue("name", farmName);
+			key.SetValue("type", "PNA");
+			key.SetValue("configUrl", configURL.ToString());
+			key.SetValue("ConfiguredByAdministrator", configuredByAdministrator);
+			key.SetValue("enabledByAdmin", bool.TrueString);
+			key.SetValue("enabledUserOverride", "");
+			key.SetValue("description", "");
+			return LoadPNAgentClient(state, key);
+		}
+
+		static PNAgentClient()
+		{
+			_errorLookupTable = new Dictionary<string, CredentialsFailure>
+			{
+				{
+					"CharlotteErrorBadCredentials",
+					CredentialsFailure.InvalidCredentials
+				},
+				{
+					"CharlotteErrorCredentialsMustChange",
+					CredentialsFailure.ValidCredentialsPasswordChangeRequired
+				},
+				{
+					"CharlotteErrorCredentialsExpired",
+					CredentialsFailure.ValidCredentialsExpired
+				},
+				{
+					"CharlotteErrorAccountLockedOut",
+					CredentialsFailure.ValidCredentialsAccountLocked
+				},
+				{
+					"CharlotteErrorAccountDisabled",
+					CredentialsFailure.ValidCredentialsAccountDisabled
+				},
+				{
+					"CharlotteErrorInvalidLogonHours",
+					CredentialsFailure.ValidCredentialsAccountRestriction
+				}
+			};
+			ResourceDetails = new Dictionary<PNADetails, string>();
+			ResourceDetails.Add(PNADetails.None, "");
+			ResourceDetails.Add(PNADetails.BasicDetails, "    <DesiredDetails>defaults</DesiredDetails>\n");
+			ResourceDetails.Add(PNADetails.AllIcons, "    <DesiredIconData size=\"48\"/>\n    <DesiredIconData size=\"32\"/>\n    <DesiredIconData size=\"16\"/>\n    <DesiredDetails>icon</DesiredDetails>\n");
+			ResourceDetails.Add(PNADetails.Icon48, "    <DesiredIconData size=\"48\"/>\n");
+			ResourceDetails.Add(PNADetails.Icon32, "    <DesiredIconData size=\"32\"/>\n");
+			ResourceDetails.Add(PNADetails.Icon16, "    <DesiredIconData size=\"16\"/>\n");
+			ResourceDetails.Add(PNADetails.RawIcon48, "    <DesiredIconData size=\"48\"/>\n");
+			ResourceDetails.Add(PNADetails.RawIcon32, "    <DesiredIconData size=\"32\"/>\n");
+			ResourceDetails.Add(PNADetails.RawIcon16, "    <DesiredIconData size=\"16\"/>\n");
+			ResourceDetails.Add(PNADetails.LegacyIcon, "    <DesiredDetails>icon</DesiredDetails>\n");
+			ResourceDetails.Add(PNADetails.FileTypes, "    <DesiredDetails>file-type</DesiredDetails>\n");
+			ResourceDetails.Add(PNADetails.RadeOfflineMode, "    <DesiredDetails>rade-offline-mode</DesiredDetails>\n");
+		}
+
+		/// <summary>
+		/// Builds the DesiredDetails fragment one flag at a time, lowest bit first: num &amp; (num
+		/// - 1) clears the lowest set bit, and XOR with num isolates it. For example 0b1010 gives
+		/// 0b1000 after the AND, the XOR yields 0b0010, and 0b1000 follows on the next pass. Icon32
+		/// with RawIcon32 drops the raw flag, while other pairs such as Icon16 with RawIcon16 each
+		/// add their own identical size element. Any icon flag adds icon-info first.
+		/// </summary>
+		private static string DetailsRequestFragment(PNADetails requiredDetails)
+		{
+			string text = "";
+			if ((requiredDetails & (PNADetails.Icon32 | PNADetails.RawIcon32)) == (PNADetails.Icon32 | PNADetails.RawIcon32))
+			{
+				requiredDetails &= ~PNADetails.RawIcon32;
+			}
+			if ((requiredDetails & (PNADetails.Icon16 | PNADetails.Icon32 | PNADetails.Icon48 | PNADetails.Icon256 | PNADetails.RawIcon16 | PNADetails.RawIcon32 | PNADetails.RawIcon48)) != 0)
+			{
+				text += "    <DesiredDetails>icon-info</DesiredDetails>\n";
+			}
+			uint num = (uint)requiredDetails;
+			while (num != 0)
+			{
+				uint num2 = ((num & (num - 1)) ^ num);
+				PNADetails key = (PNADetails)num2;
+				string value = ResourceDetails[key];
+				text += value;
+				num &= ~num2;
+			}
+			return text;
+		}
+
+		/// <summary>
+		/// Applies one AppData element to a resource. It returns false when any step throws, for
+		/// example a non-numeric IconData size, leaving the resource partly updated; EnumResources
+		/// then drops it.
+		/// </summary>
+		private bool ProcessXMLReplyForResource(XmlElement e, PNAResource r, PNADetails requestedDetails)
+		{
+			using (Tracer.PNA.Block(TraceKind.Detail, "ProcessXMLReply for {0}", r))
+			{
+				PNADetails pNADetails = PNADetails.None;
+				try
+				{
+					XmlElement childByName = GetChildByName(e, "Details");
+					XmlElement childByName2 = GetChildByName(childByName, "Settings");
+					// Settings marks a published app or desktop, ContentSettings marks content,
+					// and neither leaves the type NotSpecified. The type is set before the details
+					// check, so every reply updates it.
+					if (childByName2 != null)
+					{
+						if (childByName2.GetAttribute("appisdisabled") == "true")
+						{
+							((ResourceBase)r).State |= SubscriptionState.SubscribedAppIsDisabled;
+						}
+						((ResourceBase)r).ResourceType = ((childByName2.GetAttribute("appisdesktop") == "true") ? ResourceType.Desktop : ResourceType.PublishedApp);
+					}
+					else
+					{
+						childByName2 = GetChildByName(childByName, "ContentSettings");
+						if (childByName2 == null)
+						{
+							((ResourceBase)r).ResourceType = ResourceType.NotSpecified;
+						}
+						else
+						{
+							((ResourceBase)r).ResourceType = ResourceType.Content;
+						}
+					}
+					if ((requestedDetails & PNADetails.BasicDetails) == PNADetails.BasicDetails)
+					{
+						pNADetails |= PNADetails.BasicDetails;
+						string valueFromElement = GetValueFromElement(e, "InName");
+						if (r.IdWithinFarm == null)
+						{
+							Tracer.PNA.Trace(TraceKind.Detail, "ID={0}", valueFromElement);
+						}
+						r.IdWithinFarm = valueFromElement;
+						r.FriendlyName = GetValueFromElement(e, "FName");
+						bool flag = false;
+						if (childByName2 != null)
+						{
+							// A Folder value becomes the only published category, an unchanged
+							// value is not rewritten, and a missing Folder clears the list.
+							string valueFromElement2 = GetValueFromElement(childByName2, "Folder");
+							if (valueFromElement2 == null)
+							{
+								((ResourceBase)r).PublishedCategories.Clear();
+							}
+							else if (((ResourceBase)r).PublishedCategories.Count == 1)
+							{
+								if (((ResourceBase)r).PublishedCategories[0] != valueFromElement2)
+								{
+									((ResourceBase)r).PublishedCategories[0] = valueFromElement2;
+								}
+							}
+							else
+							{
+								((ResourceBase)r).PublishedCategories.Clear();
+								((ResourceBase)r).PublishedCategories.Add(valueFromElement2);
+							}
+							// StartmenuFolder takes AppInStartmenu's text, while ShowOnStartmenu
+							// comes from that element's value attribute. An AppOnDesktop or
+							// AppInStartmenu element without a valid value attribute makes
+							// Convert.ToBoolean throw, and the resource is dropped.
+							r.StartmenuFolder = GetValueFromElement(childByName2, "AppInStartmenu");
+							XmlElement childByName3 = GetChildByName(childByName2, "AppOnDesktop");
+							if (childByName3 != null)
+							{
+								r.ShowOnDesktop = Convert.ToBoolean(childByName3.GetAttribute("value"));
+							}
+							XmlElement childByName4 = GetChildByName(childByName2, "AppInStartmenu");
+							if (childByName4 != null)
+							{
+								r.ShowOnStartmenu = Convert.ToBoolean(childByName4.GetAttribute("value"));
+							}
+							ParsedDescription parsedDescription = ParseDescription(GetValueFromElement(childByName2, "Description"));
+							r.Description = parsedDescription.CleanedDescription;
+							((ResourceBase)r).Recommended = ParseRecommendedModeFromKeywords(parsedDescription.Keywords);
+							((ResourceBase)r).ObrotroOnlinePromptMode = ParseObrotroOnlinePromptMode(parsedDescription.Properties);
+							((ResourceBase)r).Keywords = parsedDescription.KeywordAndPropertyString;
+							r.contentAddress = GetValueFromElement(childByName2, "ContentAddress");
+							// A client type implied by the description keywords takes the place of
+							// the reply's ClientType elements; only when there is none are all
+							// ClientType children added.
+							string text = InstallAPI.ImpliedClientTypeFromKeywords(parsedDescription.Keywords);
+							if (text != null)
+							{
+								r.AddClientType(text);
+								flag = true;
+							}
+						}
+						if (!flag)
+						{
+							for (XmlNode xmlNode = e.FirstChild; xmlNode != null; xmlNode = xmlNode.NextSibling)
+							{
+								if (xmlNode is XmlElement && ((XmlElement)xmlNode).Name == "ClientType")
+								{
+									r.AddClientType(xmlNode.InnerText);
+								}
+							}
+						}
+					}
+					string valueFromElement3 = GetValueFromElement(childByName, "ImageURL");
+					// A URL-based image or icon that loads marks all three sizes as received for
+					// that kind.
+					if (valueFromElement3 != null && r.SetImageFromURL(valueFromElement3))
+					{
+						pNADetails = pNADetails | PNADetails.Icon16 | PNADetails.Icon32 | PNADetails.Icon48;
+					}
+					string valueFromElement4 = GetValueFromElement(childByName, "IcoURL");
+					if (valueFromElement4 != null && r.SetIcoFromURL(valueFromElement4))
+					{
+						pNADetails = pNADetails | PNADetails.RawIcon16 | PNADetails.RawIcon32 | PNADetails.RawIcon48;
+					}
+					foreach (XmlElement item in e.GetElementsByTagName("IconData"))
+					{
+						string innerText = item.InnerText;
+						// size and bpp are required numeric attributes. Sizes other than 16, 32
+						// and 48 are still passed to SetIcon but record nothing.
+						int num = int.Parse(item.GetAttribute("size"));
+						int num2 = int.Parse(item.GetAttribute("bpp"));
+						string attribute = item.GetAttribute("format");
+						if (!r.SetIcon(innerText, num, num2, attribute))
+						{
+							continue;
+						}
+						if (num == 32)
+						{
+							pNADetails = pNADetails | PNADetails.Icon32 | PNADetails.RawIcon32;
+						}
+						else if (num == 48)
+						{
+							pNADetails = pNADetails | PNADetails.Icon48 | PNADetails.RawIcon48;
+						}
+						else if (num == 16)
+						{
+							pNADetails = pNADetails | PNADetails.Icon16 | PNADetails.RawIcon16;
+						}
+					}
+					string valueFromElement5 = GetValueFromElement(e, "Details", "Icon");
+					if (valueFromElement5 != null)
+					{
+						// The legacy icon is applied only when no 32-pixel icon came from ImageURL
+						// or IconData.
+						if ((pNADetails & PNADetails.Icon32) == 0)
+						{
+							r.SetIcon(valueFromElement5);
+						}
+						pNADetails = pNADetails | PNADetails.Icon32 | PNADetails.RawIcon32 | PNADetails.LegacyIcon;
+					}
+					XmlNodeList elementsByTagName = e.GetElementsByTagName("FileType");
+					foreach (XmlElement item2 in elementsByTagName)
+					{
+						pNADetails |= PNADetails.FileTypes;
+						string attribute2 = item2.GetAttribute("name");
+						string valueFromElement6 = GetValueFromElement(item2, "Description");
+						string valueFromElement7 = GetValueFromElement(item2, "Parameters");
+						FileType fileType = new FileType(attribute2, valueFromElement6, valueFromElement7);
+						XmlNodeList elementsByTagName2 = item2.GetElementsByTagName("FileExtension");
+						foreach (XmlNode item3 in elementsByTagName2)
+						{
+							fileType.Extensions.Add(new FileExtension(((XmlElement)item3).InnerText));
+						}
+						r.AddFileType(fileType);
+					}
+					// RadeOfflineMode is read, with "none" as the default, only when it was
+					// requested.
+					if ((requestedDetails & PNADetails.RadeOfflineMode) != 0)
+					{
+						r.RadeOfflineMode = GetValueFromElement(e, "RadeOfflineMode");
+						if (r.RadeOfflineMode == null)
+						{
+							r.RadeOfflineMode = "none";
+						}
+					}
+					r.NoteCheckedOnNetwork(requestedDetails);
+					return true;
+				}
+				catch (Exception exc)
+				{
+					Tracer.PNA.Error(exc, "Exception parsing resource details {0} ", r);
+					return false;
+				}
+			}
+		}
+
+		private static ParsedDescription ParseDescription(string rawDescription)
+		{
+			DescriptionParser descriptionParser = new DescriptionParser();
+			return descriptionParser.ParseDescription(rawDescription);
+		}
+
+		/// <summary>
+		/// Mandatory takes precedence over Featured. The mandatory keyword matches
+		/// case-sensitively, while Recommended and Featured match in any case. For example
+		/// {"Featured", "mandatory"} gives Mandatory, {"featured"} gives Featured, and
+		/// {"Mandatory"} alone gives NotRecommended unless TreatAsMandatory is set.
+		/// </summary>
+		private RecommendedMode ParseRecommendedModeFromKeywords(IEnumerable<string> keywords)
+		{
+			bool mandatory = base.Settings.TreatAsMandatory || (keywords != null && keywords.Contains("mandatory"));
+			bool featured = keywords != null && keywords.ContainsAny(recommendedKeywords, StringComparer.OrdinalIgnoreCase);
+			if (mandatory)
+			{
+				return RecommendedMode.Mandatory;
+			}
+			if (featured)
+			{
+				return RecommendedMode.Featured;
+			}
+			return RecommendedMode.NotRecommended;
+		}
+
+		private static ObrotroOnlinePromptMode? ParseObrotroOnlinePromptMode(Properties descriptionFieldProperties)
+		{
+			// Null properties are passed on as an empty sequence.
+			IEnumerable<string> rawValues = ((descriptionFieldProperties == null) ? Enumerable.Empty<string>() : ((IEnumerable<string>)descriptionFieldProperties.GetPropertyValues("ObrotroOnlinePromptMode")));
+			return ObrotroOnlinePromptModeParser.ParseFromDescriptionFieldProperty(rawValues, Tracer.PNA);
+		}
+
+		/// <summary>
+		/// Follows a path of direct child element names, case-sensitive, taking the first match at
+		/// each level; for example (root, "Request", "Enumeration", "Location") goes down three
+		/// levels. It returns null for a null start or for any missing step, and e itself when no
+		/// names are given.
+		/// </summary>
+		internal static XmlElement GetChildByName(XmlElement e, params string[] names)
+		{
+			if (e == null)
+			{
+				return null;
+			}
+			for (int i = 0; i < names.Length; i++)
+			{
+				bool flag = false;
+				for (XmlNode xmlNode = e.FirstChild; xmlNode != null; xmlNode = xmlNode.NextSibling)
+				{
+					if (xmlNode is XmlElement && ((XmlElement)xmlNode).Name == names[i])
+					{
+						e = (XmlElement)xmlNode;
+						flag = true;
+						break;
+					}
+				}
+				if (!flag)
+				{
+					return null;
+				}
+			}
+			return e;
+		}
+
+		private static string GetValueFromElement(XmlElement e, params string[] names)
+		{
+			e = GetChildByName(e, names);
+			if (e == null)
+			{
+				return null;
+			}
+			// InnerText joins all descendant text, so an empty element gives the empty string
+			// rather than null.
+			return e.InnerText;
+		}
+
+		public override IProviderFactory Factory => PNAProviderFactory.Static;
+
+		public override string ID => id;
+
+		private void SaveStringToRegistry(string key, string value)
+		{
+			// Without a registry key the value is not persisted, but the in-memory field has
+			// already changed.
+			if (RegistryKeyUnderCU == null)
+			{
+				return;
+			}
+			using RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(RegistryKeyUnderCU, writable: true);
+			if (registryKey != null)
+			{
+				registryKey.SetValue(key, value);
+			}
+		}
+
+		public override string FriendlyName
+		{
+			get
+			{
+				return farmName;
+			}
+			set
+			{
+				// Persists the new name and raises a notification only when the value actually
+				// changes.
+				if (farmName != value)
+				{
+					farmName = value;
+					SaveStringToRegistry("name", farmName);
+					NotifyPropertyChanged("FriendlyName");
+				}
+			}
+		}
+
+		public override string Description
+		{
+			get
+			{
+				return description;
+			}
+			set
+			{
+				if (description != value)
+				{
+					description = value;
+					SaveStringToRegistry("description", description);
+					NotifyPropertyChanged("Description");
+				}
+			}
+		}
+
+		public override string ConfigURL
+		{
+			get
+			{
+				return configURL.ToString();
+			}
+			set
+			{
+				// A malformed value throws UriFormatException before anything is saved; the getter
+				// throws while configURL is null.
+				if (configURL == null || value != configURL.ToString())
+				{
+					configURL = new Uri(value);
+					SaveStringToRegistry("configUrl", configURL.ToString());
+					NotifyPropertyChanged("ConfigURL");
+				}
+			}
+		}
+
+		public override string ServiceRecordId
+		{
+			get
+			{
+				return StoreId;
+			}
+			set
+			{
+				// A new id is persisted and the settings are reloaded from the registry.
+				if (value != StoreId)
+				{
+					StoreId = value;
+					SaveStringToRegistry("serviceRecordId", value);
+					ReInitSettings();
+				}
+			}
+		}
+
+		public override bool EnabledByAdmin
+		{
+			get
+			{
+				return _enabledByAdmin;
+			}
+			set
+			{
+				if (_enabledByAdmin != value)
+				{
+					// A change notification is raised only when the effective base.Enabled flips;
+					// it is sampled before and after the change.
+					bool enabled = base.Enabled;
+					_enabledByAdmin = value;
+					SaveStringToRegistry("enabledByAdmin", _enabledByAdmin.ToString());
+					if (enabled != base.Enabled)
+					{
+						NotifyPropertyChanged("Enabled");
+					}
+				}
+			}
+		}
+
+		public override bool? EnabledUserOverride
+		{
+			get
+			{
+				return _enabledUserOverride;
+			}
+			set
+			{
+				bool? enabledUserOverride = _enabledUserOverride;
+				bool? flag = value;
+				// Compares nullable values, so null and false count as different. A null override
+				// is persisted as the empty string.
+				if (!(enabledUserOverride.GetValueOrDefault() == flag.GetValueOrDefault() && enabledUserOverride.HasValue == flag.HasValue))
+				{
+					bool enabled = base.Enabled;
+					_enabledUserOverride = value;
+					SaveStringToRegistry("enabledUserOverride", _enabledUserOverride.ToString());
+					if (enabled != base.Enabled)
+					{
+						NotifyPropertyChanged_NoCheck("Enabled");
+					}
+				}
+			}
+		}
+
+		public override string ConfiguredByAdministator
+		{
+			get
+			{
+				// Returns CLI whenever the install-time configuration matches this name and URL,
+				// whatever value is stored.
+				if (Config.IsStoreAdminConfiguredAtInstall(FriendlyName, configURL))
+				{
+					return "CLI";
+				}
+				return configuredByAdministrator;
+			}
+			set
+			{
+				if (value != configuredByAdministrator)
+				{
+					configuredByAdministrator = value;
+					SaveStringToRegistry("ConfiguredByAdministrator", value);
+				}
+			}
+		}
+
+		public bool GotCredentials
+		{
+			get
+			{
+				// Accessing cred can trigger a config read and build the credential manager.
+				Dazzle.Credentials.ICredManager cred = this.cred;
+				if (cred != null && cred.CredentialType != Dazzle.Credentials.CredentialType.None)
+				{
+					return true;
+				}
+				return false;
+			}
+		}
+
+		public override void Reset(bool clearPersistentCaches)
+		{
+			base.Reset(clearPersistentCaches);
+			cred.ScrubCredentials(true, false);
+		}
+
+		/// <summary>
+		/// Runs func on the calling thread when there is no dispatcher; otherwise Invoke marshals
+		/// it and the result is cast back.
+		/// </summary>
+		private T ShowUI<T>(IDispatcher dispatcher, Func<T> func)
+		{
+			if (dispatcher == null)
+			{
+				return func();
+			}
+			return (T)dispatcher.Invoke(func);
+		}
+
+		private void LoginMessage(IDispatcher dispatcher, string message, MessageBoxImage icon)
+		{
+			// Shows a topmost OK box and blocks until it is dismissed.
+			ShowUI(dispatcher, () => MessageBoxProvider.ShowTopMost(message, MessageBoxButton.OK, icon));
+		}
+
+		/// <summary>
+		/// Loops prompt, then validate. The first pass shows no failure message because it follows
+		/// the original error; later passes show one for the failure ValidateCredentials reported.
+		/// A required password change with a change method shows a notice and asks for a new
+		/// password; without a method it falls back to a normal prompt. A cancel, or a validation
+		/// error that does not ask for credentials, returns Cancelled.
+		/// </summary>
+		private CredChangeStatus GetCredentials(CredentialsFailure credentialsProblem, IDispatcher dispatcher)
+		{
+			using (Tracer.PNA.Block("GetCredentials ID={0} credentialsProblem={1}", ID, credentialsProblem))
+			{
+				if (cred == null)
+				{
+					return CredChangeStatus.NoAuthMethods;
+				}
+				CredentialsFailure credentialsFailure = credentialsProblem;
+				bool flag = true;
+				CredChangeStatus credChangeStatus;
+				while (true)
+				{
+					switch (credentialsFailure)
+					{
+					case CredentialsFailure.NoCredentials:
+						credChangeStatus = ShowUI(dispatcher, () => cred.PromptUser());
+						break;
+					case CredentialsFailure.ValidCredentialsPasswordChangeRequired:
+						if (changePasswordMethod == Dazzle.Credentials.ChangePasswordMethod.NotAvailable)
+						{
+							if (!flag)
+							{
+								LoginMessage(dispatcher, CommonResource.PasswordExpiredChangePasswordNotAllowed, MessageBoxImage.Hand);
+							}
+							credChangeStatus = ShowUI(dispatcher, () => cred.PromptUser());
+						}
+						else
+						{
+							LoginMessage(dispatcher, CommonResource.PasswordExpiredChangePassword, MessageBoxImage.Asterisk);
+							credChangeStatus = ShowUI(dispatcher, () => cred.PromptForNewPassword());
+						}
+						break;
+					default:
+						if (!flag)
+						{
+							// The resource key is LoginFailed followed by the enum name, for
+							// example LoginFailedValidCredentialsAccountLocked; a missing resource
+							// falls back to the generic login failure text.
+							string text = CommonResource.ResourceManager.GetString("LoginFailed" + credentialsFailure) ?? CommonResource.LoginFailure;
+							LoginMessage(dispatcher, text, MessageBoxImage.Hand);
+						}
+						credChangeStatus = ShowUI(dispatcher, () => cred.PromptUser());
+						break;
+					}
+					flag = false;
+					if (credChangeStatus == CredChangeStatus.Cancelled)
+					{
+						break;
+					}
+					try
+					{
+						ValidateCredentials(allowLogin: false);
+						Tracer.PNA.Trace("User supplied valid credentials");
+						return CredChangeStatus.Changed;
+					}
+					catch (CommsError ex)
+					{
+						if (!ex.UpdateCredentialsAndRetry)
+						{
+							Tracer.PNA.Error(ex, "Exception thrown");
+							LoginMessage(dispatcher, CommonResource.LoginFailure, MessageBoxImage.Hand);
+							return CredChangeStatus.Cancelled;
+						}
+						credentialsFailure = ex.CredentialsProblem;
+						continue;
+					}
+					catch (Exception exc)
+					{
+						Tracer.PNA.Error(exc, "Exception thrown");
+						LoginMessage(dispatcher, CommonResource.LoginFailure, MessageBoxImage.Hand);
+						return CredChangeStatus.Cancelled;
+					}
+				}
+				Tracer.PNA.Trace("User cancelled login");
+				return CredChangeStatus.Cancelled;
+			}
+		}
+
+		public override void FlushCredentials(bool keepUsername)
+		{
+			Dazzle.Credentials.ICredManager cred = this.cred;
+			if (cred != null)
+			{
+				// Scrubs stored credentials, keeping the username only when asked; nothing happens
+				// when no manager can be built.
+				cred.ScrubCredentials(true, keepUsername);
+			}
+		}
+
+		protected override IList<IResource> GetResources(bool allowCredUi)
+		{
+			return EnumResources(allowCredUi);
+		}
+
+		/// <summary>
+		/// Adopts the name and config URL from a freshly loaded copy. A new URL resets
+		/// ReadConfigURL to None so the next call reads the config again, and any name or URL
+		/// change discards the credential manager. The enabled flags go through their setters, so
+		/// they persist and notify.
+		/// </summary>
+		public override IProvider MergeChanges(IProvider newVersion)
+		{
+			if (newVersion is PNAgentClient)
+			{
+				PNAgentClient pNAgentClient = (PNAgentClient)newVersion;
+				bool flag = false;
+				if (farmName != pNAgentClient.FriendlyName)
+				{
+					farmName = pNAgentClient.FriendlyName;
+					NotifyPropertyChanged("FriendlyName");
+					flag = true;
+				}
+				if (pNAgentClient.configURL != configURL)
+				{
+					configURL = pNAgentClient.configURL;
+					NotifyPropertyChanged("ConfigURL");
+					ReadConfigURL = PNAgentClient.ConfigMode.None;
+					flag = true;
+				}
+				EnabledByAdmin = pNAgentClient.EnabledByAdmin;
+				EnabledUserOverride = pNAgentClient.EnabledUserOverride;
+				if (flag && _cred != null)
+				{
+					_cred.Dispose();
+					_cred = null;
+				}
+				return this;
+			}
+			return base.MergeChanges(newVersion);
+		}
+
+		protected override void MergeLocalResource(IResource rr, IResource ll)
+		{
+			if (rr is PNAResource pNAResource)
+			{
+				if (ll is LocalResource)
+				{
+					pNAResource.RegisterLocalImageFile(((LocalResource)ll).RawImageFile);
+				}
+				// A server app offered for offline use is marked not offline when its local
+				// install is not registered as offline-deployable.
+				if (((ResourceBase)pNAResource).SupportsOfflineUse && !Dazzle.Install.Env.Installer.GetRadeDeployApp_ByReg(ll.LocalRegistryKey))
+				{
+					Tracer.PNA.Trace("Note offline capable server app is marked as not-offline on client");
+					((ResourceBase)pNAResource).SupportsOfflineUse = false;
+				}
+			}
+			base.MergeLocalResource(rr, ll);
+		}
+
+		protected override void CacheResourceToXml(XmlElement parent, IResource r)
+		{
+			// Only this provider's own PNAResources are cached; other resources write nothing.
+			if (r is PNAResource && r.Provider == this)
+			{
+				XmlElement xmlElement = Utils.AppendChild(parent, "resource");
+				((ResourceBase)(PNAResource)r).SaveServerStateToXml(xmlElement);
+			}
+		}
+
+		protected override string CachingFileVersion()
+		{
+			// The type name, a dash and the executing assembly's version.
+			return GetType().Name + "-" + Assembly.GetExecutingAssembly().GetName().Version;
+		}
+
+		protected override IResource RestoreResourceFromXml(XmlElement el)
+		{
+			return new PNAResource(this, el);
+		}
+
+		/// <summary>
+		/// Requests an ICA file that reconnects one session, identified by host id and session id,
+		/// and sends the machine name and the first non-IPv6 address. The url out value is the
+		/// smartcard launch URL on the smartcard path and the default launch URL otherwise.
+		/// </summary>
+		private string GetICAReconnectFile(Session sess, bool allowCredUI, out string url, bool isRequestForPreLaunch)
+		{
+			InitFromConfigURL(!allowCredUI);
+			string text = null;
+			string request = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<!DOCTYPE PNAgentResourceRequest SYSTEM \"NFuse.dtd\"[]>\n  <PNAgentResourceRequest>\n  <Resource>" + SecurityElement.Escape(sess.inName) + "</Resource>\n    <ClientType>ica30</ClientType>\n    <HostId type=\"ima-host-id\">" + sess.hostId + "</HostId>    <SessionId>" + sess.Id + "</SessionId>    <ClientName>" + Environment.MachineName + "</ClientName>\n";
+			string text2 = Dns.GetHostName();
+			string text3 = null;
+			IPAddress[] addressList = Dns.GetHostEntry(text2).AddressList;
+			foreach (IPAddress iPAddress in addressList)
+			{
+				// Any address that is not IPv6 is accepted; when there is none, the ClientAddress
+				// element is left out.
+				if (iPAddress.AddressFamily != AddressFamily.InterNetworkV6)
+				{
+					text3 = iPAddress.ToString();
+					break;
+				}
+			}
+			if (text3 != null)
+			{
+				request = request + "    <ClientAddress>" + text3 + "</ClientAddress>\n";
+			}
+			string requestB = "   <ICA_Options>\n    <ICA_TemplateFile>default.ica</ICA_TemplateFile>\n   </ICA_Options>\n </PNAgentResourceRequest>\n";
+			if (bSmartcardLogon)
+			{
+				string text4 = request + requestB;
+				StringBuilder stringBuilder = new StringBuilder(text4.Length + 1);
+				stringBuilder.Append(text4);
+				try
+				{
+					Tracer.PNA.Trace("Do Smartcard Launch");
+					text = Dazzle.Credentials.CredManager.SmartcardSendAndReceiver(launchURL_smartcard, stringBuilder);
+				}
+				catch (Exception ex)
+				{
+					Tracer.PNA.Trace(ex.Message);
+				}
+			}
+			else
+			{
+				text = DoRequest(launchURL_integrated, launchURL_default, request, requestB, allowCredUI, isRequestForPreLaunch);
+			}
+			// An HTML reply is rejected with a WebException, which ReconnectUserSessions catches
+			// and counts as a failed session.
+			if (text.StartsWith("<!DOCTYPE html"))
+			{
+				throw new WebException("Unexpected invalid respose from the server. Content was HTML.");
+			}
+			url = (bSmartcardLogon ? launchURL_smartcard.ToString() : launchURL_default.ToString());
+			using (Tracer.PNA.Block("GetICAReconnectFile"))
+			{
+				Tracer.PNA.Trace("Reply received ({0} characters)", text.Length);
+			}
+			return text;
+		}
+
+		/// <summary>
+		/// Lists sessions and, for each one the passthrough helper allows, fetches a reconnect ICA
+		/// file, writes it to a launch file and starts it. Per-session failures are counted and the
+		/// loop goes on. The result is SessionFound when any file names internalAppToLookFor, Error
+		/// when every listed session failed, and Success otherwise, including an empty list.
+		/// Sessions skipped by the passthrough check count toward neither.
+		/// </summary>
+		public override ReconnectStatus ReconnectUserSessions(bool allowCredUi, string internalAppToLookFor)
+		{
+			using (Tracer.PNA.Block("ReconnectUserSessions"))
+			{
+				bool flag = false;
+				int num = 0;
+				if (!Config.SupportWorkspaceControl)
+				{
+					Tracer.PNA.Trace("ReconnectUserSessions: Workspace control is not enabled");
+					return ReconnectStatus.Error;
+				}
+				SessionState state = SessionState.All;
+				// Without ReconnectAll, only disconnected sessions are requested.
+				if (!Config.WorkspaceControlReconnectAll)
+				{
+					state = SessionState.Disconnected;
+					Tracer.PNA.Trace("Reconnecting only disconnected sessions");
+				}
+				ReconnectStatus availableSessions = GetAvailableSessions(allowCredUi, state, out var sessions);
+				if (availableSessions != ReconnectStatus.Success)
+				{
+					return availableSessions;
+				}
+				if (Config.FastConnectAPISupportEnabled)
+				{
+					// Initialised with the full session count, including sessions later skipped.
+					FastConnectSupport.InitialiseFcIsReconnectInProgressSessionSupport(sessions.Count);
+				}
+				Tracer.PNA.Trace("SessionList contains:");
+				foreach (Session item in sessions)
+				{
+					Tracer.PNA.Trace("SessionId = {0}", item.Id);
+					Tracer.PNA.Trace("    inName = {0}", item.inName);
+					Tracer.PNA.Trace("    hostId = {0}", item.hostId);
+					try
+					{
+						if (!mstate.PassthroughHelper.IsAppLaunchAllowed(item.inName))
+						{
+							continue;
+						}
+						string url = "";
+						string icaReconnectFile = GetICAReconnectFile(item, allowCredUi, out url, isRequestForPreLaunch: false);
+						Dazzle.LaunchUtils.ICALaunchUtils.GenerateLaunchFile(icaReconnectFile, "", "", "", out var iCAFileName);
+						Dazzle.LaunchUtils.ICALaunchUtils.LaunchViaFile(iCAFileName, null, url);
+						string internalNameFromICAFileContent = Dazzle.LaunchUtils.ICALaunchUtils.GetInternalNameFromICAFileContent(icaReconnectFile);
+						if (!flag && internalAppToLookFor != null && internalNameFromICAFileContent != null && internalAppToLookFor == internalNameFromICAFileContent)
+						{
+							Tracer.PNA.Trace("Found internalApp: {0}", internalAppToLookFor);
+							flag = true;
+						}
+					}
+					catch (Exception exc)
+					{
+						Tracer.PNA.Error(exc, "Error launching the ICA file");
+						num++;
+					}
+				}
+				if (flag)
+				{
+					return ReconnectStatus.SessionFound;
+				}
+				if (num == sessions.Count && num > 0)
+				{
+					return ReconnectStatus.Error;
+				}
+				return ReconnectStatus.Success;
+			}
+		}
+
+		public override UserInfo GetUserInfo(bool allowCredUi)
+		{
+			// The display name comes from the credential manager's user name; the email is always
+			// empty.
+			return new UserInfo
+			{
+				DisplayName = cred.UserName,
+				EmailAddress = string.Empty
+			};
+		}
+
+		/// <summary>
+		/// Asks the reconnect endpoint for sessions of the requested kinds; All sends both the
+		/// disconnected and active SessionType elements. A CommsError with CredentialsFailure.None,
+		/// which DoRequest raises on a user cancel, gives Cancelled; other CommsErrors give Error
+		/// with null sessions, and other exceptions propagate. A reply that fails to parse still
+		/// returns Success with the sessions collected so far.
+		/// </summary>
+		public ReconnectStatus GetAvailableSessions(bool allowCredUi, SessionState sessionType, out IList<Session> sessions)
+		{
+			IList<Session> list = new List<Session>();
+			using (Tracer.PNA.Block("GetAvailableSessions"))
+			{
+				InitFromConfigURL(!allowCredUi);
+				string data = "";
+				string text = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<!DOCTYPE NFuseProtocol SYSTEM \"NFuse.dtd\">\n<NFuseProtocol version=\"4.1\">\n  <RequestReconnectSessionData>\n";
+				text = text + "    <ClientName>" + Environment.MachineName + "</ClientName>\n";
+				string text2 = Dns.GetHostName();
+				string text3 = null;
+				IPAddress[] addressList = Dns.GetHostEntry(text2).AddressList;
+				foreach (IPAddress iPAddress in addressList)
+				{
+					if (iPAddress.AddressFamily != AddressFamily.InterNetworkV6)
+					{
+						text3 = iPAddress.ToString();
+						break;
+					}
+				}
+				if (text3 != null)
+				{
+					text = text + "    <ClientAddress>" + text3 + "</ClientAddress>\n";
+				}
+				if (sessionType == SessionState.All || sessionType == SessionState.Disconnected)
+				{
+					text += "    <SessionType>disconnected</SessionType>\n";
+				}
+				if (sessionType == SessionState.All || sessionType == SessionState.Active)
+				{
+					text += "    <SessionType>active</SessionType>\n";
+				}
+				text += "    <ServerType>win32</ServerType>\n";
+				string requestB = "  </RequestReconnectSessionData>\n</NFuseProtocol>";
+				Tracer.PNA.Trace("Do http request");
+				try
+				{
+					if (bSmartcardLogon)
+					{
+						string text4 = text + requestB;
+						StringBuilder stringBuilder = new StringBuilder(text4.Length + 1);
+						stringBuilder.Append(text4);
+						try
+						{
+							Tracer.PNA.Trace("Do smartcard reconnect");
+							data = Dazzle.Credentials.CredManager.SmartcardSendAndReceiver(reconnectURL_smartcard, stringBuilder);
+						}
+						catch (Exception ex)
+						{
+							Tracer.PNA.Trace(ex.Message);
+						}
+					}
+					else
+					{
+						data = DoRequest(reconnectURL_integrated, reconnectURL_default, text, requestB, allowCredUi, isRequestForPreLaunch: false);
+					}
+				}
+				catch (CommsError ex2)
+				{
+					sessions = null;
+					if (ex2.CredentialsProblem == CredentialsFailure.None)
+					{
+						return ReconnectStatus.Cancelled;
+					}
+					return ReconnectStatus.Error;
+				}
+				using (Tracer.PNA.Block("XML handling"))
+				{
+					try
+					{
+						XmlDocument xmlDocument = new XmlDocument();
+						xmlDocument.XmlResolver = null;
+						data = RemoveNonXMLPrefix(data);
+						xmlDocument.LoadXml(data);
+						Tracer.PNA.Trace("loaded xml");
+						foreach (XmlNode item2 in xmlDocument.GetElementsByTagName("AppDataSet"))
+						{
+							XmlNodeList elementsByTagName = ((XmlElement)item2).GetElementsByTagName("AppData");
+							Tracer.PNA.Trace("got AppData");
+							foreach (XmlNode item3 in elementsByTagName)
+							{
+								XmlElement xmlElement = (XmlElement)item3;
+								string valueFromElement = GetValueFromElement(xmlElement, "SessionId");
+								string valueFromElement2 = GetValueFromElement(xmlElement, "InName");
+								string valueFromElement3 = GetValueFromElement(xmlElement, "HostId");
+								// A missing SessionId, InName or HostId gives null, which this
+								// constructor stores unchanged; only the property setters turn
+								// null into the empty string.
+								Session session = new Session(valueFromElement, valueFromElement2, valueFromElement3);
+								list.Add(session);
+							}
+						}
+						Tracer.PNA.Trace("finished processing reply");
+					}
+					catch (Exception exc)
+					{
+						Tracer.PNA.Error(exc, "PNAgentClient XML handling threw exception");
+					}
+				}
+			}
+			sessions = list;
+			return ReconnectStatus.Success;
+		}
+
+		protected override void ReInitSettings()
+		{
+			// Reloads settings from the Properties subkey under the provider's registry key.
+			config.ReInit(RegistryKeyUnderCU + "\\Properties");
+		}
+
+		/// <summary>
+		/// Fills the buffer only when Config.RegisteredWithReceiver is set; a failure, or the
+		/// unregistered case, is only traced and leaves the buffer unchanged.
+		/// </summary>
+		internal static void GetPrimaryStore(StringBuilder primaryStoreID, int size)
+		{
+			if (Config.RegisteredWithReceiver)
+			{
+				try
+				{
+					NativeMethods.GetPrimaryStore(primaryStoreID, size);
+				}
+				catch (Exception exc)
+				{
+					Tracer.Misc.Error(exc, "Error in AppReceiverShim SSP GetPrimaryStore");
+				}
+			}
+			else
+			{
+				Tracer.Misc.Error("SSP not registered with Receiver");
+			}
+		}
+
+		/// <summary>
+		/// Stores a DWORD of 1 for disconnect, 0 for no action and 2 otherwise, which is log off;
+		/// nothing is written when the provider's key is missing.
+		/// </summary>
+		private void setSmartcardRemovalAction(SmartcardRemovalAction action)
+		{
+			using RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(RegistryKeyUnderCU, writable: true);
+			if (registryKey != null)
+			{
+				RegistryKey registryKey2 = registryKey;
+				string name = "SmartcardRemovalAction";
+				int value = action switch
+				{
+					SmartcardRemovalAction.DisconnectSession => 1, 
+					SmartcardRemovalAction.NoAction => 0, 
+					_ => 2, 
+				};
+				registryKey2.SetValue(name, value, RegistryValueKind.DWord);
+				Tracer.Misc.Trace("Smartcard removal policy is {0}", action);
+				registryKey.Close();
+			}
+		}
+
+		/// <summary>
+		/// Holds the three identifiers of a reconnectable session. The setters turn null into the
+		/// empty string, and the parameterless constructor starts all three empty.
+		/// </summary>
+		public class Session
+		{
+			private string _Id;
+
+			private string _inName;
+
+			private string _hostId;
+
+			public Session()
+			{
+				_Id = "";
+				_inName = "";
+				_hostId = "";
+			}
+
+			public Session(string SessionId, string inName, string hostId)
+			{
+				_Id = SessionId;
+				_inName = inName;
+				_hostId = hostId;
+			}
+
+			public string Id
+			{
+				get
+				{
+					return _Id;
+				}
+				set
+				{
+					if (value == null)
+					{
+						_Id = "";
+						return;
+					}
+					_Id = value;
+				}
+			}
+
+			public string inName
+			{
+				get
+				{
+					return _inName;
+				}
+				set
+				{
+					if (value == null)
+					{
+						_inName = "";
+						return;
+					}
+					_inName = value;
+				}
+			}
+
+			public string hostId
+			{
+				get
+				{
+					return _hostId;
+				}
+				set
+				{
+					if (value == null)
+					{
+						_hostId = "";
+						return;
+					}
+					_hostId = value;
+				}
+			}
+		}
+
+		/// <summary>
+		/// InitFromConfigURL checks this against None and Network, and RefreshServerSuppliedConfig
+		/// checks it against None through the numeric value 0.
+		/// </summary>
+		internal enum ConfigMode
+		{
+			None = 0,
+			Cached = 1,
+			Network = 2
+		}
+
+		internal enum SmartcardRemovalAction
+		{
+			NoAction = 0,
+			DisconnectSession = 1,
+			LogoffSession = 2
+		}
+	}
+}
