@@ -1,0 +1,59 @@
+using System.Diagnostics;
+using System.IO;
+using EnvInfo;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Tests
+{
+    public class EnvInfoTests
+    {
+        private static string NewFolder()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        [Fact]
+        public void StartWritesDefaultRegistryListAsCsv()
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\Obrotro\EnvInfoTest"))
+            {
+                key.SetValue("Version", "4.1");
+                key.SetValue("Flags", 7, RegistryValueKind.DWord);
+                key.Flush();
+            }
+            string dir = NewFolder();
+
+            Process p = Process.Start(new ProcessStartInfo("mono", "\"" + typeof(CtxEnvInfo).Assembly.Location + "\" \"" + dir + "\"") { UseShellExecute = false });
+            Assert.True(p.WaitForExit(60000));
+            Registry.LocalMachine.DeleteSubKeyTree(@"Software\Obrotro\EnvInfoTest");
+
+            Assert.Equal(0, p.ExitCode);
+            string[] rows = File.ReadAllLines(Path.Combine(dir, "Registry", "Obrotro", "Obrotro.csv"));
+            Assert.Equal("\"RegistryPath\",\"Path\",\"Name\",\"Kind\",\"Value\"", rows[0]);
+            Assert.Contains(@"HiveKeyLocalMachine,software\obrotro\envinfotest,Version,String,4.1", rows);
+            Assert.Contains(@"HiveKeyLocalMachine,software\obrotro\envinfotest,Flags,DWord,""00000007""", rows);
+        }
+
+        [Fact]
+        public void ConfigFileListGoesToItsCsv()
+        {
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Obrotro\EnvInfoConfigTest\Sub"))
+            {
+                key.SetValue("Url", "http://store/, \"x\"");
+            }
+            string dir = NewFolder();
+            string config = Path.Combine(dir, "config.xml");
+            File.WriteAllText(config, @"<Cfg><Cmd CommandType=""API"" Name=""Dazzle"" Text=""Dazzle User"" Key=""HKEY_CURRENT_USER\Software\Obrotro\EnvInfoConfigTest"" Recurse=""True"" GetValue=""True""/></Cfg>");
+
+            new CtxEnvInfo(dir, null).GetRegistryHivesInOneCsvFile(Path.Combine(dir, "Registry"), config);
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Obrotro\EnvInfoConfigTest");
+
+            string[] rows = File.ReadAllLines(Path.Combine(dir, "Registry", "Dazzle", "Dazzle User.csv"));
+            Assert.Equal(new[] { "\"RegistryPath\",\"Path\",\"Name\",\"Kind\",\"Value\"",
+                                 @"HiveKeyCurrentUser,software\obrotro\envinfoconfigtest\sub,Url,String,""http://store/, """"x""""""" }, rows);
+        }
+    }
+}
