@@ -176,7 +176,7 @@ namespace EnvInfo
                 for (int i = 0; i < strTmp.Length; i++)
                 {
                     char c = strTmp[i];
-                    if (c == ',')
+                    if (c == ',' || c == '\n')
                     {
                         found |= bQuoted;
                         sb.Append(c);
@@ -367,7 +367,7 @@ namespace EnvInfo
 
                         sw.WriteLine(string.Format(System.Globalization.CultureInfo.CurrentCulture,
                                     "{0},{1},{2},{3},{4}",
-                                    GetKeyHiveString(regKey.Name.Substring(0, spos)), regKey.Name.Substring(spos + 1), valueName, valueKind.ToString(), convertedStr));
+                                    GetKeyHiveString(regKey.Name.Substring(0, spos)), ConvertToCsv(regKey.Name.Substring(spos + 1)), ConvertToCsv(valueName), valueKind.ToString(), convertedStr));
                         }
                         else
                         {

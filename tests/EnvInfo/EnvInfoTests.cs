@@ -55,5 +55,21 @@ namespace Tests
             Assert.Equal(new[] { "\"RegistryPath\",\"Path\",\"Name\",\"Kind\",\"Value\"",
                                  @"HiveKeyCurrentUser,software\obrotro\envinfoconfigtest\sub,Url,String,""http://store/, """"x""""""" }, rows);
         }
+
+        [Fact]
+        public void RegistryRowKeepsCommasAndLineBreaksInsideTheirColumns()
+        {
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Obrotro\EnvInfoCsvTest\a,b"))
+            {
+                key.SetValue("x,y", "l1\nl2");
+            }
+            string dir = NewFolder();
+
+            new CtxEnvInfo(dir, null).GetRegistryDetailInOneCsvFile(@"HKEY_CURRENT_USER\Software\Obrotro\EnvInfoCsvTest", true, true, dir, "t.csv", false);
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Obrotro\EnvInfoCsvTest");
+
+            Assert.EndsWith("\n" + @"HiveKeyCurrentUser,""software\obrotro\envinfocsvtest\a,b"",""x,y"",String,""l1" + "\nl2\"\n",
+                            File.ReadAllText(Path.Combine(dir, "t.csv")).Replace("\r\n", "\n"));
+        }
     }
 }
