@@ -24,7 +24,7 @@ namespace Obrotro.RedirectionManager.Manager.Common
         public delegate bool Delegate_for_StartOrEndSeamlessModalMode(Int32 sessionUniqueId, bool start);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Ansi)]
-        public delegate Int64 Delegate_for_GetSessionMainWindow(Int32 sessionUniqueId);
+        public delegate IntPtr Delegate_for_GetSessionMainWindow(Int32 sessionUniqueId);
 
         public Delegate_for_GetGlobalChannelNumber GetGlobalChannelNumber;
         public Delegate_for_CreateChannelComms CreateChannelComms;

@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading;
 using System.Diagnostics;
 using Obrotro.Diagnostics;
+using Trace = System.Diagnostics.Trace;
 using Obrotro.RedirectionManager.Manager.Common;
 using Obrotro.RedirectionManager.COM;
 using System.Runtime.InteropServices;
