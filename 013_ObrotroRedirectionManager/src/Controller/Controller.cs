@@ -118,6 +118,7 @@ namespace Obrotro.RedirectionManager.Controller
                             unit.Value.ManagerObject = null;
                         }
                     }
+                    Managers.Clear();
                 }
             }
 
