@@ -40,6 +40,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
         /// <returns>Success</returns>
         private bool ParseItemList(ref XmlReader xReader, ref UsbDevice[] deviceListData)
         {
+            deviceListData = new UsbDevice[0];
             if (xReader.ReadToFollowing("Item"))
             {
                 Queue<UsbDevice> deviceDataQueue = new Queue<UsbDevice>();
