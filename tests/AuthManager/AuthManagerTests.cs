@@ -245,6 +245,17 @@ namespace Tests.AuthManager
         }
 
         [Fact]
+        public void CertificateCodesKeepTheirOwnResults()
+        {
+            var duplication = Assert.Throws<ConnectionException>(() => AuthManagerException.ThrowOnFailure(AMErrors.AM_ERROR_CERTIFICATE_DUPLICATION_FAILED));
+            var free = Assert.Throws<ConnectionException>(() => AuthManagerException.ThrowOnFailure(AMErrors.AM_ERROR_CERTIFICATE_FREE_FAILED));
+
+            Assert.Equal(AMErrors.AM_ERROR_CERTIFICATE_DUPLICATION_FAILED, (uint)duplication.Result);
+            Assert.Equal(ConnectionResult.CertificateDuplicationFailed, duplication.ReasonForFailure);
+            Assert.Equal(AMErrors.AM_ERROR_CERTIFICATE_FREE_FAILED, (uint)free.Result);
+        }
+
+        [Fact]
         public void HeaderValuesAreFoundByNameOrEnumWithoutRegardToCase()
         {
             IAMHttpResponse response = Get(new byte[0], DecompressionMethods.None, "Content-Language", "en", "ETag", "\"v1\"", "X-Reply", "yes");

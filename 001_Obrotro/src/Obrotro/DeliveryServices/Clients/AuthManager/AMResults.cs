@@ -104,7 +104,7 @@ namespace Obrotro.DeliveryServices.Clients.AuthManager
         NotImplemented = 0xFFF5,
         UnsupportedGateway = 0xFFF3,
         CertificateFreeFailed = 0xFFF2,
-        CertificateDuplicationFailed = 0xFFF2,
+        CertificateDuplicationFailed = 0xFFF1,
         AuthNone = 0xFEFF,
         AuthContinue = 0xFEFE,
         AuthSystemError = 0xFEFD,
