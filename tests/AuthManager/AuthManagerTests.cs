@@ -1,6 +1,6 @@
 /*
  * The sign-in SDK wrapper (001_Obrotro) against its native stand-in: one test per job, then the
- * rules they rest on (result-code ranges, response header decoding).
+ * rules they rest on (result-code ranges, response header and body decoding).
  */
 using System;
 using System.Collections.Generic;
@@ -264,6 +264,21 @@ namespace Tests.AuthManager
             Assert.Equal(new[] { "\"v1\"" }, response.GetHeaderValues(HttpResponseHeader.ETag));
             Assert.Equal(new[] { "yes" }, response.GetHeaderValues("x-reply"));
             Assert.Empty(response.GetHeaderValues("X-Rep"));
+        }
+
+        [Fact]
+        public void BodyIsDecodedOnlyWhenAskedAndLastCodingFirst()
+        {
+            byte[] text = Encoding.UTF8.GetBytes("twice encoded");
+            byte[] gzipped = Encode(text, s => new GZipStream(s, CompressionMode.Compress));
+            byte[] gzippedThenDeflated = Encode(gzipped, s => new DeflateStream(s, CompressionMode.Compress));
+
+            IAMHttpResponse raw = Get(gzipped, DecompressionMethods.None, "Content-Encoding", "gzip");
+            var rawBody = new MemoryStream();
+            raw.GetResponseBodyStream().CopyTo(rawBody);
+            Assert.Equal(gzipped, rawBody.ToArray());
+
+            Assert.Equal("twice encoded", ReadBody(Get(gzippedThenDeflated, DecompressionMethods.GZip | DecompressionMethods.Deflate, "Content-Encoding", "gzip, deflate")));
         }
     }
 }

@@ -270,7 +270,7 @@ namespace SdkInternal
         {
             Stream decompressedStream = baseStream;
             var decompressionsToApply = GetDecompressionsToApply();
-            for (int i = 0; i < decompressionsToApply.Count; ++i)
+            for (int i = decompressionsToApply.Count - 1; i >= 0; --i)
             {
                 switch (decompressionsToApply[i])
                 {
