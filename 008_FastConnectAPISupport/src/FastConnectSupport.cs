@@ -1,6 +1,6 @@
 using System;
 using System.Threading;
-using Dazzle.DB.Tracer;
+using static Dazzle.DB.Tracer;
 
 namespace FastConnectAPISupport
 {

@@ -26,6 +26,11 @@ namespace DummyProvider
         {
             this.id = id;
             this.FriendlyName = (string)key.GetValue("name");
+            bool flag;
+            if (bool.TryParse(key.GetValue("enabledByAdmin") as string, out flag))
+                this._enabledByAdmin = flag;
+            if (bool.TryParse(key.GetValue("enabledUserOverride") as string, out flag))
+                this._enabledUserOverride = flag;
         }
 
         protected override IList<IResource> GetResources(bool allowCredUi)

@@ -113,5 +113,11 @@ namespace DummyProvider
         {
             return null;
         }
+
+        public override InstallerJob.Status Install(bool isInitialSubscribe, bool allowCredUI)
+        {
+            // nothing to install for a test resource
+            return InstallerJob.Status.InstalledSuccessfully;
+        }
     }
 }

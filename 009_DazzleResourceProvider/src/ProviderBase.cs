@@ -1,0 +1,193 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using System.Xml;
+using Microsoft.Win32;
+using Dazzle.DB;
+using Dazzle.Model;
+
+namespace Dazzle.ResourceProvider
+{
+	/// <summary>
+	/// Base of the stores. It holds the store's registry key name, its enabled state and the
+	/// resources got at the last refresh: RefreshResources asks the store (GetResources), merges the
+	/// answer into the held resources and writes them to the cache file, from which the held
+	/// resources are restored when they are first read.
+	/// </summary>
+	public abstract class ProviderBase : ObservableBase, IProvider
+	{
+		protected IGlobalState mstate;
+		protected readonly Tracer tracer;
+		private readonly string keyName;
+		private readonly ObservableCollection<IResource> resources = new ObservableCollection<IResource>();
+		private bool cacheRestored;
+
+		protected ProviderBase(IGlobalState state, RegistryKey key, Tracer tracer)
+		{
+			mstate = state;
+			this.tracer = tracer;
+			keyName = key == null ? null : key.Name;
+		}
+
+		public abstract IProviderFactory Factory { get; }
+
+		public abstract string ID { get; }
+
+		public abstract string FriendlyName { get; set; }
+
+		public abstract string Description { get; set; }
+
+		public abstract string ServiceRecordId { get; set; }
+
+		public abstract string ConfigURL { get; set; }
+
+		public abstract bool EnabledByAdmin { get; set; }
+
+		public abstract bool? EnabledUserOverride { get; set; }
+
+		public abstract string ConfiguredByAdministator { get; set; }
+
+		public abstract void FlushCredentials(bool keepUsername);
+
+		public abstract ReconnectStatus ReconnectUserSessions(bool allowCredUi, string internalApp);
+
+		/// <summary>Asks the store for its current resources.</summary>
+		protected abstract IList<IResource> GetResources(bool allowCredUi);
+
+		/// <summary>The store's key path under HKEY_CURRENT_USER, or null for a store without a key.</summary>
+		protected string RegistryKeyUnderCU
+		{
+			get { return keyName == null ? null : keyName.Substring(keyName.IndexOf('\\') + 1); }
+		}
+
+		public bool Enabled
+		{
+			get { return EnabledUserOverride ?? EnabledByAdmin; }
+		}
+
+		public IEnumerable<IResource> Resources
+		{
+			get
+			{
+				if (!cacheRestored)
+				{
+					cacheRestored = true;
+					RestoreCache();
+				}
+				return resources;
+			}
+		}
+
+		public void RefreshResources(bool allowCredUi)
+		{
+			using (tracer.Block("RefreshResources {0}", ID))
+			{
+				IList<IResource> fresh = GetResources(allowCredUi);
+				List<IResource> held = Resources.ToList();
+				foreach (IResource gone in held.Where(h => !fresh.Any(f => f.RID == h.RID)))
+				{
+					resources.Remove(gone);
+				}
+				foreach (IResource newVersion in fresh)
+				{
+					IResource old = held.FirstOrDefault(h => h.RID == newVersion.RID);
+					if (old == null)
+					{
+						resources.Add(newVersion);
+					}
+					else
+					{
+						old.MergeFromNewerVersion(newVersion);
+					}
+				}
+				SaveCache();
+			}
+		}
+
+		private string CacheFile
+		{
+			get { return Path.Combine(Config.CacheDirectory, ID + "_Resources.xml"); }
+		}
+
+		/// <summary>Writes r under parent in the cache; stores that cache their resources override this.</summary>
+		protected virtual void CacheResourceToXml(XmlElement parent, IResource r)
+		{
+		}
+
+		/// <summary>A cache file written under another version is not read back.</summary>
+		protected virtual string CachingFileVersion()
+		{
+			return GetType().Name;
+		}
+
+		/// <summary>The resource cached in el, or null.</summary>
+		protected virtual IResource RestoreResourceFromXml(XmlElement el)
+		{
+			return null;
+		}
+
+		protected void InvalidateCacheFile()
+		{
+			try
+			{
+				File.Delete(CacheFile);
+			}
+			catch (Exception e)
+			{
+				tracer.Error(e, "Could not delete the cache file of {0}", ID);
+			}
+		}
+
+		private void SaveCache()
+		{
+			try
+			{
+				XmlDocument doc = new XmlDocument();
+				XmlElement root = doc.CreateElement("resources");
+				doc.AppendChild(root);
+				root.SetAttribute("version", CachingFileVersion());
+				foreach (IResource r in resources)
+				{
+					CacheResourceToXml(root, r);
+				}
+				Directory.CreateDirectory(Config.CacheDirectory);
+				doc.Save(CacheFile);
+			}
+			catch (Exception e)
+			{
+				tracer.Error(e, "Could not write the cache file of {0}", ID);
+			}
+		}
+
+		private void RestoreCache()
+		{
+			try
+			{
+				if (!File.Exists(CacheFile))
+				{
+					return;
+				}
+				XmlDocument doc = new XmlDocument();
+				doc.Load(CacheFile);
+				if (doc.DocumentElement.GetAttribute("version") != CachingFileVersion())
+				{
+					return;
+				}
+				foreach (XmlElement el in doc.DocumentElement.ChildNodes.OfType<XmlElement>())
+				{
+					IResource r = RestoreResourceFromXml(el);
+					if (r != null)
+					{
+						resources.Add(r);
+					}
+				}
+			}
+			catch (Exception e)
+			{
+				tracer.Error(e, "Could not read the cache file of {0}", ID);
+			}
+		}
+	}
+}

@@ -1,0 +1,97 @@
+using System;
+using System.Diagnostics;
+
+namespace Dazzle.DB
+{
+    /// <summary>What a trace line is about; callers may combine kinds.</summary>
+    [Flags]
+    public enum TraceKind
+    {
+        Normal = 0,
+        Error = 1,
+        EventGUID = 2,
+        Debug = 4,
+        Detail = 8,
+        Dev = 0x10,
+        DevError = 0x20,
+        Extra = 0x40,
+        Verbose = 0x80
+    }
+
+    /// <summary>
+    /// The product trace, one category per area (Tracer.Misc, Tracer.PNA, ...). Lines go to
+    /// System.Diagnostics.Trace (under Mono: MONO_TRACE_LISTENER=Console.Error shows them);
+    /// errors also go to standard error. A message given without arguments is written as it is.
+    /// </summary>
+    public sealed class Tracer
+    {
+        public static readonly Tracer Misc = new Tracer("Misc");
+        public static readonly Tracer Launch = new Tracer("Launch");
+        public static readonly Tracer PNA = new Tracer("PNA");
+        public static readonly Tracer CleanUp = new Tracer("CleanUp");
+        public static readonly Tracer FTA = new Tracer("FTA");
+        public static readonly Tracer FMD = new Tracer("FMD");
+        public static readonly Tracer Install = new Tracer("Install");
+        public static readonly Tracer UI = new Tracer("UI");
+        public static readonly Tracer DServices = new Tracer("DServices");
+
+        private readonly string category;
+
+        private Tracer(string category)
+        {
+            this.category = category;
+        }
+
+        public void Trace(string format, params object[] args)
+        {
+            Trace(TraceKind.Normal, format, args);
+        }
+
+        public void Trace(TraceKind kind, string format, params object[] args)
+        {
+            string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + category + " " + kind + ": "
+                + (args == null || args.Length == 0 ? format : string.Format(format, args));
+            System.Diagnostics.Trace.WriteLine(line);
+            if ((kind & TraceKind.Error) != 0)
+            {
+                Console.Error.WriteLine(line);
+            }
+        }
+
+        public void Error(string format, params object[] args)
+        {
+            Trace(TraceKind.Error, format, args);
+        }
+
+        public void Error(Exception e, string format, params object[] args)
+        {
+            Trace(TraceKind.Error, format, args);
+            Trace(TraceKind.Error, e.ToString());
+        }
+
+        /// <summary>Traces the start of a block now and its end when the result is disposed.</summary>
+        public IDisposable Block(string format, params object[] args)
+        {
+            string text = args == null || args.Length == 0 ? format : string.Format(format, args);
+            Trace("Enter " + text);
+            return new BlockEnd(this, text);
+        }
+
+        private sealed class BlockEnd : IDisposable
+        {
+            private readonly Tracer tracer;
+            private readonly string text;
+
+            public BlockEnd(Tracer tracer, string text)
+            {
+                this.tracer = tracer;
+                this.text = text;
+            }
+
+            public void Dispose()
+            {
+                tracer.Trace("Exit " + text);
+            }
+        }
+    }
+}

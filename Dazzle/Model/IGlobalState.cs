@@ -1,0 +1,37 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+
+namespace Dazzle.Model
+{
+    /// <summary>
+    /// The program's state as the parts see it: the stores, the resources of the enabled ones, and
+    /// whether a refresh is running (its change is raised as "IsRefreshInProgress").
+    /// </summary>
+    public interface IGlobalState : INotifyPropertyChanged
+    {
+        IList<IProvider> Providers { get; }
+
+        IEnumerable<IResource> Resources { get; }
+
+        IResource GetResourceById(string rid);
+
+        IProvider GetProviderById(string id);
+
+        IDispatcher Dispatcher { get; }
+
+        RefreshInProgress IsRefreshInProgress { get; }
+    }
+
+    /// <summary>Runs a delegate on the program's user-interface thread and returns its result.</summary>
+    public interface IDispatcher
+    {
+        object Invoke(Delegate method);
+    }
+
+    public enum RefreshInProgress
+    {
+        None,
+        InProgress
+    }
+}

@@ -1,0 +1,54 @@
+using System;
+using System.Collections.ObjectModel;
+
+namespace Dazzle.Model
+{
+    /// <summary>A resource (application, desktop or content) offered by a store.</summary>
+    public interface IResource
+    {
+        /// <summary>The resource id: providerId@@idWithinProvider.</summary>
+        string RID { get; }
+
+        IProvider Provider { get; }
+
+        string FriendlyName { get; }
+
+        string Description { get; }
+
+        SubscriptionState State { get; }
+
+        ServerSubscriptionState ServerState { get; }
+
+        RecommendedMode Recommended { get; }
+
+        bool ShowOnDesktop { get; }
+
+        bool ShowOnStartmenu { get; }
+
+        string StartmenuFolder { get; }
+
+        string SubscriptionResponseReason { get; }
+
+        string LaunchCommandLine { get; }
+
+        IComparable DisplayOrder { get; }
+
+        IComparable ServerSideDisplayOrder { get; }
+
+        ObservableCollection<string> PublishedCategories { get; }
+
+        ObrotroOnlinePromptMode? ObrotroOnlinePromptMode { get; }
+
+        string Keywords { get; }
+
+        string ImageFile16 { get; }
+
+        string ImageFile32 { get; }
+
+        string ImageFile48 { get; }
+
+        string ImageFile256 { get; }
+
+        void MergeFromNewerVersion(IResource newVersion);
+    }
+}
