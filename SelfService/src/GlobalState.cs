@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using Dazzle.DB;
+using Dazzle.Model;
+
+namespace Dazzle.SelfService
+{
+    /// <summary>The program's state: its stores, the resources of the enabled ones, and the refresh flag.</summary>
+    internal sealed class GlobalState : IGlobalState
+    {
+        private readonly List<IProvider> providers = new List<IProvider>();
+        private readonly IDispatcher dispatcher = new InlineDispatcher();
+        private RefreshInProgress refreshInProgress;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public IList<IProvider> Providers
+        {
+            get { return providers; }
+        }
+
+        public IEnumerable<IResource> Resources
+        {
+            get { return providers.Where(p => p.Enabled).SelectMany(p => p.Resources); }
+        }
+
+        public IResource GetResourceById(string rid)
+        {
+            return Resources.FirstOrDefault(r => r.RID == rid);
+        }
+
+        public IProvider GetProviderById(string id)
+        {
+            return providers.FirstOrDefault(p => p.ID == id);
+        }
+
+        public IDispatcher Dispatcher
+        {
+            get { return dispatcher; }
+        }
+
+        public RefreshInProgress IsRefreshInProgress
+        {
+            get { return refreshInProgress; }
+            private set
+            {
+                refreshInProgress = value;
+                PropertyChangedEventHandler handler = PropertyChanged;
+                if (handler != null)
+                {
+                    handler(this, new PropertyChangedEventArgs("IsRefreshInProgress"));
+                }
+            }
+        }
+
+        /// <summary>Refreshes the resources of every enabled store; a store that fails keeps what it held.</summary>
+        public void Refresh()
+        {
+            IsRefreshInProgress = RefreshInProgress.InProgress;
+            foreach (IProvider p in providers.Where(p => p.Enabled))
+            {
+                try
+                {
+                    p.RefreshResources(true);
+                }
+                catch (Exception e)
+                {
+                    Tracer.Misc.Error(e, "Refresh of store {0} failed", p.ID);
+                }
+            }
+            IsRefreshInProgress = RefreshInProgress.None;
+        }
+
+        /// <summary>This program has one thread: a delegate runs at once.</summary>
+        private sealed class InlineDispatcher : IDispatcher
+        {
+            public object Invoke(Delegate method)
+            {
+                return method.DynamicInvoke();
+            }
+        }
+    }
+}

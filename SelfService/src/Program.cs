@@ -1,0 +1,164 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Dazzle.DB;
+using Dazzle.Model;
+using DummyProvider;
+using Microsoft.Win32;
+
+namespace Dazzle.SelfService
+{
+    /// <summary>
+    /// The self-service program's start: it loads the stores saved in the registry, then runs the
+    /// commands on its command line in order. A command is a word starting with '-' followed by
+    /// its operands (the words up to the next one starting with '-').
+    /// </summary>
+    internal static class Program
+    {
+        /// <summary>Each store is a subkey here, its value "type" naming its factory.</summary>
+        private const string SitesKey = @"Software\Obrotro\Dazzle\Sites";
+
+        /// <summary>The store types: a saved store is loaded, and a new URL created, by the first that takes it.</summary>
+        private static readonly IProviderFactory[] Factories =
+        {
+            TestProviderFactory.Static,
+        };
+
+        private const string Usage =
+@"usage: SelfService.exe command... where a command is one of
+  -add <name> <url>          add a store (url ""test:"" makes a TEST store)
+  -stores                    list the stores: id, name, enabled or disabled
+  -list                      refresh the enabled stores, then list their resources:
+                             RID, name, description, categories, recommended mode, state
+  -test <verb> <id> [<arg>]  pass a command to the TEST store's server side (chooseprovider,
+                             addresource, rename, description, featured yes|no, delete, setcategory)
+  -enable <id>, -disable <id>  switch the user's override of a store on or off";
+
+        private static int Main(string[] args)
+        {
+            GlobalState state = new GlobalState();
+            LoadStores(state);
+            Test.Init(state);
+            if (args.Length == 0)
+            {
+                Console.Error.WriteLine(Usage);
+                return 1;
+            }
+            int exitCode = 0;
+            for (int i = 0; i < args.Length;)
+            {
+                string command = args[i++];
+                List<string> operands = new List<string>();
+                while (i < args.Length && !args[i].StartsWith("-"))
+                {
+                    operands.Add(args[i++]);
+                }
+                if (!RunCommand(state, command, operands))
+                {
+                    exitCode = 1;
+                }
+            }
+            return exitCode;
+        }
+
+        private static void LoadStores(GlobalState state)
+        {
+            using (RegistryKey sites = Registry.CurrentUser.OpenSubKey(SitesKey))
+            {
+                if (sites == null)
+                {
+                    return;
+                }
+                foreach (string name in sites.GetSubKeyNames())
+                {
+                    using (RegistryKey key = sites.OpenSubKey(name))
+                    {
+                        IProvider store = Factories.Select(f => f.Load(state, key)).FirstOrDefault(p => p != null);
+                        if (store != null)
+                        {
+                            state.Providers.Add(store);
+                        }
+                        else
+                        {
+                            Tracer.Misc.Error("No store type takes the saved store {0}", name);
+                        }
+                    }
+                }
+            }
+        }
+
+        private static bool RunCommand(GlobalState state, string command, IList<string> operands)
+        {
+            switch (command)
+            {
+                case "-add":
+                    return operands.Count == 2 ? AddStore(state, operands[0], operands[1]) : Fail(command);
+                case "-stores":
+                    foreach (IProvider p in state.Providers)
+                    {
+                        Console.WriteLine("{0}\t{1}\t{2}", p.ID, p.FriendlyName, p.Enabled ? "enabled" : "disabled");
+                    }
+                    return true;
+                case "-list":
+                    state.Refresh();
+                    foreach (IResource r in state.Resources)
+                    {
+                        Console.WriteLine("{0}\t{1}\t{2}\t{3}\t{4}\t{5}", r.RID, r.FriendlyName, r.Description,
+                            string.Join(",", r.PublishedCategories), r.Recommended, r.State);
+                    }
+                    return true;
+                case "-test":
+                    if (operands.Count < 2)
+                    {
+                        return Fail(command);
+                    }
+                    Test.ProcessTestCommand(operands);
+                    return true;
+                case "-enable":
+                case "-disable":
+                    IProvider store = operands.Count == 1 ? state.GetProviderById(operands[0]) : null;
+                    if (store == null)
+                    {
+                        return Fail(command);
+                    }
+                    store.EnabledUserOverride = command == "-enable";
+                    return true;
+                default:
+                    return Fail(command);
+            }
+        }
+
+        /// <summary>The factories check the URL; the first that accepts it creates the store under Sites.</summary>
+        private static bool AddStore(GlobalState state, string name, string url)
+        {
+            foreach (IProviderFactory factory in Factories)
+            {
+                string actualUrl;
+                if (factory.ValidateURLEnteredByUser(url, out actualUrl, true) != ValidateURLStatus.Success)
+                {
+                    continue;
+                }
+                using (RegistryKey sites = Registry.CurrentUser.CreateSubKey(SitesKey))
+                {
+                    IProvider store = factory.Create(state, sites, name, actualUrl, bool.FalseString);
+                    if (store != null)
+                    {
+                        state.Providers.Remove(state.GetProviderById(store.ID));
+                        state.Providers.Add(store);
+                        Console.WriteLine("added {0}", store.ID);
+                        return true;
+                    }
+                }
+            }
+            Console.Error.WriteLine("The store URL {0} is not valid", url);
+            return false;
+        }
+
+        private static bool Fail(string command)
+        {
+            Console.Error.WriteLine("Bad command or operands: {0}", command);
+            Console.Error.WriteLine(Usage);
+            return false;
+        }
+    }
+}
