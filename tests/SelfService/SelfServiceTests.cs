@@ -1,0 +1,75 @@
+/*
+ * The self-service start (SelfService.exe) run as a process with its own home folder, so its own
+ * HKCU registry: one test per TEST-store job.
+ */
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace Tests.SelfService
+{
+    public class SelfServiceTests
+    {
+        private readonly string home = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+
+        private string[] Run(int expectedExitCode, params string[] args)
+        {
+            string exe = Path.Combine(Path.GetDirectoryName(typeof(SelfServiceTests).Assembly.Location), "SelfService.exe");
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + exe + "\" \"" + string.Join("\" \"", args) + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            start.EnvironmentVariables["HOME"] = home;
+            using (Process p = Process.Start(start))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                Assert.Equal(expectedExitCode, p.ExitCode);
+                return output.Split(new[] { '\n' }, System.StringSplitOptions.RemoveEmptyEntries);
+            }
+        }
+
+        [Fact]
+        public void AddedTestStoreComesBackAfterRestart()
+        {
+            Assert.Equal(new[] { "added mytest" }, Run(0, "-add", "My Test", "test:"));
+            Assert.Equal(new[] { "mytest\tMy Test\tenabled" }, Run(0, "-stores"));
+        }
+
+        [Fact]
+        public void ListingShowsEachChangeToTheTestStore()
+        {
+            string[] lines = Run(0, "-add", "T", "test:", "-test", "chooseprovider", "t",
+                "-test", "addresource", "a", "-test", "addresource", "b", "-test", "addresource", "c", "-list",
+                "-test", "rename", "a", "Word", "-test", "featured", "t@@b", "yes", "-test", "delete", "c",
+                "-test", "setcategory", "a", "Office", "-test", "description", "b", "Sheets", "-list");
+            Assert.Equal(new[]
+            {
+                "added t",
+                "t@@a\tFriendlyName-a\tDescription-a\t\tNotRecommended\tUnsubscribed",
+                "t@@b\tFriendlyName-b\tDescription-b\t\tNotRecommended\tUnsubscribed",
+                "t@@c\tFriendlyName-c\tDescription-c\t\tNotRecommended\tUnsubscribed",
+                "t@@a\tWord\tDescription-a\tOffice\tNotRecommended\tUnsubscribed",
+                "t@@b\tFriendlyName-b\tSheets\t\tFeatured\tUnsubscribed"
+            }, lines);
+        }
+
+        [Fact]
+        public void BadUrlIsRefused()
+        {
+            Assert.Empty(Run(1, "-add", "Bad", "notaurl", "-stores"));
+            Assert.Empty(Run(0, "-stores"));
+        }
+
+        [Fact]
+        public void SwitchingTheStoreOffHidesItsResources()
+        {
+            Run(0, "-add", "T", "test:");
+            Assert.Equal(new[] { "t\tT\tdisabled" }, Run(0, "-test", "addresource", "t@@a", "-disable", "t", "-list", "-stores"));
+            Assert.Equal(new[] { "t\tT\tdisabled" }, Run(0, "-stores"));
+            Assert.Equal(new[] { "t@@a\tFriendlyName-a\tDescription-a\t\tNotRecommended\tUnsubscribed" },
+                Run(0, "-enable", "t", "-test", "addresource", "t@@a", "-list"));
+        }
+    }
+}
