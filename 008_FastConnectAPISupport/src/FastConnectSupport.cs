@@ -40,7 +40,7 @@ namespace FastConnectAPISupport
             using (var reconnectInProgressEvent = new EventWaitHandle(false, EventResetMode.ManualReset, @"Local\CTX_SSON_RECONNECTION", out created))
             {
                 reconnectInProgressEvent.Set();
-                return created;
+                return !created;
             }
         }
 
@@ -51,7 +51,7 @@ namespace FastConnectAPISupport
             using (var reconnectInProgressEvent = new EventWaitHandle(false, EventResetMode.ManualReset, @"Local\CTX_SSON_NORECONNECTION", out created))
             {
                 reconnectInProgressEvent.Set();
-                return created;
+                return !created;
             }
         }
     }
