@@ -311,7 +311,7 @@ namespace PreLaunch
                 {
                     foreach (string subKeyName in key.GetSubKeyNames())
                     {
-                        if (subKeyName.Contains(PRELAUNCH_RESOURCE_NAME_PREFIX))
+                        if (subKeyName.IndexOf(PRELAUNCH_RESOURCE_NAME_PREFIX, StringComparison.OrdinalIgnoreCase) >= 0)
                         {
                             prelaunchKey = key.OpenSubKey(subKeyName, true);
                             if (prelaunchKey != null)
