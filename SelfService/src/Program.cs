@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Dazzle.DB;
+using Dazzle.FMD;
 using Dazzle.Model;
 using DummyProvider;
 using Microsoft.Win32;
@@ -39,6 +40,7 @@ namespace Dazzle.SelfService
             GlobalState state = new GlobalState();
             LoadStores(state);
             Test.Init(state);
+            FmdSetup.Init(state, null, false);
             if (args.Length == 0)
             {
                 Console.Error.WriteLine(Usage);
