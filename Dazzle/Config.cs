@@ -47,6 +47,12 @@ namespace Dazzle
             return int.TryParse(value, out number) ? number != 0 : defaultValue;
         }
 
+        private static int GetInt(string name, int defaultValue)
+        {
+            int number;
+            return int.TryParse(GetString(name, null), out number) ? number : defaultValue;
+        }
+
         /// <summary>Where the program keeps its own files (under the user's local application data).</summary>
         private static string DataDirectory
         {
@@ -83,5 +89,194 @@ namespace Dazzle
         {
             get { return GetString("CacheDirectory", Path.Combine(DataDirectory, "Cache")); }
         }
+
+        /// <summary>Where the resources' images are kept.</summary>
+        public static string ImageCacheDir
+        {
+            get { return GetString("ImageCacheDir", Path.Combine(DataDirectory, "Images")); }
+        }
+
+        /// <summary>Where the program keeps its state files (logs of calls, downloads).</summary>
+        public static string AnthemLocalStoreDirectory
+        {
+            get { return GetString("AnthemLocalStoreDirectory", DataDirectory); }
+        }
+
+        public static string TempDirectory
+        {
+            get { return GetString("TempDirectory", Path.Combine(DataDirectory, "Temp")); }
+        }
+
+        /// <summary>PNAgent stores (http, https and file URLs) may be added; without it only file URLs.</summary>
+        public static bool SupportPNAStores
+        {
+            get { return GetBool("SupportPNAStores", true); }
+        }
+
+        /// <summary>Every resource counts as subscribed on the store's side; stores take no subscriptions.</summary>
+        public static bool SelfServiceMode
+        {
+            get { return GetBool("SelfServiceMode", false); }
+        }
+
+        /// <summary>The stores' replies are written to files in AnthemLocalStoreDirectory.</summary>
+        public static bool LogCalls
+        {
+            get { return GetBool("LogCalls", false); }
+        }
+
+        /// <summary>Timeout of short requests to a store (its config file).</summary>
+        public static TimeSpan ServerTimeoutShort
+        {
+            get { return TimeSpan.FromSeconds(GetInt("ServerTimeoutShortSeconds", 30)); }
+        }
+
+        /// <summary>Bit 0: a store's config that turns shortcuts off removes the store's shortcut settings.</summary>
+        public static int LegacySupport
+        {
+            get { return GetInt("LegacySupport", 0); }
+        }
+
+        /// <summary>Password logon is allowed whatever the store's config lists.</summary>
+        public static bool AllowPassword
+        {
+            get { return GetBool("AllowPassword", false); }
+        }
+
+        /// <summary>The user is never asked for credentials.</summary>
+        public static bool DisableInteractiveLogon
+        {
+            get { return GetBool("DisableInteractiveLogon", false); }
+        }
+
+        public static bool FallbackToExplictOnSSONFailure
+        {
+            get { return GetBool("FallbackToExplictOnSSONFailure", true); }
+        }
+
+        /// <summary>The program is registered with the receiver (its native shim names the primary store).</summary>
+        public static bool RegisteredWithReceiver
+        {
+            get { return GetBool("RegisteredWithReceiver", false); }
+        }
+
+        /// <summary>Enumeration also asks for the resources' file types.</summary>
+        public static bool EnabledDefaultFTAs
+        {
+            get { return GetBool("EnabledDefaultFTAs", false); }
+        }
+
+        /// <summary>Installs register the resources' file types.</summary>
+        public static bool EnableFTA
+        {
+            get { return GetBool("EnableFTA", false); }
+        }
+
+        /// <summary>Unsubscribed ICA resources get a launch command line, so they start without a subscription.</summary>
+        public static bool SupportUnsubscribedICALaunch
+        {
+            get { return GetBool("SupportUnsubscribedICALaunch", false); }
+        }
+
+        /// <summary>Sessions on the stores are reconnected (workspace control).</summary>
+        public static bool SupportWorkspaceControl
+        {
+            get { return GetBool("SupportWorkspaceControl", true); }
+        }
+
+        /// <summary>Active sessions are reconnected too, not only disconnected ones.</summary>
+        public static bool WorkspaceControlReconnectAll
+        {
+            get { return GetBool("WorkspaceControlReconnectAll", false); }
+        }
+
+        /// <summary>The settings are read from the registry at each use, so a store's new reconnect mode needs no reload.</summary>
+        public static void RefreshWorkspaceControlReconnectMode()
+        {
+        }
+
+        public static bool FastConnectAPISupportEnabled
+        {
+            get { return GetBool("FastConnectAPISupportEnabled", false); }
+        }
+
+        public static bool SearchAllFolderOnDesktop
+        {
+            get { return GetBool("SearchAllFolderOnDesktop", false); }
+        }
+
+        public static bool AlwaysUseStubs
+        {
+            get { return GetBool("AlwaysUseStubs", false); }
+        }
+
+        public static bool DisableStubCreation
+        {
+            get { return GetBool("DisableStubCreation", false); }
+        }
+
+        /// <summary>True when the install configured this store (its name and URL are the settings InstallStoreName and InstallStoreUrl).</summary>
+        public static bool IsStoreAdminConfiguredAtInstall(string name, Uri configUrl)
+        {
+            return name != null && configUrl != null && name == GetString("InstallStoreName", null)
+                && configUrl.ToString() == GetString("InstallStoreUrl", null);
+        }
+
+        /// <summary>How an ICA file is handed to the session engine.</summary>
+        public static ICALaunchMethod ICALaunchMethod
+        {
+            get { return (ICALaunchMethod)Enum.Parse(typeof(ICALaunchMethod), GetString("ICALaunchMethod", "IMApp"), true); }
+        }
+
+        /// <summary>The session engine: the program (IMApp, WFCRun) or library (CCM, CCMLin) given the ICA file.</summary>
+        public static string ObrotroICAPath
+        {
+            get { return GetString("ObrotroICAPath", ""); }
+        }
+
+        public static TimeSpan DelayBetweenICALaunchs
+        {
+            get { return TimeSpan.FromMilliseconds(GetInt("DelayBetweenICALaunchsMilliseconds", 0)); }
+        }
+
+        public static bool ObrotroReceiverAnalytics
+        {
+            get { return GetBool("ObrotroReceiverAnalytics", false); }
+        }
+
+        public static bool LiveInDesktopMode
+        {
+            get { return GetBool("LiveInDesktopMode", false); }
+        }
+
+        public static bool RewriteICAForLiveInDesktopMode
+        {
+            get { return GetBool("RewriteICAForLiveInDesktopMode", false); }
+        }
+
+        public static bool DisableSessionSharing
+        {
+            get { return GetBool("DisableSessionSharing", false); }
+        }
+
+        /// <summary>Where clients for missing client types are downloaded; null: none.</summary>
+        public static string ExtensionDownloadWebSitePrefix
+        {
+            get { return GetString("ExtensionDownloadWebSitePrefix", null); }
+        }
+
+        public static string WebBrowser
+        {
+            get { return GetString("WebBrowser", "xdg-open"); }
+        }
+    }
+
+    public enum ICALaunchMethod
+    {
+        None,
+        IMApp,
+        WFCRun,
+        CCM,
+        CCMLin
     }
 }

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 
@@ -24,6 +27,84 @@ namespace Dazzle
         public static IEnumerable<string> GetChildListByTagName(XmlElement e, string name)
         {
             return e.ChildNodes.OfType<XmlElement>().Where(c => c.Name == name).Select(c => c.InnerText).ToList();
+        }
+
+        /// <summary>The index just after the first what in s, or -1.</summary>
+        public static int IndexOfEnd(this string s, string what)
+        {
+            int i = s.IndexOf(what, StringComparison.Ordinal);
+            return i == -1 ? -1 : i + what.Length;
+        }
+
+        /// <summary>The part of s after the last c (all of s when there is none).</summary>
+        public static string SubStringAfterLast(string s, char c)
+        {
+            return s.Substring(s.LastIndexOf(c) + 1);
+        }
+
+        /// <summary>"True"/"False" in any case, else null (not set).</summary>
+        public static bool? ParseTriState(this string s)
+        {
+            bool value;
+            return bool.TryParse(s, out value) ? value : (bool?)null;
+        }
+
+        /// <summary>A hash of text that stands for it (SHA-256, hexadecimal).</summary>
+        public static string BigHash(string text)
+        {
+            using (SHA256 sha = SHA256.Create())
+            {
+                return string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(text ?? "")).Select(b => b.ToString("x2")));
+            }
+        }
+
+        /// <summary>The names of the single-bit values of flagEnum set in value, joined by '|'.</summary>
+        public static string FlagEnumToString(Type flagEnum, uint value)
+        {
+            IEnumerable<string> names = Enum.GetValues(flagEnum).Cast<object>().Select(Convert.ToUInt32)
+                .Where(bit => bit != 0 && (bit & (bit - 1)) == 0 && (value & bit) == bit).Distinct()
+                .Select(bit => Enum.GetName(flagEnum, bit));
+            return string.Join("|", names);
+        }
+
+        /// <summary>Writes text to the file name in dir (made if missing), replacing what was there.</summary>
+        public static void DumpToFile(string dir, string name, string text)
+        {
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, name), text);
+        }
+
+        /// <summary>Gives an HTTP request the program's user agent (unless keepExisting and it has one).</summary>
+        public static void UpdateUserAgent(WebRequest request, bool keepExisting)
+        {
+            HttpWebRequest http = request as HttpWebRequest;
+            if (http != null && !(keepExisting && http.UserAgent != null))
+            {
+                http.UserAgent = "SelfService/" + typeof(Utils).Assembly.GetName().Version;
+            }
+        }
+
+        /// <summary>The text at uri (http, https or file), read within timeout.</summary>
+        public static string TimedWebClientDownloadString(Uri uri, TimeSpan timeout)
+        {
+            WebRequest request = WebRequest.Create(uri);
+            request.Timeout = (int)timeout.TotalMilliseconds;
+            UpdateUserAgent(request, false);
+            using (WebResponse response = request.GetResponse())
+            using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
+        /// <summary>
+        /// One command line of args from start on: an argument that is empty or holds a space, tab
+        /// or quote is put in quotes, its quotes escaped with a backslash.
+        /// </summary>
+        public static string ToArgList(IList<string> args, int start = 0)
+        {
+            return string.Join(" ", args.Skip(start).Select(a => a.Length > 0 && a.IndexOfAny(new[] { ' ', '\t', '"' }) < 0
+                ? a : "\"" + a.Replace("\"", "\\\"") + "\""));
         }
 
         public static bool IsDemoResource(string rid)

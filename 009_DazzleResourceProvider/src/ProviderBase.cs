@@ -20,6 +20,7 @@ namespace Dazzle.ResourceProvider
 	{
 		protected IGlobalState mstate;
 		protected readonly Tracer tracer;
+		protected readonly ProviderSettings config = new ProviderSettings();
 		private readonly string keyName;
 		private readonly ObservableCollection<IResource> resources = new ObservableCollection<IResource>();
 		private bool cacheRestored;
@@ -29,6 +30,10 @@ namespace Dazzle.ResourceProvider
 			mstate = state;
 			this.tracer = tracer;
 			keyName = key == null ? null : key.Name;
+			if (key != null)
+			{
+				ReInitSettings();
+			}
 		}
 
 		public abstract IProviderFactory Factory { get; }
@@ -60,6 +65,44 @@ namespace Dazzle.ResourceProvider
 		protected string RegistryKeyUnderCU
 		{
 			get { return keyName == null ? null : keyName.Substring(keyName.IndexOf('\\') + 1); }
+		}
+
+		public ProviderSettings Settings
+		{
+			get { return config; }
+		}
+
+		/// <summary>Reads the store's settings from the subkey Properties of its key.</summary>
+		protected virtual void ReInitSettings()
+		{
+			config.ReInit(RegistryKeyUnderCU + "\\Properties");
+		}
+
+		/// <summary>Forgets the held resources; clearPersistentCaches also deletes the cache file.</summary>
+		public virtual void Reset(bool clearPersistentCaches)
+		{
+			resources.Clear();
+			if (clearPersistentCaches)
+			{
+				InvalidateCacheFile();
+			}
+		}
+
+		/// <summary>The user as the store knows them; null for a store that knows no user.</summary>
+		public virtual UserInfo GetUserInfo(bool allowCredUi)
+		{
+			return null;
+		}
+
+		/// <summary>The store to keep when newVersion is loaded again from the registry; by default the new one.</summary>
+		public virtual IProvider MergeChanges(IProvider newVersion)
+		{
+			return newVersion;
+		}
+
+		/// <summary>Takes into the store's resource what a local install of it knows; by default nothing.</summary>
+		protected virtual void MergeLocalResource(IResource remote, IResource local)
+		{
 		}
 
 		public bool Enabled

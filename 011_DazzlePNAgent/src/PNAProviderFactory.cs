@@ -5,8 +5,6 @@ using Microsoft.Win32;
 using System.Net;
 using System.Linq;
 using System.Collections.Generic;
-using Dazzle.Model.Mode;
-using ResourceProvider;
 using System;
 
 namespace Dazzle.PNAgent
@@ -180,7 +178,7 @@ namespace Dazzle.PNAgent
 
         //If the original URL was http://server, this will be true
         if (!string.IsNullOrEmpty(uri.AbsolutePath) && uri.AbsolutePath.Equals("/"))
-            return new Uri(uri.Scheme + "://" + uri.Host + PNAUrlSuffix);
+            return new Uri(uri.Scheme + "://" + uri.Authority + PNAUrlSuffix);
 
         return null;
     }

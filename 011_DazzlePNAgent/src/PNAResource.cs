@@ -210,7 +210,7 @@ namespace Dazzle.PNAgent
             if (IconThumb != null)
                 e.AppendChild("ImageThumb").InnerText = IconThumb;
 
-            if ((DetailsAttempted & PNADetails.FileTypes) == PNADetails.FileTypes)
+            if (((PNADetails)DetailsAttempted & PNADetails.FileTypes) == PNADetails.FileTypes)
             {
                 XmlElement ftes = e.AppendChild("FileTypes");
                 if (FileTypes != null)
@@ -526,7 +526,7 @@ namespace Dazzle.PNAgent
         }
         internal void NoteCheckedOnNetwork(PNADetails requestedDetails)
         {
-            NoteCheckedFromNetwork(requestedDetails);
+            NoteCheckedFromNetwork((Details)requestedDetails);
         }
         #endregion
 
@@ -602,7 +602,7 @@ namespace Dazzle.PNAgent
             {
                 return clientTypes.Contains(ClientTypes.RADE)
                     && clientTypes.Contains(ClientTypes.ICA30)
-                    && Config.ICALaunchMethod != ICALaunchMethods.None;
+                    && Config.ICALaunchMethod != ICALaunchMethod.None;
             }
         }
 

@@ -33,7 +33,6 @@ using Dazzle.PNAgent.Parsing;
 using Dazzle.ResourceProvider;
 using FastConnectAPISupport;
 using Microsoft.Win32;
-using PNAClient;
 using Utils = Dazzle.Utils;
 using XmlException = System.Xml.XmlException;
 
@@ -629,9 +628,9 @@ namespace Dazzle.PNAgent
 				{
 					using (IAuthRequestContext authRequestContext = PNAProviderFactory.AuthConnection.CreateRequestContext(uri.ToString(), "PNA", AuthenticationFlags.None))
 					{
-						// When Prepare does not complete, nothing is sent and the empty result is
-						// returned.
-						if (authRequestContext.Prepare() == AuthenticationResult.Complete)
+						// When the sign-in side does not let the request go ahead (Continue), nothing
+						// is sent and the empty result is returned.
+						if (authRequestContext.Prepare() == AuthenticationResult.Continue)
 						{
 							Dazzle.Credentials.Request request3 = new Dazzle.Credentials.Request(authRequestContext.GetTranslatedUrl());
 							if (requestB == null)
@@ -993,7 +992,7 @@ namespace Dazzle.PNAgent
 					string text2 = GetValueFromElement(xmlDocument.DocumentElement, "FolderDisplay", "StartMenuDisplay", "RootFolder");
 					if (flag)
 					{
-						using RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(RegistryKeyUnderCU, writable: true);
+						using RegistryKey registryKey = RegistryKeyUnderCU == null ? null : Registry.CurrentUser.OpenSubKey(RegistryKeyUnderCU, writable: true);
 						RegistryKey registryKey2 = registryKey?.CreateSubKey("Properties");
 						if (registryKey2 != null)
 						{
@@ -1029,7 +1028,7 @@ namespace Dazzle.PNAgent
 					// in the same way as the Start menu setting.
 					if (bool.Parse(GetValueFromElement(xmlDocument.DocumentElement, "FolderDisplay", "DesktopDisplay", "Enabled")))
 					{
-						using RegistryKey registryKey4 = Registry.CurrentUser.OpenSubKey(RegistryKeyUnderCU, writable: true);
+						using RegistryKey registryKey4 = RegistryKeyUnderCU == null ? null : Registry.CurrentUser.OpenSubKey(RegistryKeyUnderCU, writable: true);
 						RegistryKey registryKey5 = registryKey4?.CreateSubKey("properties");
 						registryKey5?.SetValue("PutShortcutsOnDesktop", "true");
 					}
@@ -1428,6 +1427,7 @@ namespace Dazzle.PNAgent
 			ResourceDetails.Add(PNADetails.Icon48, "    <DesiredIconData size=\"48\"/>\n");
 			ResourceDetails.Add(PNADetails.Icon32, "    <DesiredIconData size=\"32\"/>\n");
 			ResourceDetails.Add(PNADetails.Icon16, "    <DesiredIconData size=\"16\"/>\n");
+			ResourceDetails.Add(PNADetails.Icon256, "");
 			ResourceDetails.Add(PNADetails.RawIcon48, "    <DesiredIconData size=\"48\"/>\n");
 			ResourceDetails.Add(PNADetails.RawIcon32, "    <DesiredIconData size=\"32\"/>\n");
 			ResourceDetails.Add(PNADetails.RawIcon16, "    <DesiredIconData size=\"16\"/>\n");
@@ -1512,7 +1512,7 @@ namespace Dazzle.PNAgent
 							Tracer.PNA.Trace(TraceKind.Detail, "ID={0}", valueFromElement);
 						}
 						r.IdWithinFarm = valueFromElement;
-						r.FriendlyName = GetValueFromElement(e, "FName");
+						r.set_FriendlyName(GetValueFromElement(e, "FName"));
 						bool flag = false;
 						if (childByName2 != null)
 						{
@@ -1539,19 +1539,19 @@ namespace Dazzle.PNAgent
 							// comes from that element's value attribute. An AppOnDesktop or
 							// AppInStartmenu element without a valid value attribute makes
 							// Convert.ToBoolean throw, and the resource is dropped.
-							r.StartmenuFolder = GetValueFromElement(childByName2, "AppInStartmenu");
+							r.set_StartmenuFolder(GetValueFromElement(childByName2, "AppInStartmenu"));
 							XmlElement childByName3 = GetChildByName(childByName2, "AppOnDesktop");
 							if (childByName3 != null)
 							{
-								r.ShowOnDesktop = Convert.ToBoolean(childByName3.GetAttribute("value"));
+								r.set_ShowOnDesktop(Convert.ToBoolean(childByName3.GetAttribute("value")));
 							}
 							XmlElement childByName4 = GetChildByName(childByName2, "AppInStartmenu");
 							if (childByName4 != null)
 							{
-								r.ShowOnStartmenu = Convert.ToBoolean(childByName4.GetAttribute("value"));
+								r.set_ShowOnStartmenu(Convert.ToBoolean(childByName4.GetAttribute("value")));
 							}
 							ParsedDescription parsedDescription = ParseDescription(GetValueFromElement(childByName2, "Description"));
-							r.Description = parsedDescription.CleanedDescription;
+							r.set_Description(parsedDescription.CleanedDescription);
 							((ResourceBase)r).Recommended = ParseRecommendedModeFromKeywords(parsedDescription.Keywords);
 							((ResourceBase)r).ObrotroOnlinePromptMode = ParseObrotroOnlinePromptMode(parsedDescription.Properties);
 							((ResourceBase)r).Keywords = parsedDescription.KeywordAndPropertyString;

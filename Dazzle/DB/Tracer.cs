@@ -69,28 +69,52 @@ namespace Dazzle.DB
             Trace(TraceKind.Error, e.ToString());
         }
 
+        /// <summary>An error that was expected and is handled; traced as a normal line.</summary>
+        public void UninterestingError(Exception e, string message)
+        {
+            Trace(message + ": " + e.Message);
+        }
+
+        /// <summary>A failure to reach a server.</summary>
+        public void NetworkError(Exception e, string message)
+        {
+            Error(e, message);
+        }
+
+        public void AssertFailed(string message)
+        {
+            Error("Assertion failed: " + message);
+        }
+
         /// <summary>Traces the start of a block now and its end when the result is disposed.</summary>
         public IDisposable Block(string format, params object[] args)
         {
+            return Block(TraceKind.Normal, format, args);
+        }
+
+        public IDisposable Block(TraceKind kind, string format, params object[] args)
+        {
             string text = args == null || args.Length == 0 ? format : string.Format(format, args);
-            Trace("Enter " + text);
-            return new BlockEnd(this, text);
+            Trace(kind, "Enter " + text);
+            return new BlockEnd(this, kind, text);
         }
 
         private sealed class BlockEnd : IDisposable
         {
             private readonly Tracer tracer;
+            private readonly TraceKind kind;
             private readonly string text;
 
-            public BlockEnd(Tracer tracer, string text)
+            public BlockEnd(Tracer tracer, TraceKind kind, string text)
             {
                 this.tracer = tracer;
+                this.kind = kind;
                 this.text = text;
             }
 
             public void Dispose()
             {
-                tracer.Trace("Exit " + text);
+                tracer.Trace(kind, "Exit " + text);
             }
         }
     }

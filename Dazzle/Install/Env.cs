@@ -18,5 +18,15 @@ namespace Dazzle.Install
                 get { return new RegistryKeyWrapper(Microsoft.Win32.Registry.CurrentUser); }
             }
         }
+
+        /// <summary>What is installed on the machine.</summary>
+        public static class Installer
+        {
+            /// <summary>The install under this uninstall key is deployed for offline streaming. Not written yet: it comes with the installing side.</summary>
+            public static bool GetRadeDeployApp_ByReg(string localRegistryKey)
+            {
+                throw new System.NotImplementedException();
+            }
+        }
     }
 }

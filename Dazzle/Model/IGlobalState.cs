@@ -21,6 +21,24 @@ namespace Dazzle.Model
         IDispatcher Dispatcher { get; }
 
         RefreshInProgress IsRefreshInProgress { get; }
+
+        /// <summary>A dialog of a store (its logon) is open over the program.</summary>
+        bool SecondaryDialogOpen { get; set; }
+
+        PassthroughHelper PassthroughHelper { get; }
+    }
+
+    /// <summary>Guards against connecting, from inside a published session, to that same session.</summary>
+    public class PassthroughHelper
+    {
+        /// <summary>
+        /// False when inName is the application of the published session this program runs in. No
+        /// session engine runs here, so this program is never inside a published session.
+        /// </summary>
+        public bool IsAppLaunchAllowed(string inName)
+        {
+            return true;
+        }
     }
 
     /// <summary>Runs a delegate on the program's user-interface thread and returns its result.</summary>

@@ -15,6 +15,9 @@ namespace Dazzle.Model
 
         bool? EnabledUserOverride { get; set; }
 
+        /// <summary>The store's settings (shortcuts, mandatory resources, reinstall).</summary>
+        ProviderSettings Settings { get; }
+
         /// <summary>The resources held since the last refresh (or restored from the cache).</summary>
         IEnumerable<IResource> Resources { get; }
 
@@ -33,6 +36,46 @@ namespace Dazzle.Model
         bool ValidateURLFormat(string configURL);
 
         ValidateURLStatus ValidateURLEnteredByUser(string configURL, out string actualUrl, bool useNetwork);
+    }
+
+    /// <summary>A store that gives ICA files to launch its resources.</summary>
+    public interface IICAProvider : IProvider
+    {
+        /// <summary>The ICA file of the resource inName; url: the address it came from.</summary>
+        string GetICAFile(string inName, string retryKey, bool allowCredUI, out string url, bool isRequestForPreLaunch);
+    }
+
+    /// <summary>A store that gives streaming (RADE) files to launch its resources.</summary>
+    public interface IRADProvider : IProvider
+    {
+        string GetRadFile(IResource resource, bool allowCredUI);
+
+        string GetRadFile(string inName, bool allowCredUI);
+    }
+
+    /// <summary>The user as a store knows them.</summary>
+    public class UserInfo
+    {
+        public string DisplayName { get; set; }
+
+        public string EmailAddress { get; set; }
+    }
+
+    /// <summary>Which of the user's sessions on a store.</summary>
+    public enum SessionState
+    {
+        All,
+        Disconnected,
+        Active
+    }
+
+    /// <summary>When the user's sessions are reconnected.</summary>
+    [System.Flags]
+    public enum WhenToReconnectEnum
+    {
+        None = 0,
+        Logon = 1,
+        UserRequest = 2
     }
 
     public enum ValidateURLStatus

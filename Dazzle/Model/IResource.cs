@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 
 namespace Dazzle.Model
@@ -41,6 +42,12 @@ namespace Dazzle.Model
 
         string Keywords { get; }
 
+        /// <summary>The kinds of client the resource runs on, separated by ','.</summary>
+        string ExtensionClientTypes { get; }
+
+        /// <summary>The file extensions the resource opens.</summary>
+        IEnumerable<string> FileExtensions { get; }
+
         string ImageFile16 { get; }
 
         string ImageFile32 { get; }
@@ -48,6 +55,9 @@ namespace Dazzle.Model
         string ImageFile48 { get; }
 
         string ImageFile256 { get; }
+
+        /// <summary>The registry key of the resource's install (its uninstall entry), under HKCU.</summary>
+        string LocalRegistryKey { get; }
 
         void MergeFromNewerVersion(IResource newVersion);
     }

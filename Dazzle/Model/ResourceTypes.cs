@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Xml;
+using Dazzle.DB;
 
 namespace Dazzle.Model
 {
@@ -76,6 +79,7 @@ namespace Dazzle.Model
         }
     }
 
+    /// <summary>What installing a resource on this machine is to do, and what it did.</summary>
     public class InstallerJob
     {
         public enum Status
@@ -83,6 +87,64 @@ namespace Dazzle.Model
             InstalledSuccessfully,
             InstalledButNotStarted
         }
+
+        /// <summary>The shortcuts to make: folders under the Programs menu and the desktop, and the names (none: no shortcut).</summary>
+        public class ShortcutEntries
+        {
+            public string PathUnderProgramsMenu { get; set; }
+
+            public string PathUnderDesktop { get; set; }
+
+            public string StartMenuName { get; set; }
+
+            public string DesktopName { get; set; }
+        }
+
+        public InstallerJob()
+        {
+            StartMenuEntry = new ShortcutEntries();
+            CreateUninstallEntry = true;
+            FileTypes = new List<FileType>();
+            RegPropertiesToAdd = new List<KeyValuePair<string, object>>();
+        }
+
+        /// <summary>The resource's RID.</summary>
+        public string CtxId { get; set; }
+
+        public IResource Resource { get; set; }
+
+        public string ProgramName { get; set; }
+
+        public string ProgramDescription { get; set; }
+
+        public Dazzle.Install.IconFromRawBytes ProgramIcon { get; set; }
+
+        public ShortcutEntries StartMenuEntry { get; private set; }
+
+        public bool CreateUninstallEntry { get; set; }
+
+        public IList<FileType> FileTypes { get; private set; }
+
+        public bool IsInitialSubscribe { get; set; }
+
+        public string IDForRadeLaunch { get; set; }
+
+        public string IDForICALaunch { get; set; }
+
+        public string ContentAddress { get; set; }
+
+        public string DisplayOrder { get; set; }
+
+        public ClientTypes ClientTypes { get; set; }
+
+        /// <summary>Values written beside the install's uninstall entry.</summary>
+        public IList<KeyValuePair<string, object>> RegPropertiesToAdd { get; private set; }
+
+        /// <summary>Set by the install: its uninstall entry's key.</summary>
+        public string AddRemoveProgramsRegistryKey { get; set; }
+
+        /// <summary>Set by the install's template: the arguments that launch the resource.</summary>
+        public IList<string> LauncherProgramArgs { get; set; }
     }
 
     public enum ResourceType
@@ -101,5 +163,25 @@ namespace Dazzle.Model
 
     public enum ObrotroOnlinePromptMode
     {
+    }
+
+    public static class ObrotroOnlinePromptModeParser
+    {
+        /// <summary>The mode a description's ObrotroOnlinePromptMode= property gives (its last value), or null.</summary>
+        public static ObrotroOnlinePromptMode? ParseFromDescriptionFieldProperty(IEnumerable<string> rawValues, Tracer tracer)
+        {
+            string raw = rawValues.LastOrDefault();
+            ObrotroOnlinePromptMode mode;
+            if (raw == null)
+            {
+                return null;
+            }
+            if (Enum.TryParse(raw, true, out mode))
+            {
+                return mode;
+            }
+            tracer.Trace("ObrotroOnlinePromptMode={0} is not a mode (ignored)", raw);
+            return null;
+        }
     }
 }

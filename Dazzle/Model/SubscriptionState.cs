@@ -46,6 +46,12 @@ namespace Dazzle.Model
             return (state & (SubscriptionState.Subscribed | SubscriptionState.Subscribing)) != 0;
         }
 
+        /// <summary>The resource is installed on this machine.</summary>
+        public static bool LocallyInstalled(SubscriptionState state)
+        {
+            return (state & SubscriptionState.Subscribed) != 0;
+        }
+
         public static bool IsATranssitionState(SubscriptionState state)
         {
             return (state & (SubscriptionState.Subscribing | SubscriptionState.Unsubscribing)) != 0;

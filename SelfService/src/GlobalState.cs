@@ -15,6 +15,7 @@ namespace Dazzle.SelfService
     {
         private readonly List<IProvider> providers = new List<IProvider>();
         private readonly IDispatcher dispatcher = new InlineDispatcher();
+        private readonly PassthroughHelper passthroughHelper = new PassthroughHelper();
         private RefreshInProgress refreshInProgress;
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -42,6 +43,13 @@ namespace Dazzle.SelfService
         public IDispatcher Dispatcher
         {
             get { return dispatcher; }
+        }
+
+        public bool SecondaryDialogOpen { get; set; }
+
+        public PassthroughHelper PassthroughHelper
+        {
+            get { return passthroughHelper; }
         }
 
         public RefreshInProgress IsRefreshInProgress

@@ -27,6 +27,7 @@ namespace Tests.FMD
             public bool Enabled { get { return true; } }
             public bool? EnabledUserOverride { get; set; }
             public IEnumerable<IResource> Resources { get { return resources; } }
+            public ProviderSettings Settings { get { return null; } }
 
             public void RefreshResources(bool allowCredUi)
             {
