@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Dazzle.DB;
 using Dazzle.FMD;
 using Dazzle.Model;
+using Dazzle.Model.Authentication;
+using Dazzle.PNAgent;
 using DummyProvider;
 using Microsoft.Win32;
 
@@ -19,24 +22,30 @@ namespace Dazzle.SelfService
         /// <summary>Each store is a subkey here, its value "type" naming its factory.</summary>
         private const string SitesKey = @"Software\Obrotro\Dazzle\Sites";
 
-        /// <summary>The store types: a saved store is loaded, and a new URL created, by the first that takes it.</summary>
-        private static readonly IProviderFactory[] Factories =
-        {
-            TestProviderFactory.Static,
-        };
+        /// <summary>
+        /// The store types: a saved store is loaded, and a new URL created, by the first that takes it.
+        /// Set at the start, once the PNAgent type has the sign-in connection.
+        /// </summary>
+        private static IProviderFactory[] Factories;
 
         private const string Usage =
 @"usage: SelfService.exe command... where a command is one of
-  -add <name> <url>          add a store (url ""test:"" makes a TEST store)
+  -add <name> <url>          add a store (url ""test:"" makes a TEST store, a PNAgent server's
+                             http://host:port/ or its config.xml URL a PNAgent store)
   -stores                    list the stores: id, name, enabled or disabled
   -list                      refresh the enabled stores, then list their resources:
                              RID, name, description, categories, recommended mode, state
+  -details [<rid>...]        list the resources' details, fetched from their stores as needed:
+                             RID, client types, keywords, file extensions, image files 16/32/48/256
   -test <verb> <id> [<arg>]  pass a command to the TEST store's server side (chooseprovider,
                              addresource, rename, description, featured yes|no, delete, setcategory)
   -enable <id>, -disable <id>  switch the user's override of a store on or off";
 
         private static int Main(string[] args)
         {
+            Directory.CreateDirectory(Config.CacheDirectory);
+            PNAProviderFactory.InitStaticReference(AuthManager.CreateConnection());
+            Factories = new IProviderFactory[] { TestProviderFactory.Static, PNAProviderFactory.Static };
             GlobalState state = new GlobalState();
             LoadStores(state);
             Test.Init(state);
@@ -107,6 +116,13 @@ namespace Dazzle.SelfService
                     {
                         Console.WriteLine("{0}\t{1}\t{2}\t{3}\t{4}\t{5}", r.RID, r.FriendlyName, r.Description,
                             string.Join(",", r.PublishedCategories), r.Recommended, r.State);
+                    }
+                    return true;
+                case "-details":
+                    foreach (IResource r in state.Resources.Where(r => operands.Count == 0 || operands.Contains(r.RID)))
+                    {
+                        Console.WriteLine("{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6}\t{7}", r.RID, r.ExtensionClientTypes, r.Keywords,
+                            string.Join(",", r.FileExtensions), r.ImageFile16, r.ImageFile32, r.ImageFile48, r.ImageFile256);
                     }
                     return true;
                 case "-test":
