@@ -72,5 +72,96 @@ namespace Dazzle
         {
             get { return ResourceManager.GetString("RadePluginNeeded"); }
         }
+
+        public static string NoCredentialsSupplied
+        {
+            get { return ResourceManager.GetString("NoCredentialsSupplied"); }
+        }
+
+        public static string CouldNotStartApp
+        {
+            get { return ResourceManager.GetString("CouldNotStartApp"); }
+        }
+
+        /// <summary>Format: {0} store name.</summary>
+        public static string FarmUnReachable
+        {
+            get { return ResourceManager.GetString("FarmUnReachable"); }
+        }
+
+        public static string StoreNotFound
+        {
+            get { return ResourceManager.GetString("StoreNotFound"); }
+        }
+
+        public static string NotDownloaded
+        {
+            get { return ResourceManager.GetString("NotDownloaded"); }
+        }
+
+        public static string LaunchFailedCertificate
+        {
+            get { return ResourceManager.GetString("LaunchFailedCertificate"); }
+        }
+
+        /// <summary>Format: {0} resource name.</summary>
+        public static string LaunchCurrentDesktop
+        {
+            get { return ResourceManager.GetString("LaunchCurrentDesktop"); }
+        }
+
+        public static string SessionExceeded
+        {
+            get { return ResourceManager.GetString("SessionExceeded"); }
+        }
+
+        /// <summary>Format: {0} resource name.</summary>
+        public static string LaunchFailedAppUnavailableRemove
+        {
+            get { return ResourceManager.GetString("LaunchFailedAppUnavailableRemove"); }
+        }
+
+        /// <summary>Format: {0} resource name.</summary>
+        public static string LaunchFailedAppUnavailable
+        {
+            get { return ResourceManager.GetString("LaunchFailedAppUnavailable"); }
+        }
+
+        public static string LaunchFailed
+        {
+            get { return ResourceManager.GetString("LaunchFailed"); }
+        }
+
+        public static string Launch_AppIsRevoked
+        {
+            get { return ResourceManager.GetString("Launch_AppIsRevoked"); }
+        }
+
+        /// <summary>Format: {0} content address.</summary>
+        public static string DisabledPublishedContent
+        {
+            get { return ResourceManager.GetString("DisabledPublishedContent"); }
+        }
+
+        public static string MessageBoxTitle
+        {
+            get { return ResourceManager.GetString("MessageBoxTitle"); }
+        }
+
+        public static string LaunchFailedInternalError
+        {
+            get { return ResourceManager.GetString("LaunchFailedInternalError"); }
+        }
+
+        public static string LaunchProgressUI_Show_Contacting_store
+        {
+            get { return ResourceManager.GetString("LaunchProgressUI_Show_Contacting_store"); }
+        }
+
+        /// <summary>Format: {0} application name.</summary>
+        public static string LaunchBoxMoreInfo
+        {
+            get { return ResourceManager.GetString("LaunchBoxMoreInfo"); }
+        }
     }
 }

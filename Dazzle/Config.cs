@@ -269,6 +269,59 @@ namespace Dazzle
         {
             get { return GetString("WebBrowser", "xdg-open"); }
         }
+
+        /// <summary>How long a launch waits for a store that answers "busy, retry".</summary>
+        public static TimeSpan LaunchTimeout
+        {
+            get { return TimeSpan.FromSeconds(GetInt("LaunchTimeoutSeconds", 120)); }
+        }
+
+        /// <summary>An offline application is started through a RAD file written for it, not by its id.</summary>
+        public static bool LaunchRadeViaRadFile
+        {
+            get { return GetBool("LaunchRadeViaRadFile", true); }
+        }
+
+        /// <summary>The offline player removes the RAD file written for a launch.</summary>
+        public static bool RemoveRadFileOnLaunch
+        {
+            get { return GetBool("RemoveRadFileOnLaunch", true); }
+        }
+
+        /// <summary>A launch with a file first offers the "open with" choice, when another program also opens its type.</summary>
+        public static bool EnableFTACheckOnFirstUse
+        {
+            get { return GetBool("EnableFTACheckOnFirstUse", false); }
+        }
+
+        /// <summary>The "open with" choice is not offered again for a type within this time of the last.</summary>
+        public static TimeSpan FTALoopPreventionTime
+        {
+            get { return TimeSpan.FromSeconds(GetInt("FTALoopPreventionTimeSeconds", 60)); }
+        }
+
+        /// <summary>A launch of a resource that the store removed asks to remove it here too.</summary>
+        public static bool AskToRemoveResourcesOnLaunch
+        {
+            get { return GetBool("AskToRemoveResourcesOnLaunch", true); }
+        }
+
+        /// <summary>Published web content (http, https) may be opened.</summary>
+        public static bool PublishSafeContent
+        {
+            get { return GetBool("PublishSafeContent", true); }
+        }
+
+        /// <summary>Published content other than web addresses (files, other schemes) may be opened.</summary>
+        public static bool PublishUnsafeContent
+        {
+            get { return GetBool("PublishUnsafeContent", false); }
+        }
+
+        /// <summary>The settings are read from the registry at each use, so components installed since are seen without a check.</summary>
+        public static void CheckForInstalledComponentsWhenNeeded()
+        {
+        }
     }
 
     public enum ICALaunchMethod

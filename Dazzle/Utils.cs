@@ -5,7 +5,9 @@ using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Xml;
+using Dazzle.DB;
 
 namespace Dazzle
 {
@@ -105,6 +107,81 @@ namespace Dazzle
         {
             return string.Join(" ", args.Skip(start).Select(a => a.Length > 0 && a.IndexOfAny(new[] { ' ', '\t', '"' }) < 0
                 ? a : "\"" + a.Replace("\"", "\\\"") + "\""));
+        }
+
+        /// <summary>
+        /// The arguments of a command line, as ToArgList writes them: separated by white space, a
+        /// quoted argument may hold white space, and \" is a quote within an argument.
+        /// </summary>
+        public static string[] Tokenize(string commandLine)
+        {
+            List<string> tokens = new List<string>();
+            StringBuilder token = null;
+            bool quoted = false;
+            for (int i = 0; i < commandLine.Length; i++)
+            {
+                char c = commandLine[i];
+                if (!quoted && char.IsWhiteSpace(c))
+                {
+                    if (token != null)
+                    {
+                        tokens.Add(token.ToString());
+                        token = null;
+                    }
+                    continue;
+                }
+                token = token ?? new StringBuilder();
+                if (c == '\\' && i + 1 < commandLine.Length && commandLine[i + 1] == '"')
+                {
+                    token.Append('"');
+                    i++;
+                }
+                else if (c == '"')
+                {
+                    quoted = !quoted;
+                }
+                else
+                {
+                    token.Append(c);
+                }
+            }
+            if (token != null)
+            {
+                tokens.Add(token.ToString());
+            }
+            return tokens.ToArray();
+        }
+
+        /// <summary>The items for a trace line: [a, b, c].</summary>
+        public static string DumpList(IList<string> items)
+        {
+            return items == null ? "null" : "[" + string.Join(", ", items) + "]";
+        }
+
+        /// <summary>
+        /// Runs action on a thread of its own and returns at once; an exception it throws goes to
+        /// onError (null: the trace). The program does not end before the action has.
+        /// </summary>
+        public static void FireAndForget(Action action, Action<Exception> onError)
+        {
+            new Thread(() =>
+            {
+                try
+                {
+                    action();
+                }
+                catch (Exception e)
+                {
+                    if (onError != null)
+                    {
+                        onError(e);
+                    }
+                    else
+                    {
+                        Tracer.Misc.Error(e, "Background action failed");
+                    }
+                }
+            }).Start();
         }
 
         public static bool IsDemoResource(string rid)

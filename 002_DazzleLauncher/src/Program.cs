@@ -15,7 +15,7 @@ using Dazzle.Custom;
 using Dazzle.CustomMessageBox;
 using Dazzle.DB;
 using Dazzle.DeliveryServicesClient;
-using Dazzle.Install.Env;
+using InstallUtils = Dazzle.Install.Env.InstallUtils;
 using Dazzle.Launcher.UI;
 using Dazzle.LaunchUtils;
 using Dazzle.Model;
@@ -814,7 +814,7 @@ namespace Dazzle.Launcher
                     {
                         if (MessageBoxProvider.Show(string.Format(
                                                                    CommonResource.LaunchFailedAppUnavailableRemove,
-                                                                   optResource.FriendlyName),
+                                                                   optResource != null ? optResource.FriendlyName : obrotroId),
                                                     MessageBoxButton.YesNo, MessageBoxImage.Warning) ==
                             MessageBoxResult.Yes)
                         {
@@ -825,7 +825,7 @@ namespace Dazzle.Launcher
                     {
                         MessageBoxProvider.Show(string.Format(
                                                                 CommonResource.LaunchFailedAppUnavailable,
-                                                                optResource.FriendlyName),
+                                                                optResource != null ? optResource.FriendlyName : obrotroId),
                                                 MessageBoxButton.OK, MessageBoxImage.Warning);
                     }
                 }

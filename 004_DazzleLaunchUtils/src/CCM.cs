@@ -89,11 +89,11 @@ namespace Dazzle.LaunchUtils
 		    {
 			    try
 			    {
-				    return CCMNative.CCMDisconnectAllSessions(cmSdkDllPath);
+				    return CCMNative.CCMLogoffAllSessions(cmSdkDllPath);
 			    }
 			    catch (Exception e)
 			    {
-				    Tracer.Launch.Error(e, "CCM DisconnectAllSessions");
+				    Tracer.Launch.Error(e, "CCM LogoffAllSessions");
 				    return 100;
 			    }
 		    }

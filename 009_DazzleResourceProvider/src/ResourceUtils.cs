@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using Dazzle.Model;
 
 namespace Dazzle.ResourceProvider
@@ -21,6 +22,12 @@ namespace Dazzle.ResourceProvider
 		public static string IdWithinProviderFromRID(string rid)
 		{
 			return rid.Substring(rid.IndexOf(Separator) + Separator.Length);
+		}
+
+		/// <summary>After delay, marks the resource as no longer launching, through dispatcher (an IDispatcher).</summary>
+		public static void ClearLaunchAfterDelay(IResource resource, object dispatcher, TimeSpan delay)
+		{
+			Task.Delay(delay).ContinueWith(t => ((IDispatcher)dispatcher).Invoke(new Action(() => resource.IsLaunching = false)));
 		}
 
 		/// <summary>The folder under the Programs menu for the resource's shortcut. Not written yet: it comes with the installing side.</summary>

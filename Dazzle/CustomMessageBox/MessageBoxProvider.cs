@@ -15,5 +15,11 @@ namespace Dazzle.CustomMessageBox
         {
             return Show(messageBoxText, button, icon);
         }
+
+        /// <summary>A box above every other window with a headline over its text.</summary>
+        public static MessageBoxResult ShowTopMost(string headline, string messageBoxText, MessageBoxButton button, MessageBoxImage icon)
+        {
+            return Show(headline + "\n\n" + messageBoxText, button, icon);
+        }
     }
 }

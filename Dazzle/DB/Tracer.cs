@@ -69,6 +69,19 @@ namespace Dazzle.DB
             Trace(TraceKind.Error, e.ToString());
         }
 
+        /// <summary>The user's call (a launch) ends in this error: traced, and noted for the call's problem report.</summary>
+        public void CallCompletedWithError(string message)
+        {
+            Error(message);
+            ProblemReporter.NoteError();
+        }
+
+        public void CallCompletedWithError(Exception e, string message)
+        {
+            Error(e, message);
+            ProblemReporter.NoteError();
+        }
+
         /// <summary>An error that was expected and is handled; traced as a normal line.</summary>
         public void UninterestingError(Exception e, string message)
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Dazzle.Model;
 
@@ -32,10 +33,21 @@ namespace Dazzle.Install
     /// <summary>Installs of resources launched through ICA or streaming.</summary>
     public static class XenAppInstaller
     {
-        /// <summary>The launcher's arguments that start the resource inName. Not written yet: it comes with the installing side.</summary>
+        /// <summary>
+        /// The launcher's arguments that start the resource inName of the store in rid (store@@inName)
+        /// through ICA: -s store -ica [-preLaunch] inName -ObrotroID rid [-cmdline cmdline].
+        /// </summary>
         public static string GetIcaLaunchString(string rid, string inName, string cmdline = null, bool isPreLaunchSession = false)
         {
-            throw new NotImplementedException();
+            List<string> args = new List<string> { "-s", rid.Substring(0, rid.IndexOf("@@", StringComparison.Ordinal)), "-ica" };
+            if (isPreLaunchSession)
+            {
+                args.Add("-preLaunch");
+            }
+            args.Add(inName);
+            args.Add("-ObrotroID");
+            args.Add(rid);
+            return Utils.ToArgList(args) + (cmdline == null ? "" : " -cmdline " + cmdline);
         }
 
         /// <summary>Fills the job's launcher arguments. Not written yet: it comes with the installing side.</summary>

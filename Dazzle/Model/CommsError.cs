@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 
 namespace Dazzle.Model
 {
@@ -47,6 +48,15 @@ namespace Dazzle.Model
             ErrorId = errorId;
         }
 
+        /// <summary>showAsCouldNotContactStore: the user is told that the store could not be reached.</summary>
+        public CommsError(IProvider provider, string message, CredentialsFailure credentialsProblem, Exception innerException, bool showAsCouldNotContactStore)
+            : base(message, innerException)
+        {
+            Provider = provider;
+            CredentialsProblem = credentialsProblem;
+            ShowAsCouldNotContactStore = showAsCouldNotContactStore;
+        }
+
         public IProvider Provider { get; private set; }
 
         public CredentialsFailure CredentialsProblem { get; private set; }
@@ -54,6 +64,26 @@ namespace Dazzle.Model
         public string ErrorId { get; private set; }
 
         public bool WasAppRemoved { get; set; }
+
+        /// <summary>The user cancelled (no credentials failure).</summary>
+        public bool WasCancelled
+        {
+            get { return CredentialsProblem == CredentialsFailure.None; }
+        }
+
+        /// <summary>The store's certificate is not trusted.</summary>
+        public bool WasCertificateError
+        {
+            get { return InnerException is WebException && ((WebException)InnerException).Status == WebExceptionStatus.TrustFailure; }
+        }
+
+        public bool ShowAsCouldNotContactStore { get; private set; }
+
+        /// <summary>The store refused a new session: the user has as many as allowed (its error id SessionLimitExceeded).</summary>
+        public bool IsSessionLimitExceeded
+        {
+            get { return ErrorId == "SessionLimitExceeded"; }
+        }
 
         /// <summary>The store refused the credentials: new ones may succeed.</summary>
         public bool UpdateCredentialsAndRetry

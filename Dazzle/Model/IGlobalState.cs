@@ -45,6 +45,9 @@ namespace Dazzle.Model
     public interface IDispatcher
     {
         object Invoke(Delegate method);
+
+        /// <summary>The object that runs work on the user-interface thread, as parts hand it on (ResourceUtils.ClearLaunchAfterDelay).</summary>
+        object DispatcherObject { get; }
     }
 
     public enum RefreshInProgress

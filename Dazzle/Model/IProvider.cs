@@ -18,6 +18,14 @@ namespace Dazzle.Model
         /// <summary>The store's settings (shortcuts, mandatory resources, reinstall).</summary>
         ProviderSettings Settings { get; }
 
+        /// <summary>The address of the store's configuration.</summary>
+        string ConfigURL { get; }
+
+        string ServiceRecordId { get; }
+
+        /// <summary>The user as the store knows them; null for a store that knows no user.</summary>
+        UserInfo GetUserInfo(bool allowCredUi);
+
         /// <summary>The resources held since the last refresh (or restored from the cache).</summary>
         IEnumerable<IResource> Resources { get; }
 

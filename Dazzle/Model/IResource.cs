@@ -42,6 +42,14 @@ namespace Dazzle.Model
 
         string Keywords { get; }
 
+        /// <summary>A launch of the resource is in progress.</summary>
+        bool IsLaunching { get; set; }
+
+        /// <summary>The resource prefers its local install (launched here, not on the store's server).</summary>
+        bool VPrefer { get; }
+
+        bool IsLocalLaunchSuccessfull { get; }
+
         /// <summary>The kinds of client the resource runs on, separated by ','.</summary>
         string ExtensionClientTypes { get; }
 

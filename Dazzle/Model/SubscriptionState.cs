@@ -52,6 +52,12 @@ namespace Dazzle.Model
             return (state & SubscriptionState.Subscribed) != 0;
         }
 
+        /// <summary>The store no longer offers the resource.</summary>
+        public static bool IsRemovedFromProvider(this SubscriptionState state)
+        {
+            return (state & SubscriptionState.RemovedFromProvider) != 0;
+        }
+
         public static bool IsATranssitionState(SubscriptionState state)
         {
             return (state & (SubscriptionState.Subscribing | SubscriptionState.Unsubscribing)) != 0;

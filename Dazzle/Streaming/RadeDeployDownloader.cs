@@ -31,11 +31,11 @@ namespace Dazzle.Streaming
             return PackageStatus.NotRecieved;
         }
 
-        /// <summary>True when the package that a store's RAD file names (PackageLocation) can be reached.</summary>
+        /// <summary>True when the package that a store's RAD file names on the store's side (PackageRemoteLocation) can be reached.</summary>
         public bool CheckPackageAvailableForOnlineLaunch(string radFile)
         {
             string package;
-            return RadeUtils.ParseRadFile(radFile).TryGetValue("PackageLocation", out package) && Exists(package);
+            return RadeUtils.ParseRadFile(radFile).TryGetValue("PackageRemoteLocation", out package) && Exists(package);
         }
 
         /// <summary>A local or shared path, or a file or web URL, that answers.</summary>

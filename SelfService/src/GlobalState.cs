@@ -91,6 +91,11 @@ namespace Dazzle.SelfService
             {
                 return method.DynamicInvoke();
             }
+
+            public object DispatcherObject
+            {
+                get { return this; }
+            }
         }
     }
 }

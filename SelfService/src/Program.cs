@@ -2,13 +2,17 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Dazzle.DB;
 using Dazzle.FMD;
+using Dazzle.LaunchUtils;
 using Dazzle.Model;
 using Dazzle.Model.Authentication;
 using Dazzle.PNAgent;
+using Dazzle.ResourceProvider;
 using DummyProvider;
 using Microsoft.Win32;
+using PreLaunch;
 
 namespace Dazzle.SelfService
 {
@@ -39,11 +43,18 @@ namespace Dazzle.SelfService
                              RID, client types, keywords, file extensions, image files 16/32/48/256
   -test <verb> <id> [<arg>]  pass a command to the TEST store's server side (chooseprovider,
                              addresource, rename, description, featured yes|no, delete, setcategory)
-  -enable <id>, -disable <id>  switch the user's override of a store on or off";
+  -enable <id>, -disable <id>  switch the user's override of a store on or off
+  -launch <args>             launch a resource; the rest of the line is the launcher's arguments
+                             (-s <store> -ica <id>, -offlinerade <rid>, -onlinerade <id>, -content <url>
+                             [-ssoUrl <url>], -g2m, -ObrotroID <rid>, -file <file>, -cmdline <args...>)
+  -prelaunch                 when prelaunch is on and due today, wait for its time, then launch each
+                             prelaunch resource of the enabled stores not run yet
+  -sessions, -disconnect, -logoff  the session engine's active sessions: count, disconnect, log off";
 
         private static int Main(string[] args)
         {
             Directory.CreateDirectory(Config.CacheDirectory);
+            Directory.CreateDirectory(Config.TempDirectory);
             PNAProviderFactory.InitStaticReference(AuthManager.CreateConnection());
             Factories = new IProviderFactory[] { TestProviderFactory.Static, PNAProviderFactory.Static };
             GlobalState state = new GlobalState();
@@ -60,7 +71,7 @@ namespace Dazzle.SelfService
             {
                 string command = args[i++];
                 List<string> operands = new List<string>();
-                while (i < args.Length && !args[i].StartsWith("-"))
+                while (i < args.Length && (command == "-launch" || !args[i].StartsWith("-")))
                 {
                     operands.Add(args[i++]);
                 }
@@ -141,8 +152,52 @@ namespace Dazzle.SelfService
                     }
                     store.EnabledUserOverride = command == "-enable";
                     return true;
+                case "-launch":
+                    return Launcher.Program.Launch(state, operands, false, null, Reconnect, null) == Launcher.Program.LaunchStatus.Succeeded;
+                case "-prelaunch":
+                    PreLaunch(state);
+                    return true;
+                case "-sessions":
+                    Console.WriteLine(CCM.GetNumberOfActiveSessions(Config.ObrotroICAPath));
+                    return true;
+                case "-disconnect":
+                    return CCM.DisconnectAllSessions(Config.ObrotroICAPath) == 0;
+                case "-logoff":
+                    return CCM.LogoffAllSessions(Config.ObrotroICAPath) == 0;
                 default:
                     return Fail(command);
+            }
+        }
+
+        /// <summary>The launcher's reconnect: the store reconnects the user's sessions; AppFound when one holds the application.</summary>
+        private static ReconnectStatus Reconnect(IProvider store, string internalName)
+        {
+            return ((ProviderBase)store).ReconnectUserSessions(true, internalName);
+        }
+
+        /// <summary>
+        /// Prelaunch (012 decides whether and when): waits for the configured time, then launches each
+        /// prelaunch resource that has not run yet, without asking, and records it as run.
+        /// </summary>
+        private static void PreLaunch(GlobalState state)
+        {
+            double seconds;
+            if (!PreLaunchConfig.PreLaunchIsEnabled || !PreLaunchConfig.ProcessPreLaunchStuff(out seconds))
+            {
+                Console.WriteLine("Prelaunch is off or not due today");
+                return;
+            }
+            state.Refresh();
+            Thread.Sleep(TimeSpan.FromSeconds(seconds));
+            foreach (ResourceBase r in state.Resources.OfType<ResourceBase>().Where(r => r.IsPreLaunchResource))
+            {
+                string name = PreLaunchConfig.PRELAUNCH_RESOURCE_NAME_PREFIX + r.RID;
+                if (!PreLaunchConfig.IsPrelaunchExecuted(name)
+                    && Launcher.Program.Launch(state, Utils.Tokenize(r.LaunchCommandLine), true, r, null, null) == Launcher.Program.LaunchStatus.Succeeded)
+                {
+                    PreLaunchConfig.SetPreLaunchExecutedState(name);
+                    Console.WriteLine("prelaunched {0}", r.RID);
+                }
             }
         }
 

@@ -5,7 +5,8 @@
  * read at the start): GET /Obrotro/PNAgent/config.xml; POST enum (all applications, or one with
  * just the details asked, icons as raw IconData or the legacy 16-colour form), launch (an ICA
  * file, a RAD file for streamed applications, an ICA file that reconnects a session; "busy,
- * retry" while an application prepares) and reconnect (the user's sessions). Missing or wrong
+ * retry" while an application prepares) and reconnect (the user's sessions); GET content/<name>
+ * answers a content application's address (its sign-on URL). Missing or wrong
  * credentials, and accounts that may not log on, are refused with status 403 and a DPErrorId
  * header. The password comes in the credentials element as <Password encoding="cleartext">.
  */
@@ -103,6 +104,12 @@ namespace PNAgentServer
             if (request.HttpMethod == "GET" && path == BasePath + "config.xml")
             {
                 return new Reply { Body = ConfigXml(request.Url.GetLeftPart(UriPartial.Authority) + BasePath) };
+            }
+            if (request.HttpMethod == "GET" && path.StartsWith(BasePath + "content/"))
+            {
+                XmlElement content = Elements("Applications/Application").FirstOrDefault(a => a.HasAttribute("contentAddress")
+                    && a.GetAttribute("name") == path.Substring((BasePath + "content/").Length));
+                return content == null ? Refuse(404, "AppRemoved") : new Reply { Body = content.GetAttribute("contentAddress"), ContentType = "text/plain; charset=utf-8" };
             }
             if (request.HttpMethod != "POST" || !new[] { "enum", "launch", "reconnect" }.Contains(path.Substring(Math.Min(path.Length, BasePath.Length))))
             {
@@ -349,7 +356,7 @@ namespace PNAgentServer
                 {
                     ContentType = "application/x-rad",
                     Body = "[RADE]\r\nBrowserName=" + name + "\r\nFriendlyName=" + app.GetAttribute("title") + "\r\nInitialApp="
-                        + app.GetAttribute("initialApp") + "\r\nPackageRemoteLocation=" + app.GetAttribute("package") + "\r\nLicenseType="
+                        + app.GetAttribute("initialApp") + "\r\nPackageRemoteLocation=" + Package(app) + "\r\nLicenseType="
                         + (offline ? "Offline" : "Online") + "\r\nRemoveRadFile=no\r\nExtraCmdLine=%*\r\n"
                 };
             }
@@ -373,6 +380,13 @@ namespace PNAgentServer
                 preparing.Remove(key);
             }
             return IcaFile(app, app.GetAttribute("host"));
+        }
+
+        /// <summary>The streamed application's package: a path or share as given, or a file beside the data file.</summary>
+        private static string Package(XmlElement app)
+        {
+            string package = app.GetAttribute("package");
+            return package.StartsWith(@"\\") || Path.IsPathRooted(package) ? package : Path.Combine(dataDirectory, package);
         }
 
         private static Reply IcaFile(XmlElement app, string hostId)

@@ -28,6 +28,9 @@ namespace Tests.FMD
             public bool? EnabledUserOverride { get; set; }
             public IEnumerable<IResource> Resources { get { return resources; } }
             public ProviderSettings Settings { get { return null; } }
+            public string ConfigURL { get { return null; } }
+            public string ServiceRecordId { get { return null; } }
+            public UserInfo GetUserInfo(bool allowCredUi) { return null; }
 
             public void RefreshResources(bool allowCredUi)
             {

@@ -8,6 +8,9 @@ namespace Dazzle.Model.Authentication
     {
         /// <summary>A context that authenticates one request to url, made for service (e.g. "PNA").</summary>
         IAuthRequestContext CreateRequestContext(string url, string service, AuthenticationFlags flags);
+
+        /// <summary>The URL that opens serviceUrl with the user's sign-in (AccessSucceeded when made).</summary>
+        AuthenticationResult GenerateTrampolineUrl(string serviceUrl, AuthenticationFlags flags, string optionalReferenceUrl, ref string trampolineUrl);
     }
 
     /// <summary>One request as the sign-in side sees it.</summary>
@@ -53,6 +56,11 @@ namespace Dazzle.Model.Authentication
             public IAuthRequestContext CreateRequestContext(string url, string service, AuthenticationFlags flags)
             {
                 return new AuthRequestContext(connection.CreateRequestContext(url, flags));
+            }
+
+            public AuthenticationResult GenerateTrampolineUrl(string serviceUrl, AuthenticationFlags flags, string optionalReferenceUrl, ref string trampolineUrl)
+            {
+                return connection.GenerateTrampolineUrl(serviceUrl, flags, optionalReferenceUrl, ref trampolineUrl);
             }
         }
 
