@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using Dazzle.DB;
 using Dazzle.Model;
-
-[assembly: InternalsVisibleTo("Tests")]
 
 namespace Dazzle.SelfService
 {

@@ -1,14 +1,9 @@
 /*
- * 006: the follow-me-data setup joined to the start's state as SelfService.exe joins it. Neither store
- * type hands a resource's keywords on yet (the TEST store has no command for them, PNAgent has not
- * joined), so the store here is the test's own: one resource whose keywords the test sets.
+ * 006: the follow-me-data setup as the start joins it. SelfService.exe refreshes a PNAgent store (the
+ * stand-in server with the test's data), whose description keywords reach its resources.
  */
-using System.Collections.Generic;
-using Dazzle.FMD;
-using Dazzle.Model;
-using Dazzle.SelfService;
-using DummyProvider;
-using Microsoft.Win32;
+using System.IO;
+using Tests.PNAgent;
 using Xunit;
 
 namespace Tests.FMD
@@ -17,52 +12,31 @@ namespace Tests.FMD
     {
         private const string SsoKey = @"SOFTWARE\Obrotro\ShareFile\SSO";
 
-        private sealed class KeywordStore : IProvider
+        /// <summary>Refreshes a store of one application whose description ends in KEYWORDS:keywords; true when the values were written.</summary>
+        private static bool RefreshWrites(string keywords)
         {
-            private readonly List<IResource> resources = new List<IResource>();
-            public string Keywords;
-
-            public string ID { get { return "files"; } }
-            public string FriendlyName { get { return "Files"; } }
-            public bool Enabled { get { return true; } }
-            public bool? EnabledUserOverride { get; set; }
-            public IEnumerable<IResource> Resources { get { return resources; } }
-            public ProviderSettings Settings { get { return null; } }
-            public string ConfigURL { get { return null; } }
-            public string ServiceRecordId { get { return null; } }
-            public UserInfo GetUserInfo(bool allowCredUi) { return null; }
-
-            public void RefreshResources(bool allowCredUi)
+            string data = Path.GetTempFileName();
+            File.WriteAllText(data, "<PNAgentServer><Config logonMethod=\"prompt\" startMenuDisplay=\"false\" desktopDisplay=\"false\"/>"
+                + "<Users><User name=\"alice\" password=\"pw\"/></Users><Applications><Application name=\"Files\" title=\"Files\""
+                + " description=\"Your files KEYWORDS:" + keywords + "\" clientTypes=\"ica30\"/></Applications></PNAgentServer>");
+            using (PNAgentRun run = new PNAgentRun(data))
             {
-                resources.Clear();
-                resources.Add(new TestResource(this, "data") { Keywords = Keywords });
+                Assert.Contains("files@@Files\tFiles\tYour files\t\tNotRecommended\tUnsubscribed", run.SelfService(0, "alice\npw\n", "-add", "Files", run.Url, "-list"));
+                if (!Directory.Exists(Path.Combine(run.Home, ".mono", "registry", "CurrentUser", "software", "obrotro", "sharefile")))
+                {
+                    return false;
+                }
+                Assert.Equal("0", run.RegistryValue(SsoKey, "UserConfigurable"));
+                return run.RegistryValue(SsoKey, "Method") == "receiver";
             }
         }
 
         [Fact]
         public void RefreshWritesTheSignOnValuesOnlyWhenAResourceCarriesTheUrl()
         {
-            Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\Obrotro\ShareFile", false);
-            GlobalState state = new GlobalState();
-            FmdSetup.Init(state, null, false);
-            KeywordStore store = new KeywordStore();
-            state.Providers.Add(store);
-
-            foreach (string keywords in new[] { null, "Auto;", "Auto;FollowMeDataAccess=;" })
-            {
-                store.Keywords = keywords;
-                state.Refresh();
-                Assert.Null(Registry.CurrentUser.OpenSubKey(SsoKey));
-            }
-
-            store.Keywords = "Auto;FollowMeDataAccess=https://files.example/;";
-            state.Refresh();
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(SsoKey))
-            {
-                Assert.Equal("receiver", key.GetValue("Method"));
-                Assert.Equal(0, key.GetValue("UserConfigurable"));
-                Assert.Equal(RegistryValueKind.DWord, key.GetValueKind("UserConfigurable"));
-            }
+            Assert.True(RefreshWrites("Auto FollowMeDataAccess=https://files.example/"));
+            Assert.False(RefreshWrites("Auto"));
+            Assert.False(RefreshWrites("Auto FollowMeDataAccess="));
         }
     }
 }
