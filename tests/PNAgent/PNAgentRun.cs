@@ -1,7 +1,8 @@
 /*
  * The PNAgent stand-in server started on a free port (with the example data, or a test's own data
  * file), and SelfService.exe run against it with its own home folder (so its own registry and
- * caches), its standard input given and its output and error read.
+ * caches; HKLM and HKCR under its registry folder, its bin folder first on PATH), its standard
+ * input given and its output and error read.
  */
 using System;
 using System.Diagnostics;
@@ -61,6 +62,8 @@ namespace Tests.PNAgent
                 RedirectStandardError = true
             };
             start.EnvironmentVariables["HOME"] = Home;
+            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Home, "registry");
+            start.EnvironmentVariables["PATH"] = Path.Combine(Home, "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
             start.EnvironmentVariables["MONO_TRACE_LISTENER"] = "Console.Error";
             using (Process p = Process.Start(start))
             {
@@ -89,6 +92,26 @@ namespace Tests.PNAgent
             values.Load(file);
             XmlNode value = values.SelectSingleNode("/values/value[@name='" + name + "']");
             return value == null ? null : value.InnerText;
+        }
+
+        /// <summary>
+        /// Sets values of a key of the runs' registry (hive CurrentUser, LocalMachine or ClassesRoot) as
+        /// name, value pairs (an int is a DWORD), writing Mono's file of the key in place of its values.
+        /// </summary>
+        public void SetRegistryValues(string hive, string key, params object[] namesAndValues)
+        {
+            string folder = Path.Combine(Home, hive == "CurrentUser" ? ".mono/registry" : "registry", hive, key.ToLowerInvariant().Replace('\\', '/'));
+            Directory.CreateDirectory(folder);
+            XmlDocument values = new XmlDocument();
+            XmlElement root = (XmlElement)values.AppendChild(values.CreateElement("values"));
+            for (int i = 0; i < namesAndValues.Length; i += 2)
+            {
+                XmlElement value = (XmlElement)root.AppendChild(values.CreateElement("value"));
+                value.SetAttribute("name", (string)namesAndValues[i]);
+                value.SetAttribute("type", namesAndValues[i + 1] is int ? "int" : "string");
+                value.InnerText = namesAndValues[i + 1].ToString();
+            }
+            values.Save(Path.Combine(folder, "values.xml"));
         }
 
         public void Dispose()
