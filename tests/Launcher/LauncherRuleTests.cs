@@ -1,10 +1,12 @@
 /*
  * The launcher's rules, run in this process: how Program.Launch takes its arguments, how the launch
  * file is rewritten for the session engine, and which one message a failed launch shows. The store is
- * an ICA store of the test's own; the engine is the recording stand-in in this process's home.
+ * an ICA store of the test's own in a state of its own; the engine is the recording stand-in in this
+ * process's home.
  */
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -12,7 +14,6 @@ using System.Threading;
 using Dazzle;
 using Dazzle.LaunchUtils;
 using Dazzle.Model;
-using Dazzle.SelfService;
 using Microsoft.Win32;
 using Xunit;
 using LauncherProgram = Dazzle.Launcher.Program;
@@ -24,7 +25,7 @@ namespace Tests.Launcher
         private const string SettingsKey = @"Software\Obrotro\Dazzle";
         private static readonly string Launched = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "launched");
         private readonly Messages messages = new Messages();
-        private readonly GlobalState state = new GlobalState();
+        private readonly State state = new State();
         private readonly Store store = new Store();
 
         public LauncherRuleTests()
@@ -144,6 +145,29 @@ namespace Tests.Launcher
                     string text = message.Substring(message.IndexOf(": ") + 2);
                     Texts.Add(text.Substring(0, text.LastIndexOf(" -> ")));
                 }
+            }
+        }
+
+        /// <summary>The program's state with the stores it is given and no resources.</summary>
+        private sealed class State : IGlobalState
+        {
+            public event PropertyChangedEventHandler PropertyChanged { add { } remove { } }
+
+            public IList<IProvider> Providers { get; } = new List<IProvider>();
+            public IEnumerable<IResource> Resources { get { return new IResource[0]; } }
+            public IDispatcher Dispatcher { get { return null; } }
+            public RefreshInProgress IsRefreshInProgress { get { return RefreshInProgress.None; } }
+            public bool SecondaryDialogOpen { get; set; }
+            public PassthroughHelper PassthroughHelper { get; } = new PassthroughHelper();
+
+            public IResource GetResourceById(string rid)
+            {
+                return null;
+            }
+
+            public IProvider GetProviderById(string id)
+            {
+                return Providers.FirstOrDefault(p => p.ID == id);
             }
         }
 
