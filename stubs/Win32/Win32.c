@@ -153,20 +153,28 @@ static int read_value(int key, const char *name, char *text, size_t n)
     return type;
 }
 
-int RegQueryValueEx(int key, const char *name, int reserved, unsigned *type, char *data, unsigned *size)
+/* Reads the value into text: its type, and a number's 4 bytes into data. 0, or the error. */
+static int query(int key, const char *name, unsigned *type, char *text, size_t n, void *data, unsigned *size)
 {
-    char text[4096];
-    int t = read_value(key, name, text, sizeof text);
+    int t = read_value(key, name, text, n);
     if (t <= 0)
         return t < 0 ? ERROR_INVALID_HANDLE : ERROR_FILE_NOT_FOUND;
     *type = t;
-    if (t == 4) {
-        int value = atoi(text);
-        if (*size < 4) return ERROR_MORE_DATA;
-        memcpy(data, &value, 4);
-        *size = 4;
+    if (t != 4)
         return 0;
-    }
+    int value = atoi(text);
+    if (*size < 4) return ERROR_MORE_DATA;
+    memcpy(data, &value, 4);
+    *size = 4;
+    return 0;
+}
+
+int RegQueryValueEx(int key, const char *name, int reserved, unsigned *type, char *data, unsigned *size)
+{
+    char text[4096];
+    int err = query(key, name, type, text, sizeof text, data, size);
+    if (err || *type == 4)
+        return err;
     size_t n = strlen(text) + 1;
     if (*size < n) { *size = n; return ERROR_MORE_DATA; }
     memcpy(data, text, n);
@@ -174,24 +182,16 @@ int RegQueryValueEx(int key, const char *name, int reserved, unsigned *type, cha
     return 0;
 }
 
-int RegQueryValueExW(int key, const uint16_t *name, void *reserved, int *type, unsigned char *data, int *size)
+int RegQueryValueExW(int key, const uint16_t *name, void *reserved, unsigned *type, unsigned char *data, unsigned *size)
 {
     char utf8[1024], text[4096];
     utf16_to_utf8(name, -1, utf8, sizeof utf8);
-    int t = read_value(key, utf8, text, sizeof text);
-    if (t <= 0)
-        return t < 0 ? ERROR_INVALID_HANDLE : ERROR_FILE_NOT_FOUND;
-    *type = t;
-    if (t == 4) {
-        int value = atoi(text);
-        if (*size < 4) return ERROR_MORE_DATA;
-        memcpy(data, &value, 4);
-        *size = 4;
-        return 0;
-    }
-    int n = (int)strlen(text); /* each byte as one unit: the values read here are ASCII */
+    int err = query(key, utf8, type, text, sizeof text, data, size);
+    if (err || *type == 4)
+        return err;
+    unsigned n = strlen(text); /* each byte as one unit: the values read here are ASCII */
     if (*size < 2 * (n + 1)) { *size = 2 * (n + 1); return ERROR_MORE_DATA; }
-    for (int i = 0; i <= n; i++) { data[2 * i] = (unsigned char)text[i]; data[2 * i + 1] = 0; }
+    for (unsigned i = 0; i <= n; i++) { data[2 * i] = (unsigned char)text[i]; data[2 * i + 1] = 0; }
     *size = 2 * (n + 1);
     return 0;
 }
