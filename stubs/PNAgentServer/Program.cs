@@ -187,7 +187,6 @@ namespace PNAgentServer
             XmlDocument doc = new XmlDocument();
             XmlElement set = Add(Add(doc, "NFuseProtocol"), "AppDataSet");
             doc.DocumentElement.SetAttribute("version", "4.1");
-            Add(set, "RadeLicenseType", Child(data, "Config").GetAttribute("radeLicenseType"));
             foreach (XmlElement app in Elements("Applications/Application").Where(a => appName == null
                 ? Flag(a, "prelaunch") == (prelaunch ? "true" : "false") : a.GetAttribute("name") == appName))
             {
@@ -350,14 +349,11 @@ namespace PNAgentServer
             }
             if (clientType == "rade")
             {
-                bool offline = Child(data, "Config").GetAttribute("radeLicenseType") == "offline" && app.HasAttribute("radeOfflineMode")
-                    && app.GetAttribute("radeOfflineMode") != "none";
                 return new Reply
                 {
                     ContentType = "application/x-rad",
                     Body = "[RADE]\r\nBrowserName=" + name + "\r\nFriendlyName=" + app.GetAttribute("title") + "\r\nInitialApp="
-                        + app.GetAttribute("initialApp") + "\r\nPackageRemoteLocation=" + Package(app) + "\r\nLicenseType="
-                        + (offline ? "Offline" : "Online") + "\r\nRemoveRadFile=no\r\nExtraCmdLine=%*\r\n"
+                        + app.GetAttribute("initialApp") + "\r\nPackageRemoteLocation=" + Package(app) + "\r\nRemoveRadFile=no\r\nExtraCmdLine=%*\r\n"
                 };
             }
             int prepareSeconds;

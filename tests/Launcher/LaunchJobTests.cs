@@ -28,7 +28,7 @@ namespace Tests.Launcher
             File.WriteAllText(Package, "package");
             Record(Path.Combine(folder, "open-content"));
             string data = Path.Combine(folder, "data.xml");
-            File.WriteAllText(data, "<PNAgentServer><Config logonMethod=\"prompt\" startMenuDisplay=\"false\" desktopDisplay=\"false\" radeLicenseType=\"offline\"/>"
+            File.WriteAllText(data, "<PNAgentServer><Config logonMethod=\"prompt\" startMenuDisplay=\"false\" desktopDisplay=\"false\"/>"
                 + "<Users><User name=\"alice\" password=\"wonderland\"/><User name=\"carol\" password=\"c\"/></Users>"
                 + "<Hosts><Host id=\"srv1\" address=\"127.0.0.1:1494\"/></Hosts><Applications>"
                 + "<Application name=\"Calc\" title=\"Calculator\" clientTypes=\"ica30\" host=\"srv1\"/>"
@@ -115,7 +115,7 @@ namespace Tests.Launcher
             run.SetRegistryValues("CurrentUser", SettingsKey, "ObrotroICAPath", Engine, "ObrotroRadeProg", Record(Path.Combine(run.Home, "bin", "player")));
             Launch(0, Alice, "-s", "w", "-onlinerade", "Paint", "-cmdline", "a.txt");
             string record = Assert.Single(Launched(1));
-            Assert.Contains("PackageRemoteLocation=" + Package + "\nLicenseType=Offline\nRemoveRadFile=yes\nExtraCmdLine= \"a.txt\"", record);
+            Assert.Contains("PackageRemoteLocation=" + Package + "\nRemoveRadFile=yes\nExtraCmdLine= \"a.txt\"", record);
         }
 
         [Fact]
