@@ -107,6 +107,18 @@ namespace Dazzle
             get { return GetString("TempDirectory", Path.Combine(DataDirectory, "Temp")); }
         }
 
+        /// <summary>Where installs keep their files (the resources' icons).</summary>
+        public static string AnthemStoreDirectory
+        {
+            get { return GetString("AnthemStoreDirectory", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Obrotro", "Dazzle")); }
+        }
+
+        /// <summary>The program's folder (SelfService.exe, which shortcuts and file types start).</summary>
+        public static string AnthemInstallDirectory
+        {
+            get { return GetString("AnthemInstallDirectory", Path.GetDirectoryName(typeof(Config).Assembly.Location)); }
+        }
+
         /// <summary>PNAgent stores (http, https and file URLs) may be added; without it only file URLs.</summary>
         public static bool SupportPNAStores
         {

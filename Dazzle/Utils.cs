@@ -205,6 +205,12 @@ namespace Dazzle
             }
             return id.Length == 0 ? "store" : id.ToString();
         }
+
+        /// <summary>The user's Programs menu: Start Menu\Programs under the roaming application data, as Windows lays it out.</summary>
+        public static string GetCurrentUserProgramsDir()
+        {
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows", "Start Menu", "Programs");
+        }
     }
 
     public static class ListUtils

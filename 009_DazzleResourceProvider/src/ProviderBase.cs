@@ -14,7 +14,7 @@ namespace Dazzle.ResourceProvider
 	/// Base of the stores. It holds the store's registry key name, its enabled state and the
 	/// resources got at the last refresh: RefreshResources asks the store (GetResources), merges the
 	/// answer into the held resources and writes them to the cache file, from which the held
-	/// resources are restored when they are first read.
+	/// resources are restored when they are first read. Both take in the user's installs of them.
 	/// </summary>
 	public abstract class ProviderBase : ObservableBase, IProvider
 	{
@@ -100,9 +100,27 @@ namespace Dazzle.ResourceProvider
 			return newVersion;
 		}
 
-		/// <summary>Takes into the store's resource what a local install of it knows; by default nothing.</summary>
+		/// <summary>Takes into the store's resource what a local install of it knows: its state, entry key and thumbprint.</summary>
 		protected virtual void MergeLocalResource(IResource remote, IResource local)
 		{
+			ResourceBase resource = (ResourceBase)remote;
+			resource.State |= local.State;
+			resource.LocalRegistryKey = local.LocalRegistryKey;
+			resource.LocalThumbprint = ((ResourceBase)local).LocalThumbprint;
+		}
+
+		/// <summary>Merges the user's installs into the resources they are installs of.</summary>
+		private void MergeLocalInstalls(IEnumerable<IResource> list)
+		{
+			IDictionary<string, LocalResource> installed = LocalResource.Installed();
+			foreach (IResource r in list)
+			{
+				LocalResource local;
+				if (installed.TryGetValue(r.RID, out local))
+				{
+					MergeLocalResource(r, local);
+				}
+			}
 		}
 
 		public bool Enabled
@@ -128,6 +146,7 @@ namespace Dazzle.ResourceProvider
 			using (tracer.Block("RefreshResources {0}", ID))
 			{
 				IList<IResource> fresh = GetResources(allowCredUi);
+				MergeLocalInstalls(fresh);
 				List<IResource> held = Resources.ToList();
 				foreach (IResource gone in held.Where(h => !fresh.Any(f => f.RID == h.RID)))
 				{
@@ -226,6 +245,7 @@ namespace Dazzle.ResourceProvider
 						resources.Add(r);
 					}
 				}
+				MergeLocalInstalls(resources);
 			}
 			catch (Exception e)
 			{

@@ -139,11 +139,4 @@ namespace Dazzle.ResourceProvider
 			NotifyPropertyChanged(size.ToString().Replace("Image", "ImageFile"));
 		}
 	}
-
-	/// <summary>An application installed on this machine, as the installing side records it.</summary>
-	public abstract class LocalResource : ResourceBase
-	{
-		/// <summary>The file of the application's icon.</summary>
-		public string RawImageFile { get; protected set; }
-	}
 }

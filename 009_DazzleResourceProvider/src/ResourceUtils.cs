@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using Dazzle.Model;
 
@@ -30,22 +32,37 @@ namespace Dazzle.ResourceProvider
 			Task.Delay(delay).ContinueWith(t => ((IDispatcher)dispatcher).Invoke(new Action(() => resource.IsLaunching = false)));
 		}
 
-		/// <summary>The folder under the Programs menu for the resource's shortcut. Not written yet: it comes with the installing side.</summary>
+		/// <summary>
+		/// The folder under the Programs menu for the resource's shortcut: the store's StartMenuRootUnderPrograms,
+		/// then the resource's category (UseCategoryAsStartMenuPath) or its start-menu folder; never under Startup.
+		/// </summary>
 		public static string RelativePathUnderProgramsMenu(IResource r)
 		{
-			throw new NotImplementedException();
+			ProviderSettings settings = r.Provider.Settings;
+			return ProviderSettings.EnsureDirectoryIsNotUnderStartup(Path.Combine(settings.StartMenuRootUnderPrograms, SubPath(r, settings.UseCategoryAsStartMenuPath)));
 		}
 
-		/// <summary>The folder under the desktop for the resource's shortcut. Not written yet: it comes with the installing side.</summary>
+		/// <summary>
+		/// The folder under the desktop for the resource's shortcut: the store's DesktopRoot, then the resource's
+		/// category when UseCategoryAsDesktopPath (with UseDifferentPathsforStartmenuAndDesktop), else the same as under the Programs menu.
+		/// </summary>
 		public static string RelativePathUnderDesktop(IResource r)
 		{
-			throw new NotImplementedException();
+			ProviderSettings settings = r.Provider.Settings;
+			return Path.Combine(settings.DesktopRoot, settings.UseDifferentPathsforStartmenuAndDesktop
+				? (settings.UseCategoryAsDesktopPath ? SubPath(r, true) : "") : SubPath(r, settings.UseCategoryAsStartMenuPath));
 		}
 
-		/// <summary>The name of the resource's shortcut from format. Not written yet: it comes with the installing side.</summary>
+		/// <summary>The name of the resource's shortcut: format with the resource's name as {0}, without the characters a file name may not hold.</summary>
 		public static string ShortcutName(IResource r, string format)
 		{
-			throw new NotImplementedException();
+			return new string(string.Format(format, r.FriendlyName).Where(c => "\\/:*?\"<>|".IndexOf(c) < 0).ToArray()).Trim();
+		}
+
+		/// <summary>The resource's first category, or else its start-menu folder.</summary>
+		private static string SubPath(IResource r, bool useCategory)
+		{
+			return (useCategory ? r.PublishedCategories.FirstOrDefault() : r.StartmenuFolder) ?? "";
 		}
 	}
 

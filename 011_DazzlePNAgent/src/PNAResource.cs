@@ -662,9 +662,9 @@ namespace Dazzle.PNAgent
                 }
 
                 MemoryStream iconDataBytes = new MemoryStream();
-                WriteIconFile(iconDataBytes, allowCredUi);
+                bool iconWritten = WriteIconFile(iconDataBytes, allowCredUi);
                 iconDataBytes.Close();
-                i.ProgramIcon = new IconFromRawBytes(iconDataBytes.ToArray(), FriendlyName);
+                i.ProgramIcon = new IconFromRawBytes(iconWritten ? iconDataBytes.ToArray() : new byte[0], FriendlyName);
 
                 if (FileTypes != null)
                 {

@@ -1,12 +1,14 @@
 using System.Collections.Generic;
+using System.IO;
 using Dazzle.BaseClassLibrary.Registry;
 using Dazzle.DB;
+using Dazzle.Streaming;
 using Microsoft.Win32;
 
 namespace Dazzle.Install
 {
     /// <summary>The machine as the installer side sees it.</summary>
-    public static class Env
+    public static partial class Env
     {
         /// <summary>The registry roots, over the real registry.</summary>
         public static class Registry
@@ -25,24 +27,31 @@ namespace Dazzle.Install
         /// <summary>What is installed on the machine.</summary>
         public static class Installer
         {
-            private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
+            internal const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
 
-            /// <summary>The user's uninstall entries that carry an ObrotroID.</summary>
+            /// <summary>Where an install that makes no uninstall entry keeps its entry instead (a mandatory resource's).</summary>
+            internal const string NativeKey = @"Software\Obrotro\Dazzle\Native";
+
+            /// <summary>The user's installs from stores: the entries under Uninstall and Native that carry an ObrotroID.</summary>
             public static IEnumerable<InstalledAppData> InstalledApps
             {
                 get
                 {
                     List<InstalledAppData> apps = new List<InstalledAppData>();
-                    using (RegistryKey uninstall = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(UninstallKey))
+                    foreach (string parent in new[] { UninstallKey, NativeKey })
                     {
-                        foreach (string name in uninstall == null ? new string[0] : uninstall.GetSubKeyNames())
+                        using (RegistryKey entries = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(parent))
                         {
-                            using (RegistryKey app = uninstall.OpenSubKey(name))
+                            foreach (string name in entries == null ? new string[0] : entries.GetSubKeyNames())
                             {
-                                string id = app == null ? null : app.GetValue("ObrotroID") as string;
-                                if (id != null)
+                                using (RegistryKey app = entries.OpenSubKey(name))
                                 {
-                                    apps.Add(new InstalledAppData { ObrotroId = id, DisplayName = app.GetValue("DisplayName") as string, DisplayIcon = app.GetValue("DisplayIcon") as string });
+                                    string id = app == null ? null : app.GetValue("ObrotroID") as string;
+                                    if (id != null)
+                                    {
+                                        apps.Add(new InstalledAppData { ObrotroId = id, DisplayName = app.GetValue("DisplayName") as string, DisplayIcon = app.GetValue("DisplayIcon") as string,
+                                            RegistryKey = parent + "\\" + name, Thumbprint = app.GetValue("Thumbprint") as string });
+                                    }
                                 }
                             }
                         }
@@ -51,10 +60,14 @@ namespace Dazzle.Install
                 }
             }
 
-            /// <summary>The install under this uninstall key is deployed for offline streaming. Not written yet: it comes with the installing side.</summary>
+            /// <summary>The install under this key (under HKCU) is deployed for offline streaming: its ObrotroID has a deployment record.</summary>
             public static bool GetRadeDeployApp_ByReg(string localRegistryKey)
             {
-                throw new System.NotImplementedException();
+                using (RegistryKey app = localRegistryKey == null ? null : Microsoft.Win32.Registry.CurrentUser.OpenSubKey(localRegistryKey))
+                {
+                    string id = app == null ? null : app.GetValue("ObrotroID") as string;
+                    return id != null && File.Exists(RadeUtils.DeploymentFile(id));
+                }
             }
         }
 
@@ -70,13 +83,26 @@ namespace Dazzle.Install
             public static void CreateDefaultFileTypeAssociation(string ext, string program)
             {
                 Tracer.Install.Trace("Default FTA {0} -> {1}", ext, program);
-                using (RegistryKey command = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(ClassesKey + DefaultFTAPrefix + ext + @"\shell\open\command"))
+                CreateFileTypeAssociation(ext, DefaultFTAPrefix + ext, "\"" + program + "\" \"%1\"", false);
+            }
+
+            /// <summary>The ProgID progId opens files with command and is listed under the extension's OpenWithProgIds; makeDefault: it is the extension's program.</summary>
+            public static void CreateFileTypeAssociation(string ext, string progId, string command, bool makeDefault)
+            {
+                using (RegistryKey open = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(ClassesKey + progId + @"\shell\open\command"))
                 {
-                    command.SetValue("", "\"" + program + "\" \"%1\"");
+                    open.SetValue("", command);
                 }
                 using (RegistryKey progIds = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(ClassesKey + ext + @"\OpenWithProgIds"))
                 {
-                    progIds.SetValue(DefaultFTAPrefix + ext, "");
+                    progIds.SetValue(progId, "");
+                }
+                if (makeDefault)
+                {
+                    using (RegistryKey extension = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(ClassesKey + ext))
+                    {
+                        extension.SetValue("", progId);
+                    }
                 }
             }
 
@@ -103,5 +129,11 @@ namespace Dazzle.Install
         public string DisplayName { get; set; }
 
         public string DisplayIcon { get; set; }
+
+        /// <summary>The entry's key, under HKCU.</summary>
+        public string RegistryKey { get; set; }
+
+        /// <summary>The resource's thumbprint when it was installed.</summary>
+        public string Thumbprint { get; set; }
     }
 }

@@ -42,6 +42,8 @@ namespace Dazzle.Model
 
         string Keywords { get; }
 
+        ResourceType ResourceType { get; }
+
         /// <summary>A launch of the resource is in progress.</summary>
         bool IsLaunching { get; set; }
 

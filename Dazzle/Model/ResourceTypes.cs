@@ -85,7 +85,8 @@ namespace Dazzle.Model
         public enum Status
         {
             InstalledSuccessfully,
-            InstalledButNotStarted
+            InstalledButNotStarted,
+            Failed
         }
 
         /// <summary>The shortcuts to make: folders under the Programs menu and the desktop, and the names (none: no shortcut).</summary>

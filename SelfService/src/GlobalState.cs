@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using Dazzle.DB;
 using Dazzle.Model;
+using Dazzle.ResourceProvider;
 
 namespace Dazzle.SelfService
 {
@@ -63,7 +64,10 @@ namespace Dazzle.SelfService
             }
         }
 
-        /// <summary>Refreshes the resources of every enabled store; a store that fails keeps what it held.</summary>
+        /// <summary>
+        /// Refreshes the resources of every enabled store (a store that fails keeps what it held), and
+        /// installs again those whose store asks it for an installed resource that changed (RequiresReinstall).
+        /// </summary>
         public void Refresh()
         {
             IsRefreshInProgress = RefreshInProgress.InProgress;
@@ -72,6 +76,11 @@ namespace Dazzle.SelfService
                 try
                 {
                     p.RefreshResources(true);
+                    foreach (ResourceBase r in p.Resources.OfType<ResourceBase>().Where(r => r.RequiresReinstall()).ToList())
+                    {
+                        r.Install(false, true);
+                        Console.WriteLine("reinstalled {0}", r.RID);
+                    }
                 }
                 catch (Exception e)
                 {

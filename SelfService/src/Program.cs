@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using Dazzle.DB;
 using Dazzle.FMD;
+using Dazzle.Install;
 using Dazzle.LaunchUtils;
 using Dazzle.Model;
 using Dazzle.Model.Authentication;
@@ -44,6 +45,9 @@ namespace Dazzle.SelfService
   -test <verb> <id> [<arg>]  pass a command to the TEST store's server side (chooseprovider,
                              addresource, rename, description, featured yes|no, delete, setcategory)
   -enable <id>, -disable <id>  switch the user's override of a store on or off
+  -subscribe <rid>           install a listed resource: its entry, icon, start-menu and desktop shortcuts
+                             and file types, which launch it through this program
+  -unsubscribe <rid>         remove what the resource's install wrote (not for a mandatory resource)
   -launch <args>             launch a resource; the rest of the line is the launcher's arguments
                              (-s <store> -ica <id>, -offlinerade <rid>, -onlinerade <id>, -content <url>
                              [-ssoUrl <url>], -g2m, -ObrotroID <rid>, -file <file>, -cmdline <args...>)
@@ -152,6 +156,14 @@ namespace Dazzle.SelfService
                     }
                     store.EnabledUserOverride = command == "-enable";
                     return true;
+                case "-subscribe":
+                case "-unsubscribe":
+                    ResourceBase resource = operands.Count == 1 ? state.GetResourceById(operands[0]) as ResourceBase : null;
+                    if (resource == null)
+                    {
+                        return Fail(command);
+                    }
+                    return command == "-subscribe" ? Subscribe(resource) : Unsubscribe(resource);
                 case "-launch":
                     return Launcher.Program.Launch(state, operands, false, null, Reconnect, null) == Launcher.Program.LaunchStatus.Succeeded;
                 case "-prelaunch":
@@ -167,6 +179,42 @@ namespace Dazzle.SelfService
                 default:
                     return Fail(command);
             }
+        }
+
+        /// <summary>Installs the resource (its entry, icon, shortcuts and file types), as the self-service host subscribes it.</summary>
+        private static bool Subscribe(ResourceBase r)
+        {
+            if (!r.CanSubscribe)
+            {
+                Console.Error.WriteLine("{0} is subscribed already", r.RID);
+                return false;
+            }
+            try
+            {
+                InstallerJob.Status status = r.Install(true, true);
+                Console.WriteLine("{0}\t{1}", r.RID, r.State);
+                return status != InstallerJob.Status.Failed;
+            }
+            catch (Exception e)
+            {
+                Tracer.Install.Error(e, "Subscribe {0} failed", r.RID);
+                Console.Error.WriteLine("Could not subscribe {0}: {1}", r.RID, e.Message);
+                return false;
+            }
+        }
+
+        /// <summary>Removes what the resource's install wrote; a mandatory resource, or one not subscribed, stays.</summary>
+        private static bool Unsubscribe(ResourceBase r)
+        {
+            if (!r.CanUnSubscribe)
+            {
+                Console.Error.WriteLine("{0} cannot be unsubscribed", r.RID);
+                return false;
+            }
+            InstallAPI.Uninstall(r);
+            r.State = SubscriptionState.Unsubscribed;
+            Console.WriteLine("{0}\t{1}", r.RID, r.State);
+            return true;
         }
 
         /// <summary>The launcher's reconnect: the store reconnects the user's sessions; AppFound when one holds the application.</summary>

@@ -2,7 +2,7 @@
  * Stand-in for a PNAgent server: the published-application server that the PNAgent store (011)
  * talks to. `PNAgentServer.exe <port> [<data file>]` listens on http://127.0.0.1:<port>/ and
  * builds every answer from the request and the data file (default: pnagent-data.xml beside it,
- * read at the start): GET /Obrotro/PNAgent/config.xml; POST enum (all applications, or one with
+ * read again at each request): GET /Obrotro/PNAgent/config.xml; POST enum (all applications, or one with
  * just the details asked, icons as raw IconData or the legacy 16-colour form), launch (an ICA
  * file, a RAD file for streamed applications, an ICA file that reconnects a session; "busy,
  * retry" while an application prepares) and reconnect (the user's sessions); GET content/<name>
@@ -82,6 +82,8 @@ namespace PNAgentServer
                 Reply reply;
                 try
                 {
+                    doc.Load(file);
+                    data = doc.DocumentElement;
                     reply = Answer(context.Request);
                 }
                 catch (Exception e)

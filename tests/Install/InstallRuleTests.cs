@@ -1,0 +1,174 @@
+/*
+ * The rules the installs rest on: the launch string's form, the shortcuts' folders and names from
+ * the store's settings, what an uninstall removes (and leaves), and the shell-link file format.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Dazzle;
+using Dazzle.Install;
+using Dazzle.Model;
+using Dazzle.ResourceProvider;
+using DummyProvider;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Tests.Install
+{
+    public class InstallRuleTests
+    {
+        private static InstallerJob Job(string rid, params string[] clientTypes)
+        {
+            string id = ResourceUtils.IdWithinProviderFromRID(rid);
+            return new InstallerJob { CtxId = rid, ProgramName = id, IDForICALaunch = id, IDForRadeLaunch = id, ClientTypes = ClientTypes.Parse(string.Join(",", clientTypes)) };
+        }
+
+        [Fact]
+        public void LaunchStringNamesTheStoreALaunchForEachKnownClientTypeInOrderAndTheResource()
+        {
+            InstallerJob job = Job("s@@Paint", "radeOffline", "ica30", "application/android");
+            bool preferOffline = false;
+            Assert.True(XenAppInstaller.ConfigureTemplate(job, ref preferOffline));
+            Assert.True(preferOffline);
+            Assert.Equal("-s s -offlinerade s@@Paint -ica Paint -ObrotroID s@@Paint", Utils.ToArgList(job.LauncherProgramArgs));
+
+            job = Job("s@@Doc", "radeOnline", "content");
+            job.ContentAddress = "http://h/a b.pdf";
+            Assert.True(XenAppInstaller.ConfigureTemplate(job, ref preferOffline));
+            Assert.False(preferOffline);
+            Assert.Equal("-s s -onlinerade Doc -content \"http://h/a b.pdf\" -ObrotroID s@@Doc", Utils.ToArgList(job.LauncherProgramArgs));
+            Assert.True(ContentInstaller.ConfigureTemplate(job));
+            Assert.Equal("-s s -content \"http://h/a b.pdf\" -ObrotroID s@@Doc", Utils.ToArgList(job.LauncherProgramArgs));
+
+            job = Job("s@@Calc", "ica30");
+            XenAppInstaller.ConfigureTemplate(job, ref preferOffline);
+            Assert.Equal(XenAppInstaller.GetIcaLaunchString("s@@Calc", "Calc"), Utils.ToArgList(job.LauncherProgramArgs));
+            Assert.False(XenAppInstaller.ConfigureTemplate(Job("s@@Maps", "application/android"), ref preferOffline));
+        }
+
+        [Fact]
+        public void ShortcutFoldersAndNamesFollowTheStoresSettings()
+        {
+            IProvider store;
+            using (RegistryKey sites = Registry.CurrentUser.CreateSubKey(@"Software\Tests\InstallSites"))
+            {
+                store = TestProviderFactory.Static.Create(null, sites, "Paths", "test:", "false");
+            }
+            LocalResource word = new LocalResource(store, "paths@@word", SubscriptionState.Unsubscribed, "Word: 2016", null, null, null, null, null, false, false, "Tools");
+            word.PublishedCategories.Add("Office");
+            Action<object[]> settings = values =>
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(@"Software\Tests\InstallSites\paths\Properties", false);
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Tests\InstallSites\paths\Properties"))
+                {
+                    for (int i = 0; i < values.Length; i += 2)
+                    {
+                        key.SetValue((string)values[i], values[i + 1]);
+                    }
+                }
+                store.Settings.ReInit(@"Software\Tests\InstallSites\paths\Properties");
+            };
+
+            settings(new object[] { "StartMenuDir", "Work" });
+            Assert.Equal(Path.Combine("Work", "Tools"), ResourceUtils.RelativePathUnderProgramsMenu(word));
+            Assert.Equal("Tools", ResourceUtils.RelativePathUnderDesktop(word));
+            Assert.Equal("Word 2016", ResourceUtils.ShortcutName(word, store.Settings.StartMenuNameFormatString));
+
+            settings(new object[] { "StartMenuDir", "Work", "UseCategoryAsStartMenuPath", "true", "DesktopNameFormatString", "{0} (Work)" });
+            Assert.Equal(Path.Combine("Work", "Office"), ResourceUtils.RelativePathUnderProgramsMenu(word));
+            Assert.Equal("Office", ResourceUtils.RelativePathUnderDesktop(word));
+            Assert.Equal("Word 2016 (Work)", ResourceUtils.ShortcutName(word, store.Settings.DesktopNameFormatString));
+
+            settings(new object[] { "UseCategoryAsStartMenuPath", "true", "UseDifferentPathsforStartmenuAndDesktop", "true", "DesktopRoot", "Apps" });
+            Assert.Equal("Apps", ResourceUtils.RelativePathUnderDesktop(word));
+            settings(new object[] { "UseDifferentPathsforStartmenuAndDesktop", "true", "UseCategoryAsDesktopPath", "true", "DesktopRoot", "Apps" });
+            Assert.Equal(Path.Combine("Apps", "Office"), ResourceUtils.RelativePathUnderDesktop(word));
+
+            settings(new object[] { "StartMenuDir", @"Startup\Work" });
+            Assert.Equal("", ResourceUtils.RelativePathUnderProgramsMenu(word));
+        }
+
+        [Fact]
+        public void UninstallRemovesWhatTheInstallWroteAndLeavesWhatOthersWrote()
+        {
+            string work = Path.Combine(Utils.GetCurrentUserProgramsDir(), "Work");
+            ShellLink other = new ShellLink { TargetPath = "/usr/bin/other", Arguments = "-x" };
+            other.Save(Path.Combine(work, "Other.lnk"));
+            using (RegistryKey progIds = Registry.CurrentUser.CreateSubKey(@"Software\Classes\.abc\OpenWithProgIds"))
+            {
+                progIds.SetValue("Other.abc", "");
+            }
+            Registry.CurrentUser.CreateSubKey(@"Software\Obrotro\Dazzle").SetValue("EnableFTA", "true");
+            try
+            {
+                LocalResource a = new LocalResource(null, "u@@A", SubscriptionState.Unsubscribed, "A", null, null, null, null, null, false, false, null);
+                InstallerJob job = Job("u@@A", "ica30");
+                job.Resource = a;
+                job.StartMenuEntry.PathUnderProgramsMenu = Path.Combine("Work", "Tools");
+                job.StartMenuEntry.StartMenuName = "A";
+                job.ProgramIcon = new IconFromRawBytes(new byte[] { 0, 0, 1, 0 }, "A");
+                FileType type = new FileType("abcfile", "ABC", "\"%1\"");
+                type.Extensions.Add(new FileExtension(".abc"));
+                job.FileTypes.Add(type);
+                Assert.Equal(InstallerJob.Status.InstalledSuccessfully, InstallAPI.Install(job));
+                Assert.True(File.Exists(Path.Combine(work, "Tools", "A.lnk")));
+
+                Assert.True(InstallAPI.Uninstall(a));
+                Assert.False(Directory.Exists(Path.Combine(work, "Tools")));
+                Assert.Equal(new[] { other.Location }, Directory.GetFiles(work));
+                Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Classes\Dazzle.A.abcfile"));
+                Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Classes\.abc").GetValue(""));
+                Assert.Equal(new[] { "Other.abc" }, Registry.CurrentUser.OpenSubKey(@"Software\Classes\.abc\OpenWithProgIds").GetValueNames());
+                Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\u@@A"));
+                Assert.Empty(Directory.GetFiles(Config.AnthemStoreDirectory, "u@@A*"));
+                Assert.False(InstallAPI.Uninstall(a));
+            }
+            finally
+            {
+                Registry.CurrentUser.OpenSubKey(@"Software\Obrotro\Dazzle", true).DeleteValue("EnableFTA");
+                Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\.abc", false);
+                Directory.Delete(work, true);
+            }
+        }
+
+        [Fact]
+        public void ShellLinksAreReadBackAsWrittenAndAsOtherWritersLayThemOut()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            ShellLink link = new ShellLink { TargetPath = "/opt/prög/SelfService.exe", Arguments = "-launch -s w \"a b\"", IconLocation = "/x/y.ico" };
+            link.Save(Path.Combine(dir, "sub", "x.lnk"));
+            File.WriteAllText(Path.Combine(dir, "broken.lnk"), "no link");
+            IShortcut back = Assert.Single(Env.Shortcuts.GetShortcuts(dir, SearchOption.AllDirectories));
+            Assert.Equal(new[] { link.Location, link.TargetPath, link.Arguments, link.IconLocation }, new[] { back.Location, back.TargetPath, back.Arguments, back.IconLocation });
+            Assert.Empty(Env.Shortcuts.GetShortcuts(dir, SearchOption.TopDirectoryOnly));
+            Assert.Empty(Env.Shortcuts.GetShortcuts("", SearchOption.AllDirectories));
+            Assert.Empty(Env.Shortcuts.GetShortcuts(Path.Combine(dir, "missing"), SearchOption.AllDirectories));
+
+            // ANSI strings, a target ID list and a LinkInfo without Unicode paths, as other writers give them.
+            byte[] path = Encoding.Default.GetBytes(@"C:\Apps\prog.exe" + "\0");
+            using (BinaryWriter w = new BinaryWriter(File.Create(Path.Combine(dir, "foreign.lnk"))))
+            {
+                w.Write(0x4C);
+                w.Write(new Guid("00021401-0000-0000-C000-000000000046").ToByteArray());
+                w.Write(0x1 | 0x2 | 0x20);
+                w.Write(new byte[52]);
+                w.Write((ushort)2);
+                w.Write((ushort)0);
+                foreach (int value in new[] { 0x2E + path.Length, 0x1C, 1, 0x1C, 0x2D, 0, 0x2D + path.Length, 0x11, 3, 0, 0x10 })
+                {
+                    w.Write(value);
+                }
+                w.Write((byte)0);
+                w.Write(path);
+                w.Write((byte)0);
+                w.Write((ushort)3);
+                w.Write(Encoding.ASCII.GetBytes("-go"));
+                w.Write(0);
+            }
+            ShellLink foreign = ShellLink.Load(Path.Combine(dir, "foreign.lnk"));
+            Assert.Equal(new[] { @"C:\Apps\prog.exe", "-go", null }, new[] { foreign.TargetPath, foreign.Arguments, foreign.IconLocation });
+            Directory.Delete(dir, true);
+        }
+    }
+}
