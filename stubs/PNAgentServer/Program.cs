@@ -394,8 +394,8 @@ namespace PNAgentServer
             return new Reply
             {
                 ContentType = "application/x-ica",
-                Body = "[WFClient]\r\nVersion=2\r\n\r\n[ApplicationServers]\r\n" + title + "=\r\n\r\n[" + title + "]\r\nAddress=" + address
-                    + "\r\nInitialProgram=#" + app.GetAttribute("name") + "\r\nTitle=" + title + "\r\nLaunchReference="
+                Body = "[WFClient]\r\nVersion=2\r\n\r\n[" + title + "]\r\nAddress=" + address
+                    + "\r\nInitialProgram=#" + app.GetAttribute("name") + "\r\nLaunchReference="
                     + Guid.NewGuid().ToString("N").ToUpperInvariant() + "\r\n"
             };
         }
