@@ -92,7 +92,7 @@ namespace Dazzle.Credentials
     /// <summary>
     /// The stores' credential managers. This program is a console program: the user is asked on the
     /// console (standard error and input), and credentials are held for the run only. The password
-    /// goes in the credentials element as &lt;Password encoding="cleartext"&gt;, escaped as XML text.
+    /// goes in the credentials element as the text of &lt;Password&gt;, escaped as XML text.
     /// </summary>
     public static class CredManager
     {
@@ -170,7 +170,7 @@ namespace Dazzle.Credentials
                 {
                     int slash = userName.IndexOf('\\');
                     body = body.Replace("<Credentials/>", "<Credentials><UserName>" + SecurityElement.Escape(userName.Substring(slash + 1))
-                        + "</UserName><Password encoding=\"cleartext\">" + SecurityElement.Escape(password)
+                        + "</UserName><Password>" + SecurityElement.Escape(password)
                         + "</Password><Domain type=\"NT\">" + SecurityElement.Escape(slash < 0 ? "" : userName.Substring(0, slash))
                         + "</Domain></Credentials>");
                 }

@@ -8,7 +8,7 @@
  * retry" while an application prepares) and reconnect (the user's sessions); GET content/<name>
  * answers a content application's address (its sign-on URL). Missing or wrong
  * credentials, and accounts that may not log on, are refused with status 403 and a DPErrorId
- * header. The password comes in the credentials element as <Password encoding="cleartext">.
+ * header. The password comes in the credentials element as the text of <Password>.
  */
 using System;
 using System.Collections.Generic;
@@ -162,7 +162,7 @@ namespace PNAgentServer
             string domain = Text(credentials, "Domain");
             XmlElement user = Elements("Users/User").FirstOrDefault(u => string.Equals(u.GetAttribute("name"), name, StringComparison.OrdinalIgnoreCase)
                 && (string.IsNullOrEmpty(domain) || string.Equals(u.GetAttribute("domain"), domain, StringComparison.OrdinalIgnoreCase)));
-            string error = user == null || password == null || password.GetAttribute("encoding") != "cleartext" || password.InnerText != user.GetAttribute("password")
+            string error = user == null || password == null || password.InnerText != user.GetAttribute("password")
                 ? "CharlotteErrorBadCredentials" : user.GetAttribute("state") == "" ? null : AccountStateErrors[user.GetAttribute("state")];
             refusal = Refuse(403, error);
             return error == null ? user : null;
