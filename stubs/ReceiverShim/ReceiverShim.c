@@ -116,19 +116,8 @@ int CCMDisconnectAllSessions(const uint16_t *sdk)
     return 0;
 }
 
-/* The sessions started here are all the current user's. */
-int CCMDisconnectUserSessions(const uint16_t *sdk, const uint16_t *user, const uint16_t *domain)
-{
-    return CCMDisconnectAllSessions(sdk);
-}
-
 int CCMLogoffAllSessions(const uint16_t *sdk)
 {
     set_all_sessions(NULL);
-    return 0;
-}
-
-int CCMExit(void)
-{
     return 0;
 }
