@@ -11,12 +11,10 @@ using System.Text;
 using System.Threading;
 using System.Windows;
 
-using Dazzle.Custom;
 using Dazzle.CustomMessageBox;
 using Dazzle.DB;
 using Dazzle.DeliveryServicesClient;
 using InstallUtils = Dazzle.Install.Env.InstallUtils;
-using Dazzle.Launcher.UI;
 using Dazzle.LaunchUtils;
 using Dazzle.Model;
 using Dazzle.Model.Authentication;
