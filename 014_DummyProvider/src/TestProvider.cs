@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using Dazzle;
 using Dazzle.DB;
 using Dazzle.Model;
 using Dazzle.ResourceProvider;
@@ -26,11 +27,8 @@ namespace DummyProvider
         {
             this.id = id;
             this.FriendlyName = (string)key.GetValue("name");
-            bool flag;
-            if (bool.TryParse(key.GetValue("enabledByAdmin") as string, out flag))
-                this._enabledByAdmin = flag;
-            if (bool.TryParse(key.GetValue("enabledUserOverride") as string, out flag))
-                this._enabledUserOverride = flag;
+            this._enabledByAdmin = bool.Parse((string)key.GetValue("enabledByAdmin", bool.TrueString));
+            this._enabledUserOverride = ((string)key.GetValue("enabledUserOverride", bool.TrueString)).ParseTriState();
         }
 
         protected override IList<IResource> GetResources(bool allowCredUi)
