@@ -4,12 +4,12 @@
  * data: one test per job. The session engine and the content are copies of the recording stand-in.
  */
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using Dazzle;
 using Dazzle.Install;
+using Tests.Launcher;
 using Tests.PNAgent;
 using Xunit;
 
@@ -31,8 +31,8 @@ namespace Tests.Install
             data = Path.Combine(folder, "data.xml");
             WriteData("Notepad");
             run = new PNAgentRun(data);
-            Record(Path.Combine(run.Home, "bin", "wfica"));
-            Record(Path.Combine(folder, "open-content"));
+            LaunchJobTests.Record(Path.Combine(run.Home, "bin", "wfica"));
+            LaunchJobTests.Record(Path.Combine(folder, "open-content"));
             run.SetRegistryValues("CurrentUser", @"Software\Obrotro\Dazzle", "ObrotroICAPath", Path.Combine(run.Home, "bin", "wfica"),
                 "EnableFTA", 1, "PublishUnsafeContent", 1);
             run.SelfService(0, "", "-add", "W", run.Url);
@@ -48,13 +48,6 @@ namespace Tests.Install
                 + "<Application name=\"Calc\" title=\"Calculator\" description=\"Sums KEYWORDS:mandatory\" clientTypes=\"ica30\" host=\"srv1\"/>"
                 + "<Application name=\"Handbook\" title=\"Handbook\" type=\"content\" clientTypes=\"content\" contentAddress=\"" + Path.Combine(folder, "open-content") + "\"/>"
                 + "</Applications></PNAgentServer>");
-        }
-
-        private static void Record(string path)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(InstallJobTests).Assembly.Location), "record"), path);
-            Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
         }
 
         private string Home(params string[] path)

@@ -48,7 +48,7 @@ namespace Tests.Launcher
         private string Engine { get; set; }
 
         /// <summary>A copy of the recording stand-in at path, executable.</summary>
-        private static string Record(string path)
+        internal static string Record(string path)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.Copy(Path.Combine(Path.GetDirectoryName(typeof(LaunchJobTests).Assembly.Location), "record"), path);
