@@ -2,32 +2,18 @@
  * The self-service start (SelfService.exe) run as a process with its own home folder, so its own
  * HKCU registry: one test per TEST-store job.
  */
-using System.Diagnostics;
-using System.IO;
+using Tests.PNAgent;
 using Xunit;
 
 namespace Tests.SelfService
 {
     public class SelfServiceTests
     {
-        private readonly string home = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        private readonly PNAgentRun run = new PNAgentRun(startServer: false);
 
         private string[] Run(int expectedExitCode, params string[] args)
         {
-            string exe = Path.Combine(Path.GetDirectoryName(typeof(SelfServiceTests).Assembly.Location), "SelfService.exe");
-            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + exe + "\" \"" + string.Join("\" \"", args) + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            };
-            start.EnvironmentVariables["HOME"] = home;
-            using (Process p = Process.Start(start))
-            {
-                string output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                Assert.Equal(expectedExitCode, p.ExitCode);
-                return output.Split(new[] { '\n' }, System.StringSplitOptions.RemoveEmptyEntries);
-            }
+            return run.SelfService(expectedExitCode, "", args);
         }
 
         [Fact]
