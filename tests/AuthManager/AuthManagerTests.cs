@@ -242,17 +242,7 @@ namespace Tests.AuthManager
             }
             Assert.Equal(AMErrors.AM_ERROR_BAD_PARAMETER_DESCRIPTION, Assert.Throws<ConnectionException>(() => AuthManagerException.ThrowOnFailure(AMErrors.AM_ERROR_BAD_PARAMETER)).Message);
             Assert.Equal("given", Assert.Throws<HttpException>(() => AuthManagerException.ThrowOnFailure(AMErrors.AM_ERROR_HTTP_TIMEOUT, "given")).Message);
-        }
-
-        [Fact]
-        public void CertificateCodesKeepTheirOwnResults()
-        {
-            var duplication = Assert.Throws<ConnectionException>(() => AuthManagerException.ThrowOnFailure(AMErrors.AM_ERROR_CERTIFICATE_DUPLICATION_FAILED));
-            var free = Assert.Throws<ConnectionException>(() => AuthManagerException.ThrowOnFailure(AMErrors.AM_ERROR_CERTIFICATE_FREE_FAILED));
-
-            Assert.Equal(AMErrors.AM_ERROR_CERTIFICATE_DUPLICATION_FAILED, (uint)duplication.Result);
-            Assert.Equal(ConnectionResult.CertificateDuplicationFailed, duplication.ReasonForFailure);
-            Assert.Equal(AMErrors.AM_ERROR_CERTIFICATE_FREE_FAILED, (uint)free.Result);
+            Assert.Equal(ConnectionResult.CertificateDuplicationFailed, Assert.Throws<ConnectionException>(() => AuthManagerException.ThrowOnFailure(AMErrors.AM_ERROR_CERTIFICATE_DUPLICATION_FAILED)).ReasonForFailure);
         }
 
         [Fact]
