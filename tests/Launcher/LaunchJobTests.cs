@@ -8,7 +8,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Tests.PNAgent;
 using Xunit;
 
@@ -62,14 +61,13 @@ namespace Tests.Launcher
             return run.SelfService(expectedExitCode, input, new[] { "-add", "W", run.Url, "-launch" }.Concat(args).ToArray());
         }
 
-        /// <summary>What the stand-ins recorded, waiting until there are count records.</summary>
-        private string[] Launched(int count)
+        /// <summary>
+        /// What the stand-ins recorded. A recording stand-in holds the run's output open until it has ended,
+        /// so once run.SelfService has read that output to its end, every record is written.
+        /// </summary>
+        private string[] Launched()
         {
             string dir = Path.Combine(run.Home, "launched");
-            for (int i = 0; i < 100 && (!Directory.Exists(dir) || Directory.GetFiles(dir, "*.txt").Length < count); i++)
-            {
-                Thread.Sleep(100);
-            }
             return Directory.Exists(dir) ? Directory.GetFiles(dir, "*.txt").OrderBy(f => f).Select(File.ReadAllText).ToArray() : new string[0];
         }
 
@@ -77,7 +75,7 @@ namespace Tests.Launcher
         public void IcaLaunchWritesTheLaunchFileAndStartsTheEngineWithItUnderAProgressNotification()
         {
             Launch(0, Alice, "-s", "w", "-ica", "Calc", "-ObrotroID", "w@@Calc");
-            string record = Assert.Single(Launched(1));
+            string record = Assert.Single(Launched());
             Assert.StartsWith("wfica [" + run.DataFile("Temp"), record);
             Assert.Contains("[Encoding]\r\nInputEncoding=UTF8\r\n\r\n[WFClient]", record);
             Assert.Contains("[Calculator]\r\nLongCommandLine=\r\nAddress=127.0.0.1:1494\r\nInitialProgram=#Calc\r\n", record);
@@ -91,7 +89,7 @@ namespace Tests.Launcher
         {
             Launch(0, Alice, "-s", "w", "-ica", "Reports");
             Assert.Contains("GetICAFileRetryLoop: retrying in 00:00:02", run.Error);
-            Assert.Contains("InitialProgram=#Reports", Assert.Single(Launched(1)));
+            Assert.Contains("InitialProgram=#Reports", Assert.Single(Launched()));
         }
 
         [Fact]
@@ -101,7 +99,7 @@ namespace Tests.Launcher
             Directory.CreateDirectory(run.DataFile("Cache", "Rade"));
             File.WriteAllText(run.DataFile("Cache", "Rade", "w@@Paint.rad"), "[RADE]\r\nPackageLocation=" + Package + "\r\nInitialApp=Paint\r\nFriendlyName=Paint\r\nPackageRemoteLocation=//srv1/Paint\r\n");
             run.SelfService(0, "", "-launch", "-offlinerade", "w@@Paint", "-cmdline", "a.txt");
-            string record = Assert.Single(Launched(1));
+            string record = Assert.Single(Launched());
             Assert.StartsWith("player [" + run.DataFile("Temp"), record);
             Assert.Contains("[RADE]\nBrowserName=w@@Paint\r\nCommandLine=a.txt\r\nInitialApp=Paint\r\nPackageLocation=" + Package
                 + "\r\nRemoveRadFile=yes\r\nFriendlyName=Paint\r\nLicenseType=Offline\r\nPackageRemoteLocation=//srv1/Paint\r\n", record);
@@ -114,7 +112,7 @@ namespace Tests.Launcher
         {
             run.SetRegistryValues("CurrentUser", SettingsKey, "ObrotroICAPath", Engine, "ObrotroRadeProg", Record(Path.Combine(run.Home, "bin", "player")));
             Launch(0, Alice, "-s", "w", "-onlinerade", "Paint", "-cmdline", "a.txt");
-            string record = Assert.Single(Launched(1));
+            string record = Assert.Single(Launched());
             Assert.Contains("PackageRemoteLocation=" + Package + "\nRemoveRadFile=yes\nExtraCmdLine= \"a.txt\"", record);
         }
 
@@ -123,7 +121,7 @@ namespace Tests.Launcher
         {
             run.SetRegistryValues("CurrentUser", SettingsKey, "PublishUnsafeContent", 1);
             Launch(0, Alice, "-s", "w", "-content", "handbook", "-ssoUrl", run.Url + "Obrotro/PNAgent/content/Handbook");
-            Assert.Equal("open-content\n", Assert.Single(Launched(1)));
+            Assert.Equal("open-content\n", Assert.Single(Launched()));
             run.SetRegistryValues("CurrentUser", SettingsKey, "PublishUnsafeContent", 0);
             run.SelfService(1, "", "-launch", "-s", "w", "-content", "handbook", "-ssoUrl", run.Url + "Obrotro/PNAgent/content/Handbook");
             Assert.Contains("Opening published content is switched off: " + Path.Combine(folder, "open-content"), run.Error);
@@ -136,7 +134,7 @@ namespace Tests.Launcher
             run.SetRegistryValues("CurrentUser", @"Software\Microsoft\Windows\CurrentVersion\Uninstall\GoToMeeting", "UninstallString", Path.Combine(run.Home, "g2m", "1", "g2mstart.exe") + " /uninstall");
             run.SetRegistryValues("CurrentUser", @"Software\Obrotro\GotoMeeting", "ActiveVersion", 42);
             run.SelfService(0, "", "-launch", "-g2m", "-cmdline", "/join", "123");
-            Assert.Equal("g2mstart.exe [/join] [123]\n", Assert.Single(Launched(1)));
+            Assert.Equal("g2mstart.exe [/join] [123]\n", Assert.Single(Launched()));
         }
 
         [Fact]
@@ -147,19 +145,19 @@ namespace Tests.Launcher
             run.SetRegistryValues("CurrentUser", @"Software\Classes\.txt", "", "Dazzle.w.Calc");
             run.SetRegistryValues("ClassesRoot", @".txt\OpenWithProgIds\txtfile");
             Launch(1, Alice, "-s", "w", "-ica", "Calc", "-file", "/docs/a.txt");
-            Assert.Equal("rundll32.exe [shell32.dll,OpenAs_RunDLL] [/docs/a.txt]\n", Assert.Single(Launched(1)));
+            Assert.Equal("rundll32.exe [shell32.dll,OpenAs_RunDLL] [/docs/a.txt]\n", Assert.Single(Launched()));
             Assert.NotNull(run.RegistryValue(@"Software\Classes\.txt", "DazzleFTAChoice"));
             Assert.Equal("\"/apps/Calc\" \"%1\"", run.RegistryValue(@"Software\Classes\DazzleDefaultFTA.txt\shell\open\command", ""));
 
             run.SelfService(0, Alice, "-launch", "-s", "w", "-ica", "Calc", "-file", "/docs/a.txt");
-            Assert.Contains("LongCommandLine=/docs/a.txt\r\nAddress=", Launched(2)[1]);
+            Assert.Contains("LongCommandLine=/docs/a.txt\r\nAddress=", Launched()[1]);
         }
 
         [Fact]
         public void DisconnectedSessionHoldingTheApplicationIsReconnectedAndNotLaunchedAgain()
         {
             Launch(0, "carol\nc\n", "-s", "w", "-ica", "Calc");
-            Assert.Contains("InitialProgram=#Calc", Assert.Single(Launched(1)));
+            Assert.Contains("InitialProgram=#Calc", Assert.Single(Launched()));
             Assert.Contains("Reconnect found app. abort launch but treat as success", run.Error);
         }
 
@@ -169,7 +167,7 @@ namespace Tests.Launcher
             run.SetRegistryValues("CurrentUser", SettingsKey, "ObrotroICAPath", Engine, "PreLaunchIsEnabled", 1);
             run.SetRegistryValues("LocalMachine", @"SOFTWARE\Obrotro\ICA Client\Prelaunch", "Useroverride", "0", "State", "1");
             Assert.Equal(new[] { "added w", "prelaunched w@@Warmup" }, run.SelfService(0, Alice, "-add", "W", run.Url, "-prelaunch"));
-            Assert.Contains("HideStatusIndicator=1\nInitialProgram=#Warmup", Assert.Single(Launched(1)));
+            Assert.Contains("HideStatusIndicator=1\nInitialProgram=#Warmup", Assert.Single(Launched()));
             Assert.Empty(run.SelfService(0, Alice, "-prelaunch"));
         }
 
@@ -179,7 +177,7 @@ namespace Tests.Launcher
             run.SetRegistryValues("CurrentUser", SettingsKey);
             Launch(1, Alice, "-s", "w", "-ica", "Calc");
             Assert.Contains("No client on this computer can start this application.", run.Error);
-            Assert.Empty(Launched(0));
+            Assert.Empty(Launched());
         }
 
         [Fact]
@@ -202,7 +200,7 @@ namespace Tests.Launcher
         {
             run.SetRegistryValues("CurrentUser", SettingsKey, "ObrotroICAPath", Engine, "ICALaunchMethod", "CCM");
             Launch(0, Alice, "-s", "w", "-ica", "Calc");
-            string file = Assert.Single(Launched(1)).Split('[', ']')[1];
+            string file = Assert.Single(Launched()).Split('[', ']')[1];
             Assert.Equal(new[] { "1", "0" }, run.SelfService(0, "", "-sessions", "-disconnect", "-sessions"));
             Assert.Equal("disconnected " + file + "\n", File.ReadAllText(Path.Combine(run.Home, "ccm-sessions.txt")));
             run.SelfService(0, "", "-logoff");
