@@ -5,7 +5,7 @@ using Obrotro.Receiver.SelfService.ConfigMgr.Communication.Implementation.DTO;
 using Obrotro.Receiver.SelfService.ConfigMgr.Communication.Interfaces;
 using Xunit;
 
-namespace Tests
+namespace Tests.ConfigMgr
 {
     public class ConfigMgrTests
     {

@@ -4,7 +4,7 @@ using EnvInfo;
 using Microsoft.Win32;
 using Xunit;
 
-namespace Tests
+namespace Tests.EnvInfo
 {
     public class EnvInfoTests
     {
