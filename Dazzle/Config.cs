@@ -113,6 +113,73 @@ namespace Dazzle
             get { return GetString("AnthemStoreDirectory", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Obrotro", "Dazzle")); }
         }
 
+        /// <summary>Where launch stubs, the small programs that shortcuts start for a resource, are kept.</summary>
+        public static string CommonStubDirectory
+        {
+            get { return GetString("CommonStubDirectory", Path.Combine(DataDirectory, "Stubs")); }
+        }
+
+        /// <summary>Where the batch files that start resources are written.</summary>
+        public static string BatchFileDir
+        {
+            get { return GetString("BatchFileDir", Path.Combine(DataDirectory, "BatchFiles")); }
+        }
+
+        /// <summary>Where the stores' replies are kept as received.</summary>
+        public static string RawCacheDir
+        {
+            get { return GetString("RawCacheDir", Path.Combine(DataDirectory, "RawCache")); }
+        }
+
+        public static string AnthemTraceDirectory
+        {
+            get { return GetString("AnthemTraceDirectory", Path.Combine(DataDirectory, "Logs")); }
+        }
+
+        /// <summary>Programs trace to their log file with DefaultTracingConfiguration when the trace folder holds no configuration.</summary>
+        public static bool AutoTrace
+        {
+            get { return GetBool("AutoTrace", false); }
+        }
+
+        public static string DefaultTracingConfiguration
+        {
+            get { return GetString("DefaultTracingConfiguration", "*"); }
+        }
+
+        /// <summary>The user may reset the client (Cleanup).</summary>
+        public static bool EnableFactoryReset
+        {
+            get { return GetBool("EnableFactoryReset", true); }
+        }
+
+        /// <summary>The reset may also be run for all users of the machine.</summary>
+        public static bool AllowAllMachineReset
+        {
+            get { return GetBool("AllowAllMachineReset", true); }
+        }
+
+        /// <summary>The client runs as the web receiver: self-service starts showing the user's applications.</summary>
+        public static bool IsRxWeb
+        {
+            get { return GetBool("IsRxWeb", false); }
+        }
+
+        private static bool? configMgrSupportEnabled;
+
+        /// <summary>Applications are also handled through ConfigMgr; a program may turn it off for its run.</summary>
+        public static bool ConfigMgrSupportEnabled
+        {
+            get { return configMgrSupportEnabled ?? GetBool("ConfigMgrSupportEnabled", false); }
+            set { configMgrSupportEnabled = value; }
+        }
+
+        /// <summary>The streaming client's library, which deletes offline applications (may hold %NAME% variables); by default the one beside the program.</summary>
+        public static string ObrotroRadePnaDll
+        {
+            get { return GetString("ObrotroRadePnaDll", Path.Combine(Path.GetDirectoryName(typeof(Config).Assembly.Location), "radepna.dll")); }
+        }
+
         /// <summary>The program's folder (SelfService.exe, which shortcuts and file types start).</summary>
         public static string AnthemInstallDirectory
         {

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml;
 using Dazzle.DB;
@@ -206,10 +207,46 @@ namespace Dazzle
             return id.Length == 0 ? "store" : id.ToString();
         }
 
-        /// <summary>The user's Programs menu: Start Menu\Programs under the roaming application data, as Windows lays it out.</summary>
+        /// <summary>The user's Start menu: Start Menu under the roaming application data, as Windows lays it out.</summary>
+        public static string GetCurrentUserStartMenuDir()
+        {
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows", "Start Menu");
+        }
+
         public static string GetCurrentUserProgramsDir()
         {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows", "Start Menu", "Programs");
+            return Path.Combine(GetCurrentUserStartMenuDir(), "Programs");
+        }
+
+        /// <summary>The Start menu of all users: Start Menu under the common application data.</summary>
+        public static string GetAllUsersStartMenuDir()
+        {
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Microsoft", "Windows", "Start Menu");
+        }
+
+        public static string GetAllUsersProgramsDir()
+        {
+            return Path.Combine(GetAllUsersStartMenuDir(), "Programs");
+        }
+
+        /// <summary>
+        /// s with each %NAME% replaced by the environment variable NAME in any case, as Windows matches them;
+        /// LOCALAPPDATA and APPDATA, when not set, by the user's local and roaming application data folders.
+        /// An unknown name stays as it is.
+        /// </summary>
+        public static string ExpandEnvironmentVariables(string s)
+        {
+            Dictionary<string, string> values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+            {
+                { "LOCALAPPDATA", Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) },
+                { "APPDATA", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) }
+            };
+            foreach (System.Collections.DictionaryEntry variable in Environment.GetEnvironmentVariables())
+            {
+                values[(string)variable.Key] = (string)variable.Value;
+            }
+            string value;
+            return s == null ? null : Regex.Replace(s, "%([^%]+)%", m => values.TryGetValue(m.Groups[1].Value, out value) ? value : m.Value);
         }
     }
 

@@ -47,27 +47,27 @@ namespace Cleanup {
                 return icaConfPath;
 
             //Obrotro receiver installation folder
-            icaConfPath = Dazzle.Utils.ExpandEnvironmentVariables(@"C:\%localappdata%\Obrotro\ICA Client\icaconf.exe");
+            icaConfPath = Dazzle.Utils.ExpandEnvironmentVariables(@"%localappdata%\Obrotro\ICA Client\icaconf.exe");
             if (File.Exists(icaConfPath))
                 return icaConfPath;
 
             //Obrotro receiver installation folder
-            icaConfPath = Dazzle.Utils.ExpandEnvironmentVariables(@"C:\%localappdata%\Obrotro\Program Files\ICA Client\icaconf.exe");
+            icaConfPath = Dazzle.Utils.ExpandEnvironmentVariables(@"%localappdata%\Obrotro\Program Files\ICA Client\icaconf.exe");
             if (File.Exists(icaConfPath))
                 return icaConfPath;
 
             //Obrotro receiver installation folder
-            icaConfPath = Dazzle.Utils.ExpandEnvironmentVariables(@"C:\%localappdata%\Obrotro\Program Files (x86)\ICA Client\icaconf.exe");
+            icaConfPath = Dazzle.Utils.ExpandEnvironmentVariables(@"%localappdata%\Obrotro\Program Files (x86)\ICA Client\icaconf.exe");
             if (File.Exists(icaConfPath))
                 return icaConfPath;
 
             icaConfPath = Dazzle.Utils.ExpandEnvironmentVariables(
-                @"C:\%localappdata%\Program Files\Obrotro\Receiver\icaconf.exe");
+                @"%localappdata%\Program Files\Obrotro\Receiver\icaconf.exe");
             if (File.Exists(icaConfPath))
                 return icaConfPath;
 
             icaConfPath = Dazzle.Utils.ExpandEnvironmentVariables(
-                @"C:\%localappdata%\Program Files (x86)\Obrotro\Receiver\icaconf.exe");
+                @"%localappdata%\Program Files (x86)\Obrotro\Receiver\icaconf.exe");
             return icaConfPath;
         }
     }

@@ -64,7 +64,7 @@ namespace Cleanup {
                                     if (obrotroId != null) {
                                         Tracer.CleanUp.Trace("Found app {0}", obrotroId);
                                         Tracer.CleanUp.Trace(" add to cleanup list");
-                                        allprogsrid.Add(key.Name);
+                                        allprogsrid.Add(obrotroId);
                                         allprogsreg.Add(key.Name.Substring(Registry.CurrentUser.Name.Length + 1));
                                     }
                                 }
@@ -83,7 +83,7 @@ namespace Cleanup {
                                     if (obrotroId != null) {
                                         Tracer.CleanUp.Trace("Found app {0}", obrotroId);
                                         Tracer.CleanUp.Trace(" add to cleanup list");
-                                        allprogsrid.Add(key.Name);
+                                        allprogsrid.Add(obrotroId);
                                         allprogsreg.Add(key.Name.Substring(Registry.CurrentUser.Name.Length + 1));
                                     }
                                 }

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 
 namespace Dazzle.DB
 {
@@ -128,6 +129,24 @@ namespace Dazzle.DB
             public void Dispose()
             {
                 tracer.Trace(kind, "Exit " + text);
+            }
+        }
+    }
+
+    /// <summary>The trace set-up of a program.</summary>
+    public static class TraceModule
+    {
+        /// <summary>
+        /// With a trace configuration (the file confFile in dir, else defaultConfig when not null), the
+        /// trace lines of module also go to the file &lt;dir&gt;/&lt;module&gt;.log.
+        /// </summary>
+        public static void Init(string dir, string confFile, string module, string[] args, string defaultConfig)
+        {
+            if (File.Exists(Path.Combine(dir, confFile)) || defaultConfig != null)
+            {
+                Directory.CreateDirectory(dir);
+                System.Diagnostics.Trace.Listeners.Add(new TextWriterTraceListener(Path.Combine(dir, module + ".log")));
+                System.Diagnostics.Trace.AutoFlush = true;
             }
         }
     }

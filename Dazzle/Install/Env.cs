@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Dazzle.BaseClassLibrary.Registry;
 using Dazzle.DB;
 using Dazzle.Streaming;
@@ -104,6 +106,34 @@ namespace Dazzle.Install
                         extension.SetValue("", progId);
                     }
                 }
+            }
+
+            /// <summary>The extensions that open with, or offer, a ProgID of the program's own (its name starts with Dazzle).</summary>
+            public static IEnumerable<string> ScanRegistryForDefaultFTAs()
+            {
+                List<string> extensions = new List<string>();
+                using (RegistryKey classes = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(ClassesKey))
+                {
+                    foreach (string name in classes == null ? new string[0] : classes.GetSubKeyNames().Where(n => n.StartsWith(".")))
+                    {
+                        using (RegistryKey extension = classes.OpenSubKey(name))
+                        using (RegistryKey progIds = extension == null ? null : extension.OpenSubKey("OpenWithProgIds"))
+                        {
+                            if (extension != null && new[] { extension.GetValue("") as string }.Concat(progIds == null ? new string[0] : progIds.GetValueNames())
+                                .Any(progId => progId != null && progId.StartsWith("Dazzle", StringComparison.OrdinalIgnoreCase)))
+                            {
+                                extensions.Add(name);
+                            }
+                        }
+                    }
+                }
+                return extensions;
+            }
+
+            /// <summary>Tells the desktop shell that file type associations changed. Here no shell reads the program's registry, so there is nobody to tell.</summary>
+            public static void NotifyShellOfUpdate()
+            {
+                Tracer.Install.Trace("File type associations changed");
             }
 
             public static void RemoveDefaultFileTypeAssociation(string ext)

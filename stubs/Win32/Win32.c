@@ -1,13 +1,14 @@
 /*
- * Stand-in for the Windows entry points that the launcher (002, 004) calls: kernel32
- * GetShortPathNameW, WideCharToMultiByte, GetDriveType; advapi32 RegOpenKeyEx, RegQueryValueEx(W),
+ * Stand-in for the Windows entry points that the launcher (002, 004) and the reset (005) call: kernel32
+ * GetShortPathNameW, WideCharToMultiByte, GetDriveType, LoadLibrary; advapi32 RegOpenKeyEx, RegQueryValueEx(W),
  * RegCloseKey; mpr WNetGetConnection. Built as libWin32.so and mapped for Mono by the dllmap entries
- * in DazzleLauncher.dll.config and DazzleLaunchUtils.dll.config. Each does the plain work on this
- * machine: paths have no short form, the ANSI code page is UTF-8, no network drive is mapped, and
+ * in DazzleLauncher.dll.config, DazzleLaunchUtils.dll.config and Cleanup.exe.config. Each does the
+ * plain work on this machine: paths have no short form, the ANSI code page is UTF-8, no network drive is mapped, and
  * registry reads go to Mono's own registry files (HKLM under $MONO_REGISTRY_PATH or
  * /etc/mono/registry, HKCU under $HOME/.mono/registry).
  */
 #include <ctype.h>
+#include <dlfcn.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -64,6 +65,18 @@ int WideCharToMultiByte(unsigned codePage, unsigned flags, const uint16_t *wide,
 int GetDriveType(const char *root)
 {
     return is_dir(root) ? 3 /* DRIVE_FIXED */ : 1 /* DRIVE_NO_ROOT_DIR */;
+}
+
+/* The library at path; for X.dll, which is not there, lib<X>.so in the same folder (as Mono finds X.dll). */
+void *LoadLibrary(const char *path)
+{
+    char so[4096];
+    void *lib = dlopen(path, RTLD_NOW);
+    const char *slash = strrchr(path, '/'), *name = slash ? slash + 1 : path, *dot = strrchr(name, '.');
+    if (lib || !dot)
+        return lib;
+    snprintf(so, sizeof so, "%.*slib%.*s.so", (int)(name - path), path, (int)(dot - name), name);
+    return dlopen(so, RTLD_NOW);
 }
 
 int WNetGetConnection(const void *localName, void *remoteName, int *length)

@@ -60,11 +60,6 @@ namespace Tests.Install
             return Home(".config", "Microsoft", "Windows", "Start Menu", "Programs", Path.Combine(path));
         }
 
-        private bool KeyExists(string key)
-        {
-            return Directory.Exists(Home(".mono", "registry", "CurrentUser", key.ToLowerInvariant().Replace('\\', '/')));
-        }
-
         /// <summary>Lists the store "w", then runs the commands; returns the output lines.</summary>
         private string[] Run(int expectedExitCode, params string[] commands)
         {
@@ -126,7 +121,7 @@ namespace Tests.Install
             string[] lines = Run(1, "-subscribe", "w@@Calc", "-unsubscribe", "w@@Calc", "-list");
             Assert.Contains("w@@Calc cannot be unsubscribed", run.Error);
             Assert.Equal("w@@Calc\tCalculator\tSums\t\tMandatory\tSubscribed", lines.Last(l => l.StartsWith("w@@Calc")));
-            Assert.False(KeyExists(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\w@@Calc"));
+            Assert.False(run.KeyExists(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\w@@Calc"));
             Assert.Equal("-s w -ica Calc -ObrotroID w@@Calc", run.RegistryValue(@"Software\Obrotro\Dazzle\Native\w@@Calc", "LaunchString"));
             Assert.True(File.Exists(StartMenu("Work", "Calculator.lnk")));
         }
@@ -138,7 +133,7 @@ namespace Tests.Install
             string icon = run.RegistryValue(Entry, "DisplayIcon");
             string[] lines = Run(0, "-unsubscribe", "w@@Notepad", "-list");
             Assert.Equal("w@@Notepad\tNotepad\t\t\tNotRecommended\tUnsubscribed", lines.Last(l => l.StartsWith("w@@Notepad")));
-            Assert.False(KeyExists(Entry));
+            Assert.False(run.KeyExists(Entry));
             Assert.False(File.Exists(icon));
             Assert.Empty(Directory.GetFileSystemEntries(StartMenu()));
             Assert.Empty(Directory.GetFileSystemEntries(Home("Desktop")));

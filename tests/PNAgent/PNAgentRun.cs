@@ -1,6 +1,6 @@
 /*
  * The PNAgent stand-in server started on a free port (with the example data, or a test's own data
- * file), and SelfService.exe run against it with its own home folder (so its own registry and
+ * file), and SelfService.exe (or another program) run against it with its own home folder (so its own registry and
  * caches; HKLM and HKCR under its registry folder, its bin folder first on PATH), its standard
  * input given and its output and error read.
  */
@@ -54,7 +54,13 @@ namespace Tests.PNAgent
         /// <summary>Runs SelfService.exe with args and input, checks its exit code and returns its output's lines.</summary>
         public string[] SelfService(int expectedExitCode, string input, params string[] args)
         {
-            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(BinDirectory, "SelfService.exe") + "\" \"" + string.Join("\" \"", args) + "\"")
+            return Run(expectedExitCode, input, "mono", "\"" + Path.Combine(BinDirectory, "SelfService.exe") + "\" \"" + string.Join("\" \"", args) + "\"");
+        }
+
+        /// <summary>Runs the program as SelfService.exe runs, with the arguments and input; checks its exit code and returns its output's lines.</summary>
+        public string[] Run(int expectedExitCode, string input, string program, string arguments)
+        {
+            ProcessStartInfo start = new ProcessStartInfo(program, arguments)
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
@@ -82,6 +88,12 @@ namespace Tests.PNAgent
         public string DataFile(params string[] path)
         {
             return Path.Combine(Home, ".local", "share", "Obrotro", "Dazzle", Path.Combine(path));
+        }
+
+        /// <summary>The key is in the runs' registry (HKCU).</summary>
+        public bool KeyExists(string key)
+        {
+            return Directory.Exists(Path.Combine(Home, ".mono", "registry", "CurrentUser", key.ToLowerInvariant().Replace('\\', '/')));
         }
 
         /// <summary>A value of the runs' registry (HKCU), read from Mono's file of the key; null when missing.</summary>
