@@ -6,7 +6,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Dazzle;
 using Dazzle.Install;
 using Tests.Launcher;
@@ -72,12 +71,7 @@ namespace Tests.Install
             ShellLink link = ShellLink.Load(shortcut);
             Assert.Equal(Path.Combine(Path.GetDirectoryName(typeof(InstallJobTests).Assembly.Location), "SelfService.exe"), link.TargetPath);
             run.SelfService(0, Alice, Utils.Tokenize(link.Arguments));
-            string dir = Home("launched");
-            for (int i = 0; i < 100 && (!Directory.Exists(dir) || Directory.GetFiles(dir, "*.txt").Length == 0); i++)
-            {
-                Thread.Sleep(100);
-            }
-            return File.ReadAllText(Assert.Single(Directory.GetFiles(dir, "*.txt")));
+            return File.ReadAllText(Assert.Single(Directory.GetFiles(Home("launched"), "*.txt")));
         }
 
         [Fact]
