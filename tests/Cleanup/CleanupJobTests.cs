@@ -1,9 +1,9 @@
 /*
  * The reset (005) through Control.Cleanup as App calls it for -cleanUser and -cleanAll: one test per
  * job, after applications were subscribed through SelfService.exe against the stand-in PNAgent server.
- * Each reset runs in csharp (Mono's C# shell) in a PID namespace of its own (unshare), whose only
- * processes are the run's: the reset stops the client's programs by name, and there it reaches no
- * program of this machine but the client process the run starts, a copy of sleep named Receiver.
+ * Each reset runs in csharp (Mono's C# shell), where the machine allows it in a PID namespace of its own
+ * (unshare), whose only processes are the run's: the reset stops the client's programs by name, and there
+ * it reaches no program of this machine but the client process the run starts, a copy of sleep named Receiver.
  * Self-service (AnthemInstallDirectory, a machine setting) and icaconf.exe are copies of the recording
  * stand-in, whose records the tests read.
  */
@@ -71,7 +71,27 @@ namespace Tests.Cleanup
                 + " && System.IO.Directory.GetFiles(\"" + Home("launched") + "\", \"*SelfService.exe.txt\").Length > 0); i++) System.Threading.Thread.Sleep(100);\n"
                 + "Console.WriteLine(client.WaitForExit(5000) ? \"client stopped\" : \"client running\");\n");
             string cleanup = Path.Combine(Path.GetDirectoryName(typeof(CleanupJobTests).Assembly.Location), "Cleanup.exe");
-            return run.Run(0, "", "unshare", "--user --map-root-user --pid --fork --mount-proc csharp -r:\"" + cleanup + "\" \"" + script + "\"").Last();
+            string csharp = "-r:\"" + cleanup + "\" \"" + script + "\"";
+            return (Isolated ? run.Run(0, "", "unshare", Unshare + "csharp " + csharp) : run.Run(0, "", "csharp", csharp)).Last();
+        }
+
+        private const string Unshare = "--user --map-root-user --pid --fork --mount-proc ";
+
+        /// <summary>Whether this machine gives a run a PID namespace; where it does not (a bare CI machine), no other client runs.</summary>
+        private static readonly bool Isolated = RunsIsolated();
+
+        private static bool RunsIsolated()
+        {
+            try
+            {
+                Process p = Process.Start(new ProcessStartInfo("unshare", Unshare + "true") { UseShellExecute = false, RedirectStandardError = true });
+                p.WaitForExit();
+                return p.ExitCode == 0;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         [Fact]
