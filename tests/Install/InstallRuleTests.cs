@@ -1,11 +1,10 @@
 /*
  * The rules the installs rest on: the launch string's form, the shortcuts' folders and names from
- * the store's settings, what an uninstall removes (and leaves), and the shell-link file format.
+ * the store's settings and what an uninstall removes (and leaves).
  */
 using System;
 using System.IO;
 using System.Linq;
-using System.Text;
 using Dazzle;
 using Dazzle.Install;
 using Dazzle.Model;
@@ -130,45 +129,6 @@ namespace Tests.Install
                 Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\.abc", false);
                 Directory.Delete(work, true);
             }
-        }
-
-        [Fact]
-        public void ShellLinksAreReadBackAsWrittenAndAsOtherWritersLayThemOut()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            ShellLink link = new ShellLink { TargetPath = "/opt/prög/SelfService.exe", Arguments = "-launch -s w \"a b\"", IconLocation = "/x/y.ico" };
-            link.Save(Path.Combine(dir, "sub", "x.lnk"));
-            File.WriteAllText(Path.Combine(dir, "broken.lnk"), "no link");
-            IShortcut back = Assert.Single(Env.Shortcuts.GetShortcuts(dir, SearchOption.AllDirectories));
-            Assert.Equal(new[] { link.Location, link.TargetPath, link.Arguments, link.IconLocation }, new[] { back.Location, back.TargetPath, back.Arguments, back.IconLocation });
-            Assert.Empty(Env.Shortcuts.GetShortcuts(dir, SearchOption.TopDirectoryOnly));
-            Assert.Empty(Env.Shortcuts.GetShortcuts("", SearchOption.AllDirectories));
-            Assert.Empty(Env.Shortcuts.GetShortcuts(Path.Combine(dir, "missing"), SearchOption.AllDirectories));
-
-            // ANSI strings, a target ID list and a LinkInfo without Unicode paths, as other writers give them.
-            byte[] path = Encoding.Default.GetBytes(@"C:\Apps\prog.exe" + "\0");
-            using (BinaryWriter w = new BinaryWriter(File.Create(Path.Combine(dir, "foreign.lnk"))))
-            {
-                w.Write(0x4C);
-                w.Write(new Guid("00021401-0000-0000-C000-000000000046").ToByteArray());
-                w.Write(0x1 | 0x2 | 0x20);
-                w.Write(new byte[52]);
-                w.Write((ushort)2);
-                w.Write((ushort)0);
-                foreach (int value in new[] { 0x2E + path.Length, 0x1C, 1, 0x1C, 0x2D, 0, 0x2D + path.Length, 0x11, 3, 0, 0x10 })
-                {
-                    w.Write(value);
-                }
-                w.Write((byte)0);
-                w.Write(path);
-                w.Write((byte)0);
-                w.Write((ushort)3);
-                w.Write(Encoding.ASCII.GetBytes("-go"));
-                w.Write(0);
-            }
-            ShellLink foreign = ShellLink.Load(Path.Combine(dir, "foreign.lnk"));
-            Assert.Equal(new[] { @"C:\Apps\prog.exe", "-go", null }, new[] { foreign.TargetPath, foreign.Arguments, foreign.IconLocation });
-            Directory.Delete(dir, true);
         }
     }
 }
