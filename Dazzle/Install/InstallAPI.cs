@@ -29,7 +29,7 @@ namespace Dazzle.Install
 
         /// <summary>
         /// Carries out the job after removing an earlier install of the resource: the launcher's
-        /// arguments from the template of the resource's kind; the icon file (in AnthemStoreDirectory);
+        /// arguments from XenAppInstaller's template; the icon file (in AnthemStoreDirectory);
         /// the entry (under Uninstall, or under Native when the job makes no uninstall entry) with
         /// ObrotroID, LaunchString, DisplayName, DisplayIcon and the job's registry properties; the
         /// shortcuts that run SelfService.exe -launch with those arguments; and, with EnableFTA, the
@@ -41,7 +41,7 @@ namespace Dazzle.Install
             using (Tracer.Install.Block("Install {0}", job.CtxId))
             {
                 bool preferOffline = false;
-                if (!(job.Resource.ResourceType == ResourceType.Localfile ? ContentInstaller.ConfigureTemplate(job) : XenAppInstaller.ConfigureTemplate(job, ref preferOffline)))
+                if (!XenAppInstaller.ConfigureTemplate(job, ref preferOffline))
                 {
                     Tracer.Install.Error("No launch for the client types {0} of {1}", job.ClientTypes, job.CtxId);
                     return InstallerJob.Status.Failed;

@@ -42,8 +42,6 @@ namespace Dazzle.Model
 
         string Keywords { get; }
 
-        ResourceType ResourceType { get; }
-
         /// <summary>A launch of the resource is in progress.</summary>
         bool IsLaunching { get; set; }
 
