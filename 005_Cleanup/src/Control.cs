@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Security.Principal;
 using Dazzle.DB;
+using Microsoft.Win32;
 
 namespace Cleanup {
     /// <summary>The reset itself, and what the window and App ask about the run.</summary>
@@ -10,7 +11,8 @@ namespace Cleanup {
         /// <summary>
         /// Resets the user (perMachine: also the session engine's configuration for the machine): stops the
         /// client, uninstalls the subscribed applications, removes what is left of them, the file types, the
-        /// caches and the settings, and restarts self-service when asked.
+        /// caches and the settings, records the id after -once on the command line (which App checks), and
+        /// restarts self-service when asked.
         /// </summary>
         public static void Cleanup(bool perMachine, bool restart) {
             using (Tracer.CleanUp.Block("Cleanup perMachine={0} restart={1}", perMachine, restart)) {
@@ -28,6 +30,15 @@ namespace Cleanup {
                 RunBlock("receiver_config", "Remove the receiver settings", ReceiverCoreActions.CleanUserConfig);
                 RunBlock("ica", "Reset the ICA configuration", () => ICAActions.ResetICAConfig(perMachine));
                 RunBlock("shell", "Notify the shell", SSPActions.UpdateShell);
+                RunBlock("once", "Record the reset for -once", () => {
+                    string[] args = Environment.GetCommandLineArgs();
+                    int onceIndex = Array.IndexOf(args, "-once");
+                    if (onceIndex != -1) {
+                        using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Obrotro")) {
+                            key.SetValue("ReceiverCleanUpId", args[onceIndex + 1]);
+                        }
+                    }
+                });
                 if (restart) {
                     Actions.RestartSSP();
                 }

@@ -59,10 +59,10 @@ namespace Tests.Cleanup
 
         /// <summary>
         /// Resets as App does for -cleanUser (all: -cleanAll; restart: without -noRestart) while the client's
-        /// process runs; returns the last line of its output. The namespace's processes end with the reset, so a restart is
-        /// waited for.
+        /// process runs (once: with -once and the id on its command line); returns the last line of its output. The
+        /// namespace's processes end with the reset, so a restart is waited for.
         /// </summary>
-        private string Reset(bool all, bool restart)
+        private string Reset(bool all, bool restart, string once = null)
         {
             string script = Path.Combine(folder, "reset.cs");
             File.WriteAllText(script, "var client = System.Diagnostics.Process.Start(\"" + Home("app", "Receiver") + "\", \"600\");\n"
@@ -71,7 +71,7 @@ namespace Tests.Cleanup
                 + " && System.IO.Directory.GetFiles(\"" + Home("launched") + "\", \"*SelfService.exe.txt\").Length > 0); i++) System.Threading.Thread.Sleep(100);\n"
                 + "Console.WriteLine(client.WaitForExit(5000) ? \"client stopped\" : \"client running\");\n");
             string cleanup = Path.Combine(Path.GetDirectoryName(typeof(CleanupJobTests).Assembly.Location), "Cleanup.exe");
-            string csharp = "-r:\"" + cleanup + "\" \"" + script + "\"";
+            string csharp = "-r:\"" + cleanup + "\" \"" + script + "\"" + (once == null ? "" : " -- -once " + once);
             return (Isolated ? run.Run(0, "", "unshare", Unshare + "csharp " + csharp) : run.Run(0, "", "csharp", csharp)).Last();
         }
 
@@ -109,7 +109,8 @@ namespace Tests.Cleanup
             run.SetRegistryValues("CurrentUser", @"Software\Obrotro\ICA Client", "Setting", 1);
             Directory.CreateDirectory(Home(".local", "share", "Obrotro", "Receiver"));
 
-            Assert.Equal("client stopped", Reset(false, true));
+            Assert.Equal("client stopped", Reset(false, true, "id1"));
+            Assert.Equal("id1", run.RegistryValue(@"Software\Obrotro", "ReceiverCleanUpId"));
             Assert.False(run.KeyExists(Uninstall + "w@@Notepad") || run.KeyExists(Uninstall + "w@@Paint"));
             Assert.False(File.Exists(Package));
             Assert.Equal(new[] { Home("Desktop", "Editor.lnk") }, Directory.GetFileSystemEntries(Home("Desktop")));
