@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using Dazzle.DB;
+using Dazzle.Install;
 using Dazzle.Model;
 using Dazzle.ResourceProvider;
 
@@ -78,8 +79,17 @@ namespace Dazzle.SelfService
                     p.RefreshResources(true);
                     foreach (ResourceBase r in p.Resources.OfType<ResourceBase>().Where(r => r.RequiresReinstall()).ToList())
                     {
-                        r.Install(false, true);
-                        Console.WriteLine("reinstalled {0}", r.RID);
+                        try
+                        {
+                            if (r.Install(false, true) != InstallerJob.Status.Failed)
+                            {
+                                Console.WriteLine("reinstalled {0}", r.RID);
+                            }
+                        }
+                        catch (Exception e)
+                        {
+                            Tracer.Install.Error(e, "Reinstall {0} failed", r.RID);
+                        }
                     }
                 }
                 catch (Exception e)
