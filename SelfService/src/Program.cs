@@ -211,6 +211,7 @@ namespace Dazzle.SelfService
                 Console.Error.WriteLine("{0} cannot be unsubscribed", r.RID);
                 return false;
             }
+            r.Unsubscribe(true);
             InstallAPI.Uninstall(r);
             r.State = SubscriptionState.Unsubscribed;
             Console.WriteLine("{0}\t{1}", r.RID, r.State);
