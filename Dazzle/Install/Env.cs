@@ -79,7 +79,8 @@ namespace Dazzle.Install
         /// </summary>
         public static class InstallUtils
         {
-            private const string ClassesKey = @"Software\Classes\";
+            /// <summary>The user's file types and ProgIDs (HKCU), followed by a key's name.</summary>
+            internal const string ClassesKey = @"Software\Classes\";
             private const string DefaultFTAPrefix = "DazzleDefaultFTA";
 
             public static void CreateDefaultFileTypeAssociation(string ext, string program)

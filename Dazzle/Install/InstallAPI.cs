@@ -131,8 +131,6 @@ namespace Dazzle.Install
             return found;
         }
 
-        private const string ClassesKey = @"Software\Classes";
-
         /// <summary>SelfService.exe, which shortcuts and file types start.</summary>
         private static string LauncherPath
         {
@@ -158,18 +156,15 @@ namespace Dazzle.Install
         /// <summary>Removes the ProgIDs that start with prefix and the extensions' references to them.</summary>
         private static void RemoveFileTypes(string prefix)
         {
-            using (RegistryKey classes = Registry.CurrentUser.OpenSubKey(ClassesKey))
+            foreach (string ext in Env.InstallUtils.ScanRegistryForDefaultFTAs())
             {
-                foreach (string name in classes == null ? new string[0] : classes.GetSubKeyNames())
+                new Installer().RemoveFileTypeAssociationByPrefix(ext, prefix);
+            }
+            using (RegistryKey classes = Registry.CurrentUser.OpenSubKey(Env.InstallUtils.ClassesKey))
+            {
+                foreach (string name in classes == null ? new string[0] : classes.GetSubKeyNames().Where(n => n.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)))
                 {
-                    if (name.StartsWith("."))
-                    {
-                        new Installer().RemoveFileTypeAssociationByPrefix(name, prefix);
-                    }
-                    else if (name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
-                    {
-                        Registry.CurrentUser.DeleteSubKeyTree(ClassesKey + "\\" + name, false);
-                    }
+                    Registry.CurrentUser.DeleteSubKeyTree(Env.InstallUtils.ClassesKey + name, false);
                 }
             }
         }
@@ -278,7 +273,7 @@ namespace Dazzle.Install
         {
             get
             {
-                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Classes\" + Extension))
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Env.InstallUtils.ClassesKey + Extension))
                 {
                     return key == null ? null : key.GetValue("") as string;
                 }

@@ -16,7 +16,7 @@ namespace Dazzle.Install
         public void RemoveFileTypeAssociationByPrefix(string ext, string prefix)
         {
             Func<string, bool> ours = name => name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
-            string key = @"Software\Classes\" + ext;
+            string key = Env.InstallUtils.ClassesKey + ext;
             using (RegistryKey extension = Registry.CurrentUser.OpenSubKey(key, true))
             {
                 if (extension == null)
