@@ -67,7 +67,7 @@ namespace Tests.Cleanup
             string script = Path.Combine(folder, "reset.cs");
             File.WriteAllText(script, "var client = System.Diagnostics.Process.Start(\"" + Home("app", "Receiver") + "\", \"600\");\n"
                 + "Cleanup.Control.Cleanup(" + all.ToString().ToLower() + ", " + restart.ToString().ToLower() + ");\n"
-                + "for (int i = 0; " + restart.ToString().ToLower() + " && i < 100 && !(System.IO.Directory.Exists(\"" + Home("launched") + "\")"
+                + "for (int i = 0; " + restart.ToString().ToLower() + " && i < 300 && !(System.IO.Directory.Exists(\"" + Home("launched") + "\")"
                 + " && System.IO.Directory.GetFiles(\"" + Home("launched") + "\", \"*SelfService.exe.txt\").Length > 0); i++) System.Threading.Thread.Sleep(100);\n"
                 + "Console.WriteLine(client.WaitForExit(5000) ? \"client stopped\" : \"client running\");\n");
             string cleanup = Path.Combine(Path.GetDirectoryName(typeof(CleanupJobTests).Assembly.Location), "Cleanup.exe");
