@@ -54,8 +54,8 @@ namespace Tests.Install
             {
                 store = TestProviderFactory.Static.Create(null, sites, "Paths", "test:", "false");
             }
-            LocalResource word = new LocalResource(store, "paths@@word", SubscriptionState.Unsubscribed, "Word: 2016", null, null, null, null, null, false, false, "Tools");
-            word.PublishedCategories.Add("Office");
+            LocalResource editor = new LocalResource(store, "paths@@editor", SubscriptionState.Unsubscribed, "Editor: 2", null, null, null, null, null, false, false, "Tools");
+            editor.PublishedCategories.Add("Writing");
             Action<object[]> settings = values =>
             {
                 Registry.CurrentUser.DeleteSubKeyTree(@"Software\Tests\InstallSites\paths\Properties", false);
@@ -70,22 +70,22 @@ namespace Tests.Install
             };
 
             settings(new object[] { "StartMenuDir", "Work" });
-            Assert.Equal(Path.Combine("Work", "Tools"), ResourceUtils.RelativePathUnderProgramsMenu(word));
-            Assert.Equal("Tools", ResourceUtils.RelativePathUnderDesktop(word));
-            Assert.Equal("Word 2016", ResourceUtils.ShortcutName(word, store.Settings.StartMenuNameFormatString));
+            Assert.Equal(Path.Combine("Work", "Tools"), ResourceUtils.RelativePathUnderProgramsMenu(editor));
+            Assert.Equal("Tools", ResourceUtils.RelativePathUnderDesktop(editor));
+            Assert.Equal("Editor 2", ResourceUtils.ShortcutName(editor, store.Settings.StartMenuNameFormatString));
 
             settings(new object[] { "StartMenuDir", "Work", "UseCategoryAsStartMenuPath", "true", "DesktopNameFormatString", "{0} (Work)" });
-            Assert.Equal(Path.Combine("Work", "Office"), ResourceUtils.RelativePathUnderProgramsMenu(word));
-            Assert.Equal("Office", ResourceUtils.RelativePathUnderDesktop(word));
-            Assert.Equal("Word 2016 (Work)", ResourceUtils.ShortcutName(word, store.Settings.DesktopNameFormatString));
+            Assert.Equal(Path.Combine("Work", "Writing"), ResourceUtils.RelativePathUnderProgramsMenu(editor));
+            Assert.Equal("Writing", ResourceUtils.RelativePathUnderDesktop(editor));
+            Assert.Equal("Editor 2 (Work)", ResourceUtils.ShortcutName(editor, store.Settings.DesktopNameFormatString));
 
             settings(new object[] { "UseCategoryAsStartMenuPath", "true", "UseDifferentPathsforStartmenuAndDesktop", "true", "DesktopRoot", "Apps" });
-            Assert.Equal("Apps", ResourceUtils.RelativePathUnderDesktop(word));
+            Assert.Equal("Apps", ResourceUtils.RelativePathUnderDesktop(editor));
             settings(new object[] { "UseDifferentPathsforStartmenuAndDesktop", "true", "UseCategoryAsDesktopPath", "true", "DesktopRoot", "Apps" });
-            Assert.Equal(Path.Combine("Apps", "Office"), ResourceUtils.RelativePathUnderDesktop(word));
+            Assert.Equal(Path.Combine("Apps", "Writing"), ResourceUtils.RelativePathUnderDesktop(editor));
 
             settings(new object[] { "StartMenuDir", @"Startup\Work" });
-            Assert.Equal("", ResourceUtils.RelativePathUnderProgramsMenu(word));
+            Assert.Equal("", ResourceUtils.RelativePathUnderProgramsMenu(editor));
         }
 
         [Fact]
