@@ -192,17 +192,17 @@ namespace Dazzle.Credentials
                 }
             }
 
-            /// <summary>Asks for the user name (domain\user or user; Enter keeps the one shown) and the password.</summary>
+            /// <summary>Asks for the user name (domain\user or user) and the password.</summary>
             public CredChangeStatus PromptUser()
             {
                 Console.Error.WriteLine("Log on to {0}", farmName);
-                string name = Ask(userName == null ? "User name: " : "User name [" + userName + "]: ", false);
-                string secret = name == null ? null : Ask("Password: ", true);
+                string name = Ask("User name: ");
+                string secret = name == null ? null : Ask("Password: ");
                 if (secret == null)
                 {
                     return CredChangeStatus.Cancelled;
                 }
-                userName = name.Length == 0 && userName != null ? userName : name;
+                userName = name;
                 password = secret;
                 return CredChangeStatus.Changed;
             }
@@ -214,28 +214,11 @@ namespace Dazzle.Credentials
                 return CredChangeStatus.Cancelled;
             }
 
-            /// <summary>A line from standard input (null at its end); a secret typed at a terminal is not echoed.</summary>
-            private static string Ask(string prompt, bool secret)
+            /// <summary>A line from standard input (null at its end).</summary>
+            private static string Ask(string prompt)
             {
                 Console.Error.Write(prompt);
-                if (!secret || Console.IsInputRedirected)
-                {
-                    return Console.In.ReadLine();
-                }
-                StringBuilder text = new StringBuilder();
-                for (ConsoleKeyInfo key = Console.ReadKey(true); key.Key != ConsoleKey.Enter; key = Console.ReadKey(true))
-                {
-                    if (key.Key == ConsoleKey.Backspace)
-                    {
-                        text.Length = Math.Max(0, text.Length - 1);
-                    }
-                    else
-                    {
-                        text.Append(key.KeyChar);
-                    }
-                }
-                Console.Error.WriteLine();
-                return text.ToString();
+                return Console.In.ReadLine();
             }
 
             public void Dispose()
