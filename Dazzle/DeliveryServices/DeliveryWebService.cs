@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Text;
 using Dazzle.DB;
 using Dazzle.DeliveryServices.Requests;
 using Dazzle.DeliveryServices.Responses;
@@ -12,8 +11,7 @@ namespace Dazzle.DeliveryServices
 {
     public enum HttpMethod
     {
-        GET,
-        POST
+        GET
     }
 
     /// <summary>Sends requests to a delivery service over HTTP; an error status comes back as a response.</summary>
@@ -24,15 +22,6 @@ namespace Dazzle.DeliveryServices
         {
             HttpWebRequest web = (HttpWebRequest)WebRequest.Create(url);
             web.Method = request.Method.ToString();
-            if (request.Method != HttpMethod.GET && request.Content != null)
-            {
-                byte[] body = Encoding.UTF8.GetBytes(request.Content);
-                web.ContentType = "text/plain; charset=utf-8";
-                using (Stream stream = web.GetRequestStream())
-                {
-                    stream.Write(body, 0, body.Length);
-                }
-            }
             HttpWebResponse response;
             try
             {
@@ -121,7 +110,7 @@ namespace Dazzle.DeliveryServices.Requests
 
         public HttpMethod Method { get; set; }
 
-        /// <summary>The body, sent with any method but GET.</summary>
+        /// <summary>Set by the caller; not sent, as a GET request has no body.</summary>
         public string Content { get; set; }
     }
 }
