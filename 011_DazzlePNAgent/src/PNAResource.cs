@@ -662,9 +662,9 @@ namespace Dazzle.PNAgent
                 }
 
                 MemoryStream iconDataBytes = new MemoryStream();
-                bool iconWritten = WriteIconFile(iconDataBytes, allowCredUi);
+                WriteIconFile(iconDataBytes, allowCredUi);
                 iconDataBytes.Close();
-                i.ProgramIcon = new IconFromRawBytes(iconWritten ? iconDataBytes.ToArray() : new byte[0], FriendlyName);
+                i.ProgramIcon = new IconFromRawBytes(iconDataBytes.ToArray(), FriendlyName);
 
                 if (FileTypes != null)
                 {

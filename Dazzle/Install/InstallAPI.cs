@@ -51,7 +51,7 @@ namespace Dazzle.Install
                 string name = EntryName(job.CtxId);
                 job.AddRemoveProgramsRegistryKey = (job.CreateUninstallEntry ? Env.Installer.UninstallKey : Env.Installer.NativeKey) + "\\" + name;
                 string icon = null;
-                if (job.ProgramIcon != null && job.ProgramIcon.Data.Length > 0)
+                if (job.ProgramIcon != null)
                 {
                     icon = Path.Combine(Config.AnthemStoreDirectory, name + ".ico");
                     Directory.CreateDirectory(Config.AnthemStoreDirectory);
