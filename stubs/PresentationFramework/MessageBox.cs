@@ -9,18 +9,13 @@ namespace System.Windows
     {
         OK = 0,
         OKCancel = 1,
-        YesNoCancel = 3,
         YesNo = 4
     }
 
     public enum MessageBoxImage
     {
-        None = 0,
         Hand = 16,
         Error = 16,
-        Stop = 16,
-        Question = 32,
-        Exclamation = 48,
         Warning = 48,
         Asterisk = 64,
         Information = 64
@@ -28,11 +23,8 @@ namespace System.Windows
 
     public enum MessageBoxResult
     {
-        None = 0,
         OK = 1,
-        Cancel = 2,
-        Yes = 6,
-        No = 7
+        Yes = 6
     }
 
     public static class MessageBox
