@@ -373,7 +373,7 @@ namespace EnvInfo
                         {
                             sw.WriteLine(string.Format(System.Globalization.CultureInfo.CurrentCulture,
                                 "{0},{1},{2},{3},{4}",
-                                GetKeyHiveString(regKey.Name.Substring(0, spos)), regKey.Name.Substring(spos + 1), valueName, valueKind.ToString(), ""));
+                                GetKeyHiveString(regKey.Name.Substring(0, spos)), ConvertToCsv(regKey.Name.Substring(spos + 1)), ConvertToCsv(valueName), valueKind.ToString(), ""));
                         }
 
 
