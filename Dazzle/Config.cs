@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using Microsoft.Win32;
+using Dazzle.DB;
 
 namespace Dazzle
 {
@@ -14,18 +14,7 @@ namespace Dazzle
 
         private static object GetValue(string name)
         {
-            foreach (RegistryKey root in new[] { Registry.CurrentUser, Registry.LocalMachine })
-            {
-                using (RegistryKey key = root.OpenSubKey(SettingsKey))
-                {
-                    object value = key == null ? null : key.GetValue(name);
-                    if (value != null)
-                    {
-                        return value;
-                    }
-                }
-            }
-            return null;
+            return RegUtils.GetValue(false, SettingsKey, name, null) ?? RegUtils.GetValue(true, SettingsKey, name, null);
         }
 
         private static string GetString(string name, string defaultValue)
