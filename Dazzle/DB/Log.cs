@@ -11,7 +11,7 @@ namespace Dazzle.DB
         public static void Write(EventLogEntryType type, string format, params object[] args)
         {
             Tracer.Misc.Trace(type == EventLogEntryType.Error || type == EventLogEntryType.Warning ? TraceKind.Error : TraceKind.Normal,
-                "Event log " + type + ": " + (args == null || args.Length == 0 ? format : string.Format(format, args)));
+                "Event log " + type + ": " + format, args);
         }
     }
 }
