@@ -81,7 +81,7 @@ namespace Dazzle.Install
                     foreach (FileExtension ext in type.Extensions)
                     {
                         Env.InstallUtils.CreateFileTypeAssociation(ext.Name, FileTypePrefix(job.ProgramName) + type.Name,
-                            "\"" + LauncherPath + "\" " + link.Arguments + " -cmdline " + type.Parameters, true);
+                            "\"" + link.TargetPath + "\" " + link.Arguments + " -cmdline " + type.Parameters, true);
                     }
                 }
                 return InstallerJob.Status.InstalledSuccessfully;
