@@ -176,10 +176,16 @@ namespace Dazzle.Install
             {
                 return false;
             }
-            launches.InsertRange(0, new[] { "-s", job.CtxId.Substring(0, job.CtxId.IndexOf("@@", StringComparison.Ordinal)) });
-            launches.AddRange(new[] { "-ObrotroID", job.CtxId });
-            job.LauncherProgramArgs = launches;
+            job.LauncherProgramArgs = LauncherArgs(job.CtxId, launches);
             return true;
+        }
+
+        /// <summary>The launches between -s with the store of rid (store@@name) and -ObrotroID rid.</summary>
+        internal static List<string> LauncherArgs(string rid, List<string> launches)
+        {
+            launches.InsertRange(0, new[] { "-s", rid.Substring(0, rid.IndexOf("@@", StringComparison.Ordinal)) });
+            launches.AddRange(new[] { "-ObrotroID", rid });
+            return launches;
         }
     }
 
@@ -192,15 +198,13 @@ namespace Dazzle.Install
         /// </summary>
         public static string GetIcaLaunchString(string rid, string inName, string cmdline = null, bool isPreLaunchSession = false)
         {
-            List<string> args = new List<string> { "-s", rid.Substring(0, rid.IndexOf("@@", StringComparison.Ordinal)), "-ica" };
+            List<string> args = new List<string> { "-ica" };
             if (isPreLaunchSession)
             {
                 args.Add("-preLaunch");
             }
             args.Add(inName);
-            args.Add("-ObrotroID");
-            args.Add(rid);
-            return Utils.ToArgList(args) + (cmdline == null ? "" : " -cmdline " + cmdline);
+            return Utils.ToArgList(InstallAPI.LauncherArgs(rid, args)) + (cmdline == null ? "" : " -cmdline " + cmdline);
         }
 
         /// <summary>
