@@ -145,9 +145,9 @@ namespace Dazzle.ResourceProvider
 		{
 			using (tracer.Block("RefreshResources {0}", ID))
 			{
+				List<IResource> held = Resources.ToList();
 				IList<IResource> fresh = GetResources(allowCredUi);
 				MergeLocalInstalls(fresh);
-				List<IResource> held = Resources.ToList();
 				foreach (IResource gone in held.Where(h => !fresh.Any(f => f.RID == h.RID)))
 				{
 					resources.Remove(gone);

@@ -73,6 +73,30 @@ namespace Tests.PNAgent
         }
 
         [Fact]
+        public void RefreshInANewRunMergesIntoTheCachedResources()
+        {
+            string data = Path.GetTempFileName();
+            File.WriteAllText(data, Data("Anchor", "Anchor", "Buoy", "Buoy", "Cove", "Cove"));
+            using (PNAgentRun run = new PNAgentRun(data))
+            {
+                run.SelfService(0, Alice, "-add", "Example", run.Url, "-list");
+                File.WriteAllText(data, Data("Dock", "Dock", "Cove", "Cove", "Buoy", "Buoy Two"));
+                Assert.Equal(new[] { "example@@Buoy\tBuoy Two", "example@@Cove\tCove", "example@@Dock\tDock" },
+                    run.SelfService(0, Alice, "-list").Select(l => string.Join("\t", l.Split('\t').Take(2))));
+            }
+        }
+
+        /// <summary>A server's data offering the applications given as name, title pairs, in that order.</summary>
+        private static string Data(params string[] namesAndTitles)
+        {
+            return "<PNAgentServer><Config logonMethod=\"prompt\" startMenuDisplay=\"false\" desktopDisplay=\"false\"/>"
+                + "<Users><User name=\"alice\" password=\"wonderland\"/></Users><Hosts><Host id=\"srv1\" address=\"127.0.0.1:1494\"/></Hosts><Applications>"
+                + string.Concat(Enumerable.Range(0, namesAndTitles.Length / 2).Select(i => "<Application name=\"" + namesAndTitles[2 * i]
+                    + "\" title=\"" + namesAndTitles[2 * i + 1] + "\" clientTypes=\"ica30\" host=\"srv1\"/>"))
+                + "</Applications></PNAgentServer>";
+        }
+
+        [Fact]
         public void CredentialsAreAskedWhenTheServerRefusesAndAskedAgainAfterAWrongPassword()
         {
             using (PNAgentRun run = new PNAgentRun())
