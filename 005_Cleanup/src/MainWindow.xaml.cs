@@ -18,7 +18,7 @@ namespace Cleanup
     /// <summary>
     /// Interaction logic for MainWindow.xaml
     /// </summary>
-    public partial class MainWindow : Window
+    public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyChanged
     {
         Visibility _ShowAll;
         bool _DoAdmin;
