@@ -226,7 +226,8 @@ namespace Dazzle.SelfService
 
         /// <summary>
         /// Prelaunch (012 decides whether and when): waits for the configured time, then launches each
-        /// prelaunch resource that has not run yet, without asking, and records it as run.
+        /// prelaunch resource that has not run yet, without asking, and records it as run. A scheduled
+        /// prelaunch clears those records when its time comes, so it launches each resource again.
         /// </summary>
         private static void PreLaunch(GlobalState state)
         {
@@ -238,6 +239,10 @@ namespace Dazzle.SelfService
             }
             state.Refresh();
             Thread.Sleep(TimeSpan.FromSeconds(seconds));
+            if (seconds != PreLaunchConfig.PRLAUNCH_JUST_IN_TIME)
+            {
+                PreLaunchConfig.ResetAllPreLaunchExecutedState();
+            }
             foreach (ResourceBase r in state.Resources.OfType<ResourceBase>().Where(r => r.IsPreLaunchResource))
             {
                 string name = PreLaunchConfig.PRELAUNCH_RESOURCE_NAME_PREFIX + r.RID;

@@ -162,13 +162,17 @@ namespace Tests.Launcher
         }
 
         [Fact]
-        public void PrelaunchResourceIsLaunchedOnceAtItsTime()
+        public void PrelaunchResourceIsLaunchedOnceJustInTimeAndAgainAtEachScheduledTime()
         {
             run.SetRegistryValues("CurrentUser", SettingsKey, "ObrotroICAPath", Engine, "PreLaunchIsEnabled", 1);
             run.SetRegistryValues("LocalMachine", @"SOFTWARE\Obrotro\ICA Client\Prelaunch", "Useroverride", "0", "State", "1");
             Assert.Equal(new[] { "added w", "prelaunched w@@Warmup" }, run.SelfService(0, Alice, "-add", "W", run.Url, "-prelaunch"));
             Assert.Contains("HideStatusIndicator=1\nInitialProgram=#Warmup", Assert.Single(Launched()));
             Assert.Empty(run.SelfService(0, Alice, "-prelaunch"));
+            run.SetRegistryValues("LocalMachine", @"SOFTWARE\Obrotro\ICA Client\Prelaunch", "Useroverride", "0", "State", "2",
+                "Schedule", DateTime.Now.AddSeconds(10).ToString("HH:mm:ss") + "|1:1:1:1:1:1:1");
+            Assert.Equal(new[] { "prelaunched w@@Warmup" }, run.SelfService(0, Alice, "-prelaunch"));
+            Assert.Equal(2, Launched().Length);
         }
 
         [Fact]
