@@ -117,6 +117,7 @@ namespace DummyProvider
         public override InstallerJob.Status Install(bool isInitialSubscribe, bool allowCredUI)
         {
             // nothing to install for a test resource
+            ResourceSubscriptionStateUtils.MarkSubscriptionSucceeded(this, isInitialSubscribe);
             return InstallerJob.Status.InstalledSuccessfully;
         }
     }

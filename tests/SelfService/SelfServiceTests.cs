@@ -42,6 +42,13 @@ namespace Tests.SelfService
         }
 
         [Fact]
+        public void SubscribedTestResourceIsSubscribed()
+        {
+            Assert.Equal(new[] { "added t", "t@@a\tFriendlyName-a\tDescription-a\t\tNotRecommended\tUnsubscribed", "t@@a\tSubscribed" },
+                Run(0, "-add", "T", "test:", "-test", "chooseprovider", "t", "-test", "addresource", "a", "-list", "-subscribe", "t@@a"));
+        }
+
+        [Fact]
         public void BadUrlIsRefused()
         {
             Assert.Empty(Run(1, "-add", "Bad", "notaurl", "-stores"));
