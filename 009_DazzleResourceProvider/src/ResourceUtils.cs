@@ -34,12 +34,12 @@ namespace Dazzle.ResourceProvider
 
 		/// <summary>
 		/// The folder under the Programs menu for the resource's shortcut: the store's StartMenuRootUnderPrograms,
-		/// then the resource's category (UseCategoryAsStartMenuPath) or its start-menu folder; never under Startup.
+		/// then the resource's category (UseCategoryAsStartMenuPath) or its start-menu folder.
 		/// </summary>
 		public static string RelativePathUnderProgramsMenu(IResource r)
 		{
 			ProviderSettings settings = r.Provider.Settings;
-			return ProviderSettings.EnsureDirectoryIsNotUnderStartup(Path.Combine(settings.StartMenuRootUnderPrograms, SubPath(r, settings.UseCategoryAsStartMenuPath)));
+			return Path.Combine(settings.StartMenuRootUnderPrograms, SubPath(r, settings.UseCategoryAsStartMenuPath));
 		}
 
 		/// <summary>

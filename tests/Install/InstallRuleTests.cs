@@ -83,9 +83,6 @@ namespace Tests.Install
             Assert.Equal("Apps", ResourceUtils.RelativePathUnderDesktop(editor));
             settings(new object[] { "UseDifferentPathsforStartmenuAndDesktop", "true", "UseCategoryAsDesktopPath", "true", "DesktopRoot", "Apps" });
             Assert.Equal(Path.Combine("Apps", "Writing"), ResourceUtils.RelativePathUnderDesktop(editor));
-
-            settings(new object[] { "StartMenuDir", @"Startup\Work" });
-            Assert.Equal("", ResourceUtils.RelativePathUnderProgramsMenu(editor));
         }
 
         [Fact]
