@@ -15,6 +15,7 @@
 #include <string.h>
 #include <uchar.h>
 #include <curl/curl.h>
+#include "../Win32/utf16.h"
 
 enum { OK = 0, AUTH_NONE = 0, AUTH_CONTINUE = 1, AUTH_ACCESS_SUCCEEDED = 13,
        BAD_PARAMETER = 0xFFFB, INVALID_HANDLE = 0xFFFA, OUT_OF_MEMORY = 0xFFF9, NOT_INITIALISED = 0xFFFD,
@@ -60,11 +61,9 @@ static const struct { uint32_t code; const char16_t *text; } descriptions[] = {
 #include "descriptions.h"
 };
 
-static size_t u16len(const char16_t *s) { size_t n = 0; while (s && s[n]) n++; return n; }
-
 static char16_t *u16dup(const char16_t *s)
 {
-    size_t n = u16len(s);
+    size_t n = utf16_len(s);
     char16_t *d = malloc((n + 1) * sizeof *d);
     if (n) memcpy(d, s, n * sizeof *d);
     d[n] = 0;
@@ -83,18 +82,9 @@ static char16_t *widen(const char *s, size_t n)
 /* UTF-16 to UTF-8, for what goes to libcurl. */
 static char *narrow(const char16_t *s)
 {
-    size_t n = u16len(s), j = 0;
-    char *d = malloc(n * 3 + 1);
-    for (size_t i = 0; i < n; i++) {
-        uint32_t c = s[i];
-        if (c >= 0xD800 && c < 0xDC00 && s[i + 1] >= 0xDC00 && s[i + 1] < 0xE000)
-            c = 0x10000 + ((c - 0xD800) << 10) + (s[++i] - 0xDC00);
-        if (c < 0x80) d[j++] = c;
-        else if (c < 0x800) { d[j++] = 0xC0 | c >> 6; d[j++] = 0x80 | (c & 0x3F); }
-        else if (c < 0x10000) { d[j++] = 0xE0 | c >> 12; d[j++] = 0x80 | (c >> 6 & 0x3F); d[j++] = 0x80 | (c & 0x3F); }
-        else { d[j++] = 0xF0 | c >> 18; d[j++] = 0x80 | (c >> 12 & 0x3F); d[j++] = 0x80 | (c >> 6 & 0x3F); d[j++] = 0x80 | (c & 0x3F); }
-    }
-    d[j] = 0;
+    size_t n = utf16_to_utf8(s, -1, NULL, 0) + 1;
+    char *d = malloc(n);
+    utf16_to_utf8(s, -1, d, n);
     return d;
 }
 
@@ -355,7 +345,7 @@ uint32_t ObrotroAuthManager_DetermineServerType(uint32_t connection, const char1
     if (!c) return INVALID_HANDLE;
     if (!url || !info) return BAD_PARAMETER;
     const char16_t *gw = c->gateway.logon_point_url;
-    int is_gateway = gw && u16len(gw) == u16len(url) && !memcmp(gw, url, u16len(url) * sizeof *url);
+    int is_gateway = gw && utf16_len(gw) == utf16_len(url) && !memcmp(gw, url, utf16_len(url) * sizeof *url);
     c->server.server_type = is_gateway ? SERVER_GATEWAY : SERVER_STOREFRONT;
     c->server.gateway = is_gateway ? &c->gateway : NULL;
     *info = &c->server;

@@ -20,13 +20,6 @@
 #define ERROR_MORE_DATA 234
 #define ERROR_NOT_CONNECTED 2250
 
-static size_t utf16_len(const uint16_t *s)
-{
-    size_t n = 0;
-    while (s && s[n]) n++;
-    return n;
-}
-
 static int is_dir(const char *path)
 {
     struct stat st;

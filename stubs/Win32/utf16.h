@@ -2,6 +2,13 @@
 #include <stdint.h>
 #include <stddef.h>
 
+static inline size_t utf16_len(const uint16_t *s)
+{
+    size_t n = 0;
+    while (s && s[n]) n++;
+    return n;
+}
+
 /* Writes s as UTF-8 into out (size n, always terminated); returns the bytes needed, without the NUL. */
 static size_t utf16_to_utf8(const uint16_t *s, int len, char *out, size_t n)
 {
