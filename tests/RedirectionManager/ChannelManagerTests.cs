@@ -8,6 +8,7 @@ using Obrotro.RedirectionManager.Manager.Flash;
 using Obrotro.RedirectionManager.Manager.Input;
 using Obrotro.RedirectionManager.Manager.LocalIME;
 using Obrotro.RedirectionManager.Manager.Usb;
+using RedirectionExample;
 using Xunit;
 
 namespace Tests.RedirectionManager
@@ -150,10 +151,10 @@ namespace Tests.RedirectionManager
                 Driver driver = Ready(engine.Add(1, ManagerCategory.USB), "USBDriverStatus");
                 var error = Assert.Throws<TargetInvocationException>(() =>
                     driver.Send("<USBDeviceAttach><DeviceName>Key</DeviceName><ErrorCode>5</ErrorCode><DeviceID>7</DeviceID></USBDeviceAttach>"));
-                Assert.Equal("no dialog in tests", error.InnerException.Message);
+                Assert.Equal("no dialog here", error.InnerException.Message);
                 error = Assert.Throws<TargetInvocationException>(() =>
                     driver.Send("<USBDeviceRelease><DeviceName>Key</DeviceName><ErrorCode>5</ErrorCode></USBDeviceRelease>"));
-                Assert.Equal("no dialog in tests", error.InnerException.Message);
+                Assert.Equal("no dialog here", error.InnerException.Message);
                 Assert.Equal(new[] { "modal 1 True", "modal 1 True" }, engine.Calls);
             }
         }

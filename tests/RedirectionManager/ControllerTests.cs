@@ -9,6 +9,7 @@ using Obrotro.RedirectionManager.Manager.Flash;
 using Obrotro.RedirectionManager.Manager.Security;
 using Obrotro.RedirectionManager.Manager.Usb;
 using Obrotro.RedirectionManager.Manager.WC;
+using RedirectionExample;
 using Xunit;
 
 namespace Tests.RedirectionManager
