@@ -121,17 +121,24 @@ namespace Tests.Install
         }
 
         [Fact]
-        public void UnsubscribeRemovesWhatTheInstallWrote()
+        public void UnsubscribeRemovesWhatTheInstallWroteAndLeavesWhatOthersWrote()
         {
+            ShellLink other = new ShellLink { TargetPath = "/usr/bin/other", Arguments = "-x" };
+            other.Save(StartMenu("Work", "Other.lnk"));
+            run.SetRegistryValues("CurrentUser", @"Software\Classes\.txt\OpenWithProgIds", "Other.txt", "");
             Run(0, "-subscribe", "w@@Notepad");
             string icon = run.RegistryValue(Entry, "DisplayIcon");
             string[] lines = Run(0, "-unsubscribe", "w@@Notepad", "-list");
             Assert.Equal("w@@Notepad\tNotepad\t\t\tNotRecommended\tUnsubscribed", lines.Last(l => l.StartsWith("w@@Notepad")));
             Assert.False(run.KeyExists(Entry));
             Assert.False(File.Exists(icon));
-            Assert.Empty(Directory.GetFileSystemEntries(StartMenu()));
+            Assert.Equal(new[] { StartMenu("Work") }, Directory.GetFileSystemEntries(StartMenu()));
+            Assert.Equal(new[] { other.Location }, Directory.GetFileSystemEntries(StartMenu("Work")));
             Assert.Empty(Directory.GetFileSystemEntries(Home("Desktop")));
-            Assert.Empty(Directory.GetDirectories(Home(".mono", "registry", "CurrentUser", "software", "classes")));
+            Assert.Equal(new[] { Home(".mono", "registry", "CurrentUser", "software", "classes", ".txt") }, Directory.GetDirectories(Home(".mono", "registry", "CurrentUser", "software", "classes")));
+            Assert.Null(run.RegistryValue(@"Software\Classes\.txt", ""));
+            Assert.Equal("", run.RegistryValue(@"Software\Classes\.txt\OpenWithProgIds", "Other.txt"));
+            Assert.Null(run.RegistryValue(@"Software\Classes\.txt\OpenWithProgIds", "Dazzle.Notepad.txtfile"));
         }
 
         [Fact]

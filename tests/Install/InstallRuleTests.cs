@@ -1,10 +1,9 @@
 /*
  * The rules the installs rest on: the launch string's form, the shortcuts' folders and names from
- * the store's settings and what an uninstall removes (and leaves).
+ * the store's settings and an uninstall that finds nothing to remove.
  */
 using System;
 using System.IO;
-using System.Linq;
 using Dazzle;
 using Dazzle.Install;
 using Dazzle.Model;
@@ -86,46 +85,9 @@ namespace Tests.Install
         }
 
         [Fact]
-        public void UninstallRemovesWhatTheInstallWroteAndLeavesWhatOthersWrote()
+        public void UninstallFindsNothingWhereNoInstallWasDone()
         {
-            string work = Path.Combine(Utils.GetCurrentUserProgramsDir(), "Work");
-            ShellLink other = new ShellLink { TargetPath = "/usr/bin/other", Arguments = "-x" };
-            other.Save(Path.Combine(work, "Other.lnk"));
-            using (RegistryKey progIds = Registry.CurrentUser.CreateSubKey(@"Software\Classes\.abc\OpenWithProgIds"))
-            {
-                progIds.SetValue("Other.abc", "");
-            }
-            Registry.CurrentUser.CreateSubKey(@"Software\Obrotro\Dazzle").SetValue("EnableFTA", "true");
-            try
-            {
-                LocalResource a = new LocalResource(null, "u@@A", SubscriptionState.Unsubscribed, "A", null, null, null, null, null, false, false, null);
-                InstallerJob job = Job("u@@A", "ica30");
-                job.Resource = a;
-                job.StartMenuEntry.PathUnderProgramsMenu = Path.Combine("Work", "Tools");
-                job.StartMenuEntry.StartMenuName = "A";
-                job.ProgramIcon = new IconFromRawBytes(new byte[] { 0, 0, 1, 0 }, "A");
-                FileType type = new FileType("abcfile", "ABC", "\"%1\"");
-                type.Extensions.Add(new FileExtension(".abc"));
-                job.FileTypes.Add(type);
-                Assert.Equal(InstallerJob.Status.InstalledSuccessfully, InstallAPI.Install(job));
-                Assert.True(File.Exists(Path.Combine(work, "Tools", "A.lnk")));
-
-                Assert.True(InstallAPI.Uninstall(a));
-                Assert.False(Directory.Exists(Path.Combine(work, "Tools")));
-                Assert.Equal(new[] { other.Location }, Directory.GetFiles(work));
-                Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Classes\Dazzle.A.abcfile"));
-                Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Classes\.abc").GetValue(""));
-                Assert.Equal(new[] { "Other.abc" }, Registry.CurrentUser.OpenSubKey(@"Software\Classes\.abc\OpenWithProgIds").GetValueNames());
-                Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\u@@A"));
-                Assert.Empty(Directory.GetFiles(Config.AnthemStoreDirectory, "u@@A*"));
-                Assert.False(InstallAPI.Uninstall(a));
-            }
-            finally
-            {
-                Registry.CurrentUser.OpenSubKey(@"Software\Obrotro\Dazzle", true).DeleteValue("EnableFTA");
-                Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\.abc", false);
-                Directory.Delete(work, true);
-            }
+            Assert.False(InstallAPI.Uninstall(new LocalResource(null, "u@@A", SubscriptionState.Unsubscribed, "A", null, null, null, null, null, false, false, null)));
         }
     }
 }
