@@ -38,27 +38,19 @@ namespace Tests.PNAgent
         }
 
         [Fact]
-        public void EnumerationGivesCategoriesDescriptionsWithoutKeywordsMarksClientTypesAndFileTypes()
+        public void EnumerationGivesCategoriesDescriptionsWithoutKeywordsMarksClientTypesFileTypesAndIconsOfBothForms()
         {
             using (PNAgentRun run = new PNAgentRun())
             {
-                string[] lines = run.SelfService(0, Alice, "-add", "Example", run.Url, "-list", "-details", "example@@Notepad", "example@@Maps");
+                string[] lines = run.SelfService(0, Alice, "-add", "Example", run.Url, "-list", "-details", "example@@Notepad", "example@@Maps", "example@@Calc");
                 Assert.Contains("example@@Notepad\tNotepad\tEdit text files\tAccessories\tFeatured\tUnsubscribed", lines);
                 Assert.Contains("example@@Calc\tCalculator\tSums\tAccessories\tMandatory\tUnsubscribed", lines);
                 Assert.Contains("example@@Handbook\tStaff handbook\t\t\tNotRecommended\tUnsubscribed", lines);
                 Assert.DoesNotContain(lines, l => l.StartsWith("example@@Warmup"));
                 Assert.Contains(lines, l => l.StartsWith("example@@Notepad\tica30\tFeatured;\t.txt,.log\t"));
                 Assert.Contains(lines, l => l.StartsWith("example@@Maps\tapplication/android\tapplication/android;\t\t"));
-            }
-        }
 
-        [Fact]
-        public void IconsOfBothFormsGoToTheImageCache()
-        {
-            using (PNAgentRun run = new PNAgentRun())
-            {
-                string[][] details = run.SelfService(0, Alice, "-add", "Example", run.Url, "-list", "-details", "example@@Notepad", "example@@Calc")
-                    .Skip(8).Select(l => l.Split('\t')).ToArray();
+                string[][] details = lines.Skip(8).Select(l => l.Split('\t')).ToArray();
                 Assert.All(details[0].Skip(4).Take(3), file => Assert.StartsWith(run.DataFile("Images"), file));
                 Assert.Equal(new[] { "", "" }, new[] { details[1][4], details[1][6] });
                 using (Bitmap raw = new Bitmap(details[0][5]))
