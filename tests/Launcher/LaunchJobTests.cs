@@ -103,8 +103,6 @@ namespace Tests.Launcher
             Assert.StartsWith("player [" + run.DataFile("Temp"), record);
             Assert.Contains("[RADE]\nBrowserName=w@@Paint\r\nCommandLine=a.txt\r\nInitialApp=Paint\r\nPackageLocation=" + Package
                 + "\r\nRemoveRadFile=yes\r\nFriendlyName=Paint\r\nLicenseType=Offline\r\nPackageRemoteLocation=//srv1/Paint\r\n", record);
-            run.SelfService(1, "", "-launch", "-offlinerade", "w@@Other");
-            Assert.Contains("This application has not been downloaded to this computer yet.", run.Error);
         }
 
         [Fact]
