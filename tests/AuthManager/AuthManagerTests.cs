@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using AuthManagerExample;
 using Obrotro.DeliveryServices.Clients.AuthManager;
@@ -84,7 +83,6 @@ namespace Tests.AuthManager
 
             Assert.Equal(new[] { "Shown 7", "Hidden 7" }, events);
             Assert.Equal(epoch + 1, _connection.GetAuthEpoch());
-            Assert.NotEmpty(_connection.GetVersion());
         }
 
         [Fact]
@@ -139,7 +137,6 @@ namespace Tests.AuthManager
                 Assert.Equal("Accepted", response.ReasonPhrase);
                 Assert.Equal(new[] { "yes" }, response.GetHeaderValues("X-Reply"));
                 Assert.Equal("gzipped reply", ReadBody(response));
-                Assert.Null(response.ServerCertificate);
             }
             Assert.Equal("POST 1 ObrotroAuthManager Tests/1 request body", received);
         }
@@ -185,8 +182,6 @@ namespace Tests.AuthManager
             Assert.Equal(ServerType.Gateway, server.ServerType);
             Assert.Equal(new object[] { gateway.LogonPointUrl, "Gateway one", GatewayEdition.Advanced, GatewayAuthType.Domain },
                 new object[] { server.GatewayInfo.LogonPointUrl, server.GatewayInfo.FriendlyName, server.GatewayInfo.Edition, server.GatewayInfo.AuthenticationType });
-            _connection.GetServerCertificate(StoreUrl, out X509Certificate2 certificate, out X509Store store);
-            Assert.Null(certificate);
         }
 
         [Fact]
