@@ -50,7 +50,7 @@ namespace Tests.Launcher
         internal static string Record(string path)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(LaunchJobTests).Assembly.Location), "record"), path);
+            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(LaunchJobTests).Assembly.Location), "record"), path, true);
             Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
             return path;
         }

@@ -32,11 +32,7 @@ namespace Tests.Launcher
         {
             Registry.CurrentUser.DeleteSubKeyTree(SettingsKey, false);
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Obrotro\Program Neighborhood Agent", false);
-            string engine = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "bin", "wfica");
-            Directory.CreateDirectory(Path.GetDirectoryName(engine));
-            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(LauncherRuleTests).Assembly.Location), "record"), engine, true);
-            Process.Start("chmod", "+x \"" + engine + "\"").WaitForExit();
-            Settings("ObrotroICAPath", engine);
+            Settings("ObrotroICAPath", LaunchJobTests.Record(Path.Combine(Environment.GetEnvironmentVariable("HOME"), "bin", "wfica")));
             Directory.CreateDirectory(Config.TempDirectory);
             if (Directory.Exists(Launched))
             {
