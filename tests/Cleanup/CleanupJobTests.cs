@@ -51,12 +51,6 @@ namespace Tests.Cleanup
             return Path.Combine(run.Home, Path.Combine(path));
         }
 
-        /// <summary>What the recording stand-ins recorded.</summary>
-        private string[] Records()
-        {
-            return Directory.Exists(Home("launched")) ? Directory.GetFiles(Home("launched"), "*.txt") : new string[0];
-        }
-
         /// <summary>
         /// Resets as App does for -cleanUser (all: -cleanAll; restart: without -noRestart) while the client's
         /// process runs (once: with -once and the id on its command line); returns the last line of its output. The
@@ -118,18 +112,18 @@ namespace Tests.Cleanup
             Assert.Empty(Directory.GetDirectories(Home(".mono", "registry", "CurrentUser", "software", "classes")));
             Assert.False(Directory.Exists(run.DataFile()) || Directory.Exists(Home(".config", "Obrotro", "Dazzle")) || Directory.Exists(Home(".local", "share", "Obrotro", "Receiver")));
             Assert.False(run.KeyExists(@"Software\Obrotro\Dazzle") || run.KeyExists(@"Software\Obrotro\Receiver") || run.KeyExists(@"Software\Obrotro\ICA Client"));
-            Assert.EndsWith("SelfService.exe.txt", Assert.Single(Records()));
+            Assert.Equal("SelfService.exe\n", Assert.Single(run.Records()));
 
             Assert.Equal("client stopped", Reset(false, false));
             Assert.DoesNotContain("Error", run.Error);
-            Assert.Single(Records());
+            Assert.Single(run.Records());
         }
 
         [Fact]
         public void ResetOfAllUsersAlsoResetsTheEngineConfigurationThroughIcaConf()
         {
             Assert.Equal("client stopped", Reset(true, false));
-            Assert.Equal("icaconf.exe [import] [--replace] [-f] [-all] [Configuration]\n", File.ReadAllText(Assert.Single(Records())));
+            Assert.Equal("icaconf.exe [import] [--replace] [-f] [-all] [Configuration]\n", Assert.Single(run.Records()));
         }
 
         public void Dispose()

@@ -71,7 +71,7 @@ namespace Tests.Install
             ShellLink link = ShellLink.Load(shortcut);
             Assert.Equal(Path.Combine(Path.GetDirectoryName(typeof(InstallJobTests).Assembly.Location), "SelfService.exe"), link.TargetPath);
             run.SelfService(0, Alice, Utils.Tokenize(link.Arguments));
-            return File.ReadAllText(Assert.Single(Directory.GetFiles(Home("launched"), "*.txt")));
+            return Assert.Single(run.Records());
         }
 
         [Fact]

@@ -61,21 +61,11 @@ namespace Tests.Launcher
             return run.SelfService(expectedExitCode, input, new[] { "-add", "W", run.Url, "-launch" }.Concat(args).ToArray());
         }
 
-        /// <summary>
-        /// What the stand-ins recorded. A recording stand-in holds the run's output open until it has ended,
-        /// so once run.SelfService has read that output to its end, every record is written.
-        /// </summary>
-        private string[] Launched()
-        {
-            string dir = Path.Combine(run.Home, "launched");
-            return Directory.Exists(dir) ? Directory.GetFiles(dir, "*.txt").OrderBy(f => f).Select(File.ReadAllText).ToArray() : new string[0];
-        }
-
         [Fact]
         public void IcaLaunchWritesTheLaunchFileAndStartsTheEngineWithItUnderAProgressNotification()
         {
             Launch(0, Alice, "-s", "w", "-ica", "Calc", "-ObrotroID", "w@@Calc");
-            string record = Assert.Single(Launched());
+            string record = Assert.Single(run.Records());
             Assert.StartsWith("wfica [" + run.DataFile("Temp"), record);
             Assert.Contains("[Encoding]\r\nInputEncoding=UTF8\r\n\r\n[WFClient]", record);
             Assert.Contains("[Calculator]\r\nLongCommandLine=\r\nAddress=127.0.0.1:1494\r\nInitialProgram=#Calc\r\n", record);
@@ -89,7 +79,7 @@ namespace Tests.Launcher
         {
             Launch(0, Alice, "-s", "w", "-ica", "Reports");
             Assert.Contains("GetICAFileRetryLoop: retrying in 00:00:02", run.Error);
-            Assert.Contains("InitialProgram=#Reports", Assert.Single(Launched()));
+            Assert.Contains("InitialProgram=#Reports", Assert.Single(run.Records()));
         }
 
         [Fact]
@@ -99,7 +89,7 @@ namespace Tests.Launcher
             Directory.CreateDirectory(run.DataFile("Cache", "Rade"));
             File.WriteAllText(run.DataFile("Cache", "Rade", "w@@Paint.rad"), "[RADE]\r\nPackageLocation=" + Package + "\r\nInitialApp=Paint\r\nFriendlyName=Paint\r\nPackageRemoteLocation=//srv1/Paint\r\n");
             run.SelfService(0, "", "-launch", "-offlinerade", "w@@Paint", "-cmdline", "a.txt");
-            string record = Assert.Single(Launched());
+            string record = Assert.Single(run.Records());
             Assert.StartsWith("player [" + run.DataFile("Temp"), record);
             Assert.Contains("[RADE]\nBrowserName=w@@Paint\r\nCommandLine=a.txt\r\nInitialApp=Paint\r\nPackageLocation=" + Package
                 + "\r\nRemoveRadFile=yes\r\nFriendlyName=Paint\r\nLicenseType=Offline\r\nPackageRemoteLocation=//srv1/Paint\r\n", record);
@@ -110,7 +100,7 @@ namespace Tests.Launcher
         {
             run.SetRegistryValues("CurrentUser", SettingsKey, "ObrotroICAPath", Engine, "ObrotroRadeProg", Record(Path.Combine(run.Home, "bin", "player")));
             Launch(0, Alice, "-s", "w", "-onlinerade", "Paint", "-cmdline", "a.txt");
-            string record = Assert.Single(Launched());
+            string record = Assert.Single(run.Records());
             Assert.Contains("PackageRemoteLocation=" + Package + "\nRemoveRadFile=yes\nExtraCmdLine= \"a.txt\"", record);
         }
 
@@ -119,7 +109,7 @@ namespace Tests.Launcher
         {
             run.SetRegistryValues("CurrentUser", SettingsKey, "PublishUnsafeContent", 1);
             Launch(0, Alice, "-s", "w", "-content", "handbook", "-ssoUrl", run.Url + "Obrotro/PNAgent/content/Handbook");
-            Assert.Equal("open-content\n", Assert.Single(Launched()));
+            Assert.Equal("open-content\n", Assert.Single(run.Records()));
             run.SetRegistryValues("CurrentUser", SettingsKey, "PublishUnsafeContent", 0);
             run.SelfService(1, "", "-launch", "-s", "w", "-content", "handbook", "-ssoUrl", run.Url + "Obrotro/PNAgent/content/Handbook");
             Assert.Contains("Opening published content is switched off: " + Path.Combine(folder, "open-content"), run.Error);
@@ -132,7 +122,7 @@ namespace Tests.Launcher
             run.SetRegistryValues("CurrentUser", @"Software\Microsoft\Windows\CurrentVersion\Uninstall\GoToMeeting", "UninstallString", Path.Combine(run.Home, "g2m", "1", "g2mstart.exe") + " /uninstall");
             run.SetRegistryValues("CurrentUser", @"Software\Obrotro\GotoMeeting", "ActiveVersion", 42);
             run.SelfService(0, "", "-launch", "-g2m", "-cmdline", "/join", "123");
-            Assert.Equal("g2mstart.exe [/join] [123]\n", Assert.Single(Launched()));
+            Assert.Equal("g2mstart.exe [/join] [123]\n", Assert.Single(run.Records()));
         }
 
         [Fact]
@@ -143,19 +133,19 @@ namespace Tests.Launcher
             run.SetRegistryValues("CurrentUser", @"Software\Classes\.txt", "", "Dazzle.w.Calc");
             run.SetRegistryValues("ClassesRoot", @".txt\OpenWithProgIds\txtfile");
             Launch(1, Alice, "-s", "w", "-ica", "Calc", "-file", "/docs/a.txt");
-            Assert.Equal("rundll32.exe [shell32.dll,OpenAs_RunDLL] [/docs/a.txt]\n", Assert.Single(Launched()));
+            Assert.Equal("rundll32.exe [shell32.dll,OpenAs_RunDLL] [/docs/a.txt]\n", Assert.Single(run.Records()));
             Assert.NotNull(run.RegistryValue(@"Software\Classes\.txt", "DazzleFTAChoice"));
             Assert.Equal("\"/apps/Calc\" \"%1\"", run.RegistryValue(@"Software\Classes\DazzleDefaultFTA.txt\shell\open\command", ""));
 
             run.SelfService(0, Alice, "-launch", "-s", "w", "-ica", "Calc", "-file", "/docs/a.txt");
-            Assert.Contains("LongCommandLine=/docs/a.txt\r\nAddress=", Launched()[1]);
+            Assert.Contains("LongCommandLine=/docs/a.txt\r\nAddress=", run.Records()[1]);
         }
 
         [Fact]
         public void DisconnectedSessionHoldingTheApplicationIsReconnectedAndNotLaunchedAgain()
         {
             Launch(0, "carol\nc\n", "-s", "w", "-ica", "Calc");
-            Assert.Contains("InitialProgram=#Calc", Assert.Single(Launched()));
+            Assert.Contains("InitialProgram=#Calc", Assert.Single(run.Records()));
             Assert.Contains("Reconnect found app. abort launch but treat as success", run.Error);
         }
 
@@ -165,12 +155,12 @@ namespace Tests.Launcher
             run.SetRegistryValues("CurrentUser", SettingsKey, "ObrotroICAPath", Engine, "PreLaunchIsEnabled", 1);
             run.SetRegistryValues("LocalMachine", @"SOFTWARE\Obrotro\ICA Client\Prelaunch", "Useroverride", "0", "State", "1");
             Assert.Equal(new[] { "added w", "prelaunched w@@Warmup" }, run.SelfService(0, Alice, "-add", "W", run.Url, "-prelaunch"));
-            Assert.Contains("HideStatusIndicator=1\nInitialProgram=#Warmup", Assert.Single(Launched()));
+            Assert.Contains("HideStatusIndicator=1\nInitialProgram=#Warmup", Assert.Single(run.Records()));
             Assert.Empty(run.SelfService(0, Alice, "-prelaunch"));
             run.SetRegistryValues("LocalMachine", @"SOFTWARE\Obrotro\ICA Client\Prelaunch", "Useroverride", "0", "State", "2",
                 "Schedule", DateTime.Now.AddSeconds(10).ToString("HH:mm:ss") + "|1:1:1:1:1:1:1");
             Assert.Equal(new[] { "prelaunched w@@Warmup" }, run.SelfService(0, Alice, "-prelaunch"));
-            Assert.Equal(2, Launched().Length);
+            Assert.Equal(2, run.Records().Length);
         }
 
         [Fact]
@@ -179,7 +169,7 @@ namespace Tests.Launcher
             run.SetRegistryValues("CurrentUser", SettingsKey);
             Launch(1, Alice, "-s", "w", "-ica", "Calc");
             Assert.Contains("No client on this computer can start this application.", run.Error);
-            Assert.Empty(Launched());
+            Assert.Empty(run.Records());
         }
 
         [Fact]
@@ -202,7 +192,7 @@ namespace Tests.Launcher
         {
             run.SetRegistryValues("CurrentUser", SettingsKey, "ObrotroICAPath", Engine, "ICALaunchMethod", "CCM");
             Launch(0, Alice, "-s", "w", "-ica", "Calc");
-            string file = Assert.Single(Launched()).Split('[', ']')[1];
+            string file = Assert.Single(run.Records()).Split('[', ']')[1];
             Assert.Equal(new[] { "1", "0" }, run.SelfService(0, "", "-sessions", "-disconnect", "-sessions"));
             Assert.Equal("disconnected " + file + "\n", File.ReadAllText(Path.Combine(run.Home, "ccm-sessions.txt")));
             run.SelfService(0, "", "-logoff");

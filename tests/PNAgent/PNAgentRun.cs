@@ -7,6 +7,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Xml;
 using AuthManagerExample;
 using Xunit;
@@ -88,6 +89,16 @@ namespace Tests.PNAgent
         public string DataFile(params string[] path)
         {
             return Path.Combine(Home, ".local", "share", "Obrotro", "Dazzle", Path.Combine(path));
+        }
+
+        /// <summary>
+        /// What the recording stand-ins (stubs/SessionEngine/record) recorded in the runs' home, in order. A recording stand-in
+        /// holds the run's output open until it has ended, so once a run has read that output to its end, every record is written.
+        /// </summary>
+        public string[] Records()
+        {
+            string dir = Path.Combine(Home, "launched");
+            return Directory.Exists(dir) ? Directory.GetFiles(dir, "*.txt").OrderBy(f => f).Select(File.ReadAllText).ToArray() : new string[0];
         }
 
         /// <summary>The key is in the runs' registry (HKCU).</summary>
