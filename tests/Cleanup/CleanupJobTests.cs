@@ -35,20 +35,15 @@ namespace Tests.Cleanup
                 + "<Application name=\"Paint\" title=\"Paint\" clientTypes=\"rade\" radeOfflineMode=\"offline\" package=\"" + Package + "\" initialApp=\"Paint\"/>"
                 + "</Applications></PNAgentServer>");
             run = new PNAgentRun(data);
-            LaunchJobTests.Record(Home("app", "SelfService.exe"));
-            LaunchJobTests.Record(Home(".local", "share", "Obrotro", "ICA Client", "icaconf.exe"));
-            Process.Start("cp", "/bin/sleep \"" + Home("app", "Receiver") + "\"").WaitForExit();
-            run.SetRegistryValues("LocalMachine", @"Software\Obrotro\Dazzle", "AnthemInstallDirectory", Home("app"));
+            LaunchJobTests.Record(run.HomeFile("app", "SelfService.exe"));
+            LaunchJobTests.Record(run.HomeFile(".local", "share", "Obrotro", "ICA Client", "icaconf.exe"));
+            Process.Start("cp", "/bin/sleep \"" + run.HomeFile("app", "Receiver") + "\"").WaitForExit();
+            run.SetRegistryValues("LocalMachine", @"Software\Obrotro\Dazzle", "AnthemInstallDirectory", run.HomeFile("app"));
         }
 
         private string Package
         {
             get { return Path.Combine(folder, "Paint.profile"); }
-        }
-
-        private string Home(params string[] path)
-        {
-            return Path.Combine(run.Home, Path.Combine(path));
         }
 
         /// <summary>
@@ -59,10 +54,10 @@ namespace Tests.Cleanup
         private string Reset(bool all, bool restart, string once = null)
         {
             string script = Path.Combine(folder, "reset.cs");
-            File.WriteAllText(script, "var client = System.Diagnostics.Process.Start(\"" + Home("app", "Receiver") + "\", \"600\");\n"
+            File.WriteAllText(script, "var client = System.Diagnostics.Process.Start(\"" + run.HomeFile("app", "Receiver") + "\", \"600\");\n"
                 + "Cleanup.Control.Cleanup(" + all.ToString().ToLower() + ", " + restart.ToString().ToLower() + ");\n"
-                + "for (int i = 0; " + restart.ToString().ToLower() + " && i < 300 && !(System.IO.Directory.Exists(\"" + Home("launched") + "\")"
-                + " && System.IO.Directory.GetFiles(\"" + Home("launched") + "\", \"*SelfService.exe.txt\").Length > 0); i++) System.Threading.Thread.Sleep(100);\n"
+                + "for (int i = 0; " + restart.ToString().ToLower() + " && i < 300 && !(System.IO.Directory.Exists(\"" + run.HomeFile("launched") + "\")"
+                + " && System.IO.Directory.GetFiles(\"" + run.HomeFile("launched") + "\", \"*SelfService.exe.txt\").Length > 0); i++) System.Threading.Thread.Sleep(100);\n"
                 + "Console.WriteLine(client.WaitForExit(5000) ? \"client stopped\" : \"client running\");\n");
             string cleanup = Path.Combine(Path.GetDirectoryName(typeof(CleanupJobTests).Assembly.Location), "Cleanup.exe");
             string csharp = "-r:\"" + cleanup + "\" \"" + script + "\"" + (once == null ? "" : " -- -once " + once);
@@ -97,20 +92,20 @@ namespace Tests.Cleanup
             File.WriteAllText(Package, "package");
             Directory.CreateDirectory(run.DataFile("Cache", "Rade"));
             File.WriteAllText(run.DataFile("Cache", "Rade", "w@@Paint.rad"), "[RADE]\r\nPackageLocation=" + Package + "\r\n");
-            new ShellLink { TargetPath = Home("app", "SelfService.exe"), Arguments = "-launch -s w -ica Gone -ObrotroID w@@Gone" }.Save(Home("Desktop", "Gone.lnk"));
-            new ShellLink { TargetPath = "/usr/bin/editor" }.Save(Home("Desktop", "Editor.lnk"));
+            new ShellLink { TargetPath = run.HomeFile("app", "SelfService.exe"), Arguments = "-launch -s w -ica Gone -ObrotroID w@@Gone" }.Save(run.HomeFile("Desktop", "Gone.lnk"));
+            new ShellLink { TargetPath = "/usr/bin/editor" }.Save(run.HomeFile("Desktop", "Editor.lnk"));
             run.SetRegistryValues("CurrentUser", @"Software\Obrotro\Receiver", "EnableX1FTU", 1);
             run.SetRegistryValues("CurrentUser", @"Software\Obrotro\ICA Client", "Setting", 1);
-            Directory.CreateDirectory(Home(".local", "share", "Obrotro", "Receiver"));
+            Directory.CreateDirectory(run.HomeFile(".local", "share", "Obrotro", "Receiver"));
 
             Assert.Equal("client stopped", Reset(false, true, "id1"));
             Assert.Equal("id1", run.RegistryValue(@"Software\Obrotro", "ReceiverCleanUpId"));
             Assert.False(run.KeyExists(Uninstall + "w@@Notepad") || run.KeyExists(Uninstall + "w@@Paint"));
             Assert.False(File.Exists(Package));
-            Assert.Equal(new[] { Home("Desktop", "Editor.lnk") }, Directory.GetFileSystemEntries(Home("Desktop")));
-            Assert.Empty(Directory.GetFileSystemEntries(Home(".config", "Microsoft", "Windows", "Start Menu", "Programs")));
-            Assert.Empty(Directory.GetDirectories(Home(".mono", "registry", "CurrentUser", "software", "classes")));
-            Assert.False(Directory.Exists(run.DataFile()) || Directory.Exists(Home(".config", "Obrotro", "Dazzle")) || Directory.Exists(Home(".local", "share", "Obrotro", "Receiver")));
+            Assert.Equal(new[] { run.HomeFile("Desktop", "Editor.lnk") }, Directory.GetFileSystemEntries(run.HomeFile("Desktop")));
+            Assert.Empty(Directory.GetFileSystemEntries(run.HomeFile(".config", "Microsoft", "Windows", "Start Menu", "Programs")));
+            Assert.Empty(Directory.GetDirectories(run.HomeFile(".mono", "registry", "CurrentUser", "software", "classes")));
+            Assert.False(Directory.Exists(run.DataFile()) || Directory.Exists(run.HomeFile(".config", "Obrotro", "Dazzle")) || Directory.Exists(run.HomeFile(".local", "share", "Obrotro", "Receiver")));
             Assert.False(run.KeyExists(@"Software\Obrotro\Dazzle") || run.KeyExists(@"Software\Obrotro\Receiver") || run.KeyExists(@"Software\Obrotro\ICA Client"));
             Assert.Equal("SelfService.exe\n", Assert.Single(run.Records()));
 

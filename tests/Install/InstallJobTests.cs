@@ -49,14 +49,9 @@ namespace Tests.Install
                 + "</Applications></PNAgentServer>");
         }
 
-        private string Home(params string[] path)
-        {
-            return Path.Combine(run.Home, Path.Combine(path));
-        }
-
         private string StartMenu(params string[] path)
         {
-            return Home(".config", "Microsoft", "Windows", "Start Menu", "Programs", Path.Combine(path));
+            return run.HomeFile(".config", "Microsoft", "Windows", "Start Menu", "Programs", Path.Combine(path));
         }
 
         /// <summary>Lists the store "w", then runs the commands; returns the output lines.</summary>
@@ -85,7 +80,7 @@ namespace Tests.Install
             Assert.Equal("w@@Notepad", run.RegistryValue(Entry, "ObrotroID"));
             Assert.NotNull(run.RegistryValue(Entry, "Thumbprint"));
             Assert.Equal(new byte[] { 0, 0, 1, 0, 3, 0 }, File.ReadAllBytes(run.RegistryValue(Entry, "DisplayIcon")).Take(6));
-            foreach (string shortcut in new[] { StartMenu("Work", "Tools", "Notepad.lnk"), Home("Desktop", "Tools", "Notepad.lnk") })
+            foreach (string shortcut in new[] { StartMenu("Work", "Tools", "Notepad.lnk"), run.HomeFile("Desktop", "Tools", "Notepad.lnk") })
             {
                 Assert.Equal("-launch " + launchString, ShellLink.Load(shortcut).Arguments);
             }
@@ -97,7 +92,7 @@ namespace Tests.Install
         public void SubscribedApplicationLaunchesFromWhatItsInstallWrote()
         {
             Run(0, "-subscribe", "w@@Notepad");
-            Assert.Contains("InitialProgram=#Notepad", LaunchFrom(Home("Desktop", "Tools", "Notepad.lnk")));
+            Assert.Contains("InitialProgram=#Notepad", LaunchFrom(run.HomeFile("Desktop", "Tools", "Notepad.lnk")));
         }
 
         [Fact]
@@ -134,8 +129,8 @@ namespace Tests.Install
             Assert.False(File.Exists(icon));
             Assert.Equal(new[] { StartMenu("Work") }, Directory.GetFileSystemEntries(StartMenu()));
             Assert.Equal(new[] { other.Location }, Directory.GetFileSystemEntries(StartMenu("Work")));
-            Assert.Empty(Directory.GetFileSystemEntries(Home("Desktop")));
-            Assert.Equal(new[] { Home(".mono", "registry", "CurrentUser", "software", "classes", ".txt") }, Directory.GetDirectories(Home(".mono", "registry", "CurrentUser", "software", "classes")));
+            Assert.Empty(Directory.GetFileSystemEntries(run.HomeFile("Desktop")));
+            Assert.Equal(new[] { run.HomeFile(".mono", "registry", "CurrentUser", "software", "classes", ".txt") }, Directory.GetDirectories(run.HomeFile(".mono", "registry", "CurrentUser", "software", "classes")));
             Assert.Null(run.RegistryValue(@"Software\Classes\.txt", ""));
             Assert.Equal("", run.RegistryValue(@"Software\Classes\.txt\OpenWithProgIds", "Other.txt"));
             Assert.Null(run.RegistryValue(@"Software\Classes\.txt\OpenWithProgIds", "Dazzle.Notepad.txtfile"));

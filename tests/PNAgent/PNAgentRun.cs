@@ -85,6 +85,12 @@ namespace Tests.PNAgent
             }
         }
 
+        /// <summary>A file or folder under the runs' home.</summary>
+        public string HomeFile(params string[] path)
+        {
+            return Path.Combine(Home, Path.Combine(path));
+        }
+
         /// <summary>A file of the store's own files (under the local application data of the runs' home).</summary>
         public string DataFile(params string[] path)
         {
@@ -97,7 +103,7 @@ namespace Tests.PNAgent
         /// </summary>
         public string[] Records()
         {
-            string dir = Path.Combine(Home, "launched");
+            string dir = HomeFile("launched");
             return Directory.Exists(dir) ? Directory.GetFiles(dir, "*.txt").OrderBy(f => f).Select(File.ReadAllText).ToArray() : new string[0];
         }
 
