@@ -22,7 +22,7 @@ namespace Tests.FMD
             using (PNAgentRun run = new PNAgentRun(data))
             {
                 Assert.Contains("files@@Files\tFiles\tYour files\t\tNotRecommended\tUnsubscribed", run.SelfService(0, "alice\npw\n", "-add", "Files", run.Url, "-list"));
-                if (!Directory.Exists(Path.Combine(run.Home, ".mono", "registry", "CurrentUser", "software", "obrotro", "sharefile")))
+                if (!run.KeyExists(@"SOFTWARE\Obrotro\ShareFile"))
                 {
                     return false;
                 }
