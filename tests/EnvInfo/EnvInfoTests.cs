@@ -1,7 +1,7 @@
-using System.Diagnostics;
 using System.IO;
 using EnvInfo;
 using Microsoft.Win32;
+using Tests.PNAgent;
 using Xunit;
 
 namespace Tests.EnvInfo
@@ -18,19 +18,11 @@ namespace Tests.EnvInfo
         [Fact]
         public void StartWritesDefaultRegistryListAsCsv()
         {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\Obrotro\EnvInfoTest"))
-            {
-                key.SetValue("Version", "4.1");
-                key.SetValue("Flags", 7, RegistryValueKind.DWord);
-                key.Flush();
-            }
+            PNAgentRun run = new PNAgentRun(startServer: false);
+            run.SetRegistryValues("LocalMachine", @"Software\Obrotro\EnvInfoTest", "Version", "4.1", "Flags", 7);
             string dir = NewFolder();
 
-            Process p = Process.Start(new ProcessStartInfo("mono", "\"" + typeof(CtxEnvInfo).Assembly.Location + "\" \"" + dir + "\"") { UseShellExecute = false });
-            Assert.True(p.WaitForExit(60000));
-            Registry.LocalMachine.DeleteSubKeyTree(@"Software\Obrotro\EnvInfoTest");
-
-            Assert.Equal(0, p.ExitCode);
+            run.Run(0, "", "mono", "\"" + typeof(CtxEnvInfo).Assembly.Location + "\" \"" + dir + "\"");
             string[] rows = File.ReadAllLines(Path.Combine(dir, "Registry", "Obrotro", "Obrotro.csv"));
             Assert.Equal("\"RegistryPath\",\"Path\",\"Name\",\"Kind\",\"Value\"", rows[0]);
             Assert.Contains(@"HiveKeyLocalMachine,software\obrotro\envinfotest,Version,String,4.1", rows);
