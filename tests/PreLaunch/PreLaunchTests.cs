@@ -33,11 +33,6 @@ namespace Tests.PreLaunch
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Obrotro\Dazzle", false);
         }
 
-        private static bool Process(out double time)
-        {
-            return PreLaunchConfig.ProcessPreLaunchStuff(out time);
-        }
-
         [Fact]
         public void PreLaunchIsEnabledByTheSettingAndTheMachineKey()
         {
@@ -54,23 +49,23 @@ namespace Tests.PreLaunch
         public void PreLaunchRunsJustInTimeOrAsScheduled()
         {
             double time;
-            Assert.False(Process(out time));
+            Assert.False(PreLaunchConfig.ProcessPreLaunchStuff(out time));
             Assert.Equal(PreLaunchConfig.PRELAUNCH_INVALID_TIME, time);
 
             SetPrelaunch(Registry.LocalMachine, "0", "1");
-            Assert.True(Process(out time));
+            Assert.True(PreLaunchConfig.ProcessPreLaunchStuff(out time));
             Assert.Equal(PreLaunchConfig.PRLAUNCH_JUST_IN_TIME, time);
 
             SetPrelaunch(Registry.LocalMachine, "0", "0");
-            Assert.False(Process(out time));
+            Assert.False(PreLaunchConfig.ProcessPreLaunchStuff(out time));
 
             DateTime inAnHour = DateTime.Now.AddHours(1);
             SetPrelaunch(Registry.LocalMachine, "0", "2", inAnHour.ToString("HH:mm") + "|1:1:1:1:1:1:1");
-            Assert.True(Process(out time));
+            Assert.True(PreLaunchConfig.ProcessPreLaunchStuff(out time));
             Assert.InRange(time, 3480, 3600);
 
             SetPrelaunch(Registry.LocalMachine, "0", "2", "08:00|0:0:0:0:0:0:0");
-            Assert.False(Process(out time));
+            Assert.False(PreLaunchConfig.ProcessPreLaunchStuff(out time));
             Assert.Equal(PreLaunchConfig.PRELAUNCH_INVALID_TIME, time);
         }
 
@@ -80,7 +75,7 @@ namespace Tests.PreLaunch
             double time;
             SetPrelaunch(Registry.LocalMachine, "1", "0");
             SetPrelaunch(Registry.CurrentUser, "1", "1");
-            Assert.True(Process(out time));
+            Assert.True(PreLaunchConfig.ProcessPreLaunchStuff(out time));
             Assert.Equal(PreLaunchConfig.PRLAUNCH_JUST_IN_TIME, time);
         }
 
