@@ -44,22 +44,6 @@ namespace Tests.RedirectionManager
                 Assert.Equal(new[] { "Key 3", "Key 7", "Webcam 9" }, devices.Select(d => d.Get().DisplayName + " " + d.Get().DeviceId));
                 Assert.True(driver.Ask(usb.AreDevicesAttached, "<USBDeviceList>" + Item("Key", "7", "ThisSession") + "</USBDeviceList>"));
 
-                // All devices gone: the list empties.
-                Assert.Empty(driver.Ask(usb.ListDevices, "<USBDeviceList></USBDeviceList>"));
-                Assert.False(driver.Ask(usb.AreDevicesAttached, "<USBDeviceList></USBDeviceList>"));
-
-                driver.Send("<USBDriverStatus>Stopped</USBDriverStatus>");
-                Assert.False(((IManager)usb).IsActive());
-            }
-        }
-
-        [Fact]
-        public void DeviceListParsing()
-        {
-            using (var engine = new Engine())
-            {
-                var usb = (IUsbManager)engine.Add(1, ManagerCategory.USB);
-                Driver driver = Ready((IManager)usb, "USBDriverStatus");
                 var device = (UsbDevice)driver.Ask(usb.ListDevices, "<USBDeviceList>" + Item("Hub", "5", "OtherSession", "",
                     "<USBInterfaceList>" + Item("Audio", "5.1", "Elsewhere", "Hub") + "</USBInterfaceList>") + "</USBDeviceList>").Single();
                 Assert.Equal(UsbDeviceConnectionStatus.OtherSession, device.ConnectionStatus);
@@ -73,6 +57,13 @@ namespace Tests.RedirectionManager
                 Assert.Equal("Hub", part.ParentDisplayName);
                 Assert.Equal(UsbDeviceConnectionStatus.Unknown, part.ConnectionStatus);
                 Assert.Empty(part.DeviceInterfaceListData);
+
+                // All devices gone: the list empties.
+                Assert.Empty(driver.Ask(usb.ListDevices, "<USBDeviceList></USBDeviceList>"));
+                Assert.False(driver.Ask(usb.AreDevicesAttached, "<USBDeviceList></USBDeviceList>"));
+
+                driver.Send("<USBDriverStatus>Stopped</USBDriverStatus>");
+                Assert.False(((IManager)usb).IsActive());
             }
         }
 
