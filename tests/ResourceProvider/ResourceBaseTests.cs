@@ -85,12 +85,8 @@ namespace Tests.ResourceProvider
             Assert.Equal(RecommendedMode.Featured, held.Recommended);
             Assert.Equal(new[] { "Office", "Text" }, held.PublishedCategories);
             Assert.Equal(SubscriptionState.Unsubscribed, held.State);
-        }
 
-        [Fact]
-        public void MergeKeepsTheStateOfAResourceInTransition()
-        {
-            Resource held = new Resource("s@@word");
+            // A resource in transition keeps its state.
             held.State = SubscriptionState.Subscribing;
             held.MergeFromNewerVersion(Server());
             Assert.Equal(SubscriptionState.Subscribing, held.State);
