@@ -152,20 +152,12 @@ namespace Tests.AuthManager
             foreach (Action signOut in signOuts)
             {
                 string url = null;
-                _connection.GenerateTrampolineUrl(StoreUrl, AuthenticationFlags.AllowLogon, null, ref url);
+                Assert.Equal(AuthenticationResult.AccessSucceeded, _connection.GenerateTrampolineUrl(StoreUrl, AuthenticationFlags.AllowLogon, null, ref url));
+                Assert.Equal(StoreUrl, url);
                 Assert.Equal(LogonStatus.LoggedOn, _connection.GetLogonStatus(StoreUrl));
                 signOut();
                 Assert.Equal(LogonStatus.LoggedOff, _connection.GetLogonStatus(StoreUrl));
             }
-        }
-
-        [Fact]
-        public void TrampolineUrlIsTheServiceUrl()
-        {
-            string url = null;
-
-            Assert.Equal(AuthenticationResult.AccessSucceeded, _connection.GenerateTrampolineUrl(StoreUrl, AuthenticationFlags.None, StoreUrl, ref url));
-            Assert.Equal(StoreUrl, url);
         }
 
         [Fact]
