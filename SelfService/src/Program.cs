@@ -136,8 +136,16 @@ namespace Dazzle.SelfService
                 case "-details":
                     foreach (IResource r in state.Resources.Where(r => operands.Count == 0 || operands.Contains(r.RID)))
                     {
-                        Console.WriteLine("{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6}\t{7}", r.RID, r.ExtensionClientTypes, r.Keywords,
-                            string.Join(",", r.FileExtensions), r.ImageFile16, r.ImageFile32, r.ImageFile48, r.ImageFile256);
+                        try
+                        {
+                            Console.WriteLine("{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6}\t{7}", r.RID, r.ExtensionClientTypes, r.Keywords,
+                                string.Join(",", r.FileExtensions), r.ImageFile16, r.ImageFile32, r.ImageFile48, r.ImageFile256);
+                        }
+                        catch (CommsError e)
+                        {
+                            Console.Error.WriteLine("Could not get the details of {0}: {1}", r.RID, e.Message);
+                            return false;
+                        }
                     }
                     return true;
                 case "-test":

@@ -61,6 +61,9 @@ namespace Tests.PNAgent
                     Assert.Equal(Color.Lime.ToArgb(), legacy.GetPixel(16, 16).ToArgb());
                     Assert.Equal(0, legacy.GetPixel(0, 0).A);
                 }
+                run.SelfService(0, Alice, "-list");
+                Assert.Equal(new[] { "example\tExample\tenabled" }, run.SelfService(1, "", "-details", "example@@Paint", "-stores"));
+                Assert.Contains("Could not get the details of example@@Paint: Invalid credentials", run.Error);
             }
         }
 
