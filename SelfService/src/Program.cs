@@ -173,7 +173,7 @@ namespace Dazzle.SelfService
                     }
                     return command == "-subscribe" ? Subscribe(resource) : Unsubscribe(resource);
                 case "-launch":
-                    return Launcher.Program.Launch(state, operands, false, null, Reconnect, null) == Launcher.Program.LaunchStatus.Succeeded;
+                    return Launcher.Program.Launch(state, operands, false, null, Config.SupportWorkspaceControl ? Reconnect : null, null) == Launcher.Program.LaunchStatus.Succeeded;
                 case "-prelaunch":
                     PreLaunch(state);
                     return true;

@@ -147,6 +147,11 @@ namespace Tests.Launcher
             Launch(0, "carol\nc\n", "-s", "w", "-ica", "Calc");
             Assert.Contains("InitialProgram=#Calc", Assert.Single(run.Records()));
             Assert.Contains("Reconnect found app. abort launch but treat as success", run.Error);
+
+            run.SetRegistryValues("CurrentUser", SettingsKey, "ObrotroICAPath", Engine, "SupportWorkspaceControl", 0);
+            run.SelfService(0, "carol\nc\n", "-launch", "-s", "w", "-ica", "Calc");
+            Assert.Equal(2, run.Records().Length);
+            Assert.DoesNotContain("ReconnectUserSessions", run.Error);
         }
 
         [Fact]
