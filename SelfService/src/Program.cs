@@ -57,6 +57,11 @@ namespace Dazzle.SelfService
 
         private static int Main(string[] args)
         {
+            if (args.Length == 0)
+            {
+                Console.Error.WriteLine(Usage);
+                return 1;
+            }
             Directory.CreateDirectory(Config.CacheDirectory);
             Directory.CreateDirectory(Config.TempDirectory);
             PNAProviderFactory.InitStaticReference(AuthManager.CreateConnection());
@@ -65,11 +70,6 @@ namespace Dazzle.SelfService
             LoadStores(state);
             Test.Init(state);
             FmdSetup.Init(state, null, false);
-            if (args.Length == 0)
-            {
-                Console.Error.WriteLine(Usage);
-                return 1;
-            }
             int exitCode = 0;
             for (int i = 0; i < args.Length;)
             {
