@@ -798,7 +798,7 @@ namespace Dazzle.Launcher
                 }
                 else if (results.Contains(LaunchResult.PassthroughClientError))
                 {
-                    MessageBoxProvider.ShowTopMost(string.Format(CommonResource.LaunchCurrentDesktop, optResource.FriendlyName),
+                    MessageBoxProvider.ShowTopMost(string.Format(CommonResource.LaunchCurrentDesktop, optResource != null ? optResource.FriendlyName : obrotroId),
                         MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
                 else if (results.Contains(LaunchResult.SessionLimitExceeded))
