@@ -441,6 +441,11 @@ namespace Dazzle.Launcher
                         }
                     }
                 }
+
+                if (proc != null)
+                {
+                    proc.Dispose();
+                }
                 
                 return true;
             }
