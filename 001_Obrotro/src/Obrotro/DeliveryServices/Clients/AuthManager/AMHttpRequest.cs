@@ -76,9 +76,9 @@ namespace Obrotro.DeliveryServices.Clients.AuthManager
         }   
         
         /// <summary>
-        /// Copies every mirrored field from another request and takes the same handle value. The
-        /// header list and body array are the same instances, not copies, so header changes made
-        /// through either object affect both. Dispose on one object sets only its own field to 0.
+        /// Copies every mirrored field from another request and takes over its handle: the other
+        /// request's handle becomes 0, so only the copy destroys it. The header list and body array
+        /// are the same instances, not copies, so header changes made through either object affect both.
         /// </summary>
         internal AMHttpRequest(AMHttpRequest httpRequest)
         {
@@ -97,6 +97,7 @@ namespace Obrotro.DeliveryServices.Clients.AuthManager
             _headers = httpRequest.Headers;
             _body = httpRequest.Body;
             _automaticDecompression = httpRequest.AutomaticDecompression;
+            httpRequest._httpHandle = 0;
         }
 
         // Destructors
