@@ -86,7 +86,7 @@ namespace Obrotro.DeliveryServices.Clients.AuthManager
     /// <summary>
     /// Normal, unpinned handle to this instance. Its IntPtr is the callback context, from which the
     /// static callback recovers the Connection. While it is allocated it keeps this object
-    /// reachable, so the object can only be collected after Dispose frees it.
+    /// reachable, so the object can only be collected after Dispose (or a failed construction) frees it.
     /// </summary>
     private GCHandle _gcHandle;
 
@@ -123,8 +123,14 @@ namespace Obrotro.DeliveryServices.Clients.AuthManager
       // native code calls is the one held by _scb.
       _scb = ConnectionStatusChangeCallback;
       // The native side writes the new handle through the out parameter. The returned code goes to
-      // ThrowOnFailure before the constructor can complete.
-      AuthManagerException.ThrowOnFailure(ObrotroAuthManagerSDK.ObrotroAuthManager_CreateConnection(clientName, _scb, GCHandle.ToIntPtr(_gcHandle), out _connectionHandle));
+      // ThrowOnFailure before the constructor can complete; on failure the GCHandle is freed first,
+      // since no caller gets an object to dispose.
+      uint result = ObrotroAuthManagerSDK.ObrotroAuthManager_CreateConnection(clientName, _scb, GCHandle.ToIntPtr(_gcHandle), out _connectionHandle);
+      if (result != 0)
+      {
+        _gcHandle.Free();
+      }
+      AuthManagerException.ThrowOnFailure(result);
     }
 
 
