@@ -114,7 +114,7 @@ namespace SdkInternal
         {
             ThrowOnOwnerRequestDisposed();
 
-            var headerValuesRegex = new Regex("^" + headerName + " *: *(.*) *", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+            var headerValuesRegex = new Regex("^" + Regex.Escape(headerName) + " *: *(.*) *", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             var headerValueList = new List<string>();
 
             foreach (var headerNameAndValue in Headers)
