@@ -207,7 +207,7 @@ namespace Dazzle.LaunchUtils
 						{
 							int eolIx = content.IndexOf(delim, wfcIx);
 							content = content.Substring(0, eolIx + delim.Length)
-								+ hotKeys[i] + "=(none)" + delim + content.Substring(eolIx);
+								+ hotKeys[i] + "=(none)" + delim + content.Substring(eolIx + delim.Length);
 						}
 					}
 					else
