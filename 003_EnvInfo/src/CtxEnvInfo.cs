@@ -198,6 +198,11 @@ namespace EnvInfo
                             found |= bQuoted;
                             sb.Append(c);
                         }
+                        else
+                        {
+                            found |= bQuoted;
+                            sb.Append(c);
+                        }
 
                     }
                     else
@@ -874,7 +879,7 @@ namespace EnvInfo
                             String strTmp = string.Format(
                               System.Globalization.CultureInfo.InvariantCulture,
                                   "{0},{1},{2},\"{3}\"",
-                                  fileInfo.Name,
+                                  ConvertToCsv(fileInfo.Name),
                                   fileInfo.Length,
                                   fileInfo.LastWriteTimeUtc.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture),
                                   fileInfo.Directory
