@@ -669,6 +669,7 @@ namespace EnvInfo
         {
             TraceLogLine("GetWMIObjectsInOneCsvFile_v2 Enter: strScope:{0}, strSearch:{1} ", strScope, strSearch);
 
+            ManagementObjectCollection moc = null;
             StreamWriter sw = null;
             try
             {
@@ -692,7 +693,6 @@ namespace EnvInfo
                 opt.Timeout = timeoutWMI;
 
 
-                ManagementObjectCollection moc;
                 lock (lock_mc)
                 {
                     mc.Scope = ms;
@@ -766,6 +766,7 @@ namespace EnvInfo
                 TraceEx(ex, System.Reflection.MethodBase.GetCurrentMethod().ToString());
                 TraceLogLine("strScope: {0}, strSearch: {1}", strScope, strSearch);
                 if (sw != null) sw.Close();
+                if (moc != null) moc.Dispose();
             }
 
             TraceLogLine("GetWMIObjectsInOneCsvFile_v2 Exit: strScope:{0}, strSearch:{1} ", strScope, strSearch);
