@@ -898,7 +898,7 @@ namespace EnvInfo
             catch (Exception ex)
             {
                 if (sw != null) sw.Close();
-                Trace.WriteLine(ex.Message);
+                TraceEx(ex, System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
 
 
