@@ -1573,7 +1573,10 @@ namespace EnvInfo
                     if (log != null)
                     {
                         String strPath = ((FileStream)log.BaseStream).Name;
-                        log.Close();
+                        lock (lock_log)
+                        {
+                            log.Close();
+                        }
                         AddFileSecurity(strPath);
 
                     }
