@@ -58,17 +58,7 @@ namespace Dazzle.Launcher {
             if(launchBoxId != 0) {
                 Utils.FireAndForget(() => {
                     Thread.Sleep(Delay);
-                    try {
-                        AppReceiverDLL.CloseProgressNotification(launchBoxId);
-
-                        lock(launchUIMap) {
-                            launchUIMap.Remove(launchBoxId);
-                        }
-
-                        launchBoxId = 0;
-                    } catch(Exception e) {
-                        Tracer.Launch.Error(e, "AppReceiverDLL.CloseLaunchBox exception");
-                    }
+                    HideNow();
                 }, null);
             }
         }
