@@ -25,6 +25,8 @@ namespace Cleanup {
                         RedirectStandardError = true,
                         UseShellExecute = false
                     });
+                    proc.BeginOutputReadLine();
+                    proc.BeginErrorReadLine();
                     proc.WaitForExit();
                 });
             }

@@ -117,6 +117,9 @@ namespace Tests.Cleanup
         [Fact]
         public void ResetOfAllUsersAlsoResetsTheEngineConfigurationThroughIcaConf()
         {
+            // icaconf.exe first writes more than a pipe holds to each of its streams (for 30 s at most), then records
+            File.WriteAllText(run.HomeFile(".local", "share", "Obrotro", "ICA Client", "icaconf.exe"), "#!/bin/sh\ntimeout 30 seq 100000 && timeout 30 seq 100000 >&2 && exec \""
+                + LaunchJobTests.Record(run.HomeFile("bin", "icaconf.exe")) + "\" \"$@\"\n");
             Assert.Equal("client stopped", Reset(true, false));
             Assert.Equal("icaconf.exe [import] [--replace] [-f] [-all] [Configuration]\n", Assert.Single(run.Records()));
         }
