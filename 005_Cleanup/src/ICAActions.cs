@@ -19,15 +19,16 @@ namespace Cleanup {
                     if (!File.Exists(icaConfPath))
                         return;
 
-                    var proc = Process.Start(new ProcessStartInfo(icaConfPath, "import --replace -f -all Configuration") {
+                    using (var proc = Process.Start(new ProcessStartInfo(icaConfPath, "import --replace -f -all Configuration") {
                         CreateNoWindow = true,
                         RedirectStandardOutput = true,
                         RedirectStandardError = true,
                         UseShellExecute = false
-                    });
-                    proc.BeginOutputReadLine();
-                    proc.BeginErrorReadLine();
-                    proc.WaitForExit();
+                    })) {
+                        proc.BeginOutputReadLine();
+                        proc.BeginErrorReadLine();
+                        proc.WaitForExit();
+                    }
                 });
             }
         }
