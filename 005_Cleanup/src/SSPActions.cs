@@ -305,7 +305,9 @@ namespace Cleanup {
                             System.Console.Out.WriteLine("! failed to delete sub key");
                         }
                     } else {
-                        CleanClasses(key.OpenSubKey(subKey, true));
+                        using (RegistryKey sub = key.OpenSubKey(subKey, true)) {
+                            CleanClasses(sub);
+                        }
                     }
                 }
 
