@@ -292,6 +292,8 @@ namespace Cleanup {
         }
 
         private static void CleanClasses(RegistryKey key) {
+            if (key == null)
+                return;
             try {
 
                 foreach (var subKey in key.GetSubKeyNames()) {
