@@ -21,6 +21,8 @@ namespace Obrotro.Receiver.SelfService.ConfigMgr.Communication.Implementation.DT
 
         public UninstallResponseDto()
         {                                        
+            UninstallResults = new List<UninstallResultDto>();
+            Errors = new List<string>();
         }
 
         public UninstallResponseDto(UninstallResponse uninstallResponse)
