@@ -453,8 +453,8 @@ namespace Dazzle.PNAgent
 
 		/// <summary>
 		/// Fetches the ICA launch file for an internal name. On the smartcard path a failure is
-		/// only traced and null is returned. The url out value is always the default launch URL,
-		/// whichever endpoint handled the request.
+		/// only traced and null is returned. The url out value is the smartcard launch URL on the
+		/// smartcard path and the default launch URL otherwise.
 		/// </summary>
 		string IICAProvider.GetICAFile(string InName, string retryKey, bool allowCredUI, out string url, bool isRequestForPreLaunch)
 		{
@@ -497,7 +497,7 @@ namespace Dazzle.PNAgent
 			{
 				text = DoRequest(launchURL_integrated, launchURL_default, text3, request, allowCredUI, isRequestForPreLaunch);
 			}
-			url = launchURL_default.ToString();
+			url = (bSmartcardLogon ? launchURL_smartcard.ToString() : launchURL_default.ToString());
 			return text;
 		}
 

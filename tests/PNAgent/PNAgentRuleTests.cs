@@ -150,5 +150,25 @@ namespace Tests.PNAgent
                     run.RegistryValue(properties, "StartMenuDir"), run.RegistryValue(properties, "PutShortcutsOnDesktop") });
             }
         }
+
+        [Fact]
+        public void SmartcardOnlySiteLaunchesWithTheIcaFileFromItsSmartcardLocation()
+        {
+            string config = "<PNAgent_Configuration><Request><Resource><Smartcard_Location>http://x/pna/launch</Smartcard_Location></Resource></Request>"
+                + "<Logon><LogonMethod>smartcard_prompt</LogonMethod></Logon><FolderDisplay><StartMenuDisplay><Enabled>false</Enabled></StartMenuDisplay>"
+                + "<DesktopDisplay><Enabled>false</Enabled></DesktopDisplay></FolderDisplay></PNAgent_Configuration>";
+            using (LoopbackServer server = new LoopbackServer(context =>
+            {
+                byte[] body = Encoding.UTF8.GetBytes(context.Request.HttpMethod == "GET" ? config : "[Calc]\r\nAddress=127.0.0.1:1494\r\nInitialProgram=#Calc\r\n");
+                context.Response.OutputStream.Write(body, 0, body.Length);
+            }))
+            using (PNAgentRun run = new PNAgentRun(startServer: false))
+            {
+                run.SetRegistryValues("CurrentUser", @"Software\Obrotro\Dazzle", "ObrotroICAPath", Tests.Launcher.LaunchJobTests.Record(run.HomeFile("bin", "wfica")),
+                    "SupportWorkspaceControl", 0);
+                run.SelfService(0, "", "-add", "S", server.BaseUrl + "config.xml", "-launch", "-s", "s", "-ica", "Calc");
+                Assert.Contains("InitialProgram=#Calc", Assert.Single(run.Records()));
+            }
+        }
     }
 }
