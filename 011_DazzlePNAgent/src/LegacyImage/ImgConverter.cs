@@ -83,6 +83,7 @@ namespace Dazzle.PNAgent.LegacyImage
 			Int16 height = 32;
 
 			Gif gif = new Gif(imageData, width, height, 4);
+			gif.GetStream().Position = 0;
 
             return new System.Drawing.Bitmap(gif.GetStream(), true);
 		}
