@@ -1048,7 +1048,7 @@ namespace Dazzle.PNAgent
 					}
 					StringBuilder stringBuilder = new StringBuilder(256);
 					GetPrimaryStore(stringBuilder, 256);
-					if (stringBuilder.Equals(StoreId))
+					if (stringBuilder.Length > 0 && stringBuilder.ToString() == StoreId)
 					{
 						ServiceRecordId = StoreId;
 						WhenToReconnectEnum whenToReconnectEnum = WhenToReconnectEnum.None;
