@@ -1918,7 +1918,7 @@ namespace Dazzle.PNAgent
 		public override void Reset(bool clearPersistentCaches)
 		{
 			base.Reset(clearPersistentCaches);
-			cred.ScrubCredentials(true, false);
+			cred?.ScrubCredentials(true, false);
 		}
 
 		/// <summary>
@@ -2258,11 +2258,11 @@ namespace Dazzle.PNAgent
 
 		public override UserInfo GetUserInfo(bool allowCredUi)
 		{
-			// The display name comes from the credential manager's user name; the email is always
-			// empty.
+			// The display name comes from the credential manager's user name (null without a
+			// manager); the email is always empty.
 			return new UserInfo
 			{
-				DisplayName = cred.UserName,
+				DisplayName = cred?.UserName,
 				EmailAddress = string.Empty
 			};
 		}
