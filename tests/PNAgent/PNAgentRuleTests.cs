@@ -48,6 +48,7 @@ namespace Tests.PNAgent
                 Assert.Equal(Color.FromArgb(255, 200, 100, 50).ToArgb(), icon.GetPixel(5, 0).ToArgb());
                 Assert.Equal(Color.FromArgb(255, 10, 20, 30).ToArgb(), icon.GetPixel(5, 15).ToArgb());
             }
+            Assert.ThrowsAny<Exception>(() => IconWriter.SaveMultipleIcons(new MemoryStream(), new IconWriter.IconInfo(new string('A', 256), 16, 4, "raw")));
         }
 
         [Fact]

@@ -1,8 +1,8 @@
 /*
  * Decodes the server's base64-style icon text into a mask and a pixel array, then writes them as a
  * single-image .ico: a 6-byte header, one 16-byte directory entry, a 40-byte bitmap header and the
- * raw data. RetrieveIcon chains DecodeIcon and SaveIcon, and it logs a save failure rather than
- * throwing. 32-bit data is flipped vertically in place before writing and flipped back afterwards.
+ * raw data. RetrieveIcon chains DecodeIcon and SaveIcon, and it logs a save failure and throws it
+ * on. 32-bit data is flipped vertically in place before writing and flipped back afterwards.
  * 4- and 8-bit depths throw once the headers are written.
  */
 using System;
@@ -32,9 +32,10 @@ namespace Dazzle.PNAgent.Icons
             }
             catch (Exception e)
             {
-                // A failure here leaves whatever SaveIcon had already written in the stream, while
-                // DecodeIcon failures still propagate to the caller.
+                // A failure here leaves whatever SaveIcon had already written in the stream, so it
+                // propagates to the caller, as DecodeIcon failures do.
                 DB.Tracer.PNA.Error(e, "Failed to save icon");
+                throw;
             }
         }
 
