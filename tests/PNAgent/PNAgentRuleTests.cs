@@ -42,7 +42,9 @@ namespace Tests.PNAgent
                 bytes.AddRange(i == 0 ? new byte[] { 0, 0, 0, 0 } : i < 16 ? new byte[] { 50, 100, 200, 255 } : new byte[] { 30, 20, 10, 255 });
             }
             bytes.Add(0);
-            using (Bitmap icon = IconWriter.GenBitmap(Convert.ToBase64String(bytes.ToArray()), 16, 32))
+            string encoded = Convert.ToBase64String(bytes.ToArray());
+            foreach (Bitmap icon in new[] { IconWriter.GenBitmap(encoded, 16, 32), IconWriter._GenBitmap(encoded, 16, 32) })
+            using (icon)
             {
                 Assert.Equal(0, icon.GetPixel(0, 0).A);
                 Assert.Equal(Color.FromArgb(255, 200, 100, 50).ToArgb(), icon.GetPixel(5, 0).ToArgb());

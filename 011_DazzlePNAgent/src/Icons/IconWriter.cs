@@ -162,7 +162,7 @@ namespace Dazzle.PNAgent.Icons
                     if ((mask[maskpos] & maskbit) == maskbit)
                         clr = System.Drawing.Color.FromArgb(0, 255, 255, 255);
                     else
-                        clr = System.Drawing.Color.FromArgb(255, bmp[bmppos], bmp[bmppos + 1], bmp[bmppos + 2]);
+                        clr = System.Drawing.Color.FromArgb(255, bmp[bmppos + 2], bmp[bmppos + 1], bmp[bmppos]);
 
                     img.SetPixel(j, i, clr);
 
