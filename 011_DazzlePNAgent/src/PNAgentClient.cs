@@ -480,7 +480,7 @@ namespace Dazzle.PNAgent
 						}
 					}
 				}
-				string text4 = $"<?xml version=\"1.0\" encoding=\"UTF-8\"?><!DOCTYPE PNAgentResourceRequest SYSTEM \"NFuse.dtd\"><PNAgentResourceRequest><Resource>{InName}</Resource><Credentials><UserName></UserName><Password encoding=\"ctx1\"></Password><Domain type=\"NT\"></Domain></Credentials><ClientName>{Dns.GetHostName()}</ClientName><ClientAddress>{systemIP}</ClientAddress><LogonMethod>smartcard_prompt</LogonMethod><ClientType>ica30</ClientType><ICA_Options><SpecialFolderRedirection><Enabled>false</Enabled></SpecialFolderRedirection></ICA_Options></PNAgentResourceRequest>";
+				string text4 = $"<?xml version=\"1.0\" encoding=\"UTF-8\"?><!DOCTYPE PNAgentResourceRequest SYSTEM \"NFuse.dtd\"><PNAgentResourceRequest><Resource>{SecurityElement.Escape(InName)}</Resource><Credentials><UserName></UserName><Password encoding=\"ctx1\"></Password><Domain type=\"NT\"></Domain></Credentials><ClientName>{Dns.GetHostName()}</ClientName><ClientAddress>{systemIP}</ClientAddress><LogonMethod>smartcard_prompt</LogonMethod><ClientType>ica30</ClientType><ICA_Options><SpecialFolderRedirection><Enabled>false</Enabled></SpecialFolderRedirection></ICA_Options></PNAgentResourceRequest>";
 				StringBuilder stringBuilder = new StringBuilder(text4.Length + 1);
 				stringBuilder.Append(text4);
 				try
@@ -555,6 +555,7 @@ namespace Dazzle.PNAgent
 		/// </summary>
 		public string DoRequest(string type, string body, bool allowCredUI)
 		{
+			InitFromConfigURL(!allowCredUI);
 			if (type == "launch")
 			{
 				return DoRequest(launchURL_integrated, launchURL_default, body, null, allowCredUI, isRequestForPreLaunch: false);
@@ -993,7 +994,7 @@ namespace Dazzle.PNAgent
 					if (flag)
 					{
 						using RegistryKey registryKey = RegistryKeyUnderCU == null ? null : Registry.CurrentUser.OpenSubKey(RegistryKeyUnderCU, writable: true);
-						RegistryKey registryKey2 = registryKey?.CreateSubKey("Properties");
+						using RegistryKey registryKey2 = registryKey?.CreateSubKey("Properties");
 						if (registryKey2 != null)
 						{
 							registryKey2.SetValue("PutShortcutsInStartMenu", "true");
@@ -1029,7 +1030,7 @@ namespace Dazzle.PNAgent
 					if (bool.Parse(GetValueFromElement(xmlDocument.DocumentElement, "FolderDisplay", "DesktopDisplay", "Enabled")))
 					{
 						using RegistryKey registryKey4 = RegistryKeyUnderCU == null ? null : Registry.CurrentUser.OpenSubKey(RegistryKeyUnderCU, writable: true);
-						RegistryKey registryKey5 = registryKey4?.CreateSubKey("properties");
+						using RegistryKey registryKey5 = registryKey4?.CreateSubKey("properties");
 						registryKey5?.SetValue("PutShortcutsOnDesktop", "true");
 					}
 					else if ((Config.LegacySupport & 1) != 0)
@@ -1067,7 +1068,7 @@ namespace Dazzle.PNAgent
 						whenToReconnectEnum |= ((!(value3 && value4)) ? WhenToReconnectEnum.None : WhenToReconnectEnum.UserRequest);
 						using (RegistryKey registryKey7 = Registry.CurrentUser.OpenSubKey(RegistryKeyUnderCU, writable: true))
 						{
-							RegistryKey registryKey8 = registryKey7?.CreateSubKey("properties");
+							using RegistryKey registryKey8 = registryKey7?.CreateSubKey("properties");
 							if (registryKey8 != null)
 							{
 								registryKey8.SetValue("WSCReconnectMode", ((int)whenToReconnectEnum).ToString());
