@@ -131,7 +131,8 @@ namespace Dazzle.PNAgent.Icons
             ms.Close();
 
             using (var ic = new System.Drawing.Icon(new MemoryStream(ms.ToArray(), false)))
-                return new System.Drawing.Bitmap(ic.ToBitmap());
+            using (var bmp = ic.ToBitmap())
+                return new System.Drawing.Bitmap(bmp);
         }
 
         /// <summary>
