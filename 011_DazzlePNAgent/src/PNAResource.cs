@@ -345,6 +345,7 @@ namespace Dazzle.PNAgent
                 catch (Exception ex)
                 {
                     Tracer.PNA.Error(ex, "Failed to use explicit .ico file");
+                    output.SetLength(0);
                     // fall through to the icons we got from the network
                 }
             }
@@ -800,6 +801,7 @@ namespace Dazzle.PNAgent
             CacheImage(Details.Image16, img);
             CacheImage(Details.Image32, img);
             CacheImage(Details.Image48, img);
+            img.Dispose();
             return true;
         }
 
