@@ -667,11 +667,12 @@ namespace Dazzle.PNAgent
 			{
 				string arg = "";
 				// HandleError throws its own CommsError or RetryException for every response
-				// except ResourceUnavailable without a positive Retry-After. Only that case, or no
-				// response at all, reaches the generic CommsError below.
+				// except ResourceUnavailable without a positive Retry-After. Only that case, carrying
+				// its error id, or no response at all, reaches the generic CommsError below.
 				if (ex.Response != null)
 				{
 					HandleError(ex.Response.Headers, cred);
+					arg = ex.Response.Headers[dpErrorIdHeader];
 				}
 				Tracer.PNA.Error(ex, "DoRequest threw exception");
 				throw new CommsError(this, ex.Message, arg);

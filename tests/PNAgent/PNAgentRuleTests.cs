@@ -155,6 +155,30 @@ namespace Tests.PNAgent
         }
 
         [Fact]
+        public void LaunchIsAskedForAgainWhenTheResourceIsUnavailableWithoutRetryAfter()
+        {
+            int posts = 0;
+            string config = Config("<Logon><LogonMethod>prompt</LogonMethod></Logon>", "<StartMenuDisplay><Enabled>false</Enabled></StartMenuDisplay>");
+            using (LoopbackServer server = new LoopbackServer(context =>
+            {
+                if (context.Request.HttpMethod == "POST" && posts++ == 0)
+                {
+                    context.Response.StatusCode = 503;
+                    context.Response.Headers["DPErrorId"] = "ResourceUnavailable";
+                }
+                byte[] body = Encoding.UTF8.GetBytes(context.Request.HttpMethod == "GET" ? config : "[Calc]\r\nAddress=127.0.0.1:1494\r\nInitialProgram=#Calc\r\n");
+                context.Response.OutputStream.Write(body, 0, body.Length);
+            }))
+            using (PNAgentRun run = new PNAgentRun(startServer: false))
+            {
+                run.SetRegistryValues("CurrentUser", @"Software\Obrotro\Dazzle", "ObrotroICAPath", Tests.Launcher.LaunchJobTests.Record(run.HomeFile("bin", "wfica")),
+                    "SupportWorkspaceControl", 0);
+                run.SelfService(0, "", "-add", "S", server.BaseUrl + "config.xml", "-launch", "-s", "s", "-ica", "Calc");
+                Assert.Contains("InitialProgram=#Calc", Assert.Single(run.Records()));
+            }
+        }
+
+        [Fact]
         public void SmartcardOnlySiteLaunchesWithTheIcaFileFromItsSmartcardLocation()
         {
             string config = "<PNAgent_Configuration><Request><Resource><Smartcard_Location>http://x/pna/launch</Smartcard_Location></Resource></Request>"
