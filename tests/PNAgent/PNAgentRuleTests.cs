@@ -154,14 +154,15 @@ namespace Tests.PNAgent
             }
         }
 
-        [Fact]
-        public void LaunchIsAskedForAgainWhenTheResourceIsUnavailableWithoutRetryAfter()
+        /// <summary>
+        /// Adds the store S of a loopback server with config and launches Calc: the server answers the first unavailable
+        /// POSTs ResourceUnavailable (no Retry-After), then Calc's ICA file, which the engine must get.
+        /// </summary>
+        private static void LaunchesCalc(string config, int unavailable)
         {
-            int posts = 0;
-            string config = Config("<Logon><LogonMethod>prompt</LogonMethod></Logon>", "<StartMenuDisplay><Enabled>false</Enabled></StartMenuDisplay>");
             using (LoopbackServer server = new LoopbackServer(context =>
             {
-                if (context.Request.HttpMethod == "POST" && posts++ == 0)
+                if (context.Request.HttpMethod == "POST" && unavailable-- > 0)
                 {
                     context.Response.StatusCode = 503;
                     context.Response.Headers["DPErrorId"] = "ResourceUnavailable";
@@ -179,23 +180,17 @@ namespace Tests.PNAgent
         }
 
         [Fact]
+        public void LaunchIsAskedForAgainWhenTheResourceIsUnavailableWithoutRetryAfter()
+        {
+            LaunchesCalc(Config("<Logon><LogonMethod>prompt</LogonMethod></Logon>", "<StartMenuDisplay><Enabled>false</Enabled></StartMenuDisplay>"), 1);
+        }
+
+        [Fact]
         public void SmartcardOnlySiteLaunchesWithTheIcaFileFromItsSmartcardLocation()
         {
-            string config = "<PNAgent_Configuration><Request><Resource><Smartcard_Location>http://x/pna/launch</Smartcard_Location></Resource></Request>"
+            LaunchesCalc("<PNAgent_Configuration><Request><Resource><Smartcard_Location>http://x/pna/launch</Smartcard_Location></Resource></Request>"
                 + "<Logon><LogonMethod>smartcard_prompt</LogonMethod></Logon><FolderDisplay><StartMenuDisplay><Enabled>false</Enabled></StartMenuDisplay>"
-                + "<DesktopDisplay><Enabled>false</Enabled></DesktopDisplay></FolderDisplay></PNAgent_Configuration>";
-            using (LoopbackServer server = new LoopbackServer(context =>
-            {
-                byte[] body = Encoding.UTF8.GetBytes(context.Request.HttpMethod == "GET" ? config : "[Calc]\r\nAddress=127.0.0.1:1494\r\nInitialProgram=#Calc\r\n");
-                context.Response.OutputStream.Write(body, 0, body.Length);
-            }))
-            using (PNAgentRun run = new PNAgentRun(startServer: false))
-            {
-                run.SetRegistryValues("CurrentUser", @"Software\Obrotro\Dazzle", "ObrotroICAPath", Tests.Launcher.LaunchJobTests.Record(run.HomeFile("bin", "wfica")),
-                    "SupportWorkspaceControl", 0);
-                run.SelfService(0, "", "-add", "S", server.BaseUrl + "config.xml", "-launch", "-s", "s", "-ica", "Calc");
-                Assert.Contains("InitialProgram=#Calc", Assert.Single(run.Records()));
-            }
+                + "<DesktopDisplay><Enabled>false</Enabled></DesktopDisplay></FolderDisplay></PNAgent_Configuration>", 0);
         }
     }
 }
