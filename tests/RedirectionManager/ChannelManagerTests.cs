@@ -1,7 +1,11 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Obrotro.RedirectionManager.COM;
 using Obrotro.RedirectionManager.Manager.Common;
 using Obrotro.RedirectionManager.Manager.Flash;
@@ -166,6 +170,36 @@ namespace Tests.RedirectionManager
                 settings.FeatureState = FlashFeatureState.Off;
                 Assert.True(flash.StoreSettings(settings));
                 driver.Received("<FlashStoreSettings><FeatureState>Off</FeatureState></FlashStoreSettings>");
+            }
+        }
+
+        [Fact]
+        public void AMessageThatArrivesInPartsIsReadWhole()
+        {
+            using (var engine = new Engine())
+            {
+                RedirectionManagerBase flash = engine.Add(1, ManagerCategory.Flash);
+                string fifo = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+                Process.Start("mkfifo", fifo).WaitForExit();
+                Task<FileStream> writing = Task.Run(() => new FileStream(fifo, FileMode.Open, FileAccess.Write, FileShare.ReadWrite));
+                var pipe = new FileStream(fifo, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1024, true);
+                File.Delete(fifo);
+                typeof(RedirectionManagerBase).GetField("pipeFStream", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(flash, pipe);
+                typeof(RedirectionManagerBase).GetField("pipeHandle", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(flash, pipe.SafeFileHandle);
+                Task loop = Task.Run(() => typeof(RedirectionManagerBase).GetMethod("ReceiveLoop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(flash, null));
+
+                const string body = "<FlashDriverStatus>Ready</FlashDriverStatus>";
+                byte[] message = Encoding.UTF8.GetBytes("<Size>0x" + body.Length.ToString("X8") + "</Size>" + body);
+                using (FileStream writer = writing.Result)
+                {
+                    writer.Write(message, 0, 30);
+                    writer.Flush();
+                    Thread.Sleep(500);
+                    writer.Write(message, 30, message.Length - 30);
+                    writer.Flush();
+                    Assert.True(SpinWait.SpinUntil(flash.IsActive, 5000));
+                }
+                Assert.True(loop.Wait(5000));
             }
         }
 

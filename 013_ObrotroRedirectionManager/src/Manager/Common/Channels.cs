@@ -511,22 +511,30 @@ namespace Obrotro.RedirectionManager.Manager.Common
                 if (!pipeHandle.IsClosed)
                 {
                     result = new byte[count];
+                    int offset = 0;
 
-                    Monitor.Enter(readLock);
-                    IAsyncResult res = pipeFStream.BeginRead(result, 0, count, readAsyncCallback, readLock);
-                    Monitor.Wait(readLock);
-                    Monitor.Exit(readLock);
-                    try
+                    // A byte-mode pipe may hand over fewer bytes than asked: read on until all arrived
+                    while (offset < result.Length)
                     {
-                        if (pipeFStream.EndRead(res) == 0)
+                        Monitor.Enter(readLock);
+                        IAsyncResult res = pipeFStream.BeginRead(result, offset, count - offset, readAsyncCallback, readLock);
+                        Monitor.Wait(readLock);
+                        Monitor.Exit(readLock);
+                        try
+                        {
+                            int read = pipeFStream.EndRead(res);
+                            offset += read;
+                            if (read == 0)
+                            {
+                                result = new byte[0];
+                                this.PipeStateChange(false);
+                            }
+                        }
+                        catch (Exception)
                         {
                             result = new byte[0];
                             this.PipeStateChange(false);
                         }
-                    }
-                    catch (Exception)
-                    {
-                        this.PipeStateChange(false);
                     }
                 }
                 else
