@@ -174,6 +174,28 @@ namespace Tests.RedirectionManager
         }
 
         [Fact]
+        public void ASettingsAnswerThatDoesNotParseLeavesTheManagerAnswering()
+        {
+            using (var engine = new Engine())
+            {
+                var flash = (IFlashManager)engine.Add(1, ManagerCategory.Flash);
+                Driver driver = Ready((IManager)flash, "FlashDriverStatus");
+                Assert.Throws<TargetInvocationException>(() => driver.Send("<FlashRetrieveSettings><FeatureState>Blocked</FeatureState></FlashRetrieveSettings>"));
+                Assert.Equal(FlashFeatureState.Off, driver.Ask(flash.RetrieveSettings, "<FlashRetrieveSettings><FeatureState>Off</FeatureState></FlashRetrieveSettings>").Get().FeatureState);
+
+                var ime = (ILocalIMEManager)engine.Add(1, ManagerCategory.LocalIME);
+                driver = Ready((IManager)ime, "LocalIMEDriverStatus");
+                Assert.Throws<TargetInvocationException>(() => driver.Send("<LocalIMERetrieveSettings><FeatureState>Hybrid</FeatureState></LocalIMERetrieveSettings>"));
+                Assert.Equal(LocalIMEMode.Buffered, driver.Ask(ime.RetrieveSettings, "<LocalIMERetrieveSettings><FeatureState>Buffered</FeatureState></LocalIMERetrieveSettings>").Get().IMEMode);
+
+                var usb = (IUsbManager)engine.Add(1, ManagerCategory.USB);
+                driver = Ready((IManager)usb, "USBDriverStatus");
+                Assert.Throws<TargetInvocationException>(() => driver.Send("<USBRetrieveSettings><NewDevices>Later</NewDevices></USBRetrieveSettings>"));
+                Assert.Equal(UsbInsertionAction.Ask, ((UsbSettings)driver.Ask(usb.RetrieveSettings, "<USBRetrieveSettings><NewDevices>Ask</NewDevices></USBRetrieveSettings>")).NewDevices);
+            }
+        }
+
+        [Fact]
         public void AMessageThatArrivesInPartsIsReadWhole()
         {
             using (var engine = new Engine())

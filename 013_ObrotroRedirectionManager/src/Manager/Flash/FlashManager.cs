@@ -134,25 +134,31 @@ namespace Obrotro.RedirectionManager.Manager.Flash
                     // Settings of the manager
 	                case "FlashRetrieveSettings":
                         Monitor.Enter(SettingsData);
-                        if (xr.ReadToFollowing("FeatureState"))
+                        try
                         {
-                            string readOnlyAttribute = xr.GetAttribute("ReadOnly");
-                            if (readOnlyAttribute != null)
+                            if (xr.ReadToFollowing("FeatureState"))
                             {
-                                SettingsData.FeatureStateReadOnly = readOnlyAttribute.ToLower() == "true";
+                                string readOnlyAttribute = xr.GetAttribute("ReadOnly");
+                                if (readOnlyAttribute != null)
+                                {
+                                    SettingsData.FeatureStateReadOnly = readOnlyAttribute.ToLower() == "true";
+                                }
+                                SettingsData.FeatureState = (FlashFeatureState)Enum.Parse(typeof(FlashFeatureState), xr.ReadString());
                             }
-                            SettingsData.FeatureState = (FlashFeatureState)Enum.Parse(typeof(FlashFeatureState), xr.ReadString());
+                            if (xr.ReadToFollowing("DownloadURL"))
+                            {
+                                SettingsData.DownloadURL = xr.ReadString();
+                            }
+                            if (xr.ReadToFollowing("LearnMoreURL"))
+                            {
+                                SettingsData.LearnMoreURL = xr.ReadString();
+                            }
+                            Monitor.Pulse(SettingsData);
                         }
-                        if (xr.ReadToFollowing("DownloadURL"))
+                        finally
                         {
-                            SettingsData.DownloadURL = xr.ReadString();
+                            Monitor.Exit(SettingsData);
                         }
-                        if (xr.ReadToFollowing("LearnMoreURL"))
-                        {
-                            SettingsData.LearnMoreURL = xr.ReadString();
-                        }
-                        Monitor.Pulse(SettingsData);
-                        Monitor.Exit(SettingsData);
                         break;
                     default:
                         CdfLogger.TraceError("FlashManager::ProcessData : unknown tag {0}", Encoding.UTF8.GetString(data));

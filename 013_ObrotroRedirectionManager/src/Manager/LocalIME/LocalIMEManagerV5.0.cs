@@ -51,20 +51,26 @@ namespace Obrotro.RedirectionManager.Manager.LocalIME
                     case "LocalIMERetrieveSettings":
                         {
                             Monitor.Enter(SettingsData);
-                            if (xmlReader.ReadToFollowing("FeatureState"))
+                            try
                             {
-                                SettingsData.FeatureState = (LocalIMEMode)(Enum.Parse(typeof(LocalIMEMode), xmlReader.ReadString()));
+                                if (xmlReader.ReadToFollowing("FeatureState"))
+                                {
+                                    SettingsData.FeatureState = (LocalIMEMode)(Enum.Parse(typeof(LocalIMEMode), xmlReader.ReadString()));
+                                }
+                                if (xmlReader.ReadToFollowing("LearnMoreURL"))
+                                {
+                                    SettingsData.LearnMoreURL = xmlReader.ReadString();
+                                }
+                                if (xmlReader.ReadToFollowing("IsIMEPageShown"))
+                                {
+                                    SettingsData.IsIMEPageShown = (IMEPageShownMode)(Enum.Parse(typeof(IMEPageShownMode), xmlReader.ReadString()));
+                                }
+                                Monitor.Pulse(SettingsData);
                             }
-                            if (xmlReader.ReadToFollowing("LearnMoreURL"))
+                            finally
                             {
-                                SettingsData.LearnMoreURL = xmlReader.ReadString();
+                                Monitor.Exit(SettingsData);
                             }
-                            if (xmlReader.ReadToFollowing("IsIMEPageShown"))
-                            {
-                                SettingsData.IsIMEPageShown = (IMEPageShownMode)(Enum.Parse(typeof(IMEPageShownMode), xmlReader.ReadString()));
-                            }
-                            Monitor.Pulse(SettingsData);
-                            Monitor.Exit(SettingsData);
                         }
                         break;
 

@@ -199,10 +199,16 @@ namespace Obrotro.RedirectionManager.Manager.Usb
                     // List of devices
                     case "USBDeviceList":
                         Monitor.Enter(DeviceListLock);
-                        XmlReader deviceListItemsReader = xr.ReadSubtree();
-                        ParseItemList(ref deviceListItemsReader, ref DeviceListData);
-                        Monitor.Pulse(DeviceListLock);
-                        Monitor.Exit(DeviceListLock);
+                        try
+                        {
+                            XmlReader deviceListItemsReader = xr.ReadSubtree();
+                            ParseItemList(ref deviceListItemsReader, ref DeviceListData);
+                            Monitor.Pulse(DeviceListLock);
+                        }
+                        finally
+                        {
+                            Monitor.Exit(DeviceListLock);
+                        }
                         break;
 
                     // Settings of the USB service
@@ -211,28 +217,34 @@ namespace Obrotro.RedirectionManager.Manager.Usb
                         {
                             Monitor.Enter(SettingsData);
 
-                            if (xr.ReadToFollowing("NewDevices"))
+                            try
                             {
-                                string readOnlyAttribute = xr.GetAttribute("ReadOnly");
-                                if (readOnlyAttribute != null)
+                                if (xr.ReadToFollowing("NewDevices"))
                                 {
-                                    SettingsData.NewDevicesReadOnly = readOnlyAttribute.ToLower() == "true";
+                                    string readOnlyAttribute = xr.GetAttribute("ReadOnly");
+                                    if (readOnlyAttribute != null)
+                                    {
+                                        SettingsData.NewDevicesReadOnly = readOnlyAttribute.ToLower() == "true";
+                                    }
+                                    SettingsData.NewDevices = UsbSettings.FromString(xr.ReadString());
                                 }
-                                SettingsData.NewDevices = UsbSettings.FromString(xr.ReadString());
-                            }
 
-                            if (xr.ReadToFollowing("ExistingDevices"))
+                                if (xr.ReadToFollowing("ExistingDevices"))
+                                {
+                                    string readOnlyAttribute = xr.GetAttribute("ReadOnly");
+                                    if (readOnlyAttribute != null)
+                                    {
+                                        SettingsData.ExistingDevicesReadOnly = readOnlyAttribute.ToLower() == "true";
+                                    }
+                                    SettingsData.ExistingDevices = UsbSettings.FromString(xr.ReadString());
+                                }
+
+                                Monitor.Pulse(SettingsData);
+                            }
+                            finally
                             {
-                                string readOnlyAttribute = xr.GetAttribute("ReadOnly");
-                                if (readOnlyAttribute != null)
-                                {
-                                    SettingsData.ExistingDevicesReadOnly = readOnlyAttribute.ToLower() == "true";
-                                }
-                                SettingsData.ExistingDevices = UsbSettings.FromString(xr.ReadString());
+                                Monitor.Exit(SettingsData);
                             }
-
-                            Monitor.Pulse(SettingsData);
-                            Monitor.Exit(SettingsData);
                         }
                         break;
 
