@@ -367,7 +367,7 @@ namespace xpsprinthelper
                     }
 
                     // write input to the spool file
-                } while (WriteFile(writeHandle, bptr, iBytesRead, &iBytesWritten, 0) && iLastError != 0x6d);
+                } while (WriteFile(writeHandle, bptr, iBytesRead, &iBytesWritten, 0) && iLastError != 0x6d && iBytesRead != 0);
             }                       
 
             // The file is closed before its path is returned, so the document reader can open it.
