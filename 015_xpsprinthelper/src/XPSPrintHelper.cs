@@ -409,7 +409,8 @@ namespace xpsprinthelper
             p = Process.Start(pStartInfo);
             // The launched process is waited on first; the fixed fifteen-second pause then runs
             // before looking for a process with the viewer's name.
-            p.WaitForExit();
+            if (p != null)
+                p.WaitForExit();
 
             //////////////////////////////////////////////////////////////////////////
             // HACK: To see if the XPSViewer has started.
