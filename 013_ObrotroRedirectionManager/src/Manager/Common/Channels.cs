@@ -922,8 +922,9 @@ namespace Obrotro.RedirectionManager.Manager.Common
                     {
                         TOKEN_PRIMARY_GROUP tpg =
                             (TOKEN_PRIMARY_GROUP)System.Runtime.InteropServices.Marshal.PtrToStructure(pObject, typeof(TOKEN_PRIMARY_GROUP));
-                        byte[] SidBytes = new byte[cbTokenIL];
-                        System.Runtime.InteropServices.Marshal.Copy(tpg.PrimaryGroup, SidBytes, 0, (int)cbTokenIL);
+                        // The SID lies inside the buffer: copy from it to the buffer's end
+                        byte[] SidBytes = new byte[cbTokenIL - (tpg.PrimaryGroup.ToInt64() - pObject.ToInt64())];
+                        System.Runtime.InteropServices.Marshal.Copy(tpg.PrimaryGroup, SidBytes, 0, SidBytes.Length);
                         System.Security.Principal.SecurityIdentifier sidGroup = new System.Security.Principal.SecurityIdentifier(SidBytes, 0);
                         retVal = sidGroup.ToString();
                     }
