@@ -131,7 +131,7 @@ namespace PreLaunch
                 {
                     return PreLaunchState.Disabled;
                 }
-                else if (key.GetValue("Useroverride").ToString() == "1")
+                else if (Convert.ToString(key.GetValue("Useroverride")) == "1")
                 {
                     key.Close();
 

@@ -17,7 +17,10 @@ namespace Tests.PreLaunch
         {
             using (RegistryKey key = root.CreateSubKey(PrelaunchKey))
             {
-                key.SetValue("Useroverride", userOverride);
+                if (userOverride != null)
+                {
+                    key.SetValue("Useroverride", userOverride);
+                }
                 key.SetValue("State", state);
                 if (schedule != null)
                 {
@@ -75,6 +78,12 @@ namespace Tests.PreLaunch
             double time;
             SetPrelaunch(Registry.LocalMachine, "1", "0");
             SetPrelaunch(Registry.CurrentUser, "1", "1");
+            Assert.True(PreLaunchConfig.ProcessPreLaunchStuff(out time));
+            Assert.Equal(PreLaunchConfig.PRLAUNCH_JUST_IN_TIME, time);
+
+            // Without an override value the machine's settings hold.
+            Registry.LocalMachine.DeleteSubKeyTree(PrelaunchKey);
+            SetPrelaunch(Registry.LocalMachine, null, "1");
             Assert.True(PreLaunchConfig.ProcessPreLaunchStuff(out time));
             Assert.Equal(PreLaunchConfig.PRLAUNCH_JUST_IN_TIME, time);
         }
