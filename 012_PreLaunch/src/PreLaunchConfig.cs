@@ -124,6 +124,7 @@ namespace PreLaunch
 
         private static PreLaunchState GetRootKeyForPreLaunch(out IRegistryKey key)
         {
+            key = null;
             try
             {
                 key = Env.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Obrotro\ICA Client\Prelaunch");
@@ -148,6 +149,7 @@ namespace PreLaunch
             }
             catch (Exception)
             {
+                if (key != null) key.Close();
                 key = null;
                 Tracer.Misc.Trace("GetRootKeyForPreLaunch: Exception caught, returning PreLaunchState.Disabled");
                 return PreLaunchState.Disabled;
@@ -267,6 +269,7 @@ namespace PreLaunch
                         
         				//  Determine which root key to use
         				keyName = String.Format(@"SOFTWARE\Obrotro\Dazzle\{0}", prelaunchResourceName);
+        				if (key != null) key.Close();
         				key = Env.Registry.CurrentUser.OpenSubKey(keyName, true);
         				if (key == null)
         				{
