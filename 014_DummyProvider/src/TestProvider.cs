@@ -71,9 +71,8 @@ namespace DummyProvider
                     {
                         using (var key = Registry.CurrentUser.OpenSubKey(base.RegistryKeyUnderCU, true))
                         {
-                            if (key == null)
-                                return;
-                            key.SetValue("enabledByAdmin", this._enabledByAdmin.ToString());
+                            if (key != null)
+                                key.SetValue("enabledByAdmin", this._enabledByAdmin.ToString());
                         }
                     }
                     catch (Exception e)
@@ -102,9 +101,8 @@ namespace DummyProvider
                     {
                         using (var key = Registry.CurrentUser.OpenSubKey(base.RegistryKeyUnderCU, true))
                         {
-                            if (key == null)
-                                return;
-                            key.SetValue("enabledUserOverride", this._enabledUserOverride.ToString());
+                            if (key != null)
+                                key.SetValue("enabledUserOverride", this._enabledUserOverride.ToString());
                         }
                     }
                     catch (Exception e)
