@@ -231,7 +231,7 @@ namespace Obrotro.RedirectionManager.Manager.Flash
 
                 if (isActive)
                 {
-                    flashSettings = SettingsData;
+                    flashSettings.Set(SettingsData.Get());
                     Monitor.Exit(SettingsData);
                 }
                 else

@@ -177,7 +177,7 @@ namespace Obrotro.RedirectionManager.Manager.Input
             while (retriesleft > 0);
 
             // We have the lock so safe to just copy
-            ret = _settingsdata;
+            ret.Set(_settingsdata.Get());
 
             // all done release the lock
             Monitor.Exit(_settingsdata);

@@ -132,7 +132,7 @@ namespace Obrotro.RedirectionManager.Manager.LocalIME
 
                 if (isActive)
                 {
-                    imeSettings = SettingsData;
+                    imeSettings.Set(SettingsData.Get());
                 }
                 Monitor.Exit(SettingsData);
             }
