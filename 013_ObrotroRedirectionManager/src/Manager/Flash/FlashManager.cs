@@ -227,7 +227,7 @@ namespace Obrotro.RedirectionManager.Manager.Flash
                         break;
                     PipeStateChange(false);
                     tries--;
-                } while (tries > 0);
+                } while (tries > 0 && isActive);
 
                 if (isActive)
                 {

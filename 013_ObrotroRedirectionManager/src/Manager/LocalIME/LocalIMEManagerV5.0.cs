@@ -128,7 +128,7 @@ namespace Obrotro.RedirectionManager.Manager.LocalIME
 
                     retryCount--;
                     CdfLogger.TraceError("LocalIMEManager::RetrieveSettings : Timeout while waiting for LocalIMESettings. Attempt = {0}", retryCount);
-                } while (retryCount > 0);
+                } while (retryCount > 0 && isActive);
 
                 if (isActive)
                 {
