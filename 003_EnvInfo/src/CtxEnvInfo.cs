@@ -193,11 +193,6 @@ namespace EnvInfo
                             found |= bQuoted;
                             sb.Append(c);
                         }
-                        else if (strTmp[i + 1] == '\n')
-                        {
-                            found |= bQuoted;
-                            sb.Append(c);
-                        }
                         else
                         {
                             found |= bQuoted;
