@@ -233,7 +233,7 @@ namespace Dazzle.SelfService
         }
 
         /// <summary>
-        /// Prelaunch (012 decides whether and when): waits for the configured time, then launches each
+        /// Prelaunch (PreLaunch decides whether and when): waits for the configured time, then launches each
         /// prelaunch resource that has not run yet, without asking, and records it as run. A scheduled
         /// prelaunch clears those records when its time comes, so it launches each resource again.
         /// </summary>

@@ -1,5 +1,5 @@
 /*
- * Runs each job of the sign-in SDK wrapper (001_Obrotro) once against the native stand-in
+ * Runs each job of the sign-in SDK wrapper (Obrotro) once against the native stand-in
  * (stubs/ObrotroAuthManagerApi) and prints what comes back. Its HTTP server is its own, on
  * 127.0.0.1. Run: make -C stubs && dotnet build Dazzle.sln && mono examples/AuthManagerExample/bin/Debug/net48/AuthManagerExample.exe
  */

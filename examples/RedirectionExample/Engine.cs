@@ -1,5 +1,5 @@
 /*
- * Does the session engine's part for 013_ObrotroRedirectionManager, as the engine would through COM: the five
+ * Does the session engine's part for Obrotro.RedirectionManager, as the engine would through COM: the five
  * callbacks, a controller and its managers, and the engine's Get/Set callbacks of the settings relays.
  * The example and the tests use it. No channel is loaded, so no manager opens its (Windows) pipe.
  */

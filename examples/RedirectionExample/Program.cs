@@ -1,4 +1,4 @@
-// Example: does the session engine's part for 013_ObrotroRedirectionManager, as the engine would through COM.
+// Example: does the session engine's part for Obrotro.RedirectionManager, as the engine would through COM.
 // The channel drivers (USB, Flash, IME, input) are the engine's and do not run here, so the engine reports
 // no channel loaded and those managers stay inactive; the settings relays keep their settings in memory.
 using System;

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the native sign-in library ObrotroAuthManagerApi.dll that 001_Obrotro wraps
+ * Stand-in for the native sign-in library ObrotroAuthManagerApi.dll that Obrotro wraps
  * (ObrotroAuthManagerSDK.cs). It holds only the exports the wrapper calls. There is no sign-in
  * service behind it: every request may go ahead without credentials. A call that is allowed to log
  * on (AllowLogon) marks its connection logged on, and when it is also Interactive reports its logon

@@ -1,5 +1,5 @@
 // Stand-in for the maker's tracing library Obrotro.Diagnostics, which cannot be had.
-// Holds only what 013_ObrotroRedirectionManager calls; each trace line goes to the .NET trace
+// Holds only what Obrotro.RedirectionManager calls; each trace line goes to the .NET trace
 // listeners (under Mono e.g. MONO_TRACE_LISTENER=Console.Out), prefixed with the module name.
 using System;
 using System.Globalization;

@@ -1,5 +1,5 @@
 /*
- * Stand-in for a PNAgent server: the published-application server that the PNAgent store (011)
+ * Stand-in for a PNAgent server: the published-application server that the PNAgent store (Dazzle.PNAgent)
  * talks to. `PNAgentServer.exe <port> [<data file>]` listens on http://127.0.0.1:<port>/ and
  * builds every answer from the request and the data file (default: pnagent-data.xml beside it,
  * read again at each request): GET /Obrotro/PNAgent/config.xml; POST enum (all applications, or one with

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the receiver's native shim ReceiverShim.dll (002, 004): progress notifications,
+ * Stand-in for the receiver's native shim ReceiverShim.dll (Dazzle.Launcher, Dazzle.LaunchUtils): progress notifications,
  * network location, connectivity check and the session calls (CCM). Built as libReceiverShim.so,
  * which Mono finds for ReceiverShim.dll beside the assembly. A notification is shown and closed as a
  * line on standard error. This machine is on the store's LAN, so no VPN is started. CCMICALaunch

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the Windows entry points that the launcher (002, 004) and the reset (005) call: kernel32
+ * Stand-in for the Windows entry points that the launcher (Dazzle.Launcher, Dazzle.LaunchUtils) and the reset (Cleanup) call: kernel32
  * GetShortPathNameW, WideCharToMultiByte, GetDriveType, LoadLibrary; advapi32 RegOpenKeyEx, RegQueryValueEx(W),
  * RegCloseKey; mpr WNetGetConnection. Built as libWin32.so and mapped for Mono by the dllmap entries
  * in DazzleLauncher.dll.config, DazzleLaunchUtils.dll.config and Cleanup.exe.config. Each does the

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the streaming client's library radepna.dll, holding the one export the reset (005)
+ * Stand-in for the streaming client's library radepna.dll, holding the one export the reset (Cleanup)
  * calls: RadePNA_OfflineAppDelete. An offline application is deployed here as the self-service code
  * keeps it (Dazzle.Streaming.RadeUtils): its deployment record <CacheDirectory>/Rade/<id>.rad, whose
  * PackageLocation names the package received. Deleting the application removes that package and the

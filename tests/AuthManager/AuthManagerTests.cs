@@ -1,5 +1,5 @@
 /*
- * The sign-in SDK wrapper (001_Obrotro) against its native stand-in: one test per job, then the
+ * The sign-in SDK wrapper (Obrotro) against its native stand-in: one test per job, then the
  * rules they rest on (result-code ranges, response header and body decoding).
  */
 using System;

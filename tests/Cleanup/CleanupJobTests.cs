@@ -1,5 +1,5 @@
 /*
- * The reset (005) through Control.Cleanup as App calls it for -cleanUser and -cleanAll: one test per
+ * The reset (Cleanup) through Control.Cleanup as App calls it for -cleanUser and -cleanAll: one test per
  * job, after applications were subscribed through SelfService.exe against the stand-in PNAgent server.
  * Each reset runs in csharp (Mono's C# shell), where the machine allows it in a PID namespace of its own
  * (unshare), whose only processes are the run's: the reset stops the client's programs by name, and there

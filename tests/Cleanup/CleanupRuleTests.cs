@@ -1,5 +1,5 @@
 /*
- * The rules the reset (005) rests on, through its action classes in this process (the test host's
+ * The rules the reset (Cleanup) rests on, through its action classes in this process (the test host's
  * own home and registry, test.runsettings): which shortcuts are left over from self-service, which
  * settings of a client installed for the user stay, and which file types go.
  */

@@ -1,5 +1,5 @@
 /*
- * 006: the follow-me-data setup as the start joins it. SelfService.exe refreshes a PNAgent store (the
+ * Dazzle.FMD: the follow-me-data setup as the start joins it. SelfService.exe refreshes a PNAgent store (the
  * stand-in server with the test's data), whose description keywords reach its resources.
  */
 using System.IO;

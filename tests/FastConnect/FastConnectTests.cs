@@ -1,5 +1,5 @@
 /*
- * 008: the Fast Connect events, held by the test as the outside consumer holds them.
+ * FastConnectAPISupport: the Fast Connect events, held by the test as the outside consumer holds them.
  */
 using System.IO;
 using System.Threading;

@@ -1,5 +1,5 @@
 /*
- * Launching (002, 004) through the start, SelfService.exe -launch ..., against the stand-in PNAgent
+ * Launching (Dazzle.Launcher, Dazzle.LaunchUtils) through the start, SelfService.exe -launch ..., against the stand-in PNAgent
  * server with this file's data: one test per job. The session engine, offline player, meeting
  * client, rundll32.exe and content are copies of the recording stand-in (stubs/SessionEngine/record)
  * in the runs' home, whose records the tests read.

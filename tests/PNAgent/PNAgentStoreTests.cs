@@ -1,5 +1,5 @@
 /*
- * The PNAgent store (011) through the start, SelfService.exe, against the stand-in server with its
+ * The PNAgent store (Dazzle.PNAgent) through the start, SelfService.exe, against the stand-in server with its
  * example data: one test per job.
  */
 using System.Drawing;

@@ -1,5 +1,5 @@
 /*
- * 012: whether and when pre-launch runs, and the executed flags, from registry values the test writes
+ * PreLaunch: whether and when pre-launch runs, and the executed flags, from registry values the test writes
  * (HKLM is tests/test.runsettings' MONO_REGISTRY_PATH).
  */
 using System;

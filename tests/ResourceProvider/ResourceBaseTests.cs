@@ -1,5 +1,5 @@
 /*
- * 009: a resource's server state through XML, merging a newer version, the revoke rule and the
+ * Dazzle.ResourceProvider: a resource's server state through XML, merging a newer version, the revoke rule and the
  * launch command line from the registry; then the rules they rest on.
  */
 using System.Collections.Generic;
