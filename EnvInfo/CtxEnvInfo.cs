@@ -1260,10 +1260,10 @@ namespace EnvInfo
                 if (thisKey != null)
                 {
 
-                    foreach (string valueName in thisKey.GetSubKeyNames())
+                    foreach (string subKeyName in thisKey.GetSubKeyNames())
                     {
 
-                        RegistryKey Key = thisKey.OpenSubKey(valueName);
+                        RegistryKey Key = thisKey.OpenSubKey(subKeyName);
 
                         if (Key.GetValue("Publisher") != null && Key.GetValue("Publisher").ToString().Contains("Obrotro"))
                         {
@@ -1289,9 +1289,9 @@ namespace EnvInfo
                     if (thisKey != null)
                     {
 
-                        foreach (string valueName in thisKey.GetSubKeyNames())
+                        foreach (string subKeyName in thisKey.GetSubKeyNames())
                         {
-                            RegistryKey Key = thisKey.OpenSubKey(valueName);
+                            RegistryKey Key = thisKey.OpenSubKey(subKeyName);
 
 
                             if (Key.GetValue("Publisher") != null && Key.GetValue("Publisher").ToString().Contains("Obrotro"))
