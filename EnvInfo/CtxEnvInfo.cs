@@ -872,15 +872,14 @@ namespace EnvInfo
 
                         foreach (FileInfo fileInfo in fileInfos)
                         {
-                            String strTmp = string.Format(
+                            sw.WriteLine(string.Format(
                               System.Globalization.CultureInfo.InvariantCulture,
                                   "{0},{1},{2},\"{3}\"",
                                   ConvertToCsv(fileInfo.Name),
                                   fileInfo.Length,
                                   fileInfo.LastWriteTimeUtc.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture),
                                   fileInfo.Directory
-                                  );
-                            sw.WriteLine(strTmp);
+                                  ));
 
                           
                         }
