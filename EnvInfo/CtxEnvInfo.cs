@@ -1356,17 +1356,17 @@ namespace EnvInfo
 /// <param name="csvFile">export file</param>
         public void GetAppEventLogInOneCsvFile(int days, string dirPath, string csvFile)
         {
-            DateTime enddate;
+            DateTime startdate;
             
             DateTime today = DateTime.Today;
             today = today.AddDays((double)(1-days));
-            enddate = today.ToUniversalTime();
+            startdate = today.ToUniversalTime();
             
  
 
             GetWMIObjectsInOneCsvFile(dirPath, csvFile, "root\\cimv2",
                 "Select *From Win32_NTLogEvent Where LogFile='Application' " +
-                    " And TimeGenerated >='" + string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:yyyyMMddHHmmss}.000000-000", enddate) + "'");
+                    " And TimeGenerated >='" + string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:yyyyMMddHHmmss}.000000-000", startdate) + "'");
             
         }
 
@@ -1378,15 +1378,15 @@ namespace EnvInfo
 /// <param name="csvFile">export file</param>
         public void GetSystemEventLogInOneCsvFile(int days, string dirPath, string csvFile)
         {
-            DateTime enddate;
+            DateTime startdate;
             
             DateTime today = DateTime.Today;
             today = today.AddDays((double)(1-days));
-            enddate = today.ToUniversalTime();
+            startdate = today.ToUniversalTime();
 
             GetWMIObjectsInOneCsvFile(dirPath, csvFile, "root\\cimv2",
                 "Select *From Win32_NTLogEvent Where LogFile='System' " +
-                    " And TimeGenerated >='" + string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:yyyyMMddHHmmss}.000000-000", enddate) + "'");
+                    " And TimeGenerated >='" + string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:yyyyMMddHHmmss}.000000-000", startdate) + "'");
             
         }
 
@@ -1398,15 +1398,15 @@ namespace EnvInfo
 /// <param name="csvFile">export file</param>
         public void GetSecurityEventLogInOneCsvFile(int days, string dirPath, string csvFile)
         {
-            DateTime enddate;
+            DateTime startdate;
             
             DateTime today = DateTime.Today;
             today = today.AddDays((double)(1-days));
-            enddate = today.ToUniversalTime();
+            startdate = today.ToUniversalTime();
             
             GetWMIObjectsInOneCsvFile(dirPath, csvFile, "root\\cimv2",
                 "Select *From Win32_NTLogEvent Where LogFile='Security' " +
-                    " And TimeGenerated >='" + string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:yyyyMMddHHmmss}.000000-000", enddate) + "'");
+                    " And TimeGenerated >='" + string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:yyyyMMddHHmmss}.000000-000", startdate) + "'");
 
         }
 
