@@ -143,14 +143,14 @@ namespace xpsprinthelper
                         }
 
                     }
-                    catch (Exception ApplicationException)
+                    catch (Exception ex)
                     {
                         // The error is traced and shown only at debug levels above 2; the spool
                         // file is deleted on this path whatever the debug level.
                         if (hfHelper.DebgFlags > 2)
                         {
-                            System.Diagnostics.Trace.Write(ApplicationException.Message, "Main Exception");
-                            System.Windows.Forms.MessageBox.Show(ApplicationException.Message, FileName);
+                            System.Diagnostics.Trace.Write(ex.Message, "Main Exception");
+                            System.Windows.Forms.MessageBox.Show(ex.Message, FileName);
                         }
 
                         if (File.Exists(FileName))
