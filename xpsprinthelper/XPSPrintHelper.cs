@@ -761,13 +761,13 @@ namespace xpsprinthelper
                 throw new ArgumentNullException("queue");
             }
             PrintSystemJobInfo selectedJob = null;
-            DateTime earliestDateTime = DateTime.MinValue;
+            DateTime latestDateTime = DateTime.MinValue;
             PrintJobInfoCollection allJobs = queue.GetPrintJobInfoCollection();
             foreach (PrintSystemJobInfo job in allJobs)
             {
-                if (job.TimeJobSubmitted > earliestDateTime)
+                if (job.TimeJobSubmitted > latestDateTime)
                 {
-                    earliestDateTime = job.TimeJobSubmitted;
+                    latestDateTime = job.TimeJobSubmitted;
                     selectedJob = job;
                 }
             }
