@@ -457,7 +457,7 @@ namespace xpsprinthelper
                 {
                     try
                     {
-                        RegistryValueKind t = DbgKy.GetValueKind("XPS");
+                        RegistryValueKind valueKind = DbgKy.GetValueKind("XPS");
                         // A value that is not numeric or is negative fails the unsigned
                         // conversion, lands in the general catch and leaves the level unchanged.
                         DebgFlags = Convert.ToUInt32(DbgKy.GetValue("XPS"));
@@ -511,7 +511,7 @@ namespace xpsprinthelper
                 {
                     try
                     {
-                        RegistryValueKind t = tmo.GetValueKind("Interval");
+                        RegistryValueKind valueKind = tmo.GetValueKind("Interval");
                         uTimeInterval = Convert.ToUInt32(tmo.GetValue("Interval"));
 
                         if (DebgFlags >= 1)
