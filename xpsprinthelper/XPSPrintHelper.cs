@@ -384,7 +384,7 @@ namespace xpsprinthelper
         public bool PreviewDocument(XpsDocument doc)
         {
             DocumentViewer dv = new DocumentViewer();
-            dv.Document = (IDocumentPaginatorSource)doc.GetFixedDocumentSequence();
+            dv.Document = doc.GetFixedDocumentSequence();
             doc.Close();
             return true;
         }
