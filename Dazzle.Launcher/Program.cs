@@ -78,7 +78,7 @@ namespace Dazzle.Launcher
                 int len = 5; //type[4] + 'null terminator' + 'one extra'
                 byte[] regValue = new byte[5];
                 int r2 = RegQueryValueEx(key, "UNCEnabled", IntPtr.Zero, out type, regValue, ref len);
-                if (type == 4)
+                if (type == (int)RegistryValueKind.DWord)
                 {
                     enabled = ((regValue[0] | regValue[1] << 8 | regValue[2] << 16 | regValue[3] << 24) == 0) ? false : true;
                 }
@@ -138,7 +138,7 @@ namespace Dazzle.Launcher
             string strDrive = DriveLetter + ":";
             // Find out if the drive is a network drive
             // THIS ONLY CHECK IF THE DRIVE IS A NETWORK DRIVE - NOT IF REDIRECTION OF PERSISTENT DRIVE IS ENABLED ON THE DS!?!?@!
-            if (GetDriveType(strDrive) != 4)
+            if (GetDriveType(strDrive) != (int)DriveType.Network)
             {
                 // If it is not a network drive no need for further checks
                 return originalDrive;
