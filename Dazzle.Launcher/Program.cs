@@ -508,9 +508,9 @@ namespace Dazzle.Launcher
         {
             Encoding enc = Encoding.UTF8;
 
-            foreach (var val in _strToParse.Split(';'))
+            foreach (var parameter in _strToParse.Split(';'))
             {
-                string[] values = val.Split('=');
+                string[] values = parameter.Split('=');
                 if (values.Length == 2)
                 {
                     if (values[0].Trim().ToLower() == "charset")
