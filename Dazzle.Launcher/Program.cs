@@ -1313,11 +1313,11 @@ namespace Dazzle.Launcher
 
        
 
-        private static void ShowUsageErrorMessage(string p)
+        private static void ShowUsageErrorMessage(string parameter)
         {
 
             Tracer.Launch.Error("A usage error occured when launching this app. The issue was with parameter {0}",
-                                p);
+                                parameter);
             MessageBoxProvider.ShowTopMost(CommonResource.LaunchFailedInternalError, MessageBoxButton.OK,
                                          MessageBoxImage.Warning);
         }
