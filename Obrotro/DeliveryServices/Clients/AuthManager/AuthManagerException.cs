@@ -113,19 +113,19 @@ namespace Obrotro.DeliveryServices.Clients.AuthManager
             // HttpsTrustException with flags 0, not HttpException. For example, 0xFF12 gives
             // ConnectionException, 0xFE90 gives AuthenticationException, 0xFE10 gives
             // HttpException, and a failing code outside all ranges gives the base type.
-            if (IsInRange(amResult, 0xFF00u, 0xFFFFu))
+            if (IsInRange(amResult, AMErrors.AM_ERROR_CONNECTION_RANGE_LOWER, AMErrors.AM_ERROR_CONNECTION_RANGE_UPPER))
             {
                 throw new ConnectionException(amResult, message);
             }
-            else if (IsInRange(amResult, 0xFE80u, 0xFEFFu))
+            else if (IsInRange(amResult, AMErrors.AM_ERROR_AUTH_RANGE_LOWER, AMErrors.AM_ERROR_AUTH_RANGE_UPPER))
             {
                 throw new AuthenticationException(amResult, message);
             }
-            else if (amResult == 0xFE7Eu)
+            else if (amResult == AMErrors.AM_ERROR_HTTP_SERVER_CERTIFICATE_NOT_TRUSTED)
             {
                 throw new HttpsTrustException(amResult, message, 0);
             }
-            else if (IsInRange(amResult, 0xFE00u, 0xFE7Fu))
+            else if (IsInRange(amResult, AMErrors.AM_ERROR_HTTP_RANGE_LOWER, AMErrors.AM_ERROR_HTTP_RANGE_UPPER))
             {
                 throw new HttpException(amResult, message);
             }
