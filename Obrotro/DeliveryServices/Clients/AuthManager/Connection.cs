@@ -126,7 +126,7 @@ namespace Obrotro.DeliveryServices.Clients.AuthManager
       // ThrowOnFailure before the constructor can complete; on failure the GCHandle is freed first,
       // since no caller gets an object to dispose.
       uint result = ObrotroAuthManagerSDK.ObrotroAuthManager_CreateConnection(clientName, _scb, GCHandle.ToIntPtr(_gcHandle), out _connectionHandle);
-      if (result != 0)
+      if (result != AMErrors.AM_OK)
       {
         _gcHandle.Free();
       }
@@ -274,7 +274,7 @@ namespace Obrotro.DeliveryServices.Clients.AuthManager
       gatewayInfoStruct.authenticationType = (uint)gatewayInfo.AuthenticationType;
       gatewayInfoStruct.edition = (uint)gatewayInfo.Edition;
       // GatewayInfo has no rewrite rule, so this field is always sent as 0.
-      gatewayInfoStruct.rewriteRule = 0;
+      gatewayInfoStruct.rewriteRule = AMGatewayConstants.AM_GATEWAY_REWRITE_RULE_NONE;
 
       // SizeOf returns the unmanaged size. On 64-bit that is two 8-byte pointers plus three 4-byte
       // integers, 28 bytes, padded to 32 for 8-byte alignment; on 32-bit it is five 4-byte fields,
@@ -363,7 +363,7 @@ namespace Obrotro.DeliveryServices.Clients.AuthManager
       gatewayInfoStruct.logonPointURL = Marshal.StringToHGlobalUni(gatewayInfo.LogonPointUrl);
       gatewayInfoStruct.authenticationType = (uint)gatewayInfo.AuthenticationType;
       gatewayInfoStruct.edition = (uint)gatewayInfo.Edition;
-      gatewayInfoStruct.rewriteRule = 0;
+      gatewayInfoStruct.rewriteRule = AMGatewayConstants.AM_GATEWAY_REWRITE_RULE_NONE;
 
       int structSize = Marshal.SizeOf(gatewayInfoStruct);
       IntPtr gatewayInfoStructPtr = Marshal.AllocHGlobal(structSize);
@@ -630,7 +630,7 @@ namespace Obrotro.DeliveryServices.Clients.AuthManager
       gatewayInfoStruct.logonPointURL = Marshal.StringToHGlobalUni(gatewayInfo.LogonPointUrl);
       gatewayInfoStruct.authenticationType = (uint)gatewayInfo.AuthenticationType;
       gatewayInfoStruct.edition = (uint)gatewayInfo.Edition;
-      gatewayInfoStruct.rewriteRule = 0;
+      gatewayInfoStruct.rewriteRule = AMGatewayConstants.AM_GATEWAY_REWRITE_RULE_NONE;
 
       int structSize = Marshal.SizeOf(gatewayInfoStruct);
       IntPtr gatewayInfoStructPtr = Marshal.AllocHGlobal(structSize);
@@ -676,7 +676,7 @@ namespace Obrotro.DeliveryServices.Clients.AuthManager
       uint result = ObrotroAuthManagerSDK.ObrotroAuthManager_GetServerCertificate(_connectionHandle, serverUrl, out outCertificateContextIntPtr, out amResult);
       // This result is tested before ThrowOnFailure, so it surfaces as HttpsTrustException, with
       // amResult as its trust failure flags, instead of the generic exception.
-      if (result == 0xFE7E)  // 65150
+      if (result == AMErrors.AM_ERROR_HTTP_SERVER_CERTIFICATE_NOT_TRUSTED)
       {
         // function will return this error code with the value of AM_HTTPS_UNTRUSTED stored in
         // 'amResult' out-param if SSL certificate for server is untrusted
