@@ -28,10 +28,10 @@ namespace Obrotro.DeliveryServices.Clients.AuthManager
         /// 0xFFF4 fall in 0xFF00–0xFFFF and give ConnectionException, while 0xFE7E gives
         /// HttpsTrustException.
         /// </summary>
-        private const uint NullHandleResult = 0xFFFA;
-        private const uint InvalidArgsResult = 0xFFFB;
-        private const uint HttpAlreadySentResult = 0xFFF4;
-        private const uint HttpsTrustErrorResult = 0xFE7E;
+        private const uint NullHandleResult = AMErrors.AM_ERROR_INVALID_HANDLE;
+        private const uint InvalidArgsResult = AMErrors.AM_ERROR_BAD_PARAMETER;
+        private const uint HttpAlreadySentResult = AMErrors.AM_ERROR_UNSUPPORTED_CALL_SEQUENCE;
+        private const uint HttpsTrustErrorResult = AMErrors.AM_ERROR_HTTP_SERVER_CERTIFICATE_NOT_TRUSTED;
 
         /// <summary>
         /// A value of 0 means either disposed or already sent, because GetResponseInternal gives
