@@ -12,9 +12,9 @@ namespace Obrotro.DeliveryServices.Clients.AuthManager
     {
       switch (status)
       {
-        case 1:
+        case AMConstants.AUTHENTICATION_UI_STATUS_SHOWN:
           return WindowStatus.Shown;
-        case 2:
+        case AMConstants.AUTHENTICATION_UI_STATUS_HIDDEN:
           return WindowStatus.Hidden;
         default:
           return WindowStatus.Unknown;
