@@ -244,9 +244,7 @@ namespace Obrotro.DeliveryServices.Clients.AuthManager
 
       // The new RequestContext stores only the native handle and keeps no reference back to this
       // connection.
-      RequestContext requestContext = new RequestContext(requestContextHandle);
-
-      return requestContext;
+      return new RequestContext(requestContextHandle);
     }
 
     /// <summary>
@@ -300,8 +298,7 @@ namespace Obrotro.DeliveryServices.Clients.AuthManager
       AuthManagerException.ThrowOnFailure(ret);
 
       // Built only after the check, so a failing call never yields a context object.
-      VpnAuthContext vpnContext = new VpnAuthContext(vpnAuthContextHandle);
-      return vpnContext;
+      return new VpnAuthContext(vpnAuthContextHandle);
     }
 
     /// <summary>
@@ -737,8 +734,7 @@ namespace Obrotro.DeliveryServices.Clients.AuthManager
       UInt32 amHttpRequestHandle = 0;
       AuthManagerException.ThrowOnFailure(ObrotroAuthManagerSDK.ObrotroAuthManager_CreateAMHttpRequest(_connectionHandle, out amHttpRequestHandle));
 
-      IAMHttpRequest amHttpRequest = new AMHttpRequest(amHttpRequestHandle);
-      return amHttpRequest;
+      return new AMHttpRequest(amHttpRequestHandle);
     }
 
     /// <summary>

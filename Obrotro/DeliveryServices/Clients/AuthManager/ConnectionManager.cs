@@ -55,8 +55,7 @@ namespace Obrotro.DeliveryServices.Clients.AuthManager
       // replaced by ConnectionException with Unexpected and its detail is lost.
       try
       {
-        Connection c = new Connection(name);
-        return c;
+        return new Connection(name);
       }
       catch (ConnectionException)
       {
