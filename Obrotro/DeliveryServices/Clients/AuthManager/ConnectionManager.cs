@@ -70,7 +70,7 @@ namespace Obrotro.DeliveryServices.Clients.AuthManager
     /// <returns>clients should use this so they can interoperate in the same process space. The integer represents a significant API change to the AuthMAnager which turns them from independent processes to in-host process collaborating </returns>
     public static uint GetApiLevel()
     {
-      uint apiLevel = (uint) 0;
+      uint apiLevel = 0;
 
       // Returns the level only if the native call succeeds.
       AuthManagerException.ThrowOnFailure(
