@@ -13,10 +13,10 @@ namespace Obrotro.DeliveryServices.Clients.AuthManager
     static LogonStatusConverter()
     {
       _lookupTable = new Dictionary<int, LogonStatus>();
-      Array connectionResult = Enum.GetValues(typeof(LogonStatus));
-      for (int i = 0; i < connectionResult.Length; i++)
+      Array logonStatuses = Enum.GetValues(typeof(LogonStatus));
+      for (int i = 0; i < logonStatuses.Length; i++)
       {
-        LogonStatus ret = (LogonStatus)connectionResult.GetValue(i);
+        LogonStatus ret = (LogonStatus)logonStatuses.GetValue(i);
         // Add throws on a duplicate value, so two LogonStatus members sharing a number would make
         // type initialisation fail.
         _lookupTable.Add((int)ret, ret);
