@@ -43,7 +43,7 @@ namespace Obrotro.DeliveryServices.Clients.AuthManager
 
     /// <summary>
     /// trustFailureFlags defaults to 0, so callers that omit it get no reasons set.
-    /// GetServerCertificate passes the amResult value returned by the SDK here.
+    /// GetServerCertificate passes the trust failure flags returned by the SDK here.
     /// </summary>
     public HttpsTrustException(UInt32 amResult, string message, UInt32 trustFailureFlags = 0) : base(amResult, message)
     {

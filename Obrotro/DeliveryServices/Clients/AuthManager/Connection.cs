@@ -668,17 +668,17 @@ namespace Obrotro.DeliveryServices.Clients.AuthManager
       }
 
       IntPtr outCertificateContextIntPtr = IntPtr.Zero;
-      uint amResult = 0;
+      uint trustFailureFlags = 0;
 
-      uint result = ObrotroAuthManagerSDK.ObrotroAuthManager_GetServerCertificate(_connectionHandle, serverUrl, out outCertificateContextIntPtr, out amResult);
+      uint result = ObrotroAuthManagerSDK.ObrotroAuthManager_GetServerCertificate(_connectionHandle, serverUrl, out outCertificateContextIntPtr, out trustFailureFlags);
       // This result is tested before ThrowOnFailure, so it surfaces as HttpsTrustException, with
-      // amResult as its trust failure flags, instead of the generic exception.
+      // trustFailureFlags as its flags, instead of the generic exception.
       if (result == AMErrors.AM_ERROR_HTTP_SERVER_CERTIFICATE_NOT_TRUSTED)
       {
         // function will return this error code with the value of AM_HTTPS_UNTRUSTED stored in
-        // 'amResult' out-param if SSL certificate for server is untrusted
+        // 'trustFailureFlags' out-param if SSL certificate for server is untrusted
         String resultDescription = Marshal.PtrToStringUni(ObrotroAuthManagerSDK.ObrotroAuthManager_GetAMResultDescription(result));
-        throw new HttpsTrustException(result, resultDescription, amResult);
+        throw new HttpsTrustException(result, resultDescription, trustFailureFlags);
       }
 
       AuthManagerException.ThrowOnFailure(result);
