@@ -211,12 +211,12 @@ namespace SdkInternal
                 if (headersPtr != IntPtr.Zero)
                 {
                     IntPtr curString = IntPtr.Zero;
-                    int mapPointer = 0;
+                    int i = 0;
                     var strList = new List<IntPtr>();
-                    while ((curString = System.Runtime.InteropServices.Marshal.ReadIntPtr(CtxIncrement(headersPtr,IntPtr.Size*mapPointer))) != IntPtr.Zero)
+                    while ((curString = System.Runtime.InteropServices.Marshal.ReadIntPtr(CtxIncrement(headersPtr,IntPtr.Size*i))) != IntPtr.Zero)
                     {
                         strList.Add(curString);
-                        mapPointer++;
+                        i++;
                     }
                     foreach (IntPtr strPtr in strList)
                     {
@@ -224,8 +224,8 @@ namespace SdkInternal
                         {
                             break;
                         }
-                        string headers = Marshal.PtrToStringUni(strPtr);
-                        headerList.Add(headers);
+                        string header = Marshal.PtrToStringUni(strPtr);
+                        headerList.Add(header);
                     }
                     ObrotroAuthManagerSDK.ObrotroAuthManager_FreeHeaders(headersPtr);
                 }
