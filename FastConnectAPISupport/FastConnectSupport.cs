@@ -48,9 +48,9 @@ namespace FastConnectAPISupport
         {
             bool created;
 
-            using (var reconnectInProgressEvent = new EventWaitHandle(false, EventResetMode.ManualReset, @"Local\CTX_SSON_NORECONNECTION", out created))
+            using (var noReconnectInProgressEvent = new EventWaitHandle(false, EventResetMode.ManualReset, @"Local\CTX_SSON_NORECONNECTION", out created))
             {
-                reconnectInProgressEvent.Set();
+                noReconnectInProgressEvent.Set();
                 return !created;
             }
         }
