@@ -140,11 +140,11 @@ namespace Obrotro.RedirectionManager.Manager.Input
         public bool StoreSettings(IInputSettings settings)
         {
             CdfLogger.TraceEntryExitLog("InputManager::StoreSettings:Entry");
-            InputSettings _prefer = (InputSettings)settings;
+            InputSettings inputSettings = (InputSettings)settings;
             StringBuilder theMessage = new StringBuilder("<SetRelativeMouseData>");
 
             theMessage.Append("<EnableRelativeMouse>");
-            theMessage.Append(_prefer.EnableRelativeMouse.ToString().ToLower());
+            theMessage.Append(inputSettings.EnableRelativeMouse.ToString().ToLower());
             theMessage.Append("</EnableRelativeMouse>");
             theMessage.Append("</SetRelativeMouseData>");
 
