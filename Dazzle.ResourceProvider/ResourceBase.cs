@@ -148,41 +148,40 @@ namespace Dazzle.ResourceProvider
 			serverState = (ServerSubscriptionState)Enum.Parse(typeof(ServerSubscriptionState), Utils.GetChildByTagName(e, "ServerState").InnerText);
 			supportsFallbackFromOffline = (Utils.GetChildByTagName(e, "SupportsFallbackFromOffline") != null);
 			SubscriptionResponseReason = Utils.GetChildByTagName(e, "SubscriptionResponseReason").InnerText;
-			XmlElement childByTagName = Utils.GetChildByTagName(e, "resourceType");
-			_resourceType = (ResourceType)Enum.Parse(typeof(ResourceType), childByTagName.InnerText);
-			string innerText = Utils.GetChildByTagName(e, "RecommendedMode").InnerText;
+			_resourceType = (ResourceType)Enum.Parse(typeof(ResourceType), Utils.GetChildByTagName(e, "resourceType").InnerText);
+			string recommendedModeText = Utils.GetChildByTagName(e, "RecommendedMode").InnerText;
 			startmenufolder = Utils.GetChildByTagName(e, "startmenupath").InnerText;
-			recommendedMode = (RecommendedMode)Enum.Parse(typeof(RecommendedMode), innerText);
+			recommendedMode = (RecommendedMode)Enum.Parse(typeof(RecommendedMode), recommendedModeText);
 			showOnDesktop = Convert.ToBoolean(Utils.GetChildByTagName(e, "showondesktop").InnerText);
 			showOnStartmenu = Convert.ToBoolean(Utils.GetChildByTagName(e, "showonstartmenu").InnerText);
-			foreach (string childListByTagName in Utils.GetChildListByTagName(e, "Category"))
+			foreach (string category in Utils.GetChildListByTagName(e, "Category"))
 			{
-				publishedCategories.Add(childListByTagName);
+				publishedCategories.Add(category);
 			}
-			XmlElement childByTagName2 = Utils.GetChildByTagName(e, "ObrotroOnlinePromptMode");
-			if (childByTagName2 != null)
+			XmlElement child = Utils.GetChildByTagName(e, "ObrotroOnlinePromptMode");
+			if (child != null)
 			{
-				ObrotroOnlinePromptMode = (ObrotroOnlinePromptMode)Enum.Parse(typeof(ObrotroOnlinePromptMode), childByTagName2.InnerText);
+				ObrotroOnlinePromptMode = (ObrotroOnlinePromptMode)Enum.Parse(typeof(ObrotroOnlinePromptMode), child.InnerText);
 			}
-			childByTagName2 = Utils.GetChildByTagName(e, "IsPrelaunchResource");
-			if (childByTagName2 != null)
+			child = Utils.GetChildByTagName(e, "IsPrelaunchResource");
+			if (child != null)
 			{
-				isPrelaunchResource = Convert.ToBoolean(childByTagName2.InnerText);
+				isPrelaunchResource = Convert.ToBoolean(child.InnerText);
 			}
-			childByTagName2 = Utils.GetChildByTagName(e, "LaunchCommandLine");
-			if (childByTagName2 != null)
+			child = Utils.GetChildByTagName(e, "LaunchCommandLine");
+			if (child != null)
 			{
-				LaunchCommandLine = Convert.ToString(childByTagName2.InnerText);
+				LaunchCommandLine = Convert.ToString(child.InnerText);
 			}
-			childByTagName2 = Utils.GetChildByTagName(e, "Keywords");
-			if (childByTagName2 != null)
+			child = Utils.GetChildByTagName(e, "Keywords");
+			if (child != null)
 			{
-				Keywords = childByTagName2.InnerText;
+				Keywords = child.InnerText;
 			}
-			childByTagName2 = Utils.GetChildByTagName(e, "DisplayOrder");
-			if (childByTagName2 != null)
+			child = Utils.GetChildByTagName(e, "DisplayOrder");
+			if (child != null)
 			{
-				ServerSideDisplayOrder = new OrderMarker(childByTagName2.InnerText);
+				ServerSideDisplayOrder = new OrderMarker(child.InnerText);
 			}
 		}
 
