@@ -171,7 +171,7 @@ namespace Dazzle.ResourceProvider
 			child = Utils.GetChildByTagName(e, "LaunchCommandLine");
 			if (child != null)
 			{
-				LaunchCommandLine = Convert.ToString(child.InnerText);
+				LaunchCommandLine = child.InnerText;
 			}
 			child = Utils.GetChildByTagName(e, "Keywords");
 			if (child != null)
