@@ -776,18 +776,17 @@ namespace Dazzle.ResourceProvider
 			{
 				if (_LaunchCommandLine == null)
 				{
-					using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall"))
+					using (RegistryKey uninstallKey = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall"))
 					{
-						if (registryKey != null)
+						if (uninstallKey != null)
 						{
-							string[] subKeyNames = registryKey.GetSubKeyNames();
-							foreach (string name in subKeyNames)
+							foreach (string name in uninstallKey.GetSubKeyNames())
 							{
-								using (RegistryKey registryKey2 = registryKey.OpenSubKey(name))
+								using (RegistryKey appKey = uninstallKey.OpenSubKey(name))
 								{
-									if (RID == (registryKey2.GetValue("ObrotroID") as string))
+									if (RID == (appKey.GetValue("ObrotroID") as string))
 									{
-										string launchCommandLine = registryKey2.GetValue("LaunchString") as string;
+										string launchCommandLine = appKey.GetValue("LaunchString") as string;
 										if (launchCommandLine != null)
 										{
 											_LaunchCommandLine = launchCommandLine;
@@ -799,15 +798,15 @@ namespace Dazzle.ResourceProvider
 							}
 						}
 					}
-					using (RegistryKey registryKey3 = Registry.CurrentUser.OpenSubKey("Software\\Obrotro\\Dazzle\\Native\\" + RID))
+					using (RegistryKey nativeKey = Registry.CurrentUser.OpenSubKey("Software\\Obrotro\\Dazzle\\Native\\" + RID))
 					{
-						if (registryKey3 != null)
+						if (nativeKey != null)
 						{
-							string launchCommandLine2 = registryKey3.GetValue("LaunchString") as string;
-							if (launchCommandLine2 != null)
+							string launchCommandLine = nativeKey.GetValue("LaunchString") as string;
+							if (launchCommandLine != null)
 							{
-								_LaunchCommandLine = launchCommandLine2;
-								return launchCommandLine2;
+								_LaunchCommandLine = launchCommandLine;
+								return launchCommandLine;
 							}
 						}
 					}
