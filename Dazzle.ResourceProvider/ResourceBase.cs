@@ -221,8 +221,7 @@ namespace Dazzle.ResourceProvider
 
 		public override void DbDumpChild(XmlElement parent, string options)
 		{
-			XmlElement parent2 = Utils.AppendChild(parent, "ResourceBase");
-			DbDumpSelf(parent2, options);
+			DbDumpSelf(Utils.AppendChild(parent, "ResourceBase"), options);
 		}
 
 		public override void DbDumpSelf(XmlElement e, string options)
