@@ -9,7 +9,7 @@ namespace Dazzle.ResourceProvider
 		{
 			foreach (Details value in Enum.GetValues(typeof(Details)))
 			{
-				if (value != 0 && (details | value) == details)
+				if (value != Details.None && (details | value) == details)
 				{
 					yield return value;
 				}

@@ -85,7 +85,7 @@ namespace Dazzle.ResourceProvider
 			{
 				foreach (Details size in new[] { Details.Image16, Details.Image32, Details.Image48, Details.Image256 })
 				{
-					if ((detailsGot & size) == 0)
+					if ((detailsGot & size) == Details.None)
 					{
 						SetImageFile(size, file);
 					}
