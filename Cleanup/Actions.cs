@@ -24,7 +24,7 @@ namespace Cleanup {
         public static void KillProcesses_Dirty() {
             try {
                 Process[] allProcs = Process.GetProcesses();
-                int sessions = Process.GetCurrentProcess().SessionId;
+                int sessionId = Process.GetCurrentProcess().SessionId;
                 IList<Process> victims = new List<Process>();
                 string[] processNames = {
                                     "AuthManSvr",
@@ -39,7 +39,7 @@ namespace Cleanup {
                                     "CDViewer"
                                 };
                 foreach (var proc in allProcs) {
-                    if (proc.SessionId == sessions && Array.Exists(processNames, id => id == proc.ProcessName)) {
+                    if (proc.SessionId == sessionId && Array.Exists(processNames, name => name == proc.ProcessName)) {
                         victims.Add(proc);
                     }
                 }
