@@ -67,7 +67,7 @@ namespace Cleanup
             EnableAdmin = true;
             OkButton.Focus();
 
-            System.Windows.Media.Imaging.BitmapSource imageSource = (System.Windows.Media.Imaging.BitmapSource)System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(SystemIcons.Warning.Handle, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+            System.Windows.Media.Imaging.BitmapSource imageSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(SystemIcons.Warning.Handle, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
             Alert.Source = imageSource;
         }
 
