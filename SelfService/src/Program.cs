@@ -139,7 +139,7 @@ namespace Dazzle.SelfService
                         try
                         {
                             Console.WriteLine("{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6}\t{7}", r.RID, r.ExtensionClientTypes, r.Keywords,
-                                string.Join(",", r.FileExtensions), r.ImageFile16, r.ImageFile32, r.ImageFile48, r.ImageFile256);
+                                string.Join(",", r.FileExtensions ?? Enumerable.Empty<string>()), r.ImageFile16, r.ImageFile32, r.ImageFile48, r.ImageFile256);
                         }
                         catch (CommsError e)
                         {

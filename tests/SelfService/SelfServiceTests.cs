@@ -29,7 +29,7 @@ namespace Tests.SelfService
             string[] lines = Run(0, "-add", "T", "test:", "-test", "chooseprovider", "t",
                 "-test", "addresource", "a", "-test", "addresource", "b", "-test", "addresource", "c", "-list",
                 "-test", "rename", "a", "Word", "-test", "featured", "t@@b", "yes", "-test", "delete", "c",
-                "-test", "setcategory", "a", "Office", "-test", "description", "b", "Sheets", "-list");
+                "-test", "setcategory", "a", "Office", "-test", "description", "b", "Sheets", "-list", "-details", "t@@a");
             Assert.Equal(new[]
             {
                 "added t",
@@ -37,7 +37,8 @@ namespace Tests.SelfService
                 "t@@b\tFriendlyName-b\tDescription-b\t\tNotRecommended\tUnsubscribed",
                 "t@@c\tFriendlyName-c\tDescription-c\t\tNotRecommended\tUnsubscribed",
                 "t@@a\tWord\tDescription-a\tOffice\tNotRecommended\tUnsubscribed",
-                "t@@b\tFriendlyName-b\tSheets\t\tFeatured\tUnsubscribed"
+                "t@@b\tFriendlyName-b\tSheets\t\tFeatured\tUnsubscribed",
+                "t@@a\t\t\t\t\t\t\t"
             }, lines);
         }
 
