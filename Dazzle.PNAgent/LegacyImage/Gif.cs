@@ -154,8 +154,8 @@ namespace Dazzle.PNAgent.LegacyImage
         }
 		private void addScreenDescriptor()
 		{
-            WriteShort(outputStream, (short)width);
-            WriteShort(outputStream, (short)height);
+            WriteShort(outputStream, width);
+            WriteShort(outputStream, height);
 
 			byte flags = 0x80; // global colour table
 			flags |= (byte)(numColorBits << 4); // number of bits per pixel
@@ -211,8 +211,8 @@ namespace Dazzle.PNAgent.LegacyImage
 			outputStream.WriteByte(0x2c); // Separator Character 
             WriteShort(outputStream, 0);
             WriteShort(outputStream, 0);
-            WriteShort(outputStream, (short)width);
-            WriteShort(outputStream, (short)height);
+            WriteShort(outputStream, width);
+            WriteShort(outputStream, height);
 			byte flags = 0x00; // local colour map (1), interlace (1), sort flag(1), reserved (2), size of local colour table (3)
 
 			outputStream.WriteByte(flags);
