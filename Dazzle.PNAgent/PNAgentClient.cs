@@ -221,9 +221,9 @@ namespace Dazzle.PNAgent
 				{
 					foreach (PNAResource item in list.Cast<PNAResource>())
 					{
-						if (!((ResourceBase)item).State.IsLogicallySubscribed() && item.clientTypes.Contains("ica30"))
+						if (!item.State.IsLogicallySubscribed() && item.clientTypes.Contains("ica30"))
 						{
-							((ResourceBase)item).LaunchCommandLine = XenAppInstaller.GetIcaLaunchString(((ResourceBase)item).RID, item.IdWithinFarm);
+							item.LaunchCommandLine = XenAppInstaller.GetIcaLaunchString(item.RID, item.IdWithinFarm);
 						}
 					}
 				}
@@ -239,10 +239,10 @@ namespace Dazzle.PNAgent
 							// gave them.
 							if (!Config.SelfServiceMode)
 							{
-								((ResourceBase)item2).ServerState = ServerSubscriptionState.Subscribed;
+								item2.ServerState = ServerSubscriptionState.Subscribed;
 							}
-							((ResourceBase)item2).IsPreLaunchResource = true;
-							((ResourceBase)item2).LaunchCommandLine = XenAppInstaller.GetIcaLaunchString(((ResourceBase)item2).RID, item2.IdWithinFarm, null, isPreLaunchSession: true);
+							item2.IsPreLaunchResource = true;
+							item2.LaunchCommandLine = XenAppInstaller.GetIcaLaunchString(item2.RID, item2.IdWithinFarm, null, isPreLaunchSession: true);
 							// Prelaunch items share the returned list with normal items;
 							// IsPreLaunchResource is the only thing that tells them apart.
 							list.Add(item2);
@@ -260,7 +260,7 @@ namespace Dazzle.PNAgent
 				{
 					foreach (PNAResource item3 in list.Cast<PNAResource>())
 					{
-						((ResourceBase)item3).Recommended = RecommendedMode.Mandatory;
+						item3.Recommended = RecommendedMode.Mandatory;
 					}
 				}
 			}
@@ -369,11 +369,11 @@ namespace Dazzle.PNAgent
 							// and as Subscribed inside it.
 							if (!Config.SelfServiceMode)
 							{
-								((ResourceBase)pNAResource).ServerState = ServerSubscriptionState.AuthenticationRequired;
+								pNAResource.ServerState = ServerSubscriptionState.AuthenticationRequired;
 							}
 							else
 							{
-								((ResourceBase)pNAResource).ServerState = ServerSubscriptionState.Subscribed;
+								pNAResource.ServerState = ServerSubscriptionState.Subscribed;
 							}
 							if (ProcessXMLReplyForResource(e, pNAResource, requiredDetails))
 							{
@@ -424,7 +424,7 @@ namespace Dazzle.PNAgent
 		string IRADProvider.GetRadFile(IResource r, bool allowCredUi)
 		{
 			PNAResource pNAResource = r as PNAResource;
-			if (pNAResource == null || ((ResourceBase)pNAResource).Provider != this)
+			if (pNAResource == null || pNAResource.Provider != this)
 			{
 				if (!(r is LocalResource))
 				{
@@ -1489,20 +1489,20 @@ namespace Dazzle.PNAgent
 					{
 						if (childByName2.GetAttribute("appisdisabled") == "true")
 						{
-							((ResourceBase)r).State |= SubscriptionState.SubscribedAppIsDisabled;
+							r.State |= SubscriptionState.SubscribedAppIsDisabled;
 						}
-						((ResourceBase)r).ResourceType = ((childByName2.GetAttribute("appisdesktop") == "true") ? ResourceType.Desktop : ResourceType.PublishedApp);
+						r.ResourceType = ((childByName2.GetAttribute("appisdesktop") == "true") ? ResourceType.Desktop : ResourceType.PublishedApp);
 					}
 					else
 					{
 						childByName2 = GetChildByName(childByName, "ContentSettings");
 						if (childByName2 == null)
 						{
-							((ResourceBase)r).ResourceType = ResourceType.NotSpecified;
+							r.ResourceType = ResourceType.NotSpecified;
 						}
 						else
 						{
-							((ResourceBase)r).ResourceType = ResourceType.Content;
+							r.ResourceType = ResourceType.Content;
 						}
 					}
 					if ((requestedDetails & PNADetails.BasicDetails) == PNADetails.BasicDetails)
@@ -1523,19 +1523,19 @@ namespace Dazzle.PNAgent
 							string valueFromElement2 = GetValueFromElement(childByName2, "Folder");
 							if (valueFromElement2 == null)
 							{
-								((ResourceBase)r).PublishedCategories.Clear();
+								r.PublishedCategories.Clear();
 							}
-							else if (((ResourceBase)r).PublishedCategories.Count == 1)
+							else if (r.PublishedCategories.Count == 1)
 							{
-								if (((ResourceBase)r).PublishedCategories[0] != valueFromElement2)
+								if (r.PublishedCategories[0] != valueFromElement2)
 								{
-									((ResourceBase)r).PublishedCategories[0] = valueFromElement2;
+									r.PublishedCategories[0] = valueFromElement2;
 								}
 							}
 							else
 							{
-								((ResourceBase)r).PublishedCategories.Clear();
-								((ResourceBase)r).PublishedCategories.Add(valueFromElement2);
+								r.PublishedCategories.Clear();
+								r.PublishedCategories.Add(valueFromElement2);
 							}
 							// StartmenuFolder takes AppInStartmenu's text, while ShowOnStartmenu
 							// comes from that element's value attribute. An AppOnDesktop or
@@ -1554,9 +1554,9 @@ namespace Dazzle.PNAgent
 							}
 							ParsedDescription parsedDescription = ParseDescription(GetValueFromElement(childByName2, "Description"));
 							r.set_Description(parsedDescription.CleanedDescription);
-							((ResourceBase)r).Recommended = ParseRecommendedModeFromKeywords(parsedDescription.Keywords);
-							((ResourceBase)r).ObrotroOnlinePromptMode = ParseObrotroOnlinePromptMode(parsedDescription.Properties);
-							((ResourceBase)r).Keywords = parsedDescription.KeywordAndPropertyString;
+							r.Recommended = ParseRecommendedModeFromKeywords(parsedDescription.Keywords);
+							r.ObrotroOnlinePromptMode = ParseObrotroOnlinePromptMode(parsedDescription.Properties);
+							r.Keywords = parsedDescription.KeywordAndPropertyString;
 							r.contentAddress = GetValueFromElement(childByName2, "ContentAddress");
 							// A client type implied by the description keywords takes the place of
 							// the reply's ClientType elements; only when there is none are all
@@ -1693,7 +1693,7 @@ namespace Dazzle.PNAgent
 		private static ObrotroOnlinePromptMode? ParseObrotroOnlinePromptMode(Properties descriptionFieldProperties)
 		{
 			// Null properties are passed on as an empty sequence.
-			IEnumerable<string> rawValues = ((descriptionFieldProperties == null) ? Enumerable.Empty<string>() : ((IEnumerable<string>)descriptionFieldProperties.GetPropertyValues("ObrotroOnlinePromptMode")));
+			IEnumerable<string> rawValues = ((descriptionFieldProperties == null) ? Enumerable.Empty<string>() : descriptionFieldProperties.GetPropertyValues("ObrotroOnlinePromptMode"));
 			return ObrotroOnlinePromptModeParser.ParseFromDescriptionFieldProperty(rawValues, Tracer.PNA);
 		}
 
@@ -2091,10 +2091,10 @@ namespace Dazzle.PNAgent
 				}
 				// A server app offered for offline use is marked not offline when its local
 				// install is not registered as offline-deployable.
-				if (((ResourceBase)pNAResource).SupportsOfflineUse && !Dazzle.Install.Env.Installer.GetRadeDeployApp_ByReg(ll.LocalRegistryKey))
+				if (pNAResource.SupportsOfflineUse && !Dazzle.Install.Env.Installer.GetRadeDeployApp_ByReg(ll.LocalRegistryKey))
 				{
 					Tracer.PNA.Trace("Note offline capable server app is marked as not-offline on client");
-					((ResourceBase)pNAResource).SupportsOfflineUse = false;
+					pNAResource.SupportsOfflineUse = false;
 				}
 			}
 			base.MergeLocalResource(rr, ll);
@@ -2106,7 +2106,7 @@ namespace Dazzle.PNAgent
 			if (r is PNAResource && r.Provider == this)
 			{
 				XmlElement xmlElement = Utils.AppendChild(parent, "resource");
-				((ResourceBase)(PNAResource)r).SaveServerStateToXml(xmlElement);
+				((PNAResource)r).SaveServerStateToXml(xmlElement);
 			}
 		}
 
