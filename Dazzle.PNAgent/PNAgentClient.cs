@@ -137,8 +137,8 @@ namespace Dazzle.PNAgent
 		private const string retryKeyHeader = "RetryKey";
 
 		/// <summary>
-		/// These ids are the keys of _errorLookupTable, built in the static constructor;
-		/// HandleError's switch uses literal copies of the ResourceUnavailable and AppRemoved ids.
+		/// The credential error ids are the keys of _errorLookupTable, built in the static
+		/// constructor; the ResourceUnavailable and AppRemoved ids are cases of HandleError's switch.
 		/// </summary>
 		private const string errorIdBadCredentials = "CharlotteErrorBadCredentials";
 
@@ -706,21 +706,21 @@ namespace Dazzle.PNAgent
 			Tracer.PNA.Trace("DoRequest exception: PNA site errorId is {0}", text);
 			switch (text)
 			{
-			case "ResourceUnavailable":
+			case errorIdResourceUnavailable:
 			{
-				if (!int.TryParse(headers["Retry-After"], out var result) || result <= 0)
+				if (!int.TryParse(headers[retryAfterHeader], out var result) || result <= 0)
 				{
 					break;
 				}
 				RetryException ex = new RetryException
 				{
 					retrySpan = TimeSpan.FromSeconds(result),
-					retryKey = headers["RetryKey"]
+					retryKey = headers[retryKeyHeader]
 				};
 				Tracer.PNA.Trace("DoRequest exception: {0}", ex.Message);
 				throw ex;
 			}
-			case "AppRemoved":
+			case errorIdAppRemoved:
 				throw new CommsError(this, "Application removed", text)
 				{
 					WasAppRemoved = true
@@ -1384,7 +1384,7 @@ namespace Dazzle.PNAgent
 		internal static PNAgentClient CreatePNAgentClient(IGlobalState state, RegistryKey key, string farmName, Uri configURL, string configuredByAdministrator)
 		{
 			key.SetValue("name", farmName);
-			key.SetValue("type", "PNA");
+			key.SetValue("type", PNAProviderFactory.PROVIDER_TYPE);
 			key.SetValue("configUrl", configURL.ToString());
 			key.SetValue("ConfiguredByAdministrator", configuredByAdministrator);
 			key.SetValue("enabledByAdmin", bool.TrueString);
@@ -1398,27 +1398,27 @@ namespace Dazzle.PNAgent
 			_errorLookupTable = new Dictionary<string, CredentialsFailure>
 			{
 				{
-					"CharlotteErrorBadCredentials",
+					errorIdBadCredentials,
 					CredentialsFailure.InvalidCredentials
 				},
 				{
-					"CharlotteErrorCredentialsMustChange",
+					errorIdPasswordExpired,
 					CredentialsFailure.ValidCredentialsPasswordChangeRequired
 				},
 				{
-					"CharlotteErrorCredentialsExpired",
+					errorIdAccountExpired,
 					CredentialsFailure.ValidCredentialsExpired
 				},
 				{
-					"CharlotteErrorAccountLockedOut",
+					errorIdAccountLockedOut,
 					CredentialsFailure.ValidCredentialsAccountLocked
 				},
 				{
-					"CharlotteErrorAccountDisabled",
+					errorIdAccountDisabled,
 					CredentialsFailure.ValidCredentialsAccountDisabled
 				},
 				{
-					"CharlotteErrorInvalidLogonHours",
+					errorIdOutsideOfLogonHours,
 					CredentialsFailure.ValidCredentialsAccountRestriction
 				}
 			};
