@@ -1130,7 +1130,7 @@ namespace Dazzle.PNAgent
 						return;
 					}
 					__lastConfigText = config;
-					if (ReadConfigURL != 0)
+					if (ReadConfigURL != PNAgentClient.ConfigMode.None)
 					{
 						InitFromConfigXML(config, PNAgentClient.ConfigMode.Network);
 						return;
@@ -2512,7 +2512,7 @@ namespace Dazzle.PNAgent
 
 		/// <summary>
 		/// InitFromConfigURL checks this against None and Network, and RefreshServerSuppliedConfig
-		/// checks it against None through the numeric value 0.
+		/// checks it against None.
 		/// </summary>
 		internal enum ConfigMode
 		{
