@@ -322,10 +322,10 @@ namespace Dazzle.PNAgent
 					Tracer.PNA.Trace(TraceKind.Detail, "Details: {0}", Utils.FlagEnumToString(typeof(PNADetails), (uint)requiredDetails));
 					// Non-smartcard requests are split into a head and a tail so that
 					// DoRequestOnce can place a Credentials element between them.
-					string text2 = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<!DOCTYPE NFuseProtocol SYSTEM \"NFuse.dtd\">\n<NFuseProtocol version=\"4.1\">\n  <RequestAppData>\n" + (isRequestForPreLaunch ? "    <Scope traverse=\"subtree\">$PRELAUNCH$</Scope>\n" : "    <Scope traverse=\"subtree\"/>\n");
+					string text2 = ctxs_NFUSE_HEADER + "  <RequestAppData>\n" + (isRequestForPreLaunch ? "    <Scope traverse=\"subtree\">$PRELAUNCH$</Scope>\n" : "    <Scope traverse=\"subtree\"/>\n");
 					text2 += DetailsRequestFragment(requiredDetails);
 					text2 += "    <ServerType>all</ServerType>\n    <ClientType>all</ClientType>\n";
-					string text3 = "  </RequestAppData>\n</NFuseProtocol>";
+					string text3 = "  </RequestAppData>\n" + ctxs_NFUSE_FOOTER;
 					using (Tracer.PNA.Block("call DoRequest"))
 					{
 						data = DoRequest(enumURL_integrated, enumURL_default, text2, text3, allowCredUI, isRequestForPreLaunch);
@@ -1222,8 +1222,8 @@ namespace Dazzle.PNAgent
 			using (Tracer.PNA.Block("ValidateCredentials"))
 			{
 				InitFromConfigURL(!allowLogin);
-				string request = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<!DOCTYPE NFuseProtocol SYSTEM \"NFuse.dtd\">\n<NFuseProtocol version=\"4.1\">\n  <RequestAppData>\n    <Scope traverse=\"onelevel\"/>\n     <AppName>DummyAppForCredentialValidationOnly</AppName>\n" + DetailsRequestFragment(PNADetails.BasicDetails) + "    <ServerType>all</ServerType>\n    <ClientType>all</ClientType>\n";
-				string requestB = "  </RequestAppData>\n</NFuseProtocol>";
+				string request = ctxs_NFUSE_HEADER + "  <RequestAppData>\n    <Scope traverse=\"onelevel\"/>\n     <AppName>DummyAppForCredentialValidationOnly</AppName>\n" + DetailsRequestFragment(PNADetails.BasicDetails) + "    <ServerType>all</ServerType>\n    <ClientType>all</ClientType>\n";
+				string requestB = "  </RequestAppData>\n" + ctxs_NFUSE_FOOTER;
 				Tracer.PNA.Trace("Do http request");
 				DoRequest(enumURL_integrated, enumURL_default, request, requestB, allowLogin, isRequestForPreLaunch: false);
 			}
@@ -1268,10 +1268,10 @@ namespace Dazzle.PNAgent
 			string data = "";
 			using (Tracer.PNA.Block("DoGetDetails r={0} details={1}", this, requiredDetails))
 			{
-				string text = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<!DOCTYPE NFuseProtocol SYSTEM \"NFuse.dtd\">\n<NFuseProtocol version=\"4.1\">\n  <RequestAppData>\n    <Scope traverse=\"onelevel\"/>\n     <AppName>" + SecurityElement.Escape(r.IdWithinFarm) + "</AppName>\n";
+				string text = ctxs_NFUSE_HEADER + "  <RequestAppData>\n    <Scope traverse=\"onelevel\"/>\n     <AppName>" + SecurityElement.Escape(r.IdWithinFarm) + "</AppName>\n";
 				text += DetailsRequestFragment(requiredDetails);
 				text += "    <ServerType>all</ServerType>\n    <ClientType>all</ClientType>\n";
-				string text2 = "  </RequestAppData>\n</NFuseProtocol>";
+				string text2 = "  </RequestAppData>\n" + ctxs_NFUSE_FOOTER;
 				Tracer.PNA.Trace("Do http request");
 				if (bSmartcardLogon)
 				{
@@ -2283,7 +2283,7 @@ namespace Dazzle.PNAgent
 			{
 				InitFromConfigURL(!allowCredUi);
 				string data = "";
-				string text = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<!DOCTYPE NFuseProtocol SYSTEM \"NFuse.dtd\">\n<NFuseProtocol version=\"4.1\">\n  <RequestReconnectSessionData>\n";
+				string text = ctxs_NFUSE_HEADER + "  <RequestReconnectSessionData>\n";
 				text = text + "    <ClientName>" + Environment.MachineName + "</ClientName>\n";
 				string text2 = Dns.GetHostName();
 				string text3 = null;
@@ -2309,7 +2309,7 @@ namespace Dazzle.PNAgent
 					text += "    <SessionType>active</SessionType>\n";
 				}
 				text += "    <ServerType>win32</ServerType>\n";
-				string requestB = "  </RequestReconnectSessionData>\n</NFuseProtocol>";
+				string requestB = "  </RequestReconnectSessionData>\n" + ctxs_NFUSE_FOOTER;
 				Tracer.PNA.Trace("Do http request");
 				try
 				{
