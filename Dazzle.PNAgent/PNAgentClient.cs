@@ -204,26 +204,26 @@ namespace Dazzle.PNAgent
 			IList<IResource> list;
 			using (Tracer.PNA.Block("PNA Enum {0}", ID))
 			{
-				PNADetails pNADetails = PNADetails.BasicDetails | PNADetails.RadeOfflineMode;
+				PNADetails details = PNADetails.BasicDetails | PNADetails.RadeOfflineMode;
 				if (base.Settings.AutoReinstallModifiedApps)
 				{
-					pNADetails |= PNADetails.RawIcon16;
+					details |= PNADetails.RawIcon16;
 					GettingThumbprint = true;
 				}
 				if (Config.EnabledDefaultFTAs)
 				{
-					pNADetails |= PNADetails.FileTypes;
+					details |= PNADetails.FileTypes;
 				}
-				list = EnumResources(pNADetails, allowCredUI, isRequestForPreLaunch: false);
+				list = EnumResources(details, allowCredUI, isRequestForPreLaunch: false);
 				// Unsubscribed resources that offer the ica30 client type get an ICA launch
 				// command line, so they can start without a subscription.
 				if (Config.SupportUnsubscribedICALaunch)
 				{
-					foreach (PNAResource item in list.Cast<PNAResource>())
+					foreach (PNAResource resource in list.Cast<PNAResource>())
 					{
-						if (!item.State.IsLogicallySubscribed() && item.clientTypes.Contains("ica30"))
+						if (!resource.State.IsLogicallySubscribed() && resource.clientTypes.Contains("ica30"))
 						{
-							item.LaunchCommandLine = XenAppInstaller.GetIcaLaunchString(item.RID, item.IdWithinFarm);
+							resource.LaunchCommandLine = XenAppInstaller.GetIcaLaunchString(resource.RID, resource.IdWithinFarm);
 						}
 					}
 				}
@@ -231,21 +231,21 @@ namespace Dazzle.PNAgent
 				{
 					try
 					{
-						IList<IResource> list2 = EnumResources(pNADetails, allowCredUI, isRequestForPreLaunch: true);
-						foreach (PNAResource item2 in list2.Cast<PNAResource>())
+						IList<IResource> preLaunchResources = EnumResources(details, allowCredUI, isRequestForPreLaunch: true);
+						foreach (PNAResource resource in preLaunchResources.Cast<PNAResource>())
 						{
 							// Outside self-service mode, prelaunch resources are forced to
 							// Subscribed instead of the AuthenticationRequired state the parser
 							// gave them.
 							if (!Config.SelfServiceMode)
 							{
-								item2.ServerState = ServerSubscriptionState.Subscribed;
+								resource.ServerState = ServerSubscriptionState.Subscribed;
 							}
-							item2.IsPreLaunchResource = true;
-							item2.LaunchCommandLine = XenAppInstaller.GetIcaLaunchString(item2.RID, item2.IdWithinFarm, null, isPreLaunchSession: true);
+							resource.IsPreLaunchResource = true;
+							resource.LaunchCommandLine = XenAppInstaller.GetIcaLaunchString(resource.RID, resource.IdWithinFarm, null, isPreLaunchSession: true);
 							// Prelaunch items share the returned list with normal items;
 							// IsPreLaunchResource is the only thing that tells them apart.
-							list.Add(item2);
+							list.Add(resource);
 						}
 					}
 					catch (Exception exc)
@@ -258,9 +258,9 @@ namespace Dazzle.PNAgent
 				// keywords said.
 				if (base.Settings.TreatAsMandatory)
 				{
-					foreach (PNAResource item3 in list.Cast<PNAResource>())
+					foreach (PNAResource resource in list.Cast<PNAResource>())
 					{
-						item3.Recommended = RecommendedMode.Mandatory;
+						resource.Recommended = RecommendedMode.Mandatory;
 					}
 				}
 			}
@@ -304,9 +304,9 @@ namespace Dazzle.PNAgent
 							}
 						}
 					}
-					string text = $"<?xml version=\"1.0\" encoding=\"UTF-8\"?><!DOCTYPE NFuseProtocol SYSTEM \"NFuse.dtd\"><NFuseProtocol version=\"4.6\"><RequestAppData><Scope traverse=\"onelevel\" type=\"PNFolder\">{(isRequestForPreLaunch ? "$PRELAUNCH$" : "")}</Scope><DesiredDetails>permissions</DesiredDetails><DesiredDetails>icon-info</DesiredDetails><DesiredDetails>all</DesiredDetails><ServerType>x</ServerType><ServerType>win32</ServerType><ClientType>ica30</ClientType><ClientType>content</ClientType><Credentials><UserName></UserName><Password encoding=\"ctx1\"></Password><Domain type=\"NT\"></Domain></Credentials><ClientName>{Dns.GetHostName()}</ClientName><LogonMethod>smartcard_prompt</LogonMethod><ClientAddress>{systemIP}</ClientAddress></RequestAppData></NFuseProtocol>";
-					StringBuilder stringBuilder = new StringBuilder(text.Length + 1);
-					stringBuilder.Append(text);
+					string smartcardRequest = $"<?xml version=\"1.0\" encoding=\"UTF-8\"?><!DOCTYPE NFuseProtocol SYSTEM \"NFuse.dtd\"><NFuseProtocol version=\"4.6\"><RequestAppData><Scope traverse=\"onelevel\" type=\"PNFolder\">{(isRequestForPreLaunch ? "$PRELAUNCH$" : "")}</Scope><DesiredDetails>permissions</DesiredDetails><DesiredDetails>icon-info</DesiredDetails><DesiredDetails>all</DesiredDetails><ServerType>x</ServerType><ServerType>win32</ServerType><ClientType>ica30</ClientType><ClientType>content</ClientType><Credentials><UserName></UserName><Password encoding=\"ctx1\"></Password><Domain type=\"NT\"></Domain></Credentials><ClientName>{Dns.GetHostName()}</ClientName><LogonMethod>smartcard_prompt</LogonMethod><ClientAddress>{systemIP}</ClientAddress></RequestAppData></NFuseProtocol>";
+					StringBuilder stringBuilder = new StringBuilder(smartcardRequest.Length + 1);
+					stringBuilder.Append(smartcardRequest);
 					try
 					{
 						Tracer.PNA.Trace("Do Smartcard Enum Apps");
@@ -322,13 +322,13 @@ namespace Dazzle.PNAgent
 					Tracer.PNA.Trace(TraceKind.Detail, "Details: {0}", Utils.FlagEnumToString(typeof(PNADetails), (uint)requiredDetails));
 					// Non-smartcard requests are split into a head and a tail so that
 					// DoRequestOnce can place a Credentials element between them.
-					string text2 = ctxs_NFUSE_HEADER + "  <RequestAppData>\n" + (isRequestForPreLaunch ? "    <Scope traverse=\"subtree\">$PRELAUNCH$</Scope>\n" : "    <Scope traverse=\"subtree\"/>\n");
-					text2 += DetailsRequestFragment(requiredDetails);
-					text2 += "    <ServerType>all</ServerType>\n    <ClientType>all</ClientType>\n";
-					string text3 = "  </RequestAppData>\n" + ctxs_NFUSE_FOOTER;
+					string request = ctxs_NFUSE_HEADER + "  <RequestAppData>\n" + (isRequestForPreLaunch ? "    <Scope traverse=\"subtree\">$PRELAUNCH$</Scope>\n" : "    <Scope traverse=\"subtree\"/>\n");
+					request += DetailsRequestFragment(requiredDetails);
+					request += "    <ServerType>all</ServerType>\n    <ClientType>all</ClientType>\n";
+					string requestB = "  </RequestAppData>\n" + ctxs_NFUSE_FOOTER;
 					using (Tracer.PNA.Block("call DoRequest"))
 					{
-						data = DoRequest(enumURL_integrated, enumURL_default, text2, text3, allowCredUI, isRequestForPreLaunch);
+						data = DoRequest(enumURL_integrated, enumURL_default, request, requestB, allowCredUI, isRequestForPreLaunch);
 					}
 				}
 				// Reached after the smartcard path even when it failed, but skipped when DoRequest
@@ -352,40 +352,40 @@ namespace Dazzle.PNAgent
 					data = RemoveNonXMLPrefix(data);
 					xmlDocument.LoadXml(data);
 					Tracer.PNA.Trace("loaded xml");
-					foreach (XmlNode item in xmlDocument.GetElementsByTagName("AppDataSet"))
+					foreach (XmlNode dataSetNode in xmlDocument.GetElementsByTagName("AppDataSet"))
 					{
-						XmlElement xmlElement = (XmlElement)item;
+						XmlElement appDataSet = (XmlElement)dataSetNode;
 						// Read once per AppDataSet with online as the default; every resource in
 						// that set inherits the value.
-						string value = GetValueFromElement(xmlElement, "RadeLicenseType") ?? "online";
-						XmlNodeList elementsByTagName = xmlElement.GetElementsByTagName("AppData");
+						string radeLicenseType = GetValueFromElement(appDataSet, "RadeLicenseType") ?? "online";
+						XmlNodeList appDataElements = appDataSet.GetElementsByTagName("AppData");
 						Tracer.PNA.Trace("got applist");
-						foreach (XmlNode item2 in elementsByTagName)
+						foreach (XmlNode appDataNode in appDataElements)
 						{
-							XmlElement e = (XmlElement)item2;
-							PNAResource pNAResource = new PNAResource(this);
-							pNAResource.RadeLicenseType = value;
+							XmlElement e = (XmlElement)appDataNode;
+							PNAResource resource = new PNAResource(this);
+							resource.RadeLicenseType = radeLicenseType;
 							// Resources start as AuthenticationRequired outside self-service mode
 							// and as Subscribed inside it.
 							if (!Config.SelfServiceMode)
 							{
-								pNAResource.ServerState = ServerSubscriptionState.AuthenticationRequired;
+								resource.ServerState = ServerSubscriptionState.AuthenticationRequired;
 							}
 							else
 							{
-								pNAResource.ServerState = ServerSubscriptionState.Subscribed;
+								resource.ServerState = ServerSubscriptionState.Subscribed;
 							}
-							if (ProcessXMLReplyForResource(e, pNAResource, requiredDetails))
+							if (ProcessXMLReplyForResource(e, resource, requiredDetails))
 							{
-								list.Add(pNAResource);
+								list.Add(resource);
 							}
 						}
 					}
 					Tracer.PNA.Trace("finished processing reply");
 				}
-				catch (Exception ex2)
+				catch (Exception ex)
 				{
-					Tracer.PNA.Error(ex2, "PNAgentClient XML handling threw exception");
+					Tracer.PNA.Error(ex, "PNAgentClient XML handling threw exception");
 				}
 			}
 			return list;
