@@ -423,8 +423,8 @@ namespace Dazzle.PNAgent
 		/// </summary>
 		string IRADProvider.GetRadFile(IResource r, bool allowCredUi)
 		{
-			PNAResource pNAResource = r as PNAResource;
-			if (pNAResource == null || pNAResource.Provider != this)
+			PNAResource resource = r as PNAResource;
+			if (resource == null || resource.Provider != this)
 			{
 				if (!(r is LocalResource))
 				{
@@ -432,7 +432,7 @@ namespace Dazzle.PNAgent
 				}
 				return null;
 			}
-			return ((IRADProvider)this).GetRadFile(pNAResource.IdWithinFarm, allowCredUi);
+			return ((IRADProvider)this).GetRadFile(resource.IdWithinFarm, allowCredUi);
 		}
 
 		/// <summary>
@@ -442,9 +442,9 @@ namespace Dazzle.PNAgent
 		string IRADProvider.GetRadFile(string resourceInName, bool allowCredUI)
 		{
 			InitFromConfigURL(!allowCredUI);
-			string requestB = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<!DOCTYPE PNAgentResourceRequest SYSTEM \"NFuse.dtd\"[]>\n  <PNAgentResourceRequest>\n  <Resource>" + SecurityElement.Escape(resourceInName) + "</Resource>\n    <ClientType>rade</ClientType>\n";
-			string request = "    <LogonMethod>prompt</LogonMethod>\n </PNAgentResourceRequest>\n";
-			return DoRequest(launchURL_integrated, launchURL_default, requestB, request, allowCredUI, isRequestForPreLaunch: false);
+			string request = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<!DOCTYPE PNAgentResourceRequest SYSTEM \"NFuse.dtd\"[]>\n  <PNAgentResourceRequest>\n  <Resource>" + SecurityElement.Escape(resourceInName) + "</Resource>\n    <ClientType>rade</ClientType>\n";
+			string requestB = "    <LogonMethod>prompt</LogonMethod>\n </PNAgentResourceRequest>\n";
+			return DoRequest(launchURL_integrated, launchURL_default, request, requestB, allowCredUI, isRequestForPreLaunch: false);
 		}
 
 		internal void LaucnhMe(PNAResource r)
@@ -459,12 +459,12 @@ namespace Dazzle.PNAgent
 		string IICAProvider.GetICAFile(string InName, string retryKey, bool allowCredUI, out string url, bool isRequestForPreLaunch)
 		{
 			InitFromConfigURL(!allowCredUI);
-			string text = null;
+			string icaFile = null;
 			// A retry key from an earlier ResourceUnavailable reply is echoed back; with a null
 			// key the element is left out entirely.
-			string text2 = ((retryKey == null) ? "" : ("<retryKey>" + retryKey + "</retryKey>\n"));
-			string text3 = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<!DOCTYPE PNAgentResourceRequest SYSTEM \"NFuse.dtd\"[]>\n  <PNAgentResourceRequest>\n  <Resource>" + SecurityElement.Escape(InName) + "</Resource>\n    <ClientType>ica30</ClientType>\n";
-			string request = "   <ICA_Options>\n    <ICA_TemplateFile>default.ica</ICA_TemplateFile>\n  </ICA_Options>\n" + text2 + " </PNAgentResourceRequest>\n";
+			string retryKeyElement = ((retryKey == null) ? "" : ("<retryKey>" + retryKey + "</retryKey>\n"));
+			string request = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<!DOCTYPE PNAgentResourceRequest SYSTEM \"NFuse.dtd\"[]>\n  <PNAgentResourceRequest>\n  <Resource>" + SecurityElement.Escape(InName) + "</Resource>\n    <ClientType>ica30</ClientType>\n";
+			string requestB = "   <ICA_Options>\n    <ICA_TemplateFile>default.ica</ICA_TemplateFile>\n  </ICA_Options>\n" + retryKeyElement + " </PNAgentResourceRequest>\n";
 			if (bSmartcardLogon)
 			{
 				string systemIP = "";
@@ -480,13 +480,13 @@ namespace Dazzle.PNAgent
 						}
 					}
 				}
-				string text4 = $"<?xml version=\"1.0\" encoding=\"UTF-8\"?><!DOCTYPE PNAgentResourceRequest SYSTEM \"NFuse.dtd\"><PNAgentResourceRequest><Resource>{SecurityElement.Escape(InName)}</Resource><Credentials><UserName></UserName><Password encoding=\"ctx1\"></Password><Domain type=\"NT\"></Domain></Credentials><ClientName>{Dns.GetHostName()}</ClientName><ClientAddress>{systemIP}</ClientAddress><LogonMethod>smartcard_prompt</LogonMethod><ClientType>ica30</ClientType><ICA_Options><SpecialFolderRedirection><Enabled>false</Enabled></SpecialFolderRedirection></ICA_Options></PNAgentResourceRequest>";
-				StringBuilder stringBuilder = new StringBuilder(text4.Length + 1);
-				stringBuilder.Append(text4);
+				string smartcardRequest = $"<?xml version=\"1.0\" encoding=\"UTF-8\"?><!DOCTYPE PNAgentResourceRequest SYSTEM \"NFuse.dtd\"><PNAgentResourceRequest><Resource>{SecurityElement.Escape(InName)}</Resource><Credentials><UserName></UserName><Password encoding=\"ctx1\"></Password><Domain type=\"NT\"></Domain></Credentials><ClientName>{Dns.GetHostName()}</ClientName><ClientAddress>{systemIP}</ClientAddress><LogonMethod>smartcard_prompt</LogonMethod><ClientType>ica30</ClientType><ICA_Options><SpecialFolderRedirection><Enabled>false</Enabled></SpecialFolderRedirection></ICA_Options></PNAgentResourceRequest>";
+				StringBuilder stringBuilder = new StringBuilder(smartcardRequest.Length + 1);
+				stringBuilder.Append(smartcardRequest);
 				try
 				{
 					Tracer.PNA.Trace("Do Smartcard App Launch");
-					text = Dazzle.Credentials.CredManager.SmartcardSendAndReceiver(launchURL_smartcard, stringBuilder);
+					icaFile = Dazzle.Credentials.CredManager.SmartcardSendAndReceiver(launchURL_smartcard, stringBuilder);
 				}
 				catch (Exception ex)
 				{
@@ -495,10 +495,10 @@ namespace Dazzle.PNAgent
 			}
 			else
 			{
-				text = DoRequest(launchURL_integrated, launchURL_default, text3, request, allowCredUI, isRequestForPreLaunch);
+				icaFile = DoRequest(launchURL_integrated, launchURL_default, request, requestB, allowCredUI, isRequestForPreLaunch);
 			}
 			url = (bSmartcardLogon ? launchURL_smartcard.ToString() : launchURL_default.ToString());
-			return text;
+			return icaFile;
 		}
 
 		/// <summary>
