@@ -618,9 +618,9 @@ namespace Dazzle.PNAgent
 				// there is no second half.
 				if (uri.Scheme == Uri.UriSchemeFile)
 				{
-					Dazzle.Credentials.Request request2 = new Dazzle.Credentials.Request(uri.ToString());
-					request2.StringContent = ((requestB == null) ? request : (request + "<Credentials/>\n" + requestB));
-					using (TextReader textReader = new StreamReader(new MemoryStream(cred.ProxyRequest(Dazzle.Credentials.CallType.GetData, request2).Content)))
+					Dazzle.Credentials.Request proxyRequest = new Dazzle.Credentials.Request(uri.ToString());
+					proxyRequest.StringContent = ((requestB == null) ? request : (request + "<Credentials/>\n" + requestB));
+					using (TextReader textReader = new StreamReader(new MemoryStream(cred.ProxyRequest(Dazzle.Credentials.CallType.GetData, proxyRequest).Content)))
 					{
 						result = textReader.ReadToEnd();
 					}
@@ -633,7 +633,7 @@ namespace Dazzle.PNAgent
 						// is sent and the empty result is returned.
 						if (authRequestContext.Prepare() == AuthenticationResult.Continue)
 						{
-							Dazzle.Credentials.Request request3 = new Dazzle.Credentials.Request(authRequestContext.GetTranslatedUrl());
+							Dazzle.Credentials.Request proxyRequest = new Dazzle.Credentials.Request(authRequestContext.GetTranslatedUrl());
 							if (requestB == null)
 							{
 								if (isRequestForPreLaunch)
@@ -642,21 +642,21 @@ namespace Dazzle.PNAgent
 									// inserted at the position Utils.IndexOfEnd reports for
 									// "<Credentials/>"; a body without that element is sent
 									// without the cookie.
-									int num = Utils.IndexOfEnd(request, "<Credentials/>");
-									if (num != -1)
+									int credentialsEnd = Utils.IndexOfEnd(request, "<Credentials/>");
+									if (credentialsEnd != -1)
 									{
-										request = request.Substring(0, num) + "\n<ClientCookie name='Scope' target=''>$PRELAUNCH$</ClientCookie>" + request.Substring(num);
+										request = request.Substring(0, credentialsEnd) + "\n<ClientCookie name='Scope' target=''>$PRELAUNCH$</ClientCookie>" + request.Substring(credentialsEnd);
 									}
 								}
-								request3.StringContent = request;
+								proxyRequest.StringContent = request;
 							}
 							else
 							{
 								// For split requests the prelaunch cookie goes directly after the
 								// inserted Credentials element.
-								request3.StringContent = request + "<Credentials/>\n" + (isRequestForPreLaunch ? " <ClientCookie name='Scope' target=''>$PRELAUNCH$</ClientCookie> " : " ") + requestB;
+								proxyRequest.StringContent = request + "<Credentials/>\n" + (isRequestForPreLaunch ? " <ClientCookie name='Scope' target=''>$PRELAUNCH$</ClientCookie> " : " ") + requestB;
 							}
-							using TextReader textReader = new StreamReader(new MemoryStream(cred.ProxyRequest(Dazzle.Credentials.CallType.GetData, request3).Content));
+							using TextReader textReader = new StreamReader(new MemoryStream(cred.ProxyRequest(Dazzle.Credentials.CallType.GetData, proxyRequest).Content));
 							result = textReader.ReadToEnd();
 						}
 					}
@@ -665,30 +665,30 @@ namespace Dazzle.PNAgent
 			}
 			catch (WebException ex)
 			{
-				string arg = "";
+				string errorId = "";
 				// HandleError throws its own CommsError or RetryException for every response
 				// except ResourceUnavailable without a positive Retry-After. Only that case, carrying
 				// its error id, or no response at all, reaches the generic CommsError below.
 				if (ex.Response != null)
 				{
 					HandleError(ex.Response.Headers, cred);
-					arg = ex.Response.Headers[dpErrorIdHeader];
+					errorId = ex.Response.Headers[dpErrorIdHeader];
 				}
 				Tracer.PNA.Error(ex, "DoRequest threw exception");
-				throw new CommsError(this, ex.Message, arg);
+				throw new CommsError(this, ex.Message, errorId);
 			}
-			catch (Dazzle.Credentials.PnaSSOnException ex2)
+			catch (Dazzle.Credentials.PnaSSOnException ex)
 			{
 				// Uses the headers carried by the SSO exception, and WasNoCredentials selects
 				// HandleError's no-SSO-credentials branch.
-				HandleError(ex2.ErrorHeaders, cred, ex2.WasNoCredentials);
-				Tracer.PNA.Error(ex2, "DoRequest threw exception");
-				throw new CommsError(this, ex2.Message);
+				HandleError(ex.ErrorHeaders, cred, ex.WasNoCredentials);
+				Tracer.PNA.Error(ex, "DoRequest threw exception");
+				throw new CommsError(this, ex.Message);
 			}
-			catch (Exception ex3)
+			catch (Exception ex)
 			{
-				Tracer.PNA.Error(ex3, "DoRequest threw exception");
-				throw new CommsError(this, ex3.Message);
+				Tracer.PNA.Error(ex, "DoRequest threw exception");
+				throw new CommsError(this, ex.Message);
 			}
 		}
 
@@ -701,27 +701,27 @@ namespace Dazzle.PNAgent
 		/// </summary>
 		private void HandleError(WebHeaderCollection headers, Dazzle.Credentials.ICredManager creds, bool wasNoCredentialsError = false)
 		{
-			string text = "";
-			text = headers[dpErrorIdHeader];
-			Tracer.PNA.Trace("DoRequest exception: PNA site errorId is {0}", text);
-			switch (text)
+			string errorId = "";
+			errorId = headers[dpErrorIdHeader];
+			Tracer.PNA.Trace("DoRequest exception: PNA site errorId is {0}", errorId);
+			switch (errorId)
 			{
 			case errorIdResourceUnavailable:
 			{
-				if (!int.TryParse(headers[retryAfterHeader], out var result) || result <= 0)
+				if (!int.TryParse(headers[retryAfterHeader], out var retryAfter) || retryAfter <= 0)
 				{
 					break;
 				}
 				RetryException ex = new RetryException
 				{
-					retrySpan = TimeSpan.FromSeconds(result),
+					retrySpan = TimeSpan.FromSeconds(retryAfter),
 					retryKey = headers[retryKeyHeader]
 				};
 				Tracer.PNA.Trace("DoRequest exception: {0}", ex.Message);
 				throw ex;
 			}
 			case errorIdAppRemoved:
-				throw new CommsError(this, "Application removed", text)
+				throw new CommsError(this, "Application removed", errorId)
 				{
 					WasAppRemoved = true
 				};
@@ -742,24 +742,24 @@ namespace Dazzle.PNAgent
 				// ValidCredentialsPasswordChangeRequired, which leaves them in place. If the
 				// resulting error asks for new credentials, SSO is also switched off when fallback
 				// is configured.
-				if (!string.IsNullOrEmpty(text) && _errorLookupTable.ContainsKey(text))
+				if (!string.IsNullOrEmpty(errorId) && _errorLookupTable.ContainsKey(errorId))
 				{
 					Tracer.PNA.Trace("Got known error id");
-					CredentialsFailure credentialsFailure = _errorLookupTable[text];
+					CredentialsFailure credentialsFailure = _errorLookupTable[errorId];
 					if (credentialsFailure != CredentialsFailure.ValidCredentialsPasswordChangeRequired)
 					{
 						FlushCredentials(false);
 					}
-					CommsError ex2 = new CommsError(this, "Invalid credentials", credentialsFailure);
-					if (ex2.UpdateCredentialsAndRetry && creds.SSOMode == Dazzle.Credentials.SSOMode.Enabled && Config.FallbackToExplictOnSSONFailure)
+					CommsError error = new CommsError(this, "Invalid credentials", credentialsFailure);
+					if (error.UpdateCredentialsAndRetry && creds.SSOMode == Dazzle.Credentials.SSOMode.Enabled && Config.FallbackToExplictOnSSONFailure)
 					{
 						creds.SSOMode = Dazzle.Credentials.SSOMode.Disabled;
 					}
-					throw ex2;
+					throw error;
 				}
 				Tracer.PNA.Trace("Default error case");
 				// An unknown or empty id ends as a general CommsError carrying the raw id.
-				throw new CommsError(this, "General failure", text);
+				throw new CommsError(this, "General failure", errorId);
 			}
 		}
 
