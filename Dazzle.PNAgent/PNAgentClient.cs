@@ -786,7 +786,7 @@ namespace Dazzle.PNAgent
 			{
 				try
 				{
-					string text = null;
+					string configXml = null;
 					PNAgentClient.ConfigMode mode = PNAgentClient.ConfigMode.None;
 					// A failed cache read leaves text null, so the code falls through to the
 					// network download.
@@ -794,7 +794,7 @@ namespace Dazzle.PNAgent
 					{
 						try
 						{
-							text = File.ReadAllText(ConfigCacheFile);
+							configXml = File.ReadAllText(ConfigCacheFile);
 							mode = PNAgentClient.ConfigMode.Cached;
 						}
 						catch (Exception ex)
@@ -802,7 +802,7 @@ namespace Dazzle.PNAgent
 							Tracer.PNA.Error(ex, "Failed to read PNA Config to file (ignore)");
 						}
 					}
-					if (text == null)
+					if (configXml == null)
 					{
 						Uri uri = configURL;
 						if (farmName == null)
@@ -812,10 +812,10 @@ namespace Dazzle.PNAgent
 						// The download is bounded by the short server timeout. A failure lands in
 						// the catch below, leaving ReadConfigURL unchanged so the next call tries
 						// again.
-						text = Utils.TimedWebClientDownloadString(configURL, Config.ServerTimeoutShort);
+						configXml = Utils.TimedWebClientDownloadString(configURL, Config.ServerTimeoutShort);
 						mode = PNAgentClient.ConfigMode.Network;
 					}
-					InitFromConfigXML(text, mode);
+					InitFromConfigXML(configXml, mode);
 				}
 				catch (Exception exc)
 				{
@@ -839,10 +839,10 @@ namespace Dazzle.PNAgent
 				{
 					// Trims text before the first '<'. When there is no '<', IndexOf gives -1,
 					// Substring throws, and the catch returns false.
-					int num = xmlString.IndexOf('<');
-					if (num != 0)
+					int xmlStart = xmlString.IndexOf('<');
+					if (xmlStart != 0)
 					{
-						xmlString = xmlString.Substring(num);
+						xmlString = xmlString.Substring(xmlStart);
 					}
 					XmlDocument xmlDocument = new XmlDocument();
 					xmlDocument.XmlResolver = null;
@@ -916,19 +916,19 @@ namespace Dazzle.PNAgent
 							}
 							continue;
 						}
-						string text = xmlElement.InnerText.ToLower();
-						if (!(text == "prompt"))
+						string logonMethod = xmlElement.InnerText.ToLower();
+						if (!(logonMethod == "prompt"))
 						{
-							if (text == "sson")
+							if (logonMethod == "sson")
 							{
 								allowSSO = true;
-								string valueFromElement = GetValueFromElement(xmlDocument.DocumentElement, "Logon", "EnableKerberos");
-								if (valueFromElement == null || valueFromElement.ToLower() != "true")
+								string enableKerberos = GetValueFromElement(xmlDocument.DocumentElement, "Logon", "EnableKerberos");
+								if (enableKerberos == null || enableKerberos.ToLower() != "true")
 								{
 									credentialType |= Dazzle.Credentials.CredentialType.Nontransparent;
 								}
 							}
-							else if (text == "smartcard_prompt")
+							else if (logonMethod == "smartcard_prompt")
 							{
 								bSmartcardLogon = true;
 								credentialType |= Dazzle.Credentials.CredentialType.SmartCard;
@@ -956,23 +956,23 @@ namespace Dazzle.PNAgent
 						Tracer.PNA.Error("No allowed credential types for provider '{0}'", FriendlyName);
 						Log.Write(EventLogEntryType.Warning, CommonResource.LogMsgNoAuthMethod, FriendlyName, ID, configURL);
 					}
-					string valueFromElement2 = GetValueFromElement(xmlDocument.DocumentElement, "ChangePassword", "Method");
-					if (valueFromElement2 != null)
+					string changeMethod = GetValueFromElement(xmlDocument.DocumentElement, "ChangePassword", "Method");
+					if (changeMethod != null)
 					{
-						valueFromElement2 = valueFromElement2.ToLower();
+						changeMethod = changeMethod.ToLower();
 					}
-					string valueFromElement3 = GetValueFromElement(xmlDocument.DocumentElement, "ChangePassword", "Allow");
-					if (valueFromElement3 != null)
+					string changeAllow = GetValueFromElement(xmlDocument.DocumentElement, "ChangePassword", "Allow");
+					if (changeAllow != null)
 					{
-						valueFromElement3 = valueFromElement3.ToLower();
+						changeAllow = changeAllow.ToLower();
 					}
 					changePasswordMethod = Dazzle.Credentials.ChangePasswordMethod.NotAvailable;
 					// A change method is honoured only when Allow is always or expired-only. For
 					// example Allow=never with Method=proxy still gives NotAvailable, and so does
 					// an unrecognised Method.
-					if (valueFromElement3 == "always" || valueFromElement3 == "expired-only")
+					if (changeAllow == "always" || changeAllow == "expired-only")
 					{
-						switch (valueFromElement2)
+						switch (changeMethod)
 						{
 						case "proxy":
 							changePasswordMethod = Dazzle.Credentials.ChangePasswordMethod.Proxy;
@@ -990,36 +990,36 @@ namespace Dazzle.PNAgent
 					// PutShortcutsInStartMenu is set under Properties, and a non-empty RootFolder
 					// is stored as StartMenuDir after EnsureDirectoryIsNotUnderStartup, which may
 					// return it empty.
-					bool flag = bool.Parse(GetValueFromElement(xmlDocument.DocumentElement, "FolderDisplay", "StartMenuDisplay", "Enabled"));
-					string text2 = GetValueFromElement(xmlDocument.DocumentElement, "FolderDisplay", "StartMenuDisplay", "RootFolder");
-					if (flag)
+					bool startMenuEnabled = bool.Parse(GetValueFromElement(xmlDocument.DocumentElement, "FolderDisplay", "StartMenuDisplay", "Enabled"));
+					string rootFolder = GetValueFromElement(xmlDocument.DocumentElement, "FolderDisplay", "StartMenuDisplay", "RootFolder");
+					if (startMenuEnabled)
 					{
-						using RegistryKey registryKey = RegistryKeyUnderCU == null ? null : Registry.CurrentUser.OpenSubKey(RegistryKeyUnderCU, writable: true);
-						using RegistryKey registryKey2 = registryKey?.CreateSubKey("Properties");
-						if (registryKey2 != null)
+						using RegistryKey siteKey = RegistryKeyUnderCU == null ? null : Registry.CurrentUser.OpenSubKey(RegistryKeyUnderCU, writable: true);
+						using RegistryKey propertiesKey = siteKey?.CreateSubKey("Properties");
+						if (propertiesKey != null)
 						{
-							registryKey2.SetValue("PutShortcutsInStartMenu", "true");
-							if (!string.IsNullOrEmpty(text2))
+							propertiesKey.SetValue("PutShortcutsInStartMenu", "true");
+							if (!string.IsNullOrEmpty(rootFolder))
 							{
-								text2 = ProviderSettings.EnsureDirectoryIsNotUnderStartup(text2);
-								if (!string.IsNullOrEmpty(text2))
+								rootFolder = ProviderSettings.EnsureDirectoryIsNotUnderStartup(rootFolder);
+								if (!string.IsNullOrEmpty(rootFolder))
 								{
-									registryKey2.SetValue("StartMenuDir", text2);
+									propertiesKey.SetValue("StartMenuDir", rootFolder);
 								}
 							}
 						}
 					}
 					else if ((Config.LegacySupport & 1) != 0)
 					{
-						using RegistryKey registryKey3 = Registry.CurrentUser.OpenSubKey(RegistryKeyUnderCU + "\\properties", writable: true);
+						using RegistryKey propertiesKey = Registry.CurrentUser.OpenSubKey(RegistryKeyUnderCU + "\\properties", writable: true);
 						// When display is off and bit 1 of LegacySupport is set, the value is
 						// deleted; DeleteValue throws when the value is missing, and that is
 						// ignored.
-						if (registryKey3 != null)
+						if (propertiesKey != null)
 						{
 							try
 							{
-								registryKey3.DeleteValue("PutShortcutsInStartMenu");
+								propertiesKey.DeleteValue("PutShortcutsInStartMenu");
 							}
 							catch
 							{
@@ -1030,49 +1030,49 @@ namespace Dazzle.PNAgent
 					// in the same way as the Start menu setting.
 					if (bool.Parse(GetValueFromElement(xmlDocument.DocumentElement, "FolderDisplay", "DesktopDisplay", "Enabled")))
 					{
-						using RegistryKey registryKey4 = RegistryKeyUnderCU == null ? null : Registry.CurrentUser.OpenSubKey(RegistryKeyUnderCU, writable: true);
-						using RegistryKey registryKey5 = registryKey4?.CreateSubKey("properties");
-						registryKey5?.SetValue("PutShortcutsOnDesktop", "true");
+						using RegistryKey siteKey = RegistryKeyUnderCU == null ? null : Registry.CurrentUser.OpenSubKey(RegistryKeyUnderCU, writable: true);
+						using RegistryKey propertiesKey = siteKey?.CreateSubKey("properties");
+						propertiesKey?.SetValue("PutShortcutsOnDesktop", "true");
 					}
 					else if ((Config.LegacySupport & 1) != 0)
 					{
-						using RegistryKey registryKey6 = Registry.CurrentUser.OpenSubKey(RegistryKeyUnderCU + "\\properties", writable: true);
-						if (registryKey6 != null)
+						using RegistryKey propertiesKey = Registry.CurrentUser.OpenSubKey(RegistryKeyUnderCU + "\\properties", writable: true);
+						if (propertiesKey != null)
 						{
 							try
 							{
-								registryKey6.DeleteValue("PutShortcutsOnDesktop");
+								propertiesKey.DeleteValue("PutShortcutsOnDesktop");
 							}
 							catch
 							{
 							}
 						}
 					}
-					StringBuilder stringBuilder = new StringBuilder(256);
-					GetPrimaryStore(stringBuilder, 256);
-					if (stringBuilder.Length > 0 && stringBuilder.ToString() == StoreId)
+					StringBuilder primaryStoreId = new StringBuilder(256);
+					GetPrimaryStore(primaryStoreId, 256);
+					if (primaryStoreId.Length > 0 && primaryStoreId.ToString() == StoreId)
 					{
 						ServiceRecordId = StoreId;
 						WhenToReconnectEnum whenToReconnectEnum = WhenToReconnectEnum.None;
 						// All four ReconnectOptions flags must be present, or bool.Parse throws
 						// and the parse fails.
-						bool value = bool.Parse(GetValueFromElement(xmlDocument.DocumentElement, "ReconnectOptions", "ReconnectFromLogon", "Disconnected"));
-						bool value2 = bool.Parse(GetValueFromElement(xmlDocument.DocumentElement, "ReconnectOptions", "ReconnectFromLogon", "Active"));
-						bool value3 = bool.Parse(GetValueFromElement(xmlDocument.DocumentElement, "ReconnectOptions", "ReconnectFromButton", "Disconnected"));
-						bool value4 = bool.Parse(GetValueFromElement(xmlDocument.DocumentElement, "ReconnectOptions", "ReconnectFromButton", "Active"));
+						bool logonDisconnected = bool.Parse(GetValueFromElement(xmlDocument.DocumentElement, "ReconnectOptions", "ReconnectFromLogon", "Disconnected"));
+						bool logonActive = bool.Parse(GetValueFromElement(xmlDocument.DocumentElement, "ReconnectOptions", "ReconnectFromLogon", "Active"));
+						bool buttonDisconnected = bool.Parse(GetValueFromElement(xmlDocument.DocumentElement, "ReconnectOptions", "ReconnectFromButton", "Disconnected"));
+						bool buttonActive = bool.Parse(GetValueFromElement(xmlDocument.DocumentElement, "ReconnectOptions", "ReconnectFromButton", "Active"));
 						// Logon is set only when both Disconnected and Active are true under
 						// ReconnectFromLogon, and UserRequest the same way for
 						// ReconnectFromButton. For example, Disconnected true with Active false
 						// gives None for that source. The combined flags are stored as a decimal
 						// string.
-						whenToReconnectEnum = ((!(value && value2)) ? WhenToReconnectEnum.None : WhenToReconnectEnum.Logon);
-						whenToReconnectEnum |= ((!(value3 && value4)) ? WhenToReconnectEnum.None : WhenToReconnectEnum.UserRequest);
-						using (RegistryKey registryKey7 = Registry.CurrentUser.OpenSubKey(RegistryKeyUnderCU, writable: true))
+						whenToReconnectEnum = ((!(logonDisconnected && logonActive)) ? WhenToReconnectEnum.None : WhenToReconnectEnum.Logon);
+						whenToReconnectEnum |= ((!(buttonDisconnected && buttonActive)) ? WhenToReconnectEnum.None : WhenToReconnectEnum.UserRequest);
+						using (RegistryKey siteKey = Registry.CurrentUser.OpenSubKey(RegistryKeyUnderCU, writable: true))
 						{
-							using RegistryKey registryKey8 = registryKey7?.CreateSubKey("properties");
-							if (registryKey8 != null)
+							using RegistryKey propertiesKey = siteKey?.CreateSubKey("properties");
+							if (propertiesKey != null)
 							{
-								registryKey8.SetValue("WSCReconnectMode", ((int)whenToReconnectEnum).ToString());
+								propertiesKey.SetValue("WSCReconnectMode", ((int)whenToReconnectEnum).ToString());
 								Config.RefreshWorkspaceControlReconnectMode();
 							}
 						}
