@@ -1135,10 +1135,10 @@ namespace Dazzle.PNAgent
 						InitFromConfigXML(config, PNAgentClient.ConfigMode.Network);
 						return;
 					}
-					PNAgentClient pNAgentClient = new PNAgentClient(null, null);
-					pNAgentClient.configURL = configURL;
-					pNAgentClient.InitFromConfigXML(config, PNAgentClient.ConfigMode.Network);
-					UpdateConfig(pNAgentClient);
+					PNAgentClient newClient = new PNAgentClient(null, null);
+					newClient.configURL = configURL;
+					newClient.InitFromConfigXML(config, PNAgentClient.ConfigMode.Network);
+					UpdateConfig(newClient);
 				}
 				catch (Exception exc)
 				{
@@ -1155,43 +1155,43 @@ namespace Dazzle.PNAgent
 		/// </summary>
 		private void UpdateConfig(PNAgentClient newClient)
 		{
-			bool flag = false;
+			bool changed = false;
 			if (AllowedCredTypes != newClient.AllowedCredTypes)
 			{
 				AllowedCredTypes = newClient.AllowedCredTypes;
-				flag = true;
+				changed = true;
 			}
 			if (enumURL_default != newClient.enumURL_default)
 			{
 				enumURL_default = newClient.enumURL_default;
-				flag = true;
+				changed = true;
 			}
 			if (launchURL_default != newClient.launchURL_default)
 			{
 				launchURL_default = newClient.launchURL_default;
-				flag = true;
+				changed = true;
 			}
 			if (enumURL_integrated != newClient.enumURL_integrated)
 			{
 				enumURL_integrated = newClient.enumURL_integrated;
-				flag = true;
+				changed = true;
 			}
 			if (launchURL_integrated != newClient.launchURL_integrated)
 			{
 				launchURL_integrated = newClient.launchURL_integrated;
-				flag = true;
+				changed = true;
 			}
 			if (changePasswordURL != newClient.changePasswordURL)
 			{
 				changePasswordURL = newClient.changePasswordURL;
-				flag = true;
+				changed = true;
 			}
 			if (changePasswordMethod != newClient.changePasswordMethod)
 			{
 				changePasswordMethod = newClient.changePasswordMethod;
-				flag = true;
+				changed = true;
 			}
-			if (flag && _cred != null)
+			if (changed && _cred != null)
 			{
 				_cred.Dispose();
 				_cred = null;
@@ -1345,7 +1345,7 @@ namespace Dazzle.PNAgent
 		{
 			try
 			{
-				PNAgentClient pNAgentClient = new PNAgentClient(state, key)
+				PNAgentClient client = new PNAgentClient(state, key)
 				{
 					id = Utils.SubStringAfterLast(key.Name, '\\'),
 					configURL = newUri(GetStringValueFromRegistry(key, "configUrl", null)),
@@ -1356,11 +1356,11 @@ namespace Dazzle.PNAgent
 					description = GetStringValueFromRegistry(key, "description", ""),
 					StoreId = GetStringValueFromRegistry(key, "serviceRecordId", null)
 				};
-				if (!PNAProviderFactory.ValidScheme(pNAgentClient.configURL.Scheme))
+				if (!PNAProviderFactory.ValidScheme(client.configURL.Scheme))
 				{
 					return null;
 				}
-				return pNAgentClient;
+				return client;
 			}
 			catch (Exception exc)
 			{
@@ -2054,24 +2054,24 @@ namespace Dazzle.PNAgent
 		{
 			if (newVersion is PNAgentClient)
 			{
-				PNAgentClient pNAgentClient = (PNAgentClient)newVersion;
-				bool flag = false;
-				if (farmName != pNAgentClient.FriendlyName)
+				PNAgentClient newClient = (PNAgentClient)newVersion;
+				bool changed = false;
+				if (farmName != newClient.FriendlyName)
 				{
-					farmName = pNAgentClient.FriendlyName;
+					farmName = newClient.FriendlyName;
 					NotifyPropertyChanged("FriendlyName");
-					flag = true;
+					changed = true;
 				}
-				if (pNAgentClient.configURL != configURL)
+				if (newClient.configURL != configURL)
 				{
-					configURL = pNAgentClient.configURL;
+					configURL = newClient.configURL;
 					NotifyPropertyChanged("ConfigURL");
 					ReadConfigURL = PNAgentClient.ConfigMode.None;
-					flag = true;
+					changed = true;
 				}
-				EnabledByAdmin = pNAgentClient.EnabledByAdmin;
-				EnabledUserOverride = pNAgentClient.EnabledUserOverride;
-				if (flag && _cred != null)
+				EnabledByAdmin = newClient.EnabledByAdmin;
+				EnabledUserOverride = newClient.EnabledUserOverride;
+				if (changed && _cred != null)
 				{
 					_cred.Dispose();
 					_cred = null;
@@ -2081,23 +2081,23 @@ namespace Dazzle.PNAgent
 			return base.MergeChanges(newVersion);
 		}
 
-		protected override void MergeLocalResource(IResource rr, IResource ll)
+		protected override void MergeLocalResource(IResource remote, IResource local)
 		{
-			if (rr is PNAResource pNAResource)
+			if (remote is PNAResource resource)
 			{
-				if (ll is LocalResource)
+				if (local is LocalResource)
 				{
-					pNAResource.RegisterLocalImageFile(((LocalResource)ll).RawImageFile);
+					resource.RegisterLocalImageFile(((LocalResource)local).RawImageFile);
 				}
 				// A server app offered for offline use is marked not offline when its local
 				// install is not registered as offline-deployable.
-				if (pNAResource.SupportsOfflineUse && !Dazzle.Install.Env.Installer.GetRadeDeployApp_ByReg(ll.LocalRegistryKey))
+				if (resource.SupportsOfflineUse && !Dazzle.Install.Env.Installer.GetRadeDeployApp_ByReg(local.LocalRegistryKey))
 				{
 					Tracer.PNA.Trace("Note offline capable server app is marked as not-offline on client");
-					pNAResource.SupportsOfflineUse = false;
+					resource.SupportsOfflineUse = false;
 				}
 			}
-			base.MergeLocalResource(rr, ll);
+			base.MergeLocalResource(remote, local);
 		}
 
 		protected override void CacheResourceToXml(XmlElement parent, IResource r)
