@@ -1268,18 +1268,18 @@ namespace Dazzle.PNAgent
 			string data = "";
 			using (Tracer.PNA.Block("DoGetDetails r={0} details={1}", this, requiredDetails))
 			{
-				string text = ctxs_NFUSE_HEADER + "  <RequestAppData>\n    <Scope traverse=\"onelevel\"/>\n     <AppName>" + SecurityElement.Escape(r.IdWithinFarm) + "</AppName>\n";
-				text += DetailsRequestFragment(requiredDetails);
-				text += "    <ServerType>all</ServerType>\n    <ClientType>all</ClientType>\n";
-				string text2 = "  </RequestAppData>\n" + ctxs_NFUSE_FOOTER;
+				string request = ctxs_NFUSE_HEADER + "  <RequestAppData>\n    <Scope traverse=\"onelevel\"/>\n     <AppName>" + SecurityElement.Escape(r.IdWithinFarm) + "</AppName>\n";
+				request += DetailsRequestFragment(requiredDetails);
+				request += "    <ServerType>all</ServerType>\n    <ClientType>all</ClientType>\n";
+				string requestB = "  </RequestAppData>\n" + ctxs_NFUSE_FOOTER;
 				Tracer.PNA.Trace("Do http request");
 				if (bSmartcardLogon)
 				{
 					// The smartcard request joins both halves around an empty Credentials element
 					// and goes to the smartcard enumeration URL.
-					string text3 = text + "<Credentials/>" + text2;
-					StringBuilder stringBuilder = new StringBuilder(text3.Length + 1);
-					stringBuilder.Append(text3);
+					string smartcardRequest = request + "<Credentials/>" + requestB;
+					StringBuilder stringBuilder = new StringBuilder(smartcardRequest.Length + 1);
+					stringBuilder.Append(smartcardRequest);
 					try
 					{
 						Tracer.PNA.Trace("Do smartcard enumeration");
@@ -1292,7 +1292,7 @@ namespace Dazzle.PNAgent
 				}
 				else
 				{
-					data = DoRequest(enumURL_integrated, enumURL_default, text, text2, allowCredUI, isRequestForPreLaunch: false);
+					data = DoRequest(enumURL_integrated, enumURL_default, request, requestB, allowCredUI, isRequestForPreLaunch: false);
 				}
 				InvalidateCacheFile();
 			}
@@ -1309,12 +1309,12 @@ namespace Dazzle.PNAgent
 				};
 				data = RemoveNonXMLPrefix(data);
 				xmlDocument.LoadXml(data);
-				XmlNodeList elementsByTagName = xmlDocument.GetElementsByTagName("AppData");
+				XmlNodeList appDataElements = xmlDocument.GetElementsByTagName("AppData");
 				using (Tracer.PNA.Block("Process XML for applications"))
 				{
-					foreach (object item in elementsByTagName)
+					foreach (object node in appDataElements)
 					{
-						XmlElement xmlElement = (XmlElement)item;
+						XmlElement xmlElement = (XmlElement)node;
 						if (GetValueFromElement(xmlElement, "InName") == r.IdWithinFarm)
 						{
 							ProcessXMLReplyForResource(xmlElement, r, requiredDetails);
@@ -2129,35 +2129,35 @@ namespace Dazzle.PNAgent
 		private string GetICAReconnectFile(Session sess, bool allowCredUI, out string url, bool isRequestForPreLaunch)
 		{
 			InitFromConfigURL(!allowCredUI);
-			string text = null;
+			string icaFile = null;
 			string request = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<!DOCTYPE PNAgentResourceRequest SYSTEM \"NFuse.dtd\"[]>\n  <PNAgentResourceRequest>\n  <Resource>" + SecurityElement.Escape(sess.inName) + "</Resource>\n    <ClientType>ica30</ClientType>\n    <HostId type=\"ima-host-id\">" + sess.hostId + "</HostId>    <SessionId>" + sess.Id + "</SessionId>    <ClientName>" + Environment.MachineName + "</ClientName>\n";
-			string text2 = Dns.GetHostName();
-			string text3 = null;
-			IPAddress[] addressList = Dns.GetHostEntry(text2).AddressList;
-			foreach (IPAddress iPAddress in addressList)
+			string hostName = Dns.GetHostName();
+			string clientAddress = null;
+			IPAddress[] addressList = Dns.GetHostEntry(hostName).AddressList;
+			foreach (IPAddress address in addressList)
 			{
 				// Any address that is not IPv6 is accepted; when there is none, the ClientAddress
 				// element is left out.
-				if (iPAddress.AddressFamily != AddressFamily.InterNetworkV6)
+				if (address.AddressFamily != AddressFamily.InterNetworkV6)
 				{
-					text3 = iPAddress.ToString();
+					clientAddress = address.ToString();
 					break;
 				}
 			}
-			if (text3 != null)
+			if (clientAddress != null)
 			{
-				request = request + "    <ClientAddress>" + text3 + "</ClientAddress>\n";
+				request = request + "    <ClientAddress>" + clientAddress + "</ClientAddress>\n";
 			}
 			string requestB = "   <ICA_Options>\n    <ICA_TemplateFile>default.ica</ICA_TemplateFile>\n   </ICA_Options>\n </PNAgentResourceRequest>\n";
 			if (bSmartcardLogon)
 			{
-				string text4 = request + requestB;
-				StringBuilder stringBuilder = new StringBuilder(text4.Length + 1);
-				stringBuilder.Append(text4);
+				string smartcardRequest = request + requestB;
+				StringBuilder stringBuilder = new StringBuilder(smartcardRequest.Length + 1);
+				stringBuilder.Append(smartcardRequest);
 				try
 				{
 					Tracer.PNA.Trace("Do Smartcard Launch");
-					text = Dazzle.Credentials.CredManager.SmartcardSendAndReceiver(launchURL_smartcard, stringBuilder);
+					icaFile = Dazzle.Credentials.CredManager.SmartcardSendAndReceiver(launchURL_smartcard, stringBuilder);
 				}
 				catch (Exception ex)
 				{
@@ -2166,20 +2166,20 @@ namespace Dazzle.PNAgent
 			}
 			else
 			{
-				text = DoRequest(launchURL_integrated, launchURL_default, request, requestB, allowCredUI, isRequestForPreLaunch);
+				icaFile = DoRequest(launchURL_integrated, launchURL_default, request, requestB, allowCredUI, isRequestForPreLaunch);
 			}
 			// An HTML reply is rejected with a WebException, which ReconnectUserSessions catches
 			// and counts as a failed session.
-			if (text.StartsWith("<!DOCTYPE html"))
+			if (icaFile.StartsWith("<!DOCTYPE html"))
 			{
 				throw new WebException("Unexpected invalid respose from the server. Content was HTML.");
 			}
 			url = (bSmartcardLogon ? launchURL_smartcard.ToString() : launchURL_default.ToString());
 			using (Tracer.PNA.Block("GetICAReconnectFile"))
 			{
-				Tracer.PNA.Trace("Reply received ({0} characters)", text.Length);
+				Tracer.PNA.Trace("Reply received ({0} characters)", icaFile.Length);
 			}
-			return text;
+			return icaFile;
 		}
 
 		/// <summary>
@@ -2193,8 +2193,8 @@ namespace Dazzle.PNAgent
 		{
 			using (Tracer.PNA.Block("ReconnectUserSessions"))
 			{
-				bool flag = false;
-				int num = 0;
+				bool foundApp = false;
+				int failures = 0;
 				if (!Config.SupportWorkspaceControl)
 				{
 					Tracer.PNA.Trace("ReconnectUserSessions: Workspace control is not enabled");
@@ -2207,10 +2207,10 @@ namespace Dazzle.PNAgent
 					state = SessionState.Disconnected;
 					Tracer.PNA.Trace("Reconnecting only disconnected sessions");
 				}
-				ReconnectStatus availableSessions = GetAvailableSessions(allowCredUi, state, out var sessions);
-				if (availableSessions != ReconnectStatus.Success)
+				ReconnectStatus status = GetAvailableSessions(allowCredUi, state, out var sessions);
+				if (status != ReconnectStatus.Success)
 				{
-					return availableSessions;
+					return status;
 				}
 				if (Config.FastConnectAPISupportEnabled)
 				{
@@ -2218,39 +2218,39 @@ namespace Dazzle.PNAgent
 					FastConnectSupport.InitialiseFcIsReconnectInProgressSessionSupport(sessions.Count);
 				}
 				Tracer.PNA.Trace("SessionList contains:");
-				foreach (Session item in sessions)
+				foreach (Session session in sessions)
 				{
-					Tracer.PNA.Trace("SessionId = {0}", item.Id);
-					Tracer.PNA.Trace("    inName = {0}", item.inName);
-					Tracer.PNA.Trace("    hostId = {0}", item.hostId);
+					Tracer.PNA.Trace("SessionId = {0}", session.Id);
+					Tracer.PNA.Trace("    inName = {0}", session.inName);
+					Tracer.PNA.Trace("    hostId = {0}", session.hostId);
 					try
 					{
-						if (!mstate.PassthroughHelper.IsAppLaunchAllowed(item.inName))
+						if (!mstate.PassthroughHelper.IsAppLaunchAllowed(session.inName))
 						{
 							continue;
 						}
 						string url = "";
-						string icaReconnectFile = GetICAReconnectFile(item, allowCredUi, out url, isRequestForPreLaunch: false);
-						Dazzle.LaunchUtils.ICALaunchUtils.GenerateLaunchFile(icaReconnectFile, "", "", "", out var iCAFileName);
-						Dazzle.LaunchUtils.ICALaunchUtils.LaunchViaFile(iCAFileName, null, url);
+						string icaReconnectFile = GetICAReconnectFile(session, allowCredUi, out url, isRequestForPreLaunch: false);
+						Dazzle.LaunchUtils.ICALaunchUtils.GenerateLaunchFile(icaReconnectFile, "", "", "", out var icaFileName);
+						Dazzle.LaunchUtils.ICALaunchUtils.LaunchViaFile(icaFileName, null, url);
 						string internalNameFromICAFileContent = Dazzle.LaunchUtils.ICALaunchUtils.GetInternalNameFromICAFileContent(icaReconnectFile);
-						if (!flag && internalAppToLookFor != null && internalNameFromICAFileContent != null && internalAppToLookFor == internalNameFromICAFileContent)
+						if (!foundApp && internalAppToLookFor != null && internalNameFromICAFileContent != null && internalAppToLookFor == internalNameFromICAFileContent)
 						{
 							Tracer.PNA.Trace("Found internalApp: {0}", internalAppToLookFor);
-							flag = true;
+							foundApp = true;
 						}
 					}
 					catch (Exception exc)
 					{
 						Tracer.PNA.Error(exc, "Error launching the ICA file");
-						num++;
+						failures++;
 					}
 				}
-				if (flag)
+				if (foundApp)
 				{
 					return ReconnectStatus.SessionFound;
 				}
-				if (num == sessions.Count && num > 0)
+				if (failures == sessions.Count && failures > 0)
 				{
 					return ReconnectStatus.Error;
 				}
@@ -2283,41 +2283,41 @@ namespace Dazzle.PNAgent
 			{
 				InitFromConfigURL(!allowCredUi);
 				string data = "";
-				string text = ctxs_NFUSE_HEADER + "  <RequestReconnectSessionData>\n";
-				text = text + "    <ClientName>" + Environment.MachineName + "</ClientName>\n";
-				string text2 = Dns.GetHostName();
-				string text3 = null;
-				IPAddress[] addressList = Dns.GetHostEntry(text2).AddressList;
-				foreach (IPAddress iPAddress in addressList)
+				string request = ctxs_NFUSE_HEADER + "  <RequestReconnectSessionData>\n";
+				request = request + "    <ClientName>" + Environment.MachineName + "</ClientName>\n";
+				string hostName = Dns.GetHostName();
+				string clientAddress = null;
+				IPAddress[] addressList = Dns.GetHostEntry(hostName).AddressList;
+				foreach (IPAddress address in addressList)
 				{
-					if (iPAddress.AddressFamily != AddressFamily.InterNetworkV6)
+					if (address.AddressFamily != AddressFamily.InterNetworkV6)
 					{
-						text3 = iPAddress.ToString();
+						clientAddress = address.ToString();
 						break;
 					}
 				}
-				if (text3 != null)
+				if (clientAddress != null)
 				{
-					text = text + "    <ClientAddress>" + text3 + "</ClientAddress>\n";
+					request = request + "    <ClientAddress>" + clientAddress + "</ClientAddress>\n";
 				}
 				if (sessionType == SessionState.All || sessionType == SessionState.Disconnected)
 				{
-					text += "    <SessionType>disconnected</SessionType>\n";
+					request += "    <SessionType>disconnected</SessionType>\n";
 				}
 				if (sessionType == SessionState.All || sessionType == SessionState.Active)
 				{
-					text += "    <SessionType>active</SessionType>\n";
+					request += "    <SessionType>active</SessionType>\n";
 				}
-				text += "    <ServerType>win32</ServerType>\n";
+				request += "    <ServerType>win32</ServerType>\n";
 				string requestB = "  </RequestReconnectSessionData>\n" + ctxs_NFUSE_FOOTER;
 				Tracer.PNA.Trace("Do http request");
 				try
 				{
 					if (bSmartcardLogon)
 					{
-						string text4 = text + requestB;
-						StringBuilder stringBuilder = new StringBuilder(text4.Length + 1);
-						stringBuilder.Append(text4);
+						string smartcardRequest = request + requestB;
+						StringBuilder stringBuilder = new StringBuilder(smartcardRequest.Length + 1);
+						stringBuilder.Append(smartcardRequest);
 						try
 						{
 							Tracer.PNA.Trace("Do smartcard reconnect");
@@ -2330,13 +2330,13 @@ namespace Dazzle.PNAgent
 					}
 					else
 					{
-						data = DoRequest(reconnectURL_integrated, reconnectURL_default, text, requestB, allowCredUi, isRequestForPreLaunch: false);
+						data = DoRequest(reconnectURL_integrated, reconnectURL_default, request, requestB, allowCredUi, isRequestForPreLaunch: false);
 					}
 				}
-				catch (CommsError ex2)
+				catch (CommsError ex)
 				{
 					sessions = null;
-					if (ex2.CredentialsProblem == CredentialsFailure.None)
+					if (ex.CredentialsProblem == CredentialsFailure.None)
 					{
 						return ReconnectStatus.Cancelled;
 					}
@@ -2351,20 +2351,20 @@ namespace Dazzle.PNAgent
 						data = RemoveNonXMLPrefix(data);
 						xmlDocument.LoadXml(data);
 						Tracer.PNA.Trace("loaded xml");
-						foreach (XmlNode item2 in xmlDocument.GetElementsByTagName("AppDataSet"))
+						foreach (XmlNode dataSetNode in xmlDocument.GetElementsByTagName("AppDataSet"))
 						{
-							XmlNodeList elementsByTagName = ((XmlElement)item2).GetElementsByTagName("AppData");
+							XmlNodeList appDataElements = ((XmlElement)dataSetNode).GetElementsByTagName("AppData");
 							Tracer.PNA.Trace("got AppData");
-							foreach (XmlNode item3 in elementsByTagName)
+							foreach (XmlNode appDataNode in appDataElements)
 							{
-								XmlElement xmlElement = (XmlElement)item3;
-								string valueFromElement = GetValueFromElement(xmlElement, "SessionId");
-								string valueFromElement2 = GetValueFromElement(xmlElement, "InName");
-								string valueFromElement3 = GetValueFromElement(xmlElement, "HostId");
+								XmlElement xmlElement = (XmlElement)appDataNode;
+								string sessionId = GetValueFromElement(xmlElement, "SessionId");
+								string inName = GetValueFromElement(xmlElement, "InName");
+								string hostId = GetValueFromElement(xmlElement, "HostId");
 								// A missing SessionId, InName or HostId gives null, which this
 								// constructor stores unchanged; only the property setters turn
 								// null into the empty string.
-								Session session = new Session(valueFromElement, valueFromElement2, valueFromElement3);
+								Session session = new Session(sessionId, inName, hostId);
 								list.Add(session);
 							}
 						}
