@@ -1439,33 +1439,33 @@ namespace Dazzle.PNAgent
 		}
 
 		/// <summary>
-		/// Builds the DesiredDetails fragment one flag at a time, lowest bit first: num &amp; (num
-		/// - 1) clears the lowest set bit, and XOR with num isolates it. For example 0b1010 gives
+		/// Builds the DesiredDetails fragment one flag at a time, lowest bit first: flags &amp; (flags
+		/// - 1) clears the lowest set bit, and XOR with flags isolates it. For example 0b1010 gives
 		/// 0b1000 after the AND, the XOR yields 0b0010, and 0b1000 follows on the next pass. Icon32
-		/// with RawIcon32 drops the raw flag, while other pairs such as Icon16 with RawIcon16 each
-		/// add their own identical size element. Any icon flag adds icon-info first.
+		/// with RawIcon32 drops the raw flag, while other pairs such as Icon16 with RawIcon16 each add
+		/// their own identical size element. Any icon flag adds icon-info first.
 		/// </summary>
 		private static string DetailsRequestFragment(PNADetails requiredDetails)
 		{
-			string text = "";
+			string fragment = "";
 			if ((requiredDetails & (PNADetails.Icon32 | PNADetails.RawIcon32)) == (PNADetails.Icon32 | PNADetails.RawIcon32))
 			{
 				requiredDetails &= ~PNADetails.RawIcon32;
 			}
 			if ((requiredDetails & (PNADetails.Icon16 | PNADetails.Icon32 | PNADetails.Icon48 | PNADetails.Icon256 | PNADetails.RawIcon16 | PNADetails.RawIcon32 | PNADetails.RawIcon48)) != 0)
 			{
-				text += "    <DesiredDetails>icon-info</DesiredDetails>\n";
+				fragment += "    <DesiredDetails>icon-info</DesiredDetails>\n";
 			}
-			uint num = (uint)requiredDetails;
-			while (num != 0)
+			uint flags = (uint)requiredDetails;
+			while (flags != 0)
 			{
-				uint num2 = ((num & (num - 1)) ^ num);
-				PNADetails key = (PNADetails)num2;
+				uint lowestFlag = ((flags & (flags - 1)) ^ flags);
+				PNADetails key = (PNADetails)lowestFlag;
 				string value = ResourceDetails[key];
-				text += value;
-				num &= ~num2;
+				fragment += value;
+				flags &= ~lowestFlag;
 			}
-			return text;
+			return fragment;
 		}
 
 		/// <summary>
@@ -1477,26 +1477,26 @@ namespace Dazzle.PNAgent
 		{
 			using (Tracer.PNA.Block(TraceKind.Detail, "ProcessXMLReply for {0}", r))
 			{
-				PNADetails pNADetails = PNADetails.None;
+				PNADetails detailsGot = PNADetails.None;
 				try
 				{
-					XmlElement childByName = GetChildByName(e, "Details");
-					XmlElement childByName2 = GetChildByName(childByName, "Settings");
+					XmlElement details = GetChildByName(e, "Details");
+					XmlElement settings = GetChildByName(details, "Settings");
 					// Settings marks a published app or desktop, ContentSettings marks content,
 					// and neither leaves the type NotSpecified. The type is set before the details
 					// check, so every reply updates it.
-					if (childByName2 != null)
+					if (settings != null)
 					{
-						if (childByName2.GetAttribute("appisdisabled") == "true")
+						if (settings.GetAttribute("appisdisabled") == "true")
 						{
 							r.State |= SubscriptionState.SubscribedAppIsDisabled;
 						}
-						r.ResourceType = ((childByName2.GetAttribute("appisdesktop") == "true") ? ResourceType.Desktop : ResourceType.PublishedApp);
+						r.ResourceType = ((settings.GetAttribute("appisdesktop") == "true") ? ResourceType.Desktop : ResourceType.PublishedApp);
 					}
 					else
 					{
-						childByName2 = GetChildByName(childByName, "ContentSettings");
-						if (childByName2 == null)
+						settings = GetChildByName(details, "ContentSettings");
+						if (settings == null)
 						{
 							r.ResourceType = ResourceType.NotSpecified;
 						}
@@ -1507,68 +1507,68 @@ namespace Dazzle.PNAgent
 					}
 					if ((requestedDetails & PNADetails.BasicDetails) == PNADetails.BasicDetails)
 					{
-						pNADetails |= PNADetails.BasicDetails;
-						string valueFromElement = GetValueFromElement(e, "InName");
+						detailsGot |= PNADetails.BasicDetails;
+						string inName = GetValueFromElement(e, "InName");
 						if (r.IdWithinFarm == null)
 						{
-							Tracer.PNA.Trace(TraceKind.Detail, "ID={0}", valueFromElement);
+							Tracer.PNA.Trace(TraceKind.Detail, "ID={0}", inName);
 						}
-						r.IdWithinFarm = valueFromElement;
+						r.IdWithinFarm = inName;
 						r.set_FriendlyName(GetValueFromElement(e, "FName"));
-						bool flag = false;
-						if (childByName2 != null)
+						bool hasImpliedClientType = false;
+						if (settings != null)
 						{
 							// A Folder value becomes the only published category, an unchanged
 							// value is not rewritten, and a missing Folder clears the list.
-							string valueFromElement2 = GetValueFromElement(childByName2, "Folder");
-							if (valueFromElement2 == null)
+							string folder = GetValueFromElement(settings, "Folder");
+							if (folder == null)
 							{
 								r.PublishedCategories.Clear();
 							}
 							else if (r.PublishedCategories.Count == 1)
 							{
-								if (r.PublishedCategories[0] != valueFromElement2)
+								if (r.PublishedCategories[0] != folder)
 								{
-									r.PublishedCategories[0] = valueFromElement2;
+									r.PublishedCategories[0] = folder;
 								}
 							}
 							else
 							{
 								r.PublishedCategories.Clear();
-								r.PublishedCategories.Add(valueFromElement2);
+								r.PublishedCategories.Add(folder);
 							}
 							// StartmenuFolder takes AppInStartmenu's text, while ShowOnStartmenu
 							// comes from that element's value attribute. An AppOnDesktop or
 							// AppInStartmenu element without a valid value attribute makes
 							// Convert.ToBoolean throw, and the resource is dropped.
-							r.set_StartmenuFolder(GetValueFromElement(childByName2, "AppInStartmenu"));
-							XmlElement childByName3 = GetChildByName(childByName2, "AppOnDesktop");
-							if (childByName3 != null)
+							r.set_StartmenuFolder(GetValueFromElement(settings, "AppInStartmenu"));
+							XmlElement appOnDesktop = GetChildByName(settings, "AppOnDesktop");
+							if (appOnDesktop != null)
 							{
-								r.set_ShowOnDesktop(Convert.ToBoolean(childByName3.GetAttribute("value")));
+								r.set_ShowOnDesktop(Convert.ToBoolean(appOnDesktop.GetAttribute("value")));
 							}
-							XmlElement childByName4 = GetChildByName(childByName2, "AppInStartmenu");
-							if (childByName4 != null)
+							XmlElement appInStartmenu = GetChildByName(settings, "AppInStartmenu");
+							if (appInStartmenu != null)
 							{
-								r.set_ShowOnStartmenu(Convert.ToBoolean(childByName4.GetAttribute("value")));
+								r.set_ShowOnStartmenu(Convert.ToBoolean(appInStartmenu.GetAttribute("value")));
 							}
-							ParsedDescription parsedDescription = ParseDescription(GetValueFromElement(childByName2, "Description"));
+							ParsedDescription parsedDescription = ParseDescription(GetValueFromElement(settings, "Description"));
 							r.set_Description(parsedDescription.CleanedDescription);
 							r.Recommended = ParseRecommendedModeFromKeywords(parsedDescription.Keywords);
 							r.ObrotroOnlinePromptMode = ParseObrotroOnlinePromptMode(parsedDescription.Properties);
 							r.Keywords = parsedDescription.KeywordAndPropertyString;
-							r.contentAddress = GetValueFromElement(childByName2, "ContentAddress");
+							r.contentAddress = GetValueFromElement(settings, "ContentAddress");
 							// A client type implied by the description keywords takes the place of
 							// the reply's ClientType elements; only when there is none are all
 							// ClientType children added.
-							string text = InstallAPI.ImpliedClientTypeFromKeywords(parsedDescription.Keywords);
-							if (text != null)
+							string impliedClientType = InstallAPI.ImpliedClientTypeFromKeywords(parsedDescription.Keywords);
+							if (impliedClientType != null)
 							{
-								r.AddClientType(text);
-								flag = true;
+								r.AddClientType(impliedClientType);
+								hasImpliedClientType = true;
 							}
 						}
-						if (!flag)
+						if (!hasImpliedClientType)
 						{
 							for (XmlNode xmlNode = e.FirstChild; xmlNode != null; xmlNode = xmlNode.NextSibling)
 							{
@@ -1579,66 +1579,66 @@ namespace Dazzle.PNAgent
 							}
 						}
 					}
-					string valueFromElement3 = GetValueFromElement(childByName, "ImageURL");
+					string imageUrl = GetValueFromElement(details, "ImageURL");
 					// A URL-based image or icon that loads marks all three sizes as received for
 					// that kind.
-					if (valueFromElement3 != null && r.SetImageFromURL(valueFromElement3))
+					if (imageUrl != null && r.SetImageFromURL(imageUrl))
 					{
-						pNADetails = pNADetails | PNADetails.Icon16 | PNADetails.Icon32 | PNADetails.Icon48;
+						detailsGot = detailsGot | PNADetails.Icon16 | PNADetails.Icon32 | PNADetails.Icon48;
 					}
-					string valueFromElement4 = GetValueFromElement(childByName, "IcoURL");
-					if (valueFromElement4 != null && r.SetIcoFromURL(valueFromElement4))
+					string icoUrl = GetValueFromElement(details, "IcoURL");
+					if (icoUrl != null && r.SetIcoFromURL(icoUrl))
 					{
-						pNADetails = pNADetails | PNADetails.RawIcon16 | PNADetails.RawIcon32 | PNADetails.RawIcon48;
+						detailsGot = detailsGot | PNADetails.RawIcon16 | PNADetails.RawIcon32 | PNADetails.RawIcon48;
 					}
-					foreach (XmlElement item in e.GetElementsByTagName("IconData"))
+					foreach (XmlElement iconData in e.GetElementsByTagName("IconData"))
 					{
-						string innerText = item.InnerText;
+						string encodedIcon = iconData.InnerText;
 						// size and bpp are required numeric attributes. Sizes other than 16, 32
 						// and 48 are still passed to SetIcon but record nothing.
-						int num = int.Parse(item.GetAttribute("size"));
-						int num2 = int.Parse(item.GetAttribute("bpp"));
-						string attribute = item.GetAttribute("format");
-						if (!r.SetIcon(innerText, num, num2, attribute))
+						int size = int.Parse(iconData.GetAttribute("size"));
+						int bpp = int.Parse(iconData.GetAttribute("bpp"));
+						string format = iconData.GetAttribute("format");
+						if (!r.SetIcon(encodedIcon, size, bpp, format))
 						{
 							continue;
 						}
-						if (num == 32)
+						if (size == 32)
 						{
-							pNADetails = pNADetails | PNADetails.Icon32 | PNADetails.RawIcon32;
+							detailsGot = detailsGot | PNADetails.Icon32 | PNADetails.RawIcon32;
 						}
-						else if (num == 48)
+						else if (size == 48)
 						{
-							pNADetails = pNADetails | PNADetails.Icon48 | PNADetails.RawIcon48;
+							detailsGot = detailsGot | PNADetails.Icon48 | PNADetails.RawIcon48;
 						}
-						else if (num == 16)
+						else if (size == 16)
 						{
-							pNADetails = pNADetails | PNADetails.Icon16 | PNADetails.RawIcon16;
+							detailsGot = detailsGot | PNADetails.Icon16 | PNADetails.RawIcon16;
 						}
 					}
-					string valueFromElement5 = GetValueFromElement(e, "Details", "Icon");
-					if (valueFromElement5 != null)
+					string legacyIcon = GetValueFromElement(e, "Details", "Icon");
+					if (legacyIcon != null)
 					{
 						// The legacy icon is applied only when no 32-pixel icon came from ImageURL
 						// or IconData.
-						if ((pNADetails & PNADetails.Icon32) == 0)
+						if ((detailsGot & PNADetails.Icon32) == 0)
 						{
-							r.SetIcon(valueFromElement5);
+							r.SetIcon(legacyIcon);
 						}
-						pNADetails = pNADetails | PNADetails.Icon32 | PNADetails.RawIcon32 | PNADetails.LegacyIcon;
+						detailsGot = detailsGot | PNADetails.Icon32 | PNADetails.RawIcon32 | PNADetails.LegacyIcon;
 					}
-					XmlNodeList elementsByTagName = e.GetElementsByTagName("FileType");
-					foreach (XmlElement item2 in elementsByTagName)
+					XmlNodeList fileTypeElements = e.GetElementsByTagName("FileType");
+					foreach (XmlElement fileTypeElement in fileTypeElements)
 					{
-						pNADetails |= PNADetails.FileTypes;
-						string attribute2 = item2.GetAttribute("name");
-						string valueFromElement6 = GetValueFromElement(item2, "Description");
-						string valueFromElement7 = GetValueFromElement(item2, "Parameters");
-						FileType fileType = new FileType(attribute2, valueFromElement6, valueFromElement7);
-						XmlNodeList elementsByTagName2 = item2.GetElementsByTagName("FileExtension");
-						foreach (XmlNode item3 in elementsByTagName2)
+						detailsGot |= PNADetails.FileTypes;
+						string name = fileTypeElement.GetAttribute("name");
+						string description = GetValueFromElement(fileTypeElement, "Description");
+						string parameters = GetValueFromElement(fileTypeElement, "Parameters");
+						FileType fileType = new FileType(name, description, parameters);
+						XmlNodeList extensionElements = fileTypeElement.GetElementsByTagName("FileExtension");
+						foreach (XmlNode extensionNode in extensionElements)
 						{
-							fileType.Extensions.Add(new FileExtension(((XmlElement)item3).InnerText));
+							fileType.Extensions.Add(new FileExtension(((XmlElement)extensionNode).InnerText));
 						}
 						r.AddFileType(fileType);
 					}
@@ -1711,17 +1711,17 @@ namespace Dazzle.PNAgent
 			}
 			for (int i = 0; i < names.Length; i++)
 			{
-				bool flag = false;
+				bool found = false;
 				for (XmlNode xmlNode = e.FirstChild; xmlNode != null; xmlNode = xmlNode.NextSibling)
 				{
 					if (xmlNode is XmlElement && ((XmlElement)xmlNode).Name == names[i])
 					{
 						e = (XmlElement)xmlNode;
-						flag = true;
+						found = true;
 						break;
 					}
 				}
-				if (!flag)
+				if (!found)
 				{
 					return null;
 				}
@@ -1958,7 +1958,7 @@ namespace Dazzle.PNAgent
 					return CredChangeStatus.NoAuthMethods;
 				}
 				CredentialsFailure credentialsFailure = credentialsProblem;
-				bool flag = true;
+				bool firstPass = true;
 				CredChangeStatus credChangeStatus;
 				while (true)
 				{
@@ -1970,7 +1970,7 @@ namespace Dazzle.PNAgent
 					case CredentialsFailure.ValidCredentialsPasswordChangeRequired:
 						if (changePasswordMethod == Dazzle.Credentials.ChangePasswordMethod.NotAvailable)
 						{
-							if (!flag)
+							if (!firstPass)
 							{
 								LoginMessage(dispatcher, CommonResource.PasswordExpiredChangePasswordNotAllowed, MessageBoxImage.Hand);
 							}
@@ -1983,18 +1983,18 @@ namespace Dazzle.PNAgent
 						}
 						break;
 					default:
-						if (!flag)
+						if (!firstPass)
 						{
 							// The resource key is LoginFailed followed by the enum name, for
 							// example LoginFailedValidCredentialsAccountLocked; a missing resource
 							// falls back to the generic login failure text.
-							string text = CommonResource.ResourceManager.GetString("LoginFailed" + credentialsFailure) ?? CommonResource.LoginFailure;
-							LoginMessage(dispatcher, text, MessageBoxImage.Hand);
+							string message = CommonResource.ResourceManager.GetString("LoginFailed" + credentialsFailure) ?? CommonResource.LoginFailure;
+							LoginMessage(dispatcher, message, MessageBoxImage.Hand);
 						}
 						credChangeStatus = ShowUI(dispatcher, () => cred.PromptUser());
 						break;
 					}
-					flag = false;
+					firstPass = false;
 					if (credChangeStatus == CredChangeStatus.Cancelled)
 					{
 						break;
