@@ -701,8 +701,7 @@ namespace Dazzle.PNAgent
 		/// </summary>
 		private void HandleError(WebHeaderCollection headers, Dazzle.Credentials.ICredManager creds, bool wasNoCredentialsError = false)
 		{
-			string errorId = "";
-			errorId = headers[dpErrorIdHeader];
+			string errorId = headers[dpErrorIdHeader];
 			Tracer.PNA.Trace("DoRequest exception: PNA site errorId is {0}", errorId);
 			switch (errorId)
 			{
@@ -804,10 +803,9 @@ namespace Dazzle.PNAgent
 					}
 					if (configXml == null)
 					{
-						Uri uri = configURL;
 						if (farmName == null)
 						{
-							farmName = uri.Host;
+							farmName = configURL.Host;
 						}
 						// The download is bounded by the short server timeout. A failure lands in
 						// the catch below, leaving ReadConfigURL unchanged so the next call tries
@@ -946,8 +944,7 @@ namespace Dazzle.PNAgent
 						Tracer.PNA.Error("enumURL_default/launchURL_default is not configured");
 						credentialType &= ~Dazzle.Credentials.CredentialType.Nontransparent;
 					}
-					Dazzle.Credentials.CredentialType credentialType2 = (Config.AllowPassword ? Dazzle.Credentials.CredentialType.Nontransparent : Dazzle.Credentials.CredentialType.None);
-					AllowedCredTypes = credentialType | credentialType2;
+					AllowedCredTypes = credentialType | (Config.AllowPassword ? Dazzle.Credentials.CredentialType.Nontransparent : Dazzle.Credentials.CredentialType.None);
 					Tracer.PNA.Trace("AllowedCredTypes={0} for provider '{1}'", AllowedCredTypes, FriendlyName);
 					// None here means no credential manager will be built, so every request fails
 					// in DoRequestOnce with a CommsError.
@@ -1460,9 +1457,7 @@ namespace Dazzle.PNAgent
 			while (flags != 0)
 			{
 				uint lowestFlag = ((flags & (flags - 1)) ^ flags);
-				PNADetails key = (PNADetails)lowestFlag;
-				string value = ResourceDetails[key];
-				fragment += value;
+				fragment += ResourceDetails[(PNADetails)lowestFlag];
 				flags &= ~lowestFlag;
 			}
 			return fragment;
@@ -1627,16 +1622,14 @@ namespace Dazzle.PNAgent
 						}
 						detailsGot = detailsGot | PNADetails.Icon32 | PNADetails.RawIcon32 | PNADetails.LegacyIcon;
 					}
-					XmlNodeList fileTypeElements = e.GetElementsByTagName("FileType");
-					foreach (XmlElement fileTypeElement in fileTypeElements)
+					foreach (XmlElement fileTypeElement in e.GetElementsByTagName("FileType"))
 					{
 						detailsGot |= PNADetails.FileTypes;
 						string name = fileTypeElement.GetAttribute("name");
 						string description = GetValueFromElement(fileTypeElement, "Description");
 						string parameters = GetValueFromElement(fileTypeElement, "Parameters");
 						FileType fileType = new FileType(name, description, parameters);
-						XmlNodeList extensionElements = fileTypeElement.GetElementsByTagName("FileExtension");
-						foreach (XmlNode extensionNode in extensionElements)
+						foreach (XmlNode extensionNode in fileTypeElement.GetElementsByTagName("FileExtension"))
 						{
 							fileType.Extensions.Add(new FileExtension(((XmlElement)extensionNode).InnerText));
 						}
@@ -1665,8 +1658,7 @@ namespace Dazzle.PNAgent
 
 		private static ParsedDescription ParseDescription(string rawDescription)
 		{
-			DescriptionParser descriptionParser = new DescriptionParser();
-			return descriptionParser.ParseDescription(rawDescription);
+			return new DescriptionParser().ParseDescription(rawDescription);
 		}
 
 		/// <summary>
@@ -1864,11 +1856,9 @@ namespace Dazzle.PNAgent
 			}
 			set
 			{
-				bool? enabledUserOverride = _enabledUserOverride;
-				bool? flag = value;
 				// Compares nullable values, so null and false count as different. A null override
 				// is persisted as the empty string.
-				if (!(enabledUserOverride.GetValueOrDefault() == flag.GetValueOrDefault() && enabledUserOverride.HasValue == flag.HasValue))
+				if (_enabledUserOverride != value)
 				{
 					bool enabled = base.Enabled;
 					_enabledUserOverride = value;
@@ -2133,8 +2123,7 @@ namespace Dazzle.PNAgent
 			string request = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<!DOCTYPE PNAgentResourceRequest SYSTEM \"NFuse.dtd\"[]>\n  <PNAgentResourceRequest>\n  <Resource>" + SecurityElement.Escape(sess.inName) + "</Resource>\n    <ClientType>ica30</ClientType>\n    <HostId type=\"ima-host-id\">" + sess.hostId + "</HostId>    <SessionId>" + sess.Id + "</SessionId>    <ClientName>" + Environment.MachineName + "</ClientName>\n";
 			string hostName = Dns.GetHostName();
 			string clientAddress = null;
-			IPAddress[] addressList = Dns.GetHostEntry(hostName).AddressList;
-			foreach (IPAddress address in addressList)
+			foreach (IPAddress address in Dns.GetHostEntry(hostName).AddressList)
 			{
 				// Any address that is not IPv6 is accepted; when there is none, the ClientAddress
 				// element is left out.
@@ -2287,8 +2276,7 @@ namespace Dazzle.PNAgent
 				request = request + "    <ClientName>" + Environment.MachineName + "</ClientName>\n";
 				string hostName = Dns.GetHostName();
 				string clientAddress = null;
-				IPAddress[] addressList = Dns.GetHostEntry(hostName).AddressList;
-				foreach (IPAddress address in addressList)
+				foreach (IPAddress address in Dns.GetHostEntry(hostName).AddressList)
 				{
 					if (address.AddressFamily != AddressFamily.InterNetworkV6)
 					{
@@ -2364,8 +2352,7 @@ namespace Dazzle.PNAgent
 								// A missing SessionId, InName or HostId gives null, which this
 								// constructor stores unchanged; only the property setters turn
 								// null into the empty string.
-								Session session = new Session(sessionId, inName, hostId);
-								list.Add(session);
+								list.Add(new Session(sessionId, inName, hostId));
 							}
 						}
 						Tracer.PNA.Trace("finished processing reply");
@@ -2418,15 +2405,13 @@ namespace Dazzle.PNAgent
 			using RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(RegistryKeyUnderCU, writable: true);
 			if (registryKey != null)
 			{
-				RegistryKey registryKey2 = registryKey;
-				string name = "SmartcardRemovalAction";
 				int value = action switch
 				{
 					SmartcardRemovalAction.DisconnectSession => 1, 
 					SmartcardRemovalAction.NoAction => 0, 
 					_ => 2, 
 				};
-				registryKey2.SetValue(name, value, RegistryValueKind.DWord);
+				registryKey.SetValue("SmartcardRemovalAction", value, RegistryValueKind.DWord);
 				Tracer.Misc.Trace("Smartcard removal policy is {0}", action);
 				registryKey.Close();
 			}
