@@ -787,7 +787,7 @@ namespace Dazzle.PNAgent
 				{
 					string configXml = null;
 					PNAgentClient.ConfigMode mode = PNAgentClient.ConfigMode.None;
-					// A failed cache read leaves text null, so the code falls through to the
+					// A failed cache read leaves configXml null, so the code falls through to the
 					// network download.
 					if (allowCache && File.Exists(ConfigCacheFile))
 					{
