@@ -447,7 +447,7 @@ namespace Dazzle.PNAgent
 			return DoRequest(launchURL_integrated, launchURL_default, request, requestB, allowCredUI, isRequestForPreLaunch: false);
 		}
 
-		internal void LaucnhMe(PNAResource r)
+		internal void LaunchMe(PNAResource r)
 		{
 		}
 
