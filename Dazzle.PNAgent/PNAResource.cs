@@ -259,13 +259,13 @@ namespace Dazzle.PNAgent
                     string description = fte.GetChildByTagName("Description").InnerText;
                     string parameters = fte.GetChildByTagName("Parameters").InnerText;
 
-                    FileType x = new FileType(name, description, parameters);
+                    FileType fileType = new FileType(name, description, parameters);
                     foreach (XmlElement fete in fte.GetElementsByTagName("Ext"))
                     {
                         string ext = fete.InnerText;
-                        x.Extensions.Add(new FileExtension(ext));
+                        fileType.Extensions.Add(new FileExtension(ext));
                     }
-                    fileTypes.Add(x);
+                    fileTypes.Add(fileType);
                 }
             }
         }
